@@ -1,0 +1,38 @@
+using System.Drawing;
+using System.Drawing.Drawing2D;
+
+namespace Altevan.ImageObjects
+{
+    // Encapsulation of rectangle plotted on top of image.
+    // Most functionality is inherited from AnnotationRectangleBase object.
+    public class AnnotationRectangle : AnnotationRectangleBase
+    {
+        public override void Draw(Graphics graphics)
+        {
+            // The fill is painted after the outline and so covers the inner half of its stroke.
+            graphics.DrawRectangle(m_linePen, m_rectangle);
+
+            Brush fillBrush = m_fillBrush;
+            if (fillBrush != null)
+                graphics.FillRectangle(fillBrush, m_rectangle);
+
+            if (Selected)
+                DrawHandles(graphics);
+        }
+
+        public override bool HitByRectangle(RectangleF hitRect, Matrix matrix)
+        {
+            Rectangle rect = Rectangle.Round(hitRect);
+            // Only the bounding rectangle is tested, so a click inside an unfilled rectangle still
+            // hits it.
+            return m_rectangle.IntersectsWith(rect);
+        }
+
+        public override IAnnotationEdit Clone()
+        {
+            AnnotationRectangle newAnn = new AnnotationRectangle();
+            CloneMembers(newAnn);
+            return newAnn;
+        }
+    }
+}
