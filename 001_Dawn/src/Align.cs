@@ -612,10 +612,10 @@ namespace Dawn
             /// </summary>
             private Image CreateMask(Image image)
 			{
-                Image workspace1 = CreateImage(image, PixelTypes.Double);
+                Image workspace1 = CreateImage(image, PixelTypes.PixelDouble);
 				workspace1.RecursiveSpatialFilter(image, 0.97f);
 
-                Image workspace2 = CreateImage(image, PixelTypes.Double);
+                Image workspace2 = CreateImage(image, PixelTypes.PixelDouble);
 				workspace2.Subtract(image, workspace1);
 
 				double minY, maxY, meanY, stdDev;
@@ -623,7 +623,7 @@ namespace Dawn
 
 				float stdDevs = 0.5f;
 
-				Image mask = CreateImage(image, PixelTypes.Boolean);
+				Image mask = CreateImage(image, PixelTypes.PixelBoolean);
 
 				minY = meanY - stdDevs * stdDev; 
 				maxY = meanY + stdDevs * stdDev;
@@ -643,9 +643,9 @@ namespace Dawn
 			{
 				Blobs blobList = new Blobs();
 
-				using (Image inputImageFloat = CreateImage(inputImage, PixelTypes.Float))
+				using (Image inputImageFloat = CreateImage(inputImage, PixelTypes.PixelFloat))
 				{
-					using (Image backgroundRemoved = CreateImage(inputImage, PixelTypes.Float))
+					using (Image backgroundRemoved = CreateImage(inputImage, PixelTypes.PixelFloat))
 					{
 						inputImageFloat.Copy(inputImage);
 						// The quick path takes the recursively filtered image as the background
@@ -661,13 +661,13 @@ namespace Dawn
 							// not raise the background estimate.
 							Image mask = CreateMask(inputImage);
 
-							Image workspace0 = CreateImage(inputImage, PixelTypes.Float);
+							Image workspace0 = CreateImage(inputImage, PixelTypes.PixelFloat);
 							workspace0.Multiply(inputImage, mask);
 
-							Image workspace1 = CreateImage(inputImage, PixelTypes.Float);
+							Image workspace1 = CreateImage(inputImage, PixelTypes.PixelFloat);
 							workspace1.RecursiveSpatialFilter(workspace0, 0.97f);
 
-							Image workspace2 = CreateImage(inputImage, PixelTypes.Float);
+							Image workspace2 = CreateImage(inputImage, PixelTypes.PixelFloat);
 							workspace2.RecursiveSpatialFilter(mask, 0.97f);
                             backgroundRemoved.Divide(workspace1, workspace2);
 						}

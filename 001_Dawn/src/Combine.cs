@@ -262,7 +262,7 @@ namespace Dawn
 			if (referenceFrame.bSize == 3)
 				bandCount = 3;
 
-			using (Image workingImage = new Altevan.ImageObjects.Image (xSize, ySize, 1, 1, bandCount, Altevan.ImageObjects.PixelTypes.Uint16))
+			using (Image workingImage = new Altevan.ImageObjects.Image (xSize, ySize, 1, 1, bandCount, Altevan.ImageObjects.PixelTypes.Pixel2Byte))
 			{
 				// Get reference image registration point
 				float xReg = referenceFrame.imageAnnotations.Count > 0 ? 
@@ -386,7 +386,7 @@ namespace Dawn
       
                                 // A single frame is placed in its own band of a 3-band image, so
                                 // adding it touches only that band of the working image.
-                                using (Image cImage = new Image(xSize, ySize, 1, 1, 3, PixelTypes.Uint16))
+                                using (Image cImage = new Image(xSize, ySize, 1, 1, 3, PixelTypes.Pixel2Byte))
                                 {
                                     cImage.SetPixels(0, 0, 0, 0, colourBand, imageArray);
                                     workingImage.Add(cImage);

@@ -82,8 +82,8 @@ namespace Dawn
 			using (Image darkFrameImage = darkFrame.GetRawDataAsDoublePrecisionImage())
 			using (Image defectMask = CreateDefectMask(darkFrameImage))
 			using (Image backgroundMap = CreateBackgroundMap(darkFrameImage, defectMask))
-			using (Image filteredDefectMask = CreateImage(defectMask, PixelTypes.Float32))
-			using (Image invertedDefectMask = CreateImage(defectMask, PixelTypes.Float32))
+			using (Image filteredDefectMask = CreateImage(defectMask, PixelTypes.PixelFloat))
+			using (Image invertedDefectMask = CreateImage(defectMask, PixelTypes.PixelFloat))
 			{
 				if (saveIntermediateImages)
 				{
@@ -127,10 +127,10 @@ namespace Dawn
 			string info = "";
 			// The mask is 1 where the residual is within the valid range and 0 at defects. The
 			// diagnostics below read the excluded fraction as 1 minus its mean.
-			Image defectMask = CreateImage(darkFrameImage, PixelTypes.Bitmap);
+			Image defectMask = CreateImage(darkFrameImage, PixelTypes.PixelBoolean);
 
 			double min, max, av, sd;
-			using (Image filteredImage = CreateImage(darkFrameImage, PixelTypes.Float32))
+			using (Image filteredImage = CreateImage(darkFrameImage, PixelTypes.PixelFloat))
 			{
 				// Fixed width 0.97, independent of backgroundMapFilterWidth.
 				filteredImage.RecursiveSpatialFilter(darkFrameImage, 0.97f);
@@ -171,9 +171,9 @@ namespace Dawn
 		/// </summary>
 		Image CreateBackgroundMap(Image darkImage, Image defectMask)
 		{
-			Image backgroundMap = CreateImage(darkImage, PixelTypes.Float32);
-			using (Image filteredImage = CreateImage(darkImage, PixelTypes.Float32))
-			using (Image filteredMask = CreateImage(darkImage, PixelTypes.Float32))
+			Image backgroundMap = CreateImage(darkImage, PixelTypes.PixelFloat);
+			using (Image filteredImage = CreateImage(darkImage, PixelTypes.PixelFloat))
+			using (Image filteredMask = CreateImage(darkImage, PixelTypes.PixelFloat))
 			{
 				filteredImage.Multiply(darkImage, defectMask);
 				filteredImage.RecursiveSpatialFilter(filteredImage, (float)backgroundMapFilterWidth);
@@ -190,7 +190,7 @@ namespace Dawn
 		{
 			// Zeroing defects first keeps their values out of the neighbour average.
 			mainImage.Multiply(mainImage, defectMask);
-			using (Image tempImage = CreateImage(mainImage, PixelTypes.Float32))
+			using (Image tempImage = CreateImage(mainImage, PixelTypes.PixelFloat))
 			{
 				tempImage.RecursiveSpatialFilter(mainImage, (float)pixelRepairFilterWidth);
 				// Dividing by the smoothed mask turns the weighted sum of valid neighbours into

@@ -220,7 +220,7 @@ namespace Dawn
 			}
 
 			// Colour gives three channels; any single-colour option gives one.
-			Image outputImage = new Image(width, height, 1, 1, outputOption == 0 ? 3 : 1, PixelTypes.UnsignedInt16);
+			Image outputImage = new Image(width, height, 1, 1, outputOption == 0 ? 3 : 1, PixelTypes.Pixel2Byte);
 			if (outputOption == 0)
 			{
 				for (int channel = 0; channel < 3; channel++)

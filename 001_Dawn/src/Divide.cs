@@ -87,7 +87,7 @@ namespace Dawn
             {
                 if (saveIntermediateImages)
                 {
-                    using (Image normalizedFlatImage16Bit = CreateImage(normalizedFlatImage, PixelTypes.Float))
+                    using (Image normalizedFlatImage16Bit = CreateImage(normalizedFlatImage, PixelTypes.PixelFloat))
                     {
                         // Scaled copy for display only. When enabled it is always the first frame
                         // in the output list.
@@ -129,7 +129,7 @@ namespace Dawn
             double min, max, mean, sd;
             flatImage.PixelStatistics(out min, out max, out mean, out sd);
 
-            Image normalizedFlatImage = CreateImage(flatImage, PixelTypes.Float);
+            Image normalizedFlatImage = CreateImage(flatImage, PixelTypes.PixelFloat);
             normalizedFlatImage.Divide(flatImage, (float) max);
             
             return normalizedFlatImage;

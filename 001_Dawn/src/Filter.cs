@@ -218,9 +218,9 @@ namespace Dawn
         /// </summary>
         public static Image OldDoUnsharpMask(Image inputImage, float filterRadius, float scaleFactor)
             {
-            Image outputImage = CreateImage(inputImage, PixelTypes.Float32);
+            Image outputImage = CreateImage(inputImage, PixelTypes.PixelFloat);
 
-            using (Image blurredImage = CreateImage(inputImage, PixelTypes.Float32))
+            using (Image blurredImage = CreateImage(inputImage, PixelTypes.PixelFloat))
                 {
                 blurredImage.FilterWithGaussian(inputImage, false, FirOperations.ExtendBorders, filterRadius);
                 blurredImage.Multiply(scaleFactor);
@@ -241,12 +241,12 @@ namespace Dawn
             // Working in float32 keeps the input − blur difference signed and fractional until the
             // limits apply.
             Image inputImage = new Image();
-            inputImage.Copy(ushortInputImage, PixelTypes.Float32);
+            inputImage.Copy(ushortInputImage, PixelTypes.PixelFloat);
 
             // Operate on a conversion of the input image to float32.
-            Image outputImage = CreateImage(inputImage, PixelTypes.Float32);
+            Image outputImage = CreateImage(inputImage, PixelTypes.PixelFloat);
 
-            using (Image blurredImage = CreateImage(inputImage, PixelTypes.Float32))
+            using (Image blurredImage = CreateImage(inputImage, PixelTypes.PixelFloat))
                 {
                 blurredImage.FilterWithGaussian(inputImage, false, FirOperations.ExtendBorders, filterRadius);
 
@@ -269,22 +269,22 @@ namespace Dawn
             {
             // Convert input image to float to minimize rounding errors.
             Image inputImage = new Image();
-            inputImage.Copy(ushortInputImage, PixelTypes.Float32);
+            inputImage.Copy(ushortInputImage, PixelTypes.PixelFloat);
 
             // The Gaussian blurred image.
-            Image blurredImage = CreateImage(inputImage, PixelTypes.Float32);
+            Image blurredImage = CreateImage(inputImage, PixelTypes.PixelFloat);
             blurredImage.FilterWithGaussian(inputImage, false, FirOperations.ExtendBorders, filterRadius);
 
             // The blurred image scaled by the scale factor.
-            Image subtractedImage = CreateImage(inputImage, PixelTypes.Float32);
+            Image subtractedImage = CreateImage(inputImage, PixelTypes.PixelFloat);
             subtractedImage.Multiply(blurredImage, scaleFactor);
 
             // The input image with the scaled blurred image subtracted, clipped to the 16-bit range.
-            Image differenceImage = CreateImage(inputImage, PixelTypes.Float32);
+            Image differenceImage = CreateImage(inputImage, PixelTypes.PixelFloat);
             differenceImage.Subtract(inputImage, subtractedImage, 0, 0xffff);
 
             // Finally, divide the blurred image by the difference image.
-            Image outputImage = CreateImage(inputImage, PixelTypes.Float32);
+            Image outputImage = CreateImage(inputImage, PixelTypes.PixelFloat);
             outputImage.Divide(blurredImage, differenceImage, 0, 0xffff);
 
             return outputImage;

@@ -26,7 +26,7 @@ namespace Dawn
             this.display.RangeMode = RangeModes.Manual;
             this.display.RangeMinimum = -300;
             this.display.RangeMaximum = 400;
-            this.display.AnnotationTool.ToolMode = AnnotationToolModes.Select;
+            this.display.AnnotationTool.ToolMode = AnnotationToolModes.MouseSelect;
         }
 
         /*

@@ -174,7 +174,7 @@ public class Form1 : Form{
         //
         this.display.AllowDrop = true;
         this.display.BackColor = System.Drawing.Color.FromArgb(109, 109, 109);
-        this.display.BufferMode = Altevan.ImageObjects.BufferModes.Off;
+        this.display.BufferMode = Altevan.ImageObjects.BufferModes.Never;
         this.display.Dock = System.Windows.Forms.DockStyle.Fill;
         this.helpProvider1.SetHelpKeyword(this.display, "workflow display");
         this.helpProvider1.SetHelpNavigator(this.display, System.Windows.Forms.HelpNavigator.KeywordIndex);
@@ -226,7 +226,7 @@ public class Form1 : Form{
         // display1
         // 
         this.display1.AllowDrop = true;
-        this.display1.BufferMode = Altevan.ImageObjects.BufferModes.Off;
+        this.display1.BufferMode = Altevan.ImageObjects.BufferModes.Never;
         this.display1.Dock = System.Windows.Forms.DockStyle.Fill;
         this.display1.Location = new System.Drawing.Point(0, 0);
         this.display1.Name = "display1";

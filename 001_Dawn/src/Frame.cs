@@ -171,7 +171,7 @@ namespace Dawn
 
         public Image RetrieveImage(FileInfo fileInfo)
         {
-            Image image = new Image(xSize, ySize, 1, 1, bSize, PixelTypes.UnsignedShort);
+            Image image = new Image(xSize, ySize, 1, 1, bSize, PixelTypes.Pixel2Byte);
             ushort[, , , ,] dataArray = RetrieveData(fileInfo);
             image.SetPixels(0, 0, 0, 0, 0, dataArray);
             return image;
@@ -960,7 +960,7 @@ namespace Dawn
         {
             // map images from [0-65535] to [0-16383]  (= 14 bits)
             Image rangedImage = new Image();
-            rangedImage.Create(rawImage.SizeX, rawImage.SizeY, 1, 1, rawImage.SizeB, PixelTypes.UnsignedShort);
+            rangedImage.Create(rawImage.SizeX, rawImage.SizeY, 1, 1, rawImage.SizeB, PixelTypes.Pixel2Byte);
 
             try
             {
@@ -1014,7 +1014,7 @@ namespace Dawn
 
             // make the image
             Image image = new Image();
-            image.Create(xSize, ySize, 1, 1, 1, PixelTypes.Real64);
+            image.Create(xSize, ySize, 1, 1, 1, PixelTypes.PixelDouble);
             image.SetPixels(0, 0, dataArray);
 
             return image;

@@ -87,7 +87,7 @@ namespace Dawn
             int height = (int)Math.Round(display.Height / display.Zoom);
 
             // Create a new image to hold the visible sub image
-            Image sourceImage = new Image(width, height, 1, 1, 1, PixelTypes.Unsigned16);
+            Image sourceImage = new Image(width, height, 1, 1, 1, PixelTypes.Pixel2Byte);
 
             // Extract a rectangle into the new image
             sourceImage.ExtractRectangle(rawImage, ResamplingTypes.Bilinear, display.DisplayOrigin, width, height, 1.0F, false);
@@ -199,10 +199,10 @@ namespace Dawn
 
 		private void InitializeImageDisplay()
 		{
-			display.BufferMode = Altevan.ImageObjects.BufferModes.SingleBuffered;
+			display.BufferMode = Altevan.ImageObjects.BufferModes.Never;
 			display.Location = new System.Drawing.Point(6, 6);
 			display.Name = "tabDisplay";
-			display.RangeMode = Altevan.ImageObjects.RangeModes.Grayscale;
+			display.RangeMode = Altevan.ImageObjects.RangeModes.Manual;
 			display.Dock = System.Windows.Forms.DockStyle.Fill;
 			display.SnapMode = Altevan.ImageObjects.SnapModes.Center;
 			display.Text = "tabDisplay";
@@ -830,7 +830,7 @@ namespace Dawn
         {
             // Dimensions come from the array: index 4 is width, 3 is height and 0 is the band
             // count.
-            using (Image image = new Image(dataArray.GetLength(4), dataArray.GetLength(3), 1, 1, dataArray.GetLength(0), PixelTypes.Float64))
+            using (Image image = new Image(dataArray.GetLength(4), dataArray.GetLength(3), 1, 1, dataArray.GetLength(0), PixelTypes.PixelDouble))
             {
                 // Set pixels
                 image.SetPixels(dataArray);

@@ -240,7 +240,7 @@ namespace Dawn
         {
             pixelStats = new PixelStats();
             // bSize planes, one per colour channel.
-            Image output = new Image(xSize, ySize, 1, 1, bSize, PixelTypes.USHORT_GRAY);
+            Image output = new Image(xSize, ySize, 1, 1, bSize, PixelTypes.Pixel2Byte);
             for (int i = 0; i < 3; ++i)
             {
                 Frame frame = alignedFrames[i];
@@ -260,7 +260,7 @@ namespace Dawn
                     ushort[,] pixels = new ushort[ySize, xSize];
                     image.GetPixels(pixels);
                     // Same size and plane count as the output, with only plane i filled.
-                    using (Image colorPlane = new Image(xSize, ySize, 1, 1, 3, PixelTypes.USHORT_GRAY))
+                    using (Image colorPlane = new Image(xSize, ySize, 1, 1, 3, PixelTypes.Pixel2Byte))
                     {
                         colorPlane.SetPixels(0, 0, 0, 0, i, pixels);
                         output.Add(colorPlane);

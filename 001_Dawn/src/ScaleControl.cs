@@ -80,7 +80,7 @@ namespace Dawn
             InitializeComponent();
             lookupTableImage = new Image();
             // 16384 by 1 with one band, holding the table that ApplyMap reads.
-            lookupTableImage.Create(pixMax+1, 1, 1, 1, 1, PixelTypes.UInt16);
+            lookupTableImage.Create(pixMax+1, 1, 1, 1, 1, PixelTypes.Pixel2Byte);
             SetSize();
             Visible = false;
         }
@@ -1084,7 +1084,7 @@ namespace Dawn
 
             Image imageAfter = new Image();
             imageAfter.Create(
-                image.SizeX, image.SizeY, 1, 1, image.SizeB, PixelTypes.UInt16);
+                image.SizeX, image.SizeY, 1, 1, image.SizeB, PixelTypes.Pixel2Byte);
 
             double rangeMin = scaleInfo.rangeMin;
             double rangeMax = scaleInfo.rangeMax;
@@ -1110,7 +1110,7 @@ namespace Dawn
                 lookupTableArray[pixelValue++] = dMax;
 
             Image lookupTableImage = new Image();
-            lookupTableImage.Create(pixMax+1, 1, 1, 1, 1, PixelTypes.UInt16);
+            lookupTableImage.Create(pixMax+1, 1, 1, 1, 1, PixelTypes.Pixel2Byte);
             lookupTableImage.SetPixels(0, 0, 0, 0, 0, lookupTableArray);
 
             imageAfter.ApplyMap(image, lookupTableImage, 0, pixMax);
@@ -1143,11 +1143,11 @@ namespace Dawn
                 lookupTableArray[pixelValue++] = dMax;
 
             Image lookupTableImage = new Image();
-            lookupTableImage.Create(pixMax+1, 1, 1, 1, 1, PixelTypes.UInt16);
+            lookupTableImage.Create(pixMax+1, 1, 1, 1, 1, PixelTypes.Pixel2Byte);
             lookupTableImage.SetPixels(0, 0, 0, 0, 0, lookupTableArray);
 
             Image displayImage = new Image();
-            displayImage.Create(image.SizeX, image.SizeY, 1, 1, 1, PixelTypes.UInt16);
+            displayImage.Create(image.SizeX, image.SizeY, 1, 1, 1, PixelTypes.Pixel2Byte);
 
             Image rangedImage = Frame.RangeImage(image);
             displayImage.ApplyMap(rangedImage, lookupTableImage, 0, pixMax);

@@ -154,15 +154,15 @@ namespace Dawn
             // Flatten the image by subtracting a recursively smoothed copy of it
             //
 
-            ActionNode.CreateImage(inputFrame.RetrieveRawImage(), Altevan.ImageObjects.PixelTypes.PIX_FLOAT);
+            ActionNode.CreateImage(inputFrame.RetrieveRawImage(), Altevan.ImageObjects.PixelTypes.PixelFloat);
 
             // The smoothed copy is a float image of the same size as the raw frame, so the
             // subtraction below works pixel by pixel.
-            Altevan.ImageObjects.Image smoothedImage = ActionNode.CreateImage(inputFrame.RetrieveRawImage(), Altevan.ImageObjects.PixelTypes.PIX_FLOAT);
+            Altevan.ImageObjects.Image smoothedImage = ActionNode.CreateImage(inputFrame.RetrieveRawImage(), Altevan.ImageObjects.PixelTypes.PixelFloat);
             smoothedImage.RecursiveSpatialFilter(inputFrame.RetrieveRawImage(), (float)filterWidth);
 
             // This is kept in a field, not a local, because CompareBlobs reads it as well.
-            flattenedImage = ActionNode.CreateImage(inputFrame.RetrieveRawImage(), Altevan.ImageObjects.PixelTypes.PIX_FLOAT);
+            flattenedImage = ActionNode.CreateImage(inputFrame.RetrieveRawImage(), Altevan.ImageObjects.PixelTypes.PixelFloat);
 
             // flattened = raw - smoothed. This leaves local detail above the slowly varying
             // background, so bright spots stand out from it.

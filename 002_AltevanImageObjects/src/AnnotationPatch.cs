@@ -1,4 +1,3 @@
-using Altevan.IOLibCs;
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;

@@ -257,10 +257,10 @@ namespace Altevan.ImageObjects
                     OnInvalidated();
                     // The first vertex is appended to close the outline before filtering.
                     m_points.Add(m_points[0]);
-                    Altevan.IOLibCs.Points c = new Altevan.IOLibCs.Points();
+                    Points c = new Points();
                     int size = m_points.Count;
                     for (int pointNdx = 0; pointNdx < size; pointNdx++)
-                        c.Add(new Altevan.IOLibCs.Point((float)m_points[pointNdx].X, (float)m_points[pointNdx].Y));
+                        c.Add(new Point((float)m_points[pointNdx].X, (float)m_points[pointNdx].Y));
 
                     // The curve is filtered in place with a zero parameter and the polygon rebuilt
                     // from the result, truncating to whole pixels.

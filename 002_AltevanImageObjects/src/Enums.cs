@@ -49,10 +49,11 @@ namespace Altevan.ImageObjects
 	};
 
 	/// <summary>
-	/// Numbering starts at 1, so a zero-initialised PixelTypes field holds no named member.
+	/// Numbering of the pixel types starts at 1, so a zero-initialised PixelTypes field holds None.
 	/// </summary>
 	public enum PixelTypes
 	{
+		None=0,
 		PixelBoolean=1,
 		Pixel1Byte=2,
 		Pixel1ByteSigned=3,
@@ -63,7 +64,10 @@ namespace Altevan.ImageObjects
 		PixelFloat=8,
 		PixelDouble=9,
 		PixelComplexFloat=10,
-		PixelComplexDouble=11
+		PixelComplexDouble=11,
+		Comp8=12,
+		Comp16=13,
+		RGBA8=14
 	};
 
 	public enum RangeModes
@@ -102,7 +106,9 @@ namespace Altevan.ImageObjects
 	public enum SnapModes
 	{
 		Synchronous=0, 
-		Asynchronous=1
+		Asynchronous=1,
+		Off=2,
+		Center=3
 	};
 
 	public enum StructuringShapes 
@@ -146,7 +152,9 @@ namespace Altevan.ImageObjects
 	{
 		Horizontal=0, 
 		Vertical=1, 
-		TwoDimensional=2
+		TwoDimensional=2,
+		Square=3,
+		Circle=4
 	};
 
 	public enum InsideOutsideTypes

@@ -10,6 +10,7 @@ namespace Altevan.ImageObjects
 		/// </summary>
 		FirAdd,
 		FirSubtract,
-		FirDirect
+		FirDirect,
+		ExtendBorders
 	}
 }

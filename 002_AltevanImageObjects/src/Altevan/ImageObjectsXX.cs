@@ -551,24 +551,24 @@ using System.Runtime.Serialization;
                 switch (PixelType)
                 {
                     case PixelTypes.Comp8:
-                    case PixelTypes.PackedBinary:
-                    case PixelTypes.UInt8:
+                    case PixelTypes.PixelBoolean:
+                    case PixelTypes.Pixel1Byte:
                         pixelSize = 1;
                         break;
-                    case PixelTypes.Int16:
-                    case PixelTypes.UInt16:
+                    case PixelTypes.Pixel2ByteSigned:
+                    case PixelTypes.Pixel2Byte:
                         pixelSize = 2;
                         break;
-                    case PixelTypes.Single:
+                    case PixelTypes.PixelFloat:
                     case PixelTypes.Comp16:
                     case PixelTypes.RGBA8:
                         pixelSize = 4;
                         break;
-                    case PixelTypes.UInt32:
-                    case PixelTypes.Comp32:
+                    case PixelTypes.Pixel4Byte:
+                    case PixelTypes.PixelComplexFloat:
                         pixelSize = 8;
                         break;
-                    case PixelTypes.Double:
+                    case PixelTypes.PixelDouble:
                         pixelSize = 16;
                         break;
 
