@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using Altevan.ImageObjects;
+using Image = Altevan.ImageObjects.Image;
+using Point = System.Drawing.Point;
 
 namespace Dawn
 {

@@ -387,7 +387,7 @@ public class Form1 : Form{
         // display of the Actions window.
         flowDisplay = new FlowDisplay(display);
         flowPalette = new FlowPalette(display1);
-        flowPalette.AddNode(new Align(), new Combine(), new DarkMagic(), new Subtract(), new Divide(),new RGB(), new Debayer());
+        flowPalette.AddNode(new Node[] {new Align(), new Combine(), new DarkMagic(), new Subtract(), new Divide(),new RGB(), new Debayer()});
 
         // Other classes reach the form and help provider through these static fields, so they are
         // set once the form is built.
@@ -471,7 +471,7 @@ public class Form1 : Form{
                 flowDisplay.AddRootNode(otherNode, imagePoint);
             }
             else                                                            // Dropped onto existing input node
-                node.SetInputNode(otherNode);
+                node.SetInputNode(otherNode, 0);
 
             flowDisplay.AddChildNode(node);
 
@@ -575,7 +575,7 @@ public class Form1 : Form{
                 // Only a node fed by an action, or a virtual node, can be pulled off. A plain
                 // source node just moves.
                 if (dataNode.InputNodes[0] != null){            // Normal node
-                    DataNode inputNode = dataNode.InputNodes[0];
+                    DataNode inputNode = (DataNode)dataNode.InputNodes[0];
                     ActionNode node = dataNode.OutputNode as ActionNode;
 
                     dataNode.OutputNode = null;
@@ -853,7 +853,7 @@ public class Form1 : Form{
         GlobalProperties.ShowAdvancedOptions = true;
         // Enabling advanced options adds these actions to the palette. The flag is never reset in
         // this form.
-        flowPalette.AddNode(new NullAction(), new Subtract());
+        flowPalette.AddNode(new Node[] {new NullAction(), new Subtract()});
     }
 
     public virtual void OnHelp(object sender, EventArgs e){

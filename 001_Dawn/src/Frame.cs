@@ -1135,7 +1135,7 @@ namespace Dawn
             int fileNameIndex = 1;
             string name;
 
-            while (File.Exists(name = String.Format("{0}{1}Data{2,9:D9}.dat", GlobalProperties.imageDataFolder, fileNamePrefix, fileNameIndex)))
+            while (System.IO.File.Exists(name = String.Format("{0}{1}Data{2,9:D9}.dat", GlobalProperties.imageDataFolder, fileNamePrefix, fileNameIndex)))
             {
                 fileNameIndex++;
             }

@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using Altevan.ImageObjects;
+using Point = System.Drawing.Point;
 
 namespace Dawn
 {

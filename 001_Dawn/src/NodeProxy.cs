@@ -21,7 +21,7 @@ namespace Dawn
         public List<int> inputs = new List<int>();
         public List<int> outputs = new List<int>();
         public List<int> virtuals = new List<int>();
-        public IXmlSerializable node;
+        public Node node;
 
         public NodeProxy(Node node, int index)
             {
@@ -102,7 +102,7 @@ namespace Dawn
             if ((nodeType == null) || nodeType.IsAbstract || !typeof(Node).IsAssignableFrom(nodeType))
                 throw new XmlException(string.Format("Unknown node type '{0}'", type));
             // The type needs a public parameterless constructor.
-            node = (IXmlSerializable)Activator.CreateInstance(nodeType);
+            node = (Node)Activator.CreateInstance(nodeType);
             node.ReadXml(xmlReader);
 
             xmlReader.ReadStartElement("inputs");

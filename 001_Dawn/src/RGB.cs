@@ -5,7 +5,7 @@ using System.Xml.Serialization;
 using System.Diagnostics;
 using System.Collections.Generic;
 
-using Align;
+using static Dawn.Align;
 
 using Altevan;
 using Altevan.ImageObjects;

@@ -1,4 +1,3 @@
-using Altevan.ImageObjects.FileFormat;
 using Altevan.ImageObjects;
 
 namespace Dawn

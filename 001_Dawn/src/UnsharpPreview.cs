@@ -15,13 +15,13 @@ namespace Dawn
         private Button okayButton;
         private TrackBar filterWidthTrackbar;
         private TrackBar scaleFactorTrackbar;
-        private Label label1;
+        private System.Windows.Forms.Label label1;
         private Button showUnfilteredImageButton;
         Altevan.ImageObjects.Image rawSubImage;
-        private Label label2;
+        private System.Windows.Forms.Label label2;
         private Button cancelButton;
-        private Label scaleFactorLabel;
-        private Label filterWidthLabel;
+        private System.Windows.Forms.Label scaleFactorLabel;
+        private System.Windows.Forms.Label filterWidthLabel;
 
         public float filterWidth { get; private set;}
         public float scaleFactor { get; private set;}
@@ -58,7 +58,7 @@ namespace Dawn
         /// </summary>
         Altevan.ImageObjects.Image ApplyUnsharpMask(Altevan.ImageObjects.Image inputImage) {
           Altevan.ImageObjects.Image unsharpImage = Filter.DoUnsharpMask(inputImage, filterWidth, scaleFactor);
-          Altevan.ImageObjects.Image unsharpRemappedImage = ScaleControl.RemapUnrangedImage(unsharpImage,
+          Altevan.ImageObjects.Image unsharpRemappedImage = Dawn.ScaleControl.RemapUnrangedImage(unsharpImage,
               GetVisibleTab().rangeMin, GetVisibleTab().rangeMax,
               GetVisibleTab().logFactor);
           unsharpImage.Dispose();
@@ -103,7 +103,7 @@ namespace Dawn
 
         void OnMouseDownShowUnfilteredImageButton(object sender, MouseEventArgs e) {
           Altevan.ImageObjects.Image rawImage = GetVisibleTab().GetRawImage();
-          Altevan.ImageObjects.Image unfilteredRemappedImage = ScaleControl.RemapUnrangedImage(rawImage,
+          Altevan.ImageObjects.Image unfilteredRemappedImage = Dawn.ScaleControl.RemapUnrangedImage(rawImage,
               GetVisibleTab().rangeMin, GetVisibleTab().rangeMax,
               GetVisibleTab().logFactor);
           GetVisibleTab().SetImage(unfilteredRemappedImage);

@@ -98,6 +98,32 @@ namespace Altevan.ImageObjects
             }
         }
 
+        /// <summary>
+        /// Changes the display cursor to the standard cursor with this Windows IDC_ number; other numbers restore the cursor.
+        /// </summary>
+        public void SetDisplayCursor(uint cursorID)
+        {
+            System.Windows.Forms.Cursor cursor = null;
+            switch (cursorID)
+            {
+                case 32512: cursor = System.Windows.Forms.Cursors.Arrow; break;
+                case 32513: cursor = System.Windows.Forms.Cursors.IBeam; break;
+                case 32514: cursor = System.Windows.Forms.Cursors.WaitCursor; break;
+                case 32515: cursor = System.Windows.Forms.Cursors.Cross; break;
+                case 32516: cursor = System.Windows.Forms.Cursors.UpArrow; break;
+                case 32642: cursor = System.Windows.Forms.Cursors.SizeNWSE; break;
+                case 32643: cursor = System.Windows.Forms.Cursors.SizeNESW; break;
+                case 32644: cursor = System.Windows.Forms.Cursors.SizeWE; break;
+                case 32645: cursor = System.Windows.Forms.Cursors.SizeNS; break;
+                case 32646: cursor = System.Windows.Forms.Cursors.SizeAll; break;
+                case 32648: cursor = System.Windows.Forms.Cursors.No; break;
+                case 32649: cursor = System.Windows.Forms.Cursors.Hand; break;
+                case 32650: cursor = System.Windows.Forms.Cursors.AppStarting; break;
+                case 32651: cursor = System.Windows.Forms.Cursors.Help; break;
+            }
+            SetDisplayCursor(cursor);
+        }
+
         protected virtual void Dispose(bool disposing)
         {
             if (disposing)

@@ -8,6 +8,17 @@ namespace Altevan.ImageObjects
     //  as a subclass of AnnotationRectangleBase
     public class AnnotationEllipse : AnnotationRectangleBase
     {
+        public AnnotationEllipse()
+        {
+        }
+
+        // Circle of the given radius about the centre.
+        public AnnotationEllipse(System.Drawing.Point centre, int radius, Color color)
+        {
+            m_rectangle = new Rectangle(centre.X - radius, centre.Y - radius, 2 * radius, 2 * radius);
+            Color = color;
+        }
+
         public override void Draw(Graphics graphics)
         {
             graphics.DrawEllipse(m_linePen, m_rectangle);

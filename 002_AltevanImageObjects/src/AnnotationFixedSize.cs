@@ -15,14 +15,14 @@ namespace Altevan.ImageObjects
 		private IAnnotation m_annotation;
 
 		// Display Offset
-		private Point m_imageLocation;
+		private System.Drawing.Point m_imageLocation;
 
 		/// <summary>
 		/// Constructor
 		/// </summary>
 		/// <param name="containedAnnotation">Annotation inside this annotation</param>
 		/// <param name="imageLocation">Location in image to display graphic</param>
-		public AnnotationFixedSize(IAnnotation containedAnnotation, Point imageLocation)
+		public AnnotationFixedSize(IAnnotation containedAnnotation, System.Drawing.Point imageLocation)
 		{
 			this.m_annotation = containedAnnotation;
 			this.m_imageLocation = imageLocation;
@@ -34,7 +34,7 @@ namespace Altevan.ImageObjects
 	    /// <summary>
 		/// Location in the image coordinates
 		/// </summary>
-		public Point ImageLocation
+		public System.Drawing.Point ImageLocation
 		{
 			get
 			{
@@ -67,7 +67,7 @@ namespace Altevan.ImageObjects
 			Matrix saveTransform = graphics.Transform.Clone();
 
 			// First work out where the centre of the marker is
-			Point markerAreaTL = saveTransform.TransformPoint(this.m_imageLocation);
+			System.Drawing.Point markerAreaTL = saveTransform.TransformPoint(this.m_imageLocation);
 
 			// Reset and apply the translation to the centre of the marker
 			graphics.ResetTransform();
@@ -140,7 +140,7 @@ namespace Altevan.ImageObjects
             }
 
 			// Work out where the centre of the extra graphic code goes
-			Point markerAreaTL = matrix.TransformPoint(this.m_imageLocation);
+			System.Drawing.Point markerAreaTL = matrix.TransformPoint(this.m_imageLocation);
 			// Only the position is shifted, never the size. For example, inner bounds (-4, -4, 8,
 			// 8) around a device anchor of (20, 10) give (16, 6, 8, 8).
 			result.X = markerAreaTL.X + result.X;

@@ -12,13 +12,13 @@ namespace Altevan.ImageObjects
         /// Both endpoints are stored in image coordinates; the matrix passed to the device methods
         /// maps them to the display.
         /// </summary>
-        protected Point m_fromPoint;
-        protected Point m_toPoint;
+        protected System.Drawing.Point m_fromPoint;
+        protected System.Drawing.Point m_toPoint;
 
         #region Properties
 
         // Starting point in image coordinates 
-        public Point From
+        public System.Drawing.Point From
         {
             get 
             { 
@@ -35,7 +35,7 @@ namespace Altevan.ImageObjects
         }
 
         // Ending point in image coordinates 
-        public Point To
+        public System.Drawing.Point To
         {
             get 
             { 
@@ -88,7 +88,7 @@ namespace Altevan.ImageObjects
                 OnInvalidated();
                 // To becomes From offset by the size, e.g. From (10,20) plus size (5,-3) gives To
                 // (15,17).
-                Point newStart = m_fromPoint + value;
+                System.Drawing.Point newStart = m_fromPoint + value;
                 m_toPoint = newStart;
                 OnInvalidated();
                 OnInvalidated();
@@ -97,7 +97,7 @@ namespace Altevan.ImageObjects
 
         #endregion
 
-        public AnnotationLine(Point from, Size size, Color color)
+        public AnnotationLine(System.Drawing.Point from, Size size, Color color)
         {
             m_fromPoint = from;
             // Goes through the Size setter, so m_fromPoint must be assigned first or To is offset
@@ -106,20 +106,20 @@ namespace Altevan.ImageObjects
             Color = color;
         }
 
-        public AnnotationLine(Point from, Size size)
+        public AnnotationLine(System.Drawing.Point from, Size size)
         {
             m_fromPoint = from;
             Size = size;
         }
 
-        public AnnotationLine(Point from, Point to, Color color)
+        public AnnotationLine(System.Drawing.Point from, System.Drawing.Point to, Color color)
         {
             m_fromPoint = from;
             m_toPoint = to;
             Color = color;
         }
 
-        public AnnotationLine(Point from, Point to)
+        public AnnotationLine(System.Drawing.Point from, System.Drawing.Point to)
         {
             m_fromPoint = from;
             m_toPoint = to;
@@ -147,7 +147,7 @@ namespace Altevan.ImageObjects
 
             // Widen the rectangle to include the line width
             rect.Inflate((int)(m_linePen.Width * 0.5f), (int)(m_linePen.Width * 0.5f));
-            return rect.transformedRectangle(matrix);
+            return GeometryHelper.TransformRectangle(rect, matrix);
         }
 
         public override bool HitByRectangle(RectangleF rect, Matrix matrix)
@@ -215,7 +215,7 @@ namespace Altevan.ImageObjects
             if (newAnnotation)
             {
                 // Save starting point (no second point yet, so line is drawn as a point)
-                m_fromPoint = new Point((int)args.ImageX, (int)args.ImageY);
+                m_fromPoint = new System.Drawing.Point((int)args.ImageX, (int)args.ImageY);
                 OnInvalidated();
                 // Handle 1 is the To point, so the following drag stretches the line out from the
                 // press position.
@@ -241,7 +241,7 @@ namespace Altevan.ImageObjects
                     if (handle == 0)
                     {
                         // From point moved
-                        m_fromPoint = Point.Round(newPosition);
+                        m_fromPoint = System.Drawing.Point.Round(newPosition);
                         if (preserveCentre)
                         {
                             m_toPoint.X = centreX - m_fromPoint.X;
@@ -251,7 +251,7 @@ namespace Altevan.ImageObjects
                     else
                     {
                         // To point moved
-                        m_toPoint = Point.Round(newPosition);
+                        m_toPoint = System.Drawing.Point.Round(newPosition);
                         if (preserveCentre)
                         {
                             m_fromPoint.X = centreX - m_toPoint.X;
@@ -263,10 +263,10 @@ namespace Altevan.ImageObjects
             }
         }
 
-        protected override Point[] HandleCentres(Matrix matrix)
+        protected override System.Drawing.Point[] HandleCentres(Matrix matrix)
         {
             // Return control handle centres for line object
-            Point[] handleCentres = new Point[2];
+            System.Drawing.Point[] handleCentres = new System.Drawing.Point[2];
 
             handleCentres[0] = m_fromPoint;
             handleCentres[1] = m_toPoint;
@@ -281,7 +281,7 @@ namespace Altevan.ImageObjects
             m_editContext.m_dragHandle = handle;
             // Offset of the press from From, kept so a body drag moves the line without jumping to
             // the cursor.
-            m_editContext.m_offsetPoint = (PointF)new Point((int)(args.ImageX - m_fromPoint.X), (int)(args.ImageY - m_fromPoint.Y));
+            m_editContext.m_offsetPoint = (PointF)new System.Drawing.Point((int)(args.ImageX - m_fromPoint.X), (int)(args.ImageY - m_fromPoint.Y));
         }
 
         public override void HandleMouseMoveImage(Display display, MouseImageEventArgs args)
@@ -289,7 +289,7 @@ namespace Altevan.ImageObjects
             // A negative handle means the press missed both ends, so the whole line is dragged.
             if (m_editContext.m_dragHandle >= 0)
             {
-                PointF newPoint = (PointF)Point.Round(args.ImageLocation);
+                PointF newPoint = (PointF)System.Drawing.Point.Round(args.ImageLocation);
                 PositionHandle(m_editContext.m_dragHandle, newPoint, ResizePreservesCentre);
             }
             else

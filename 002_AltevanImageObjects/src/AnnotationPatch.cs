@@ -122,7 +122,7 @@ namespace Altevan.ImageObjects
             // Half the pen width is added so line ends at the span limits are not clipped when
             // repainted.
             rect.Inflate((int)(m_linePen.Width * 0.5f), (int)(m_linePen.Width * 0.5f));
-            return rect.transformedRectangle(matrix);
+            return GeometryHelper.TransformRectangle(rect, matrix);
         }
     }
 }

@@ -9,12 +9,12 @@ namespace Altevan.ImageObjects
     // Encapsulation of a polygon on top of an image
     public class AnnotationPolygon : AnnotationRegionBase
     {
-        protected List<Point> m_points;
+        protected List<System.Drawing.Point> m_points;
 
         #region Properties
 
         // Points that define the polygon facets
-        public List<Point> Points
+        public List<System.Drawing.Point> Points
         {
             get 
             { 
@@ -30,13 +30,24 @@ namespace Altevan.ImageObjects
 
         #endregion
 
+        public AnnotationPolygon()
+        {
+            m_points = new List<System.Drawing.Point>();
+        }
+
+        public AnnotationPolygon(List<System.Drawing.Point> points, Color color)
+        {
+            m_points = points;
+            Color = color;
+        }
+
         public override void Draw(Graphics graphics)
         {
             // Fewer than two vertices are not drawn at all, handles included.
             if (m_points.Count >= 2)
             {
                 // Convert vector to array for DrawPolygon call
-                Point[] vertices = m_points.ToArray();
+                System.Drawing.Point[] vertices = m_points.ToArray();
                 graphics.DrawPolygon(m_linePen, vertices);
 
                 Brush fillBrush = m_fillBrush;
@@ -54,7 +65,7 @@ namespace Altevan.ImageObjects
             bool firstPoint = false;
             int xMax = 0, xMin = 0;
             int yMax = 0, yMin = 0;
-            foreach (Point point in m_points)
+            foreach (System.Drawing.Point point in m_points)
             {
                 if (firstPoint)
                 {
@@ -83,7 +94,7 @@ namespace Altevan.ImageObjects
             Rectangle rect = Rectangle.FromLTRB(xMin, yMin, xMax, yMax);
             // Inflated by half the pen plus one pixel, e.g. a 4-pixel pen adds 3 on each side.
             rect.Inflate((int)(m_linePen.Width * 0.5f + 1.0f), (int)(m_linePen.Width * 0.5f + 1.0f));
-            return rect.transformedRectangle(matrix);
+            return GeometryHelper.TransformRectangle(rect, matrix);
         }
 
         public override bool HitByRectangle(RectangleF rect, Matrix matrix)
@@ -95,7 +106,7 @@ namespace Altevan.ImageObjects
             // Use a vector path that implements the polygon and 
             //  combine with the supplied rectangle
             GraphicsPath path = new GraphicsPath();
-            Point[] vertices = m_points.ToArray();
+            System.Drawing.Point[] vertices = m_points.ToArray();
             path.AddPolygon(vertices);
 
             Region region = new Region(path);
@@ -124,9 +135,9 @@ namespace Altevan.ImageObjects
             {
                 // Start new polygon with two identical points
                 m_points.Clear();
-                Point point1 = new Point((int)args.ImageX, (int)args.ImageY);
+                System.Drawing.Point point1 = new System.Drawing.Point((int)args.ImageX, (int)args.ImageY);
                 m_points.Add(point1);
-                Point point2 = new Point((int)args.ImageX, (int)args.ImageY);
+                System.Drawing.Point point2 = new System.Drawing.Point((int)args.ImageX, (int)args.ImageY);
                 m_points.Add(point2);
                 m_editContext.m_dragHandle = 1;
             }
@@ -139,7 +150,7 @@ namespace Altevan.ImageObjects
                 m_editContext.m_lastPoint = location2;
                 // Offset of the press from the first vertex, used to drag the whole polygon
                 // without a jump.
-                m_editContext.m_offsetPoint = (PointF)new Point((int)(args.ImageX - m_points[0].X), (int)(args.ImageY - m_points[0].Y));
+                m_editContext.m_offsetPoint = (PointF)new System.Drawing.Point((int)(args.ImageX - m_points[0].X), (int)(args.ImageY - m_points[0].Y));
             }
 
             return true;
@@ -170,10 +181,10 @@ namespace Altevan.ImageObjects
             OnInvalidated();
         }
 
-        protected override Point[] HandleCentres(Matrix matrix)
+        protected override System.Drawing.Point[] HandleCentres(Matrix matrix)
         {
             // Return control handle centres for polygon object
-            Point[] handleCentres = new Point[m_points.Count];
+            System.Drawing.Point[] handleCentres = new System.Drawing.Point[m_points.Count];
             m_points.CopyTo(handleCentres, 0);
             matrix.TransformPoints(handleCentres);
             return handleCentres;
@@ -184,7 +195,7 @@ namespace Altevan.ImageObjects
             if ((handle >= 0) && (handle < m_points.Count))
             {
                 OnInvalidated();
-                m_points[handle] = Point.Round(newPosition);
+                m_points[handle] = System.Drawing.Point.Round(newPosition);
                 OnInvalidated();
             }
         }
@@ -270,7 +281,7 @@ namespace Altevan.ImageObjects
                     int dcSize = c.Count;
                     for (int offset = 0; offset < dcSize; offset++)
                     {
-                        Point point = new Point((int)c[offset].x, (int)c[offset].y);
+                        System.Drawing.Point point = new System.Drawing.Point((int)c[offset].x, (int)c[offset].y);
                         m_points.Add(point);
                     }
 
@@ -287,7 +298,7 @@ namespace Altevan.ImageObjects
         protected bool AddNewPoint(Display display, MouseImageEventArgs args, bool acceptDuplicates)
         {
             bool closedCircuit = false;
-            Point point = new Point((int)args.ImageX, (int)args.ImageY);
+            System.Drawing.Point point = new System.Drawing.Point((int)args.ImageX, (int)args.ImageY);
 
             // Avoid accidental duplicates
             int ptCount = m_points.Count;
@@ -300,7 +311,7 @@ namespace Altevan.ImageObjects
 
                 // Annotation is complete if the new point lies within 20 pixels of the start point
                 //  and an earlier point lies more than 30 pixels away from the start point
-                Point ptStart = m_points[0];
+                System.Drawing.Point ptStart = m_points[0];
                 int dx = point.X - ptStart.X;
                 int dy = point.Y - ptStart.Y;
                 // Squared distances avoid a square root: within 20 pixels of the start, e.g. dx 12
@@ -311,7 +322,7 @@ namespace Altevan.ImageObjects
                     // stroke that never left the start area does not close.
                     for (int offset = ptCount - 1; offset > 0; offset--)
                     {
-                        Point ptTestPoint = m_points[offset];
+                        System.Drawing.Point ptTestPoint = m_points[offset];
                         dx = ptStart.X - ptTestPoint.X;
                         dy = ptStart.Y - ptTestPoint.Y;
                         if (dx * dx + dy * dy > 30 * 30)

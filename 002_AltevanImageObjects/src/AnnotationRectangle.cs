@@ -7,6 +7,16 @@ namespace Altevan.ImageObjects
     // Most functionality is inherited from AnnotationRectangleBase object.
     public class AnnotationRectangle : AnnotationRectangleBase
     {
+        public AnnotationRectangle()
+        {
+        }
+
+        public AnnotationRectangle(Rectangle rectangle, Color color)
+        {
+            m_rectangle = rectangle;
+            Color = color;
+        }
+
         public override void Draw(Graphics graphics)
         {
             // The fill is painted after the outline and so covers the inner half of its stroke.

@@ -86,25 +86,25 @@ namespace Altevan.ImageObjects
 		/// </summary>
 		/// <param name="matrix">matrix that converts the annotation from image coordinates to device coordinates</param>
 		/// <returns>array of image coordinates</returns>
-		override protected Point[] HandleCentres(Matrix matrix)
+		override protected System.Drawing.Point[] HandleCentres(Matrix matrix)
 		{
 			// Array order must match the AnnotationHandle values, since handles are looked up by
 			// their index.
-			Point [] handleCentres = new Point[8];
+			System.Drawing.Point [] handleCentres = new System.Drawing.Point[8];
 			int dx = m_rectangle.Width/2;
 			int centreX = m_rectangle.X + dx;
 
 			int dy = m_rectangle.Height/2;
 			int centreY = m_rectangle.Y + dy;
 
-			handleCentres[(int)AnnotationHandle.TopLeft]		= new Point(m_rectangle.X, m_rectangle.Y);
-			handleCentres[(int)AnnotationHandle.TopCentre]		= new Point(centreX, m_rectangle.Y);
-			handleCentres[(int)AnnotationHandle.TopRight]		= new Point(m_rectangle.Right, m_rectangle.Y);
-			handleCentres[(int)AnnotationHandle.MiddleRight]	= new Point(m_rectangle.Right, centreY);
-			handleCentres[(int)AnnotationHandle.BottomRight]	= new Point(m_rectangle.Right, m_rectangle.Bottom);
-			handleCentres[(int)AnnotationHandle.BottomCentre]	= new Point(centreX, m_rectangle.Bottom);
-			handleCentres[(int)AnnotationHandle.BottomLeft]		= new Point(m_rectangle.X, m_rectangle.Bottom);
-			handleCentres[(int)AnnotationHandle.MiddleLeft]		= new Point(m_rectangle.X, centreY);
+			handleCentres[(int)AnnotationHandle.TopLeft]		= new System.Drawing.Point(m_rectangle.X, m_rectangle.Y);
+			handleCentres[(int)AnnotationHandle.TopCentre]		= new System.Drawing.Point(centreX, m_rectangle.Y);
+			handleCentres[(int)AnnotationHandle.TopRight]		= new System.Drawing.Point(m_rectangle.Right, m_rectangle.Y);
+			handleCentres[(int)AnnotationHandle.MiddleRight]	= new System.Drawing.Point(m_rectangle.Right, centreY);
+			handleCentres[(int)AnnotationHandle.BottomRight]	= new System.Drawing.Point(m_rectangle.Right, m_rectangle.Bottom);
+			handleCentres[(int)AnnotationHandle.BottomCentre]	= new System.Drawing.Point(centreX, m_rectangle.Bottom);
+			handleCentres[(int)AnnotationHandle.BottomLeft]		= new System.Drawing.Point(m_rectangle.X, m_rectangle.Bottom);
+			handleCentres[(int)AnnotationHandle.MiddleLeft]		= new System.Drawing.Point(m_rectangle.X, centreY);
 			matrix.TransformPoints(handleCentres);
 			return handleCentres;
 		}
@@ -166,7 +166,7 @@ namespace Altevan.ImageObjects
 			m_editContext.m_dragHandle = handle;
 			// Offset from the rectangle's top-left to the mouse, kept so the shape does not jump
 			// to the cursor during a drag; truncated to whole pixels.
-			Point imageLocationPoint = new Point((int) (args.ImageX-m_rectangle.X), (int)(args.ImageY-m_rectangle.Y));
+			System.Drawing.Point imageLocationPoint = new System.Drawing.Point((int) (args.ImageX-m_rectangle.X), (int)(args.ImageY-m_rectangle.Y));
 			PointF imageOffsetPoint = (PointF) imageLocationPoint;
 			m_editContext.m_offsetPoint = imageOffsetPoint;
 		}
@@ -181,7 +181,7 @@ namespace Altevan.ImageObjects
 			if (m_editContext.m_dragHandle >= 0)						//	is the user editing the annotation?
 			{
 				// The point is snapped to the nearest pixel before it moves a handle.
-				PointF imagePoint = Point.Round(args.ImageLocation);
+				PointF imagePoint = System.Drawing.Point.Round(args.ImageLocation);
 				PositionHandle(m_editContext.m_dragHandle, imagePoint, ResizePreservesCentre);
 			}
 			else														//	user is dragging the whole thing
@@ -274,6 +274,26 @@ namespace Altevan.ImageObjects
 					}
 				}
 			}
+		}
+
+		/// <summary>
+		/// Moves the edges that the handle holds to the new position (ordinates: 1 left, 2 right, 3 top, 4 bottom).
+		/// </summary>
+		protected override void PositionHandle(short handle, PointF newPosition, bool preserveCentre)
+		{
+			OnInvalidated();
+			switch ((AnnotationHandle)handle)
+			{
+				case AnnotationHandle.TopLeft:		MoveCoordinates(newPosition, 1, 3, preserveCentre, 2, 4); break;
+				case AnnotationHandle.TopCentre:	MoveCoordinates(newPosition, 0, 3, preserveCentre, 0, 4); break;
+				case AnnotationHandle.TopRight:		MoveCoordinates(newPosition, 2, 3, preserveCentre, 1, 4); break;
+				case AnnotationHandle.MiddleRight:	MoveCoordinates(newPosition, 2, 0, preserveCentre, 1, 0); break;
+				case AnnotationHandle.BottomRight:	MoveCoordinates(newPosition, 2, 4, preserveCentre, 1, 3); break;
+				case AnnotationHandle.BottomCentre:	MoveCoordinates(newPosition, 0, 4, preserveCentre, 0, 3); break;
+				case AnnotationHandle.BottomLeft:	MoveCoordinates(newPosition, 1, 4, preserveCentre, 2, 3); break;
+				case AnnotationHandle.MiddleLeft:	MoveCoordinates(newPosition, 1, 0, preserveCentre, 2, 0); break;
+			}
+			OnInvalidated();
 		}
 
 		private void MoveOrdinate(int newValue, int index, bool preserveCentre, int oppositeIndex)

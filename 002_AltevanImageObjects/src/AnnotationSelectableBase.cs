@@ -55,6 +55,15 @@ namespace Altevan.ImageObjects
 		public abstract Rectangle BoundingRectangleDevice(Matrix matrix);
 
 		/// <summary>
+		/// Device rectangle of an extent already measured on the device, such as the union of a
+		/// group's items; it adds no pen or handles of its own.
+		/// </summary>
+		protected Rectangle BoundingRectangleDevice(Rectangle deviceRectangle, Matrix matrix)
+		{
+			return deviceRectangle;
+		}
+
+		/// <summary>
 		/// Does the rectangle touch any part of the annotation?
 		/// </summary>
 		/// <param name="rectangle">Rectangle in image coordinates</param>
@@ -110,7 +119,7 @@ namespace Altevan.ImageObjects
 		/// </summary>
 		/// <param name="matrix">Transformation to the display</param>
 		/// <returns>array of image coordinates</returns>
-		protected abstract Point[] HandleCentres(Matrix matrix);
+		protected abstract System.Drawing.Point[] HandleCentres(Matrix matrix);
 
 		/// <summary>
 		/// Adjust the position of the specified handle.
@@ -132,13 +141,13 @@ namespace Altevan.ImageObjects
 			PointF[] points=new PointF[1]{imageLocation};
 			matrix.TransformPoints(points);
 			PointF testPoint=points[0];
-			Point[] handleCentres=this.HandleCentres(matrix);
+			System.Drawing.Point[] handleCentres=this.HandleCentres(matrix);
 			// The first matching handle wins, so where handles overlap on a tiny shape the lower
 			// index takes the hit.
 			for (short i=0; i<handleCentres.Length; i++)
 			{
 				Rectangle handleRect = this.HandleRectangleAt(handleCentres[i]);
-				if (handleRect.Contains(Point.Round(testPoint)))
+				if (handleRect.Contains(System.Drawing.Point.Round(testPoint)))
 				{
 					handle = i;
 					break;
@@ -164,14 +173,14 @@ namespace Altevan.ImageObjects
 		{
 			// Handle centres are computed with the current transform before it is reset, since
 			// they must already be in device coordinates.
-			Point[] handleCentres=this.HandleCentres(graphics.Transform);
+			System.Drawing.Point[] handleCentres=this.HandleCentres(graphics.Transform);
 			GraphicsState gs=graphics.Save();									//	graphics.Transform will be reset (to identity?) during handle drawing
 			// Handles are drawn in device pixels so their size does not change with zoom.
 			graphics.ResetTransform();
 			SolidBrush br=new SolidBrush(Color.Black);
 			for (int i=0; i<handleCentres.Length; i++)
 			{
-				Point centre=handleCentres[i];
+				System.Drawing.Point centre=handleCentres[i];
 				Rectangle handle2Rect=this.HandleRectangleAt(centre);
 				graphics.FillRectangle(br, handle2Rect);						//fill with black
 				Rectangle handleRect=this.HandleRectangleAt(centre);
@@ -188,7 +197,7 @@ namespace Altevan.ImageObjects
 		/// </summary>
 		/// <param name="centre">A handle point that on an annotation.</param>
 		/// <returns>A rectangle in device co-ordinates.</returns>
-		protected virtual Rectangle HandleRectangleAt(Point centre)
+		protected virtual Rectangle HandleRectangleAt(System.Drawing.Point centre)
 		{
 			Rectangle rect=new Rectangle(centre.X-HandleSize/2, centre.Y-HandleSize/2, 
 				HandleSize, HandleSize);

@@ -570,7 +570,7 @@ namespace Altevan.ImageObjects
 			}
 
 			// Remember stating point
-			m_editContext.m_lastPoint = new Point((int)args.ImageX, (int)args.ImageY);
+			m_editContext.m_lastPoint = new System.Drawing.Point((int)args.ImageX, (int)args.ImageY);
 
 			return true;
 		}
@@ -641,10 +641,10 @@ namespace Altevan.ImageObjects
         /// </summary>
         /// <param name="matrix">Transform matrix</param>
         /// <returns>Array of points, i.e. the centre of each hanlde </returns>
-        protected override Point[] HandleCentres(Matrix matrix)
+        protected override System.Drawing.Point[] HandleCentres(Matrix matrix)
         {
             // We have no handles
-            return new Point[0];
+            return new System.Drawing.Point[0];
         }
 
         /// <summary>

@@ -224,7 +224,7 @@ namespace Altevan.ImageObjects
 			int y = this.m_patch.YFirst;
 			// Sums are taken relative to a point inside the blob so the float accumulators stay
 			// small and keep their precision.
-			Point reference = new Point(this.m_patch.get_TransitionsAt(y).XFirst, y);
+			Point reference = new Point(this.m_patch.TransitionsAt(y).XFirst, y);
 			float xr = reference.x;
 			float yr = reference.y;
 
@@ -400,6 +400,133 @@ namespace Altevan.ImageObjects
 			this.m_state |= BlobState.validArea | BlobState.validSpatial;
 		} 
 
+		/// <summary>
+		/// Perimeter from the 2x2 neighbourhoods along the boundary (holes included): each straight
+		/// horizontal or vertical run of n edges counts as sqrt(n*n+1) and each corner takes off half
+		/// a diagonal, so digital straight lines come out at their true length.
+		/// </summary>
+		unsafe void CalculatePerimeterData()
+		{
+			EnsureRoot1PlusNSquared();
+			EnsureBlobExtension();
+			float perimeter = 0.0F;
+			uint edgeProjectionY = 0, corners = 0;
+			Dictionary<int, uint> verticalEdgeCounts = new Dictionary<int, uint>();
+			NHood22Sequencer seq = new NHood22Sequencer(m_patch);
+			int y = 0, x = 0, neighbourhood = 0, start = 0;
+			while (seq.NextLine(&y, &neighbourhood))
+			{
+				// 1 or 2 while a horizontal edge runs between this row and the one above.
+				int edge = 0;
+				while (seq.Next(&x, &neighbourhood))
+				{
+					int now = neighbourhood & 3;
+					int changed = now ^ (neighbourhood >> 2);
+					if ((changed & 1) != 0)
+					{
+						uint count;
+						verticalEdgeCounts.TryGetValue(x, out count);
+						verticalEdgeCounts[x] = count + 1;
+					}
+					else if ((changed & 2) != 0)
+					{
+						AccountForVerticalEdge(verticalEdgeCounts, x, &perimeter);
+					}
+					int newEdge = (now == 1 || now == 2) ? now : 0;
+					if (newEdge != edge)
+					{
+						if (edge != 0) AccountForHorizontalEdge(start, x, &perimeter, &edgeProjectionY, &corners);
+						start = x;
+						edge = newEdge;
+					}
+				}
+			}
+			m_blobExtension.m_perimeter = perimeter - corners * 0.707106769f;
+			m_blobExtension.m_edgeProjectionY = edgeProjectionY;
+			m_state |= BlobState.validPerimeter;
+		}
+
+		/// <summary>
+		/// Sum, sum of squares, extremes, intensity-weighted centre and principal second moments of
+		/// the intensity image over the patch; all zero without an image.
+		/// </summary>
+		void CalculateIntensityData()
+		{
+			EnsureBlobExtension();
+			BlobExtension blobExtension = m_blobExtension;
+			double sum = 0, sumSquared = 0, sumX = 0, sumY = 0, sumXX = 0, sumYY = 0, sumXY = 0;
+			float minimum = 0, maximum = 0;
+			int xr = 0, yr = 0;
+			if (null != m_intensityImage && !m_patch.IsEmpty)
+			{
+				// Sums are taken relative to the reference position to keep their precision.
+				yr = m_patch.YFirst;
+				xr = m_patch.TransitionsAt(yr).XFirst;
+				bool first = true;
+				int y = 0, xStart = 0, xEnd = 0;
+				PatchSequencer seq = new PatchSequencer(m_patch);
+				while (seq.Next(ref y, ref xStart, ref xEnd))
+				{
+					double[,] values = new double[1, xEnd - xStart + 1];
+					m_intensityImage.GetPixels(xStart, y, values);
+					double dy = y - yr;
+					for (int i = 0; i <= xEnd - xStart; i++)
+					{
+						double v = values[0, i], dx = xStart + i - xr;
+						if (first || v < minimum) minimum = (float)v;
+						if (first || v > maximum) maximum = (float)v;
+						first = false;
+						sum += v;
+						sumSquared += v * v;
+						sumX += v * dx;
+						sumY += v * dy;
+						sumXX += v * dx * dx;
+						sumYY += v * dy * dy;
+						sumXY += v * dx * dy;
+					}
+				}
+				m_intensityImage.OnImageChange -= new ImageChangeEventHandler(OnIntensityImageChange);
+				m_intensityImage.OnImageChange += new ImageChangeEventHandler(OnIntensityImageChange);
+			}
+			blobExtension.m_sumIntensity = (float)sum;
+			blobExtension.m_sumIntensitySquared = (float)sumSquared;
+			blobExtension.m_minIntensity = minimum;
+			blobExtension.m_maxIntensity = maximum;
+			blobExtension.m_meanIntensityX = 0.0F;
+			blobExtension.m_meanIntensityY = 0.0F;
+			blobExtension.m_minPrincipalMomentOfMass = 0.0F;
+			blobExtension.m_maxPrincipalMomentOfMass = 0.0F;
+			blobExtension.m_angleOfLongAxisOfMass = 0.0F;
+			if (0 != sum)
+			{
+				double xMean = sumX / sum, yMean = sumY / sum;
+				blobExtension.m_meanIntensityX = (float)(xMean + xr);
+				blobExtension.m_meanIntensityY = (float)(yMean + yr);
+				double vxx = sumXX / sum - xMean * xMean, vyy = sumYY / sum - yMean * yMean, vxy = sumXY / sum - xMean * yMean;
+				// Principal moments are the eigenvalues of the covariance, as in CalculateMomentData.
+				double half = (vxx - vyy) * 0.5, q = Math.Sqrt(half * half + vxy * vxy);
+				blobExtension.m_minPrincipalMomentOfMass = (float)Math.Max(0, (vxx + vyy) * 0.5 - q);
+				blobExtension.m_maxPrincipalMomentOfMass = (float)Math.Max(0, (vxx + vyy) * 0.5 + q);
+				blobExtension.m_angleOfLongAxisOfMass = q == 0 ? 0 : (float)(Math.Atan2(vxy, half) * 0.5);
+			}
+			m_state |= BlobState.validIntensity;
+		}
+
+		/// <summary>
+		/// Sets the blob's pixels in the image to value.
+		/// </summary>
+		public void Draw(Image image, float value)
+		{
+			int y = 0, xStart = 0, xEnd = 0;
+			PatchSequencer seq = new PatchSequencer(m_patch);
+			while (seq.Next(ref y, ref xStart, ref xEnd))
+			{
+				double[,] values = new double[1, xEnd - xStart + 1];
+				for (int i = 0; i <= xEnd - xStart; i++) values[0, i] = value;
+				image.SetPixels(xStart, y, values);
+			}
+		}
+
 		void NeedIntensityData()
 		{
 			if((m_state & BlobState.validIntensity) == 0)
@@ -500,7 +627,7 @@ namespace Altevan.ImageObjects
 			for (int i = 0; i < this.m_patch.YCount; ++i)
 			{
 				int y1 =  this.m_patch.YValues[i];
-				PatchLine transitions = this.m_patch.get_TransitionsAtIndex(i);
+				PatchLine transitions = this.m_patch.TransitionsAtIndex(i);
 				int xFirst = transitions.XFirst;
 				float product0 = y1 * x;
 				float min = xFirst * y + product0;
@@ -1023,7 +1150,7 @@ namespace Altevan.ImageObjects
 			get
 			{
 				int y = this.m_patch.YFirst;
-				return new Point(this.m_patch.get_TransitionsAt(y).XFirst, y);
+				return new Point(this.m_patch.TransitionsAt(y).XFirst, y);
 			}
 		}
 
@@ -1272,10 +1399,10 @@ namespace Altevan.ImageObjects
 			for (int i = 0; i < hole.m_patch.YCount; ++i)
 			{
 				int y = hole.m_patch.YValues[i];
-				PatchLine holeTransitions = hole.m_patch.get_TransitionsAtIndex(i);
+				PatchLine holeTransitions = hole.m_patch.TransitionsAtIndex(i);
 				// Matching is by y value; each hole row is merged into the blob's transitions for
 				// that same row.
-				this.m_patch.get_TransitionsAt(y).FillHoles(holeTransitions);
+				this.m_patch.TransitionsAt(y).FillHoles(holeTransitions);
 			}
 		}
 

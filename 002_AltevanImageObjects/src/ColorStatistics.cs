@@ -143,6 +143,117 @@ namespace Altevan.ImageObjects
 			}
 		}
 		#endregion Hidden Headers
+
+		private float[] m_mean = new float[0], m_standardDeviation = new float[0], m_minimum = new float[0], m_maximum = new float[0];
+		private float[,] m_covariance = new float[0, 0];
+
+		public ColorStatistics()
+		{
+		}
+
+		/// <summary>
+		/// Wraps an existing native object, holding a reference to it; its values are not readable here, so it has no bands.
+		/// </summary>
+		unsafe internal ColorStatistics(IDispatch *existing)
+		{
+			m_pObject = (ATL.re*)(((byte*)existing) - 4);
+			Module1.AddRefRe(m_pObject);
+		}
+
+		public int NumberOfBands { get { return m_mean.Length; } }
+		public int Area { get; private set; }
+		public float get_Mean(int band) { return m_mean[band]; }
+		public void set_Mean(int band, float value) { m_mean[band] = value; }
+		public float get_StandardDeviation(int band) { return m_standardDeviation[band]; }
+		public void set_StandardDeviation(int band, float value) { m_standardDeviation[band] = value; }
+		public float get_MinimumValue(int band) { return m_minimum[band]; }
+		public void set_MinimumValue(int band, float value) { m_minimum[band] = value; }
+		public float get_MaximumValue(int band) { return m_maximum[band]; }
+		public void set_MaximumValue(int band, float value) { m_maximum[band] = value; }
+
+		/// <summary>
+		/// Covariance of bands i and j; the diagonal holds the variances.
+		/// </summary>
+		public float this[int i, int j]
+		{
+			get { return m_covariance[i, j]; }
+			set { m_covariance[i, j] = value; }
+		}
+
+		/// <summary>
+		/// Statistics of every band of the source image over the pixels of the patches (plane z = t = 0), as Set
+		/// computes them: sample variances and covariances, dividing by count - 1. Chords beyond the image are clipped.
+		/// </summary>
+		public void Create(Image sourceImage, List<Patch> patches)
+		{
+			if(null == patches) throw new ArgumentNullException();
+			int bands = sourceImage.SizeB, w = sourceImage.SizeX, h = sourceImage.SizeY;
+			double[][,] planes = new double[bands][,];
+			for(int b = 0; b < bands; ++b)
+			{
+				planes[b] = new double[h, w];
+				sourceImage.GetPixels(0, 0, 0, 0, b, planes[b]);
+			}
+			List<double[]> pixels = new List<double[]>();
+			foreach(Patch patch in patches)
+			{
+				PatchSequencer seq = new PatchSequencer(patch);
+				int y = 0, xs = 0, xe = 0;
+				while(seq.Next(ref y, ref xs, ref xe))
+				{
+					if(y < 0 || y >= h) continue;
+					for(int x = Math.Max(xs, 0); x <= Math.Min(xe, w - 1); ++x)
+					{
+						double[] pixel = new double[bands];
+						for(int b = 0; b < bands; ++b) pixel[b] = planes[b][y, x];
+						pixels.Add(pixel);
+					}
+				}
+			}
+
+			m_mean = new float[bands]; m_standardDeviation = new float[bands];
+			m_minimum = new float[bands]; m_maximum = new float[bands];
+			m_covariance = new float[bands, bands];
+			int count = pixels.Count;
+			Area = count;
+			double scale = 1.0 / (count - 1);
+			double[] mean = new double[bands];
+			for(int i = 0; i < bands; ++i)
+			{
+				double min = double.MaxValue, max = double.MinValue;
+				foreach(double[] pixel in pixels)
+				{
+					mean[i] += pixel[i];
+					min = Math.Min(min, pixel[i]);
+					max = Math.Max(max, pixel[i]);
+				}
+				mean[i] /= count;
+				set_Mean(i, (float)mean[i]);
+				set_MinimumValue(i, (float)min);
+				set_MaximumValue(i, (float)max);
+				for(int j = 0; j <= i; ++j)
+				{
+					double sum = 0;
+					foreach(double[] pixel in pixels) sum += (pixel[i] - mean[i]) * (pixel[j] - mean[j]);
+					float f = (float)(sum * scale);
+					this[i, j] = f;
+					this[j, i] = f;
+				}
+				double sigmaxx = Math.Max(0, this[i, i]);
+				this[i, i] = (float)sigmaxx;
+				set_StandardDeviation(i, (float)Math.Sqrt(sigmaxx));
+			}
+		}
+
+		/// <summary>
+		/// Drops the reference to a wrapped native object.
+		/// </summary>
+		protected virtual unsafe void Dispose(bool disposing)
+		{
+			if(null != m_pObject)
+				*((int*)((byte*)m_pObject + 8)) -= 1;
+			m_pObject = null;
+		}
 		
 		public void Dispose()
 		{

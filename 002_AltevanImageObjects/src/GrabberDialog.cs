@@ -30,11 +30,11 @@ namespace Altevan.ImageObjects
 
         public virtual void OnStatusChange(PropPageStatus dwFlags) { }
 
-        public virtual void GetLocaleID(ref uint pLocaleID) { 
+        public virtual void GetLocaleID(out uint pLocaleID) { 
             pLocaleID = (uint)System.Globalization.CultureInfo.CurrentUICulture.LCID;
         }
 
-        public virtual void GetPageContainer(ref object ppUnk) { }
+        public virtual void GetPageContainer(out object ppUnk) { ppUnk = null; }
 
         /// <summary>
         /// Returns E_NOTIMPL, telling the page that this site does not translate accelerator keys.

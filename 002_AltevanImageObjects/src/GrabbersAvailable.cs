@@ -62,7 +62,7 @@ namespace Altevan.ImageObjects {
         /// image.
         /// </summary>
         [System.Runtime.CompilerServices.IndexerName("Icon")]
-        public Image this[string name] {
+        public System.Drawing.Image this[string name] {
             get { 
                 GrabberInfoBase info = null;
                 if(m_grabbersAvailable.TryGetValue(name, out info)) return info.Icon;

@@ -30,6 +30,14 @@ namespace Altevan.ImageObjects
 
         #region Public methods
 
+        public MouseImageEventArgs(MouseButtons button, int clicks, int x, int y, int delta, bool insideImage, float imageX, float imageY)
+            : base(button, clicks, x, y, delta)
+        {
+            m_insideImage = insideImage;
+            m_imageX = imageX;
+            m_imageY = imageY;
+        }
+
         /// <summary>
         /// Whether the mouse is located over the image.
         /// </summary>

@@ -597,7 +597,7 @@ using System.Runtime.Serialization;
                 Dispose(false);
             }
 
-            private void Destroy()
+            public void Destroy()
             {
                 DeleteWrappedObject();
             }
@@ -834,6 +834,12 @@ using System.Runtime.Serialization;
         {
             private Type m_type;
 
+            public GrabberInfo(Type type, string name, string category, GrabberType grabberType, System.Drawing.Image icon)
+                : base(name, category, grabberType, icon)
+            {
+                m_type = type;
+            }
+
             public override IGrabber Create()
             {
                 // The stored type needs a public parameterless constructor for Activator to create
@@ -848,6 +854,12 @@ using System.Runtime.Serialization;
         internal class GrabberInfoCOM : GrabberInfoBase
         {
             private ValueType m_clsID;
+
+            public GrabberInfoCOM(ValueType clsID, string name, string category, GrabberType grabberType)
+                : base(name, category, grabberType, null)
+            {
+                m_clsID = clsID;
+            }
 
             public override IGrabber Create()
             {

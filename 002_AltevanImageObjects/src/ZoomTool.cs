@@ -1,0 +1,44 @@
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace Altevan.ImageObjects
+{
+	/// <summary>
+	/// Zooms a display about the cursor: each wheel notch or +/- key scales the zoom by 1.05.
+	/// </summary>
+	public class ZoomTool
+	{
+		private const float ZoomStep = 1.05f;
+		private Display m_display;
+
+		public ZoomTool(Display display)
+		{
+			m_display = display;
+			m_display.MouseWheel += new MouseEventHandler(HandleMouseWheel);
+			m_display.KeyDown += new KeyEventHandler(HandleKeyDown);
+		}
+
+		private void HandleMouseWheel(object sender, MouseEventArgs e)
+		{
+			if (e.Delta != 0) ZoomAbout(e.Location, e.Delta > 0);
+		}
+
+		private void HandleKeyDown(object sender, KeyEventArgs e)
+		{
+			bool zoomIn = e.KeyCode == Keys.Add || e.KeyCode == Keys.Oemplus;
+			if (zoomIn || e.KeyCode == Keys.Subtract || e.KeyCode == Keys.OemMinus)
+				ZoomAbout(m_display.PointToClient(Control.MousePosition), zoomIn);
+		}
+
+		/// <summary>
+		/// The image point under the client point stays there: origin' = point/zoom + origin - point/zoom'.
+		/// </summary>
+		private void ZoomAbout(System.Drawing.Point client, bool zoomIn)
+		{
+			float zoom = m_display.Zoom, newZoom = zoomIn ? zoom * ZoomStep : zoom / ZoomStep;
+			Point origin = m_display.DisplayOrigin;
+			m_display.Zoom = newZoom;
+			m_display.DisplayOrigin = new Point(origin.x + client.X / zoom - client.X / newZoom, origin.y + client.Y / zoom - client.Y / newZoom);
+		}
+	}
+}

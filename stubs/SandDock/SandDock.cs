@@ -1,0 +1,263 @@
+// Stands in for TD.SandDock (a commercial docking library): tabbed documents as tab pages, docked windows under a caption, built on WinForms.
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace TD.SandDock
+{
+	/// <summary>
+	/// Opens tabbed documents as pages of a tab control laid over DockSystemContainer (shown while any is open) and tracks the active one.
+	/// </summary>
+	public class SandDockManager : Component
+	{
+		TabControl tabs;
+		Button closeButton;
+		TabbedDocument active;
+
+		public bool AllowKeyboardNavigation { get; set; }
+		public Control DockSystemContainer { get; set; }
+		public int MaximumDockContainerSize { get; set; }
+		public Form OwnerForm { get; set; }
+		public Rendering.RendererBase Renderer { get; set; }
+		public DockingManager DockingManager { get; set; }
+
+		/// <summary>The document on the selected tab, null when none is open.</summary>
+		public TabbedDocument ActiveTabbedDocument
+		{
+			get { return tabs == null ? null : tabs.SelectedTab?.Tag as TabbedDocument; }
+		}
+
+		public event EventHandler ActiveTabbedDocumentChanged;
+
+		internal void Open(TabbedDocument document)
+		{
+			if (tabs == null)
+			{
+				tabs = new TabControl { Dock = DockStyle.Fill, ImageList = new ImageList { ColorDepth = ColorDepth.Depth32Bit } };
+				tabs.SelectedIndexChanged += delegate { ActiveChanged(); };
+				closeButton = new Button { Text = "×", Size = new Size(20, 20), Anchor = AnchorStyles.Top | AnchorStyles.Right, FlatStyle = FlatStyle.Flat };
+				closeButton.Location = new System.Drawing.Point(DockSystemContainer.ClientSize.Width - closeButton.Width - 1, 1);
+				closeButton.Click += delegate { ActiveTabbedDocument?.Close(); };
+				DockSystemContainer.Controls.Add(tabs);
+				DockSystemContainer.Controls.Add(closeButton);
+			}
+			if (document.page == null)
+			{
+				document.page = new TabPage(document.Text) { Tag = document };
+				document.Dock = DockStyle.Fill;
+				document.page.Controls.Add(document);
+				tabs.TabPages.Add(document.page);
+				ShowTabImage(document);
+			}
+			tabs.Visible = true;
+			tabs.BringToFront();
+			closeButton.BringToFront();
+			tabs.SelectedTab = document.page;
+			ActiveChanged();
+		}
+
+		internal void Remove(TabbedDocument document)
+		{
+			TabPage page = document.page;
+			if (page == null)
+				return;
+			document.page = null;
+			page.Controls.Remove(document);
+			tabs.TabPages.Remove(page);
+			tabs.ImageList.Images.RemoveByKey("tab" + document.GetHashCode());
+			page.Dispose();
+			// The container's own content (Form1's welcome picture) shows again once the last tab is gone.
+			tabs.Visible = tabs.TabCount > 0;
+			ActiveChanged();
+		}
+
+		internal void ShowTabImage(TabbedDocument document)
+		{
+			TabPage page = document.page;
+			if (page == null)
+				return;
+			string key = "tab" + document.GetHashCode();
+			tabs.ImageList.Images.RemoveByKey(key);
+			if (document.TabImage != null)
+				tabs.ImageList.Images.Add(key, document.TabImage);
+			page.ImageKey = document.TabImage != null ? key : null;
+		}
+
+		void ActiveChanged()
+		{
+			TabbedDocument document = ActiveTabbedDocument;
+			closeButton.Visible = document != null && document.AllowClose;
+			if (document == active)
+				return;
+			active = document;
+			ActiveTabbedDocumentChanged?.Invoke(this, EventArgs.Empty);
+		}
+	}
+
+	/// <summary>Docking behaviour of a manager; the stand-in only records it.</summary>
+	public enum DockingManager
+	{
+		Standard,
+		None
+	}
+
+	/// <summary>
+	/// Base of dockable content: its Manager and the settings the designer gives it.
+	/// </summary>
+	public class DockControl : ContainerControl
+	{
+		public SandDockManager Manager { get; set; }
+		public bool AllowClose { get; set; } = true;
+		public Guid Guid { get; set; }
+		public Size FloatingSize { get; set; }
+	}
+
+	/// <summary>
+	/// A document opened as a tab of its Manager; Text and TabImage show on the tab. Pages not on top are hidden, so their Visible reads false.
+	/// </summary>
+	public class TabbedDocument : DockControl
+	{
+		internal TabPage page;
+		Image tabImage;
+
+		public Image TabImage
+		{
+			get { return tabImage; }
+			set
+			{
+				tabImage = value;
+				Manager?.ShowTabImage(this);
+			}
+		}
+
+		public event EventHandler<DockControlClosingEventArgs> Closing;
+		public event EventHandler Closed;
+
+		/// <summary>Adds the tab if it is not open yet and brings it to the top.</summary>
+		public void Open()
+		{
+			Visible = true;
+			Manager.Open(this);
+		}
+
+		public void Activate()
+		{
+			Open();
+		}
+
+		/// <summary>Unless a Closing handler cancels, hides the document (so its contents see VisibleChanged), removes its tab and raises Closed.</summary>
+		public void Close()
+		{
+			DockControlClosingEventArgs e = new DockControlClosingEventArgs();
+			Closing?.Invoke(this, e);
+			if (e.Cancel)
+				return;
+			Visible = false;
+			Manager?.Remove(this);
+			Closed?.Invoke(this, EventArgs.Empty);
+		}
+
+		protected override void OnTextChanged(EventArgs e)
+		{
+			base.OnTextChanged(e);
+			if (page != null)
+				page.Text = Text;
+		}
+	}
+
+	/// <summary>A tool window; inside a DockContainer its Text is the container's caption.</summary>
+	public class DockableWindow : DockControl
+	{
+		protected override void OnTextChanged(EventArgs e)
+		{
+			base.OnTextChanged(e);
+			if (Parent is DockContainer container)
+				container.caption.Text = Text;
+		}
+	}
+
+	/// <summary>Closing arguments; setting Cancel keeps the document open.</summary>
+	public class DockControlClosingEventArgs : CancelEventArgs
+	{
+	}
+
+	/// <summary>
+	/// Holds docked windows under a caption strip that shows the window's Text.
+	/// </summary>
+	public class DockContainer : ContainerControl
+	{
+		internal readonly System.Windows.Forms.Label caption = new System.Windows.Forms.Label { Dock = DockStyle.Top, Height = 20, TextAlign = ContentAlignment.MiddleLeft, BackColor = SystemColors.InactiveCaption, ForeColor = SystemColors.InactiveCaptionText };
+
+		public DockContainer()
+		{
+			Controls.Add(caption);
+		}
+
+		public int ContentSize { get; set; }
+		public LayoutSystemBase LayoutSystem { get; set; }
+		public SandDockManager Manager { get; set; }
+
+		protected override void OnControlAdded(ControlEventArgs e)
+		{
+			base.OnControlAdded(e);
+			if (e.Control is DockControl)
+			{
+				e.Control.Dock = DockStyle.Fill;
+				e.Control.BringToFront();
+				caption.Text = e.Control.Text;
+			}
+		}
+	}
+
+	/// <summary>Layout description for a DockContainer; the stand-in holds it only.</summary>
+	public abstract class LayoutSystemBase
+	{
+		public SizeF WorkingSize { get; }
+
+		protected LayoutSystemBase(SizeF workingSize)
+		{
+			WorkingSize = workingSize;
+		}
+	}
+
+	public class SplitLayoutSystem : LayoutSystemBase
+	{
+		public Orientation SplitMode { get; }
+		public LayoutSystemBase[] LayoutSystems { get; }
+
+		public SplitLayoutSystem(SizeF workingSize, Orientation splitMode, LayoutSystemBase[] layoutSystems) : base(workingSize)
+		{
+			SplitMode = splitMode;
+			LayoutSystems = layoutSystems;
+		}
+	}
+
+	public class ControlLayoutSystem : LayoutSystemBase
+	{
+		public DockControl[] Controls { get; }
+		public DockControl SelectedControl { get; }
+
+		public ControlLayoutSystem(SizeF workingSize, DockControl[] controls, DockControl selectedControl) : base(workingSize)
+		{
+			Controls = controls;
+			SelectedControl = selectedControl;
+		}
+	}
+}
+
+namespace TD.SandDock.Rendering
+{
+	/// <summary>Drawing style of a manager; the stand-in draws with plain WinForms controls and only holds the choice.</summary>
+	public abstract class RendererBase
+	{
+	}
+
+	public class Office2003Renderer : RendererBase
+	{
+	}
+
+	public class EverettRenderer : RendererBase
+	{
+	}
+}
