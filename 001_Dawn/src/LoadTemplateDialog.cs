@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace Dawn
@@ -15,7 +16,6 @@ namespace Dawn
         private TextBox descriptionBox = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
         private Button okButton;
         private List<string> filePathList = new List<string>();
-        private List<string> fileNameList = new List<string>();
 
         /// <summary>
         /// Path of the selected template, null when none is selected.
@@ -28,16 +28,19 @@ namespace Dawn
         public LoadTemplateDialog()
         {
             Dialog.SetUp(this, "Load template", 320, 260);
-            // GetTemplateLists throws when a template folder is missing; then no template is offered.
+            // GetTemplateLists needs both template folders. The user's is made here as on saving;
+            // without the common one only the user's own templates are offered, sorted the same way.
+            Directory.CreateDirectory(TemplateFileHandling.userTemplateFolder);
             try
             {
-                TemplateFileHandling.GetTemplateLists(out filePathList, out fileNameList);
+                TemplateFileHandling.GetTemplateLists(out filePathList, out _);
             }
             catch (DirectoryNotFoundException)
             {
+                filePathList = Directory.GetFiles(TemplateFileHandling.userTemplateFolder).OrderBy(Path.GetFileNameWithoutExtension, StringComparer.CurrentCultureIgnoreCase).ToList();
             }
             nameList.SetBounds(10, 10, 300, 120);
-            nameList.Items.AddRange(fileNameList.ToArray());
+            nameList.Items.AddRange(filePathList.ConvertAll(Path.GetFileNameWithoutExtension).ToArray());
             nameList.SelectedIndexChanged += OnSelectedIndexChanged;
             descriptionBox.SetBounds(10, 138, 300, 84);
             Controls.AddRange(new Control[] { nameList, descriptionBox });

@@ -35,7 +35,7 @@ namespace Altevan.ImageObjects
 
 		public Display()
 		{
-			SetStyle(ControlStyles.ResizeRedraw | ControlStyles.Selectable, true);
+			SetStyle(ControlStyles.ResizeRedraw, true);
 			DoubleBuffered = true;
 			Annotations = new Annotations();
 			m_annotationTool = new AnnotationTool(this);

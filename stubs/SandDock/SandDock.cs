@@ -36,8 +36,8 @@ namespace TD.SandDock
 			{
 				tabs = new TabControl { Dock = DockStyle.Fill, ImageList = new ImageList { ColorDepth = ColorDepth.Depth32Bit } };
 				tabs.SelectedIndexChanged += delegate { ActiveChanged(); };
-				closeButton = new Button { Text = "×", Size = new Size(20, 20), Anchor = AnchorStyles.Top | AnchorStyles.Right, FlatStyle = FlatStyle.Flat };
-				closeButton.Location = new System.Drawing.Point(DockSystemContainer.ClientSize.Width - closeButton.Width - 1, 1);
+				closeButton = new Button { Text = "X", Size = new Size(20, 20), Padding = Padding.Empty, Font = new Font(FontFamily.GenericSansSerif, 7f), Anchor = AnchorStyles.Top | AnchorStyles.Right };
+				closeButton.Location = new Point(DockSystemContainer.ClientSize.Width - closeButton.Width - 1, 1);
 				closeButton.Click += delegate { ActiveTabbedDocument?.Close(); };
 				DockSystemContainer.Controls.Add(tabs);
 				DockSystemContainer.Controls.Add(closeButton);
@@ -45,6 +45,7 @@ namespace TD.SandDock
 			if (document.page == null)
 			{
 				document.page = new TabPage(document.Text) { Tag = document };
+				document.page.VisibleChanged += document.PageVisibleChanged;
 				document.Dock = DockStyle.Fill;
 				document.page.Controls.Add(document);
 				tabs.TabPages.Add(document.page);
@@ -63,6 +64,10 @@ namespace TD.SandDock
 			if (page == null)
 				return;
 			document.page = null;
+			// A neighbour is brought up first: Mono leaves the next page hidden when the selected one is removed.
+			int index = tabs.TabPages.IndexOf(page);
+			if (tabs.SelectedTab == page && tabs.TabCount > 1)
+				tabs.SelectedIndex = index > 0 ? index - 1 : 1;
 			page.Controls.Remove(document);
 			tabs.TabPages.Remove(page);
 			tabs.ImageList.Images.RemoveByKey("tab" + document.GetHashCode());
@@ -164,6 +169,31 @@ namespace TD.SandDock
 			if (page != null)
 				page.Text = Text;
 		}
+
+		/// <summary>Mono passes VisibleChanged down only to children that turn visible, so a hidden document tells its own and the documents inside it.</summary>
+		internal void PageVisibleChanged(object sender, EventArgs e)
+		{
+			if (!Visible)
+				OnVisibleChanged(e);
+		}
+
+		protected override void OnVisibleChanged(EventArgs e)
+		{
+			base.OnVisibleChanged(e);
+			if (!Visible)
+				TellHidden(this, e);
+		}
+
+		static void TellHidden(Control parent, EventArgs e)
+		{
+			foreach (Control control in parent.Controls)
+			{
+				if (control is TabbedDocument document)
+					document.OnVisibleChanged(e);
+				else
+					TellHidden(control, e);
+			}
+		}
 	}
 
 	/// <summary>A tool window; inside a DockContainer its Text is the container's caption.</summary>
@@ -187,7 +217,7 @@ namespace TD.SandDock
 	/// </summary>
 	public class DockContainer : ContainerControl
 	{
-		internal readonly System.Windows.Forms.Label caption = new System.Windows.Forms.Label { Dock = DockStyle.Top, Height = 20, TextAlign = ContentAlignment.MiddleLeft, BackColor = SystemColors.InactiveCaption, ForeColor = SystemColors.InactiveCaptionText };
+		internal readonly Label caption = new Label { Dock = DockStyle.Top, Height = 20, TextAlign = ContentAlignment.MiddleLeft, BackColor = SystemColors.InactiveCaption, ForeColor = SystemColors.InactiveCaptionText };
 
 		public DockContainer()
 		{

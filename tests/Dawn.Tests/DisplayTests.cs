@@ -20,9 +20,12 @@ namespace Dawn.Tests
 		public void Wheel(int x, int y, int delta) { OnMouseWheel(new MouseEventArgs(MouseButtons.None, 0, x, y, delta)); }
 	}
 
-	public class DisplayTests
+	public class DisplayTests : IDisposable
 	{
 		static readonly Color Back = Color.FromArgb(10, 20, 30);
+		readonly Form form = new Form { ClientSize = new Size(160, 120) };
+
+		public void Dispose() { form.Dispose(); }
 
 		/// <summary>
 		/// An image whose band b holds value(x, y, b).
@@ -41,9 +44,8 @@ namespace Dawn.Tests
 			return image;
 		}
 
-		static MouseDisplay OnForm(Image image, float zoom, float originX, float originY)
+		MouseDisplay OnForm(Image image, float zoom, float originX, float originY)
 		{
-			Form form = new Form { ClientSize = new Size(160, 120) };
 			MouseDisplay display = new MouseDisplay { Dock = DockStyle.Fill, BackColor = Back };
 			form.Controls.Add(display);
 			form.Show();

@@ -128,7 +128,7 @@ namespace Dawn.Tests
 			result.HighPassFilter(mask, 1, KernelShapes.Square);
 			Assert.Equal(-8.0 / 9, Values(result)[4], 5);
 			result.FilterWithLaplacian(mask, false, FirOperations.ExtendBorders);
-			Assert.Equal(new double[] { 0, -1, 0, -1, 4, -1, 0, -1, 0 }.Select(v => -v), Values(result));
+			Assert.Equal(new double[] { 0, 1, 0, 1, -4, 1, 0, 1, 0 }, Values(result));
 			mask.ErodeWithSquare(mask, 3);
 			Assert.Equal(new double[9], Values(mask));
 		}

@@ -61,10 +61,10 @@ namespace ATL
 		internal void Allocate(int sizeX, int sizeY, int sizeZ, int sizeT, int sizeB, int pixelType, int pixelSize)
 		{
 			FreePixels();
-			long bytes = (long)sizeX * sizeY * sizeZ * sizeT * sizeB * pixelSize;
-			m_pixels = (byte*)Marshal.AllocHGlobal(new IntPtr(Math.Max(bytes, 1)));
-			for (long i = 0; i < bytes; i++)
-				m_pixels[i] = 0;
+			long bytes = ((long)sizeX * sizeY * sizeZ * sizeT * sizeB * pixelSize + 7) & ~7L;
+			m_pixels = (byte*)Marshal.AllocHGlobal(new IntPtr(Math.Max(bytes, 8)));
+			for (long i = 0; i < bytes; i += 8)
+				*(long*)(m_pixels + i) = 0;
 			m_size[0] = sizeX; m_size[1] = sizeY; m_size[2] = sizeZ; m_size[3] = sizeT; m_size[4] = sizeB;
 			m_pixelType = pixelType;
 		}

@@ -176,59 +176,60 @@ namespace Altevan.ImageObjects
 		}
 
 		/// <summary>
-		/// Copies a w x h window of the source whose top-left is at origin, sampling every
+		/// Copies a width x height window of the source whose top-left is at origin, sampling every
 		/// 1/zoom pixels with the given resampling; samples outside the source are 0. The image
-		/// takes the window's extent (the source's Z, T and B) and keeps its own pixel type.
+		/// takes the window's extent (the source's Z, T and B) and keeps its own pixel type. The
+		/// flag is not used: both callers pass false.
 		/// </summary>
-		public void ExtractRectangle(Image source, ResamplingTypes resampling, Point origin, int width, int height, float zoom, bool unused)
+		public void ExtractRectangle(Image source, ResamplingTypes resampling, Point origin, int width, int height, float zoom, bool flag)
 		{
 			int[] es = source.Extent();
 			int[] e = { width, height, es[2], es[3], es[4] };
+			int[] firstX, firstY;
+			double[][] weightsX = Taps(resampling, origin.x, 1.0 / zoom, width, out firstX), weightsY = Taps(resampling, origin.y, 1.0 / zoom, height, out firstY);
 			double[] v = source.ReadAll(), result = new double[(long)width * height * es[2] * es[3] * es[4]];
 			long plane = (long)es[0] * es[1], j = 0;
-			for (int p = 0; p < es[2] * es[3] * es[4]; p++)
+			for (long p = 0; p < (long)es[2] * es[3] * es[4]; p++)
 				for (int y = 0; y < height; y++)
-					for (int x = 0; x < width; x++)
-						result[j++] = Sample(v, p * plane, es[0], es[1], origin.x + x / zoom, origin.y + y / zoom, resampling);
-			if (!IsCreated || SizeX != width || SizeY != height || !SameExtentZTB(source))
+					for (int x = 0; x < width; x++, j++)
+						for (int ty = 0; ty < weightsY[y].Length; ty++)
+							for (int tx = 0; tx < weightsX[x].Length; tx++)
+							{
+								int sx = firstX[x] + tx, sy = firstY[y] + ty;
+								if ((uint)sx < (uint)es[0] && (uint)sy < (uint)es[1])
+									result[j] += weightsY[y][ty] * weightsX[x][tx] * v[p * plane + (long)sy * es[0] + sx];
+							}
+			if (!IsCreated || SizeX != width || SizeY != height || SizeZ != es[2] || SizeT != es[3] || SizeB != es[4])
 				Create(width, height, es[2], es[3], es[4], IsCreated ? PixelType : source.PixelType);
 			Store(source, result, e);
 		}
 
-		private bool SameExtentZTB(Image other)
-		{
-			return SizeZ == other.SizeZ && SizeT == other.SizeT && SizeB == other.SizeB;
-		}
-
-		private static double Sample(double[] v, long start, int sx, int sy, double x, double y, ResamplingTypes resampling)
-		{
-			if (resampling == ResamplingTypes.NearestNeighbour)
-				return At(v, start, sx, sy, (int)Math.Floor(x + 0.5), (int)Math.Floor(y + 0.5));
-			int x0 = (int)Math.Floor(x), y0 = (int)Math.Floor(y);
-			double fx = x - x0, fy = y - y0;
-			if (resampling == ResamplingTypes.Bilinear)
-				return (1 - fy) * ((1 - fx) * At(v, start, sx, sy, x0, y0) + fx * At(v, start, sx, sy, x0 + 1, y0))
-					+ fy * ((1 - fx) * At(v, start, sx, sy, x0, y0 + 1) + fx * At(v, start, sx, sy, x0 + 1, y0 + 1));
-			double[] wx = CubicWeights(fx), wy = CubicWeights(fy);
-			double sum = 0;
-			for (int j = 0; j < 4; j++)
-				for (int i = 0; i < 4; i++)
-					sum += wy[j] * wx[i] * At(v, start, sx, sy, x0 - 1 + i, y0 - 1 + j);
-			return sum;
-		}
-
-		private static double At(double[] v, long start, int sx, int sy, int x, int y)
-		{
-			return (uint)x < (uint)sx && (uint)y < (uint)sy ? v[start + (long)y * sx + x] : 0;
-		}
-
 		/// <summary>
-		/// Catmull-Rom weights of the four samples around a point at fraction f.
+		/// For count samples at start, start + step, ...: the first source pixel each one reads and
+		/// the weights of the pixels from there (nearest: 1, bilinear: 2, bicubic: 4 Catmull-Rom).
 		/// </summary>
-		private static double[] CubicWeights(double f)
+		private static double[][] Taps(ResamplingTypes resampling, double start, double step, int count, out int[] first)
 		{
-			double f2 = f * f, f3 = f2 * f;
-			return new double[] { (-f3 + 2 * f2 - f) / 2, (3 * f3 - 5 * f2 + 2) / 2, (-3 * f3 + 4 * f2 + f) / 2, (f3 - f2) / 2 };
+			double[][] weights = new double[count][];
+			first = new int[count];
+			for (int i = 0; i < count; i++)
+			{
+				double at = start + i * step, f = at - Math.Floor(at), f2 = f * f, f3 = f2 * f;
+				first[i] = (int)Math.Floor(at);
+				if (resampling == ResamplingTypes.NearestNeighbour)
+				{
+					first[i] = (int)Math.Floor(at + 0.5);
+					weights[i] = new double[] { 1 };
+				}
+				else if (resampling == ResamplingTypes.Bilinear)
+					weights[i] = new double[] { 1 - f, f };
+				else
+				{
+					first[i]--;
+					weights[i] = new double[] { (-f3 + 2 * f2 - f) / 2, (3 * f3 - 5 * f2 + 2) / 2, (-3 * f3 + 4 * f2 + f) / 2, (f3 - f2) / 2 };
+				}
+			}
+			return weights;
 		}
 
 		/// <summary>
@@ -254,9 +255,10 @@ namespace Altevan.ImageObjects
 
 		/// <summary>
 		/// Gaussian smoothing with standard deviation radius (taps out to 3 radii), borders
-		/// extended.
+		/// extended. The flag and operation are not used: every caller passes false and
+		/// ExtendBorders.
 		/// </summary>
-		public void FilterWithGaussian(Image source, bool unused, FirOperations operation, float radius)
+		public void FilterWithGaussian(Image source, bool flag, FirOperations operation, float radius)
 		{
 			int[] e = source.Extent();
 			double[] v = source.ReadAll();
@@ -269,12 +271,14 @@ namespace Altevan.ImageObjects
 					total += kernel[k + half] = Math.Exp(-k * k / (2.0 * radius * radius));
 				Action<double[]> pass = line =>
 				{
-					double[] copy = (double[])line.Clone();
+					double[] padded = new double[line.Length + 2 * half];
+					for (int i = 0; i < padded.Length; i++)
+						padded[i] = line[Math.Min(Math.Max(i - half, 0), line.Length - 1)];
 					for (int i = 0; i < line.Length; i++)
 					{
 						double s = 0;
-						for (int k = -half; k <= half; k++)
-							s += kernel[k + half] * copy[Math.Min(Math.Max(i + k, 0), line.Length - 1)];
+						for (int k = 0; k < kernel.Length; k++)
+							s += kernel[k] * padded[i + k];
 						line[i] = s / total;
 					}
 				};
@@ -285,9 +289,10 @@ namespace Altevan.ImageObjects
 		}
 
 		/// <summary>
-		/// 4 x centre minus the four neighbours, borders extended.
+		/// 4 x centre minus the four neighbours, borders extended; flag and operation as in
+		/// FilterWithGaussian.
 		/// </summary>
-		public void FilterWithLaplacian(Image source, bool unused, FirOperations operation)
+		public void FilterWithLaplacian(Image source, bool flag, FirOperations operation)
 		{
 			List<double[]> kernel = new List<double[]> { new double[] { 0, 0, 4 }, new double[] { -1, 0, -1 }, new double[] { 1, 0, -1 }, new double[] { 0, -1, -1 }, new double[] { 0, 1, -1 } };
 			Store(source, Convolve(source, kernel), source.Extent());
@@ -330,15 +335,19 @@ namespace Altevan.ImageObjects
 			int[] e = source.Extent();
 			double[] v = source.ReadAll(), result = new double[v.Length];
 			long plane = (long)e[0] * e[1];
-			for (long p = 0; p < v.Length; p += plane)
-				for (int y = 0; y < e[1]; y++)
-					for (int x = 0; x < e[0]; x++)
+			int[] xs = new int[e[0]];
+			foreach (double[] k in kernel)
+			{
+				for (int x = 0; x < e[0]; x++)
+					xs[x] = Math.Min(Math.Max(x + (int)k[0], 0), e[0] - 1);
+				for (long p = 0; p < v.Length; p += plane)
+					for (int y = 0; y < e[1]; y++)
 					{
-						double s = 0;
-						foreach (double[] k in kernel)
-							s += k[2] * v[p + Math.Min(Math.Max(y + (int)k[1], 0), e[1] - 1) * (long)e[0] + Math.Min(Math.Max(x + (int)k[0], 0), e[0] - 1)];
-						result[p + y * (long)e[0] + x] = s;
+						long row = p + y * (long)e[0], from = p + Math.Min(Math.Max(y + (int)k[1], 0), e[1] - 1) * (long)e[0];
+						for (int x = 0; x < e[0]; x++)
+							result[row + x] += k[2] * v[from + xs[x]];
 					}
+			}
 			return result;
 		}
 

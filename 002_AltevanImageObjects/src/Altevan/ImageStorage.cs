@@ -26,6 +26,9 @@ namespace Altevan.ImageObjects
 			pImage->_pIOImageWrapper = m_pObject;
 		}
 
+		/// <summary>
+		/// Omitted axes have size 1; without a pixel type the pixels are Pixel1Byte.
+		/// </summary>
 		public void Create(int sizeX) { Create(sizeX, 1, 1, 1, 1); }
 		public void Create(int sizeX, int sizeY) { Create(sizeX, sizeY, 1, 1, 1); }
 		public void Create(int sizeX, int sizeY, int sizeZ) { Create(sizeX, sizeY, sizeZ, 1, 1); }
@@ -131,6 +134,7 @@ namespace Altevan.ImageObjects
 			}
 			int x0 = Math.Max(0, -x), x1 = Math.Min(n[0], e[0] - x);
 			PixelTypes type = PixelType;
+			int size = type == PixelTypes.None ? 0 : PixelSize(type);
 			GCHandle handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
 			try
 			{
@@ -145,6 +149,15 @@ namespace Altevan.ImageObjects
 								if (pi < 0)
 									continue;
 								long ai = (((bb * (long)n[3] + tt) * n[2] + zz) * n[1] + yy) * n[0] + x0;
+								if (arrayType == type)
+								{
+									long bytes = (long)(x1 - x0) * size;
+									if (direction == 0)
+										Buffer.MemoryCopy(p + pi * size, ap + ai * size, bytes, bytes);
+									else
+										Buffer.MemoryCopy(ap + ai * size, p + pi * size, bytes, bytes);
+									continue;
+								}
 								for (int xx = x0; xx < x1; xx++, pi++, ai++)
 								{
 									if (direction == 0)
