@@ -123,11 +123,16 @@ namespace ATL
 		public Syn_VectorList m_misses;
 
 		/// <summary>
-		/// Syn_StructuringElement carries no readable members here, so there is nothing to copy from.
+		/// Takes the hits and misses of one kernel of the native sequence.
 		/// </summary>
 		public void SetFromStructuringElement(Syn_StructuringElement* ses, int kernel)
 		{
-			throw new NotImplementedException("issue 6");
+			m_hits.Clear();
+			m_misses.Clear();
+			for (int i = 0; i < ses->m_hits[kernel].Count(); ++i)
+				m_hits.Add(*ses->m_hits[kernel].ElementPtr(i));
+			for (int i = 0; i < ses->m_misses[kernel].Count(); ++i)
+				m_misses.Add(*ses->m_misses[kernel].ElementPtr(i));
 		}
 	}
 

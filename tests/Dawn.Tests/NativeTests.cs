@@ -1,6 +1,9 @@
 using System.Runtime.InteropServices;
 using Xunit;
 
+// WinForms under Mono runs one message loop at a time: test classes that open windows run in turn.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Dawn.Tests
 {
 	public class NativeTests
