@@ -752,7 +752,7 @@ namespace Dawn
 
 			private void WriteBlobListPropertiesToFile(Blobs blobList, string fileName)
 			{
-                var fileWriter = new StreamWriter(String.Format("C:\\Users\\brarerix\\Desktop\\{0}", fileName));
+                var fileWriter = new StreamWriter(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), fileName));
 
 				//                                                                                                                       Total     Min    Max   Mean 
 				//                       RefX     RefY     XofA     YofA     XofM     YofM    xmin     xmax     ymin     ymax    Area    Circ  FeretX  FeretY    Int      Int    Int    Int

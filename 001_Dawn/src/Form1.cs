@@ -522,11 +522,12 @@ public class Form1 : Form{
             }
         else if (param1.Button == MouseButtons.Left){               // Hit a node - left click to select or drag it
             draggingNode = hitNode;
-            dragStage=dragOrigin = param1.Location;
+            dragOrigin = param1.Location;
             nodeDetached = false;
 
             Point nodeLocation = hitNode.GetLocation();
             Point imageLocation = new Point((int)param1.ImageLocation.X, (int)param1.ImageLocation.Y);
+            dragStage = imageLocation;                                  // ApplyDrag steps are in image pixels
             int xOffset = nodeLocation.X - imageLocation.X;
             int yOffset = nodeLocation.Y - imageLocation.Y;
             // dragOffset keeps the point where the node was grabbed under the cursor. A node at
@@ -575,7 +576,7 @@ public class Form1 : Form{
                 // Only a node fed by an action, or a virtual node, can be pulled off. A plain
                 // source node just moves.
                 if (dataNode.InputNodes[0] != null){            // Normal node
-                    DataNode inputNode = (DataNode)dataNode.InputNodes[0];
+                    Node inputNode = dataNode.InputNodes[0];
                     ActionNode node = dataNode.OutputNode as ActionNode;
 
                     dataNode.OutputNode = null;

@@ -310,7 +310,7 @@ namespace Dawn
                 {
                     for (m = 0; m < wid; m++)
                     {
-                        if (buf[0, 0, 0, wStart + m, hStart + l] != val)
+                        if (buf[0, 0, 0, hStart + l, wStart + m] != val)
                         {
                             break;
                         }
@@ -522,7 +522,7 @@ namespace Dawn
             // map cross of pixels through Rotate180
             for (int y = yStart; y < yStart + targetY; y++)
             {
-                for (int x = xStart; x < xStart + targetY; x++)
+                for (int x = xStart; x < xStart + targetX; x++)
                 {
                     rotatedArray[0, 0, 0, x, y] = originalArray[0, 0, 0, fullXSize - x - 1, fullYSize - y - 1];
                 }
@@ -574,7 +574,7 @@ namespace Dawn
             // map cross of pixels through the vertical flip
             for (int y = yStart; y < yStart + targetY; y++)
             {
-                for (int x = xStart; x < xStart + targetY; x++)
+                for (int x = xStart; x < xStart + targetX; x++)
                 {
                     rotatedArray[0, 0, 0, x, y] = originalArray[0, 0, 0, fullXSize - x - 1, y];
                 }

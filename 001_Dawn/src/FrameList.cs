@@ -63,6 +63,7 @@ namespace Dawn
             foreach (Frame f in frameList)
             {
                 this.Add(f);
+                f.frameList = this;
             }
             // An empty input leaves referenceFrame as it was.
             if (Count > 0) referenceFrame = this[0];

@@ -205,9 +205,9 @@ namespace Dawn
                 tabList.Add(new ImageDisplayTab(sandDockManager, this, frame));
             opening = false;
             
-            // Visibility is settled once all tabs exist.
+            // Visibility is settled once all tabs exist; each tab then shows its reference or excluded icon.
             SortOutTabListVisibility();
-            Refresh();
+            UpdateTabs();
         }
 
         /// <summary>

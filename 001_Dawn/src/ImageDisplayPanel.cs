@@ -364,8 +364,8 @@ namespace Dawn
 
 		private void display_MouseWheelImage(Display param0, MouseImageEventArgs param1)
 		{
-            // The display has already zoomed; this passes its new zoom and origin on to the tab.
-            parentImageDisplayTab.SetZoomAndPan(display.Zoom, display.DisplayOrigin);
+            // The display has already zoomed; this passes its new zoom and origin, less the pan offset, on to the tab.
+            parentImageDisplayTab.SetZoomAndPan(display.Zoom, new Altevan.ImageObjects.Point(display.DisplayOrigin.x - panOffset.x, display.DisplayOrigin.y - panOffset.y));
 		}
 
         private void OnDisplayMouseMoveImage(Altevan.ImageObjects.Display param0,
@@ -750,13 +750,13 @@ namespace Dawn
 			// The copied origin is applied as is, without adjusting for this panel's own offset.
 			display.Zoom = ImageDisplay.ZoomFactorForCopyPaste;
 			display.DisplayOrigin = ImageDisplay.PanPositionForCopyPaste;
-			parentImageDisplayTab.SetZoomAndPan(display.Zoom, display.DisplayOrigin);
+			parentImageDisplayTab.SetZoomAndPan(display.Zoom, new Altevan.ImageObjects.Point(display.DisplayOrigin.x - panOffset.x, display.DisplayOrigin.y - panOffset.y));
 		}
 
 		private void OnToggleZoomLock(object sender, EventArgs e)
 		{
 			parentImageDisplay.ToggleLockZoom();
-			parentImageDisplayTab.SetZoomAndPan(display.Zoom, display.DisplayOrigin);
+			parentImageDisplayTab.SetZoomAndPan(display.Zoom, new Altevan.ImageObjects.Point(display.DisplayOrigin.x - panOffset.x, display.DisplayOrigin.y - panOffset.y));
 		}
 
 		private void OnSaveImage(object sender, EventArgs e)

@@ -57,6 +57,8 @@ namespace Dawn
             AnnotationRectangle annotationRectangle = new AnnotationRectangle(rectangle, color);
             annotationRectangle.FillBrush = new SolidBrush(color);
             annotationRectangle.Draw(graphics);
+            // The text is drawn in the font it was measured with.
+            m_font = font;
             base.Draw(graphics);
         }
 

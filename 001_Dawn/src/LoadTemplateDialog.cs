@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.Linq;
 using System.Windows.Forms;
 
 namespace Dawn
@@ -28,17 +27,10 @@ namespace Dawn
         public LoadTemplateDialog()
         {
             Dialog.SetUp(this, "Load template", 320, 260);
-            // GetTemplateLists needs both template folders. The user's is made here as on saving;
-            // without the common one only the user's own templates are offered, sorted the same way.
+            // GetTemplateLists needs both template folders, so each is made here when missing.
             Directory.CreateDirectory(TemplateFileHandling.userTemplateFolder);
-            try
-            {
-                TemplateFileHandling.GetTemplateLists(out filePathList, out _);
-            }
-            catch (DirectoryNotFoundException)
-            {
-                filePathList = Directory.GetFiles(TemplateFileHandling.userTemplateFolder).OrderBy(Path.GetFileNameWithoutExtension, StringComparer.CurrentCultureIgnoreCase).ToList();
-            }
+            Directory.CreateDirectory(TemplateFileHandling.commonTemplateFolder);
+            TemplateFileHandling.GetTemplateLists(out filePathList, out _);
             nameList.SetBounds(10, 10, 300, 120);
             nameList.Items.AddRange(filePathList.ConvertAll(Path.GetFileNameWithoutExtension).ToArray());
             nameList.SelectedIndexChanged += OnSelectedIndexChanged;

@@ -28,6 +28,9 @@ namespace Dawn
             // Matches by process name only, so any process with the same executable name counts as
             // a running copy.
             Process[] previousInstances = Process.GetProcessesByName(currentProcess.ProcessName);
+            // Mono names every other copy after the runtime, so there a copy is known by its command line.
+            if (Type.GetType("Mono.Runtime") != null)
+                previousInstances = Array.FindAll(Process.GetProcesses(), p => p.Id == currentProcess.Id || (File.Exists("/proc/" + p.Id + "/cmdline") && File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(currentProcess.ProcessName + ".exe")));
 
             if (previousInstances.Length > 1)
             {

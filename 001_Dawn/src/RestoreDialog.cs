@@ -10,7 +10,7 @@ namespace Dawn
     /// </summary>
     public class RestoreDialog : Form
     {
-        private CheckBox imageDataBox = new CheckBox { Text = "Restore image data", Checked = true, Location = new Point(10, 40), AutoSize = true };
+        private CheckBox imageDataBox = new CheckBox { Text = "Restore image data", Checked = true, Location = new Point(10, 46), AutoSize = true };
 
         public bool restoreImageData
         {
@@ -19,11 +19,11 @@ namespace Dawn
 
         public RestoreDialog()
         {
-            Dialog.SetUp(this, "Restore workflow", 320, 105);
-            Controls.Add(new System.Windows.Forms.Label { Text = "The last workflow was not saved. Restore it from the backup?", Location = new Point(10, 10), Size = new Size(300, 26) });
+            Dialog.SetUp(this, "Restore workflow", 320, 111);
+            Controls.Add(new System.Windows.Forms.Label { Text = "The last workflow was not saved. Restore it from the backup?", Location = new Point(10, 10), Size = new Size(300, 32) });
             Controls.Add(imageDataBox);
-            AcceptButton = Dialog.AddButton(this, "Yes", DialogResult.Yes, 150, 72);
-            CancelButton = Dialog.AddButton(this, "No", DialogResult.No, 232, 72);
+            AcceptButton = Dialog.AddButton(this, "Yes", DialogResult.Yes, 150, 78);
+            CancelButton = Dialog.AddButton(this, "No", DialogResult.No, 232, 78);
         }
     }
 }

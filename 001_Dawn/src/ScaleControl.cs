@@ -348,7 +348,7 @@ namespace Dawn
             rangedImage.SetROICuboid(imagePoint, 0, 0, 0, 0, 1);
             parent.rawImage.SetROICuboid(imagePoint, 0, 0, 0, 0, 1);
 
-            ushort[,] scaleImageArray = new ushort[xSize, ySize];
+            ushort[,] scaleImageArray = new ushort[ySize, xSize];
             rangedImage.GetPixels(0, 0, 0, 0, band, scaleImageArray);
             double c, d;
             parent.rawImage.PixelRange(out c, out d);
@@ -440,7 +440,7 @@ namespace Dawn
             ySize = parent.rawImage.SizeY;
             rangedImage = parent.frame.GetRangedImage();
 
-            ushort[,,,,] imageData = new ushort[parent.rawImage.SizeB, 1, 1, xSize, ySize];
+            ushort[,,,,] imageData = new ushort[parent.rawImage.SizeB, 1, 1, ySize, xSize];
             rangedImage.GetPixels(imageData);
             parent.rawImage.PixelRange(out rawPixelMin, out rawPixelMax);
             double rawRange = rawPixelMax - rawPixelMin;
@@ -574,7 +574,7 @@ namespace Dawn
             Altevan.ImageObjects.Point bandPoint = new Altevan.ImageObjects.Point(0, 0, 0, 0, bandIndex);
             rangedImage = parent.frame.GetRangedImage();
             rangedImage.SetROINone();
-            ushort[,] scaleImageArray = new ushort[xSize, ySize];
+            ushort[,] scaleImageArray = new ushort[ySize, xSize];
             rangedImage.GetPixels(bandPoint, scaleImageArray);
             parent.rawImage.SetROICuboid(bandPoint, 0, 0, 0, 0, 1);
             parent.rawImage.PixelRangeWithinROI(out rawPixelMin, out rawPixelMax);

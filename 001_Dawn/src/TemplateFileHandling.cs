@@ -9,7 +9,7 @@ namespace Dawn
         {
         private const string partialFolderPath = @"Ixsalin\Dawn\Templates";
         public static readonly string userTemplateFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), partialFolderPath);
-        private static readonly string commonTemplateFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), partialFolderPath);
+        public static readonly string commonTemplateFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), partialFolderPath);
 
         /// <summary>
         /// Build the sorted lists of the paths and names of all the template files. Template files in the user folder mask those with

@@ -39,7 +39,7 @@ namespace Dawn
         {
             // You must define the input and output nodes here
 
-            InputNodes[0] = new DataNode("Input frame");
+            inputNodeNames = new string[] { "Input frame" };
         }
 
         //************************************************************************************
@@ -173,7 +173,7 @@ namespace Dawn
             // values.
             blobs.Analyse(flattenedImage, threshold);
 
-            System.IO.StreamWriter sw = new System.IO.StreamWriter(@"C:\Users\analyst\Desktop\blobs.txt");
+            System.IO.StreamWriter sw = new System.IO.StreamWriter(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "blobs.txt"));
 
             int countBlobs = 0;
             // The header widths match the data rows: 5 columns for the blob number and 10 for each

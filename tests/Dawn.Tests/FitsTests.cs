@@ -17,10 +17,10 @@ namespace Dawn.Tests
         /// <summary>
         /// A camera's FITS file: header cards and END, then big-endian 16-bit rows from the first FITS row, each part padded to 2880 bytes.
         /// </summary>
-        static void WriteFits(string path, int width, int height, Func<int, int, int> value)
+        internal static void WriteFits(string path, int width, int height, Func<int, int, int> value, params string[] moreCards)
         {
-            string[] cards = { "SIMPLE  =                    T", "BITPIX  =                   16", "NAXIS   =                    2",
-                "NAXIS1  = " + width.ToString().PadLeft(20), "NAXIS2  = " + height.ToString().PadLeft(20), "EXPTIME =                 30.0 / seconds", "END" };
+            string[] cards = new[] { "SIMPLE  =                    T", "BITPIX  =                   16", "NAXIS   =                    2",
+                "NAXIS1  = " + width.ToString().PadLeft(20), "NAXIS2  = " + height.ToString().PadLeft(20), "EXPTIME =                 30.0 / seconds" }.Concat(moreCards).Concat(new[] { "END" }).ToArray();
             List<byte> bytes = Encoding.ASCII.GetBytes(string.Concat(cards.Select(c => c.PadRight(80))).PadRight(2880)).ToList();
             for (int row = 0; row < height; row++)
                 for (int x = 0; x < width; x++)

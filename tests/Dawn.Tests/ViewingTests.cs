@@ -1,0 +1,406 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Text;
+using System.Windows.Forms;
+using System.Xml;
+using Altevan.ImageObjects;
+using Dawn;
+using TD.SandDock;
+using Xunit;
+using ZedGraph;
+using Image = Altevan.ImageObjects.Image;
+using Point = Altevan.ImageObjects.Point;
+
+namespace Dawn.Tests
+{
+    /// <summary>
+    /// A node's frames in its ImageDisplay: tabs, pan and zoom, readout, markers, menu actions, histogram, colour balance and unsharp preview.
+    /// </summary>
+    public class ViewingTests
+    {
+        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+        static object Get(object o, string name)
+        {
+            return o.GetType().GetField(name, Any).GetValue(o);
+        }
+
+        static object Call(object o, string name, params object[] args)
+        {
+            for (Type t = o as Type ?? o.GetType(); t != null; t = t.BaseType)
+            {
+                MethodInfo m = t.GetMethods(Any).FirstOrDefault(x => x.Name == name && x.DeclaringType == t && x.GetParameters().Length == args.Length
+                    && x.GetParameters().Zip(args, (p, a) => a == null || p.ParameterType.IsInstanceOfType(a)).All(ok => ok));
+                if (m != null)
+                    return m.Invoke(o is Type ? null : o, args);
+            }
+            throw new MissingMethodException(name);
+        }
+
+        static void Mouse(Control c, string what, MouseButtons button, int x, int y, int clicks = 1, int delta = 0)
+        {
+            Call(c, what, new MouseEventArgs(button, clicks, x, y, delta));
+        }
+
+        static Image Grey(int width, int height, int bands, Func<int, int, int> value)
+        {
+            Image image = new Image(width, height, 1, 1, bands, PixelTypes.Pixel2Byte);
+            for (int b = 0; b < bands; b++)
+            {
+                ushort[,] plane = new ushort[height, width];
+                for (int y = 0; y < height; y++)
+                    for (int x = 0; x < width; x++)
+                        plane[y, x] = (ushort)value(x, y);
+                image.SetPixels(0, 0, 0, 0, b, plane);
+            }
+            return image;
+        }
+
+        /// <summary>
+        /// Dawn's window with input -> NullAction -> output, the input's frames shown in an ImageDisplay as a click on the node opens it.
+        /// </summary>
+        sealed class Chart : IDisposable
+        {
+            public readonly Form1 Form = new Form1();
+            public readonly DataNode Input, Output;
+            public readonly ActionNode Action;
+            public readonly List<Frame> Frames;
+            public ImageDisplay Display;
+
+            public Chart(ActionNode action, params Image[] images)
+            {
+                Directory.CreateDirectory(GlobalProperties.imageDataFolder);
+                // Display panels are pooled and a reused one keeps its last pan offset: each chart starts with a fresh pool.
+                GlobalProperties.imageDisplayPanelList = new ImageDisplayPanelList();
+                Form.flowDisplay.DeleteWorkflowBackup();
+                Form.Show();
+                Action = action;
+                Input = action.AddInputNode();
+                Output = new DataNode("Out");
+                Output.SetInputNode(action);
+                Frame template = (Frame)FormatterServices.GetUninitializedObject(typeof(Frame));
+                Frames = images.Select((image, i) => new Frame(template, Input.frameList, image, "f" + (i + 1))).ToList();
+                Input.frameList.SetData(Frames);
+                action.Process(true);
+                Display = new ImageDisplay(Form, (SandDockManager)Get(Form, "sandDockManager1"), Input);
+                Input.SetImageDisplay(Display);
+                Application.DoEvents();
+            }
+
+            public List<ImageDisplayTab> Tabs { get { return (List<ImageDisplayTab>)Get(Display, "tabList"); } }
+
+            /// <summary>Brings the tab to the top and returns the panel it borrowed.</summary>
+            public ImageDisplayPanel Show(int i)
+            {
+                Tabs[i].Activate();
+                Application.DoEvents();
+                return (ImageDisplayPanel)Get(Tabs[i], "imageDisplayPanel");
+            }
+
+            public void Dispose()
+            {
+                Form.flowDisplay.DeleteWorkflowBackup();
+                Display.Close();
+                Form.Close();
+                Form.Dispose();
+            }
+        }
+
+        /// <summary>Runs act on the first modal form other than the given ones once it is open.</summary>
+        static void OnDialog(Action<Form> act, params Form[] not)
+        {
+            Timer timer = new Timer { Interval = 200 };
+            timer.Tick += delegate
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(f => f.Modal && !not.Contains(f));
+                if (dialog == null)
+                    return;
+                timer.Stop();
+                act(dialog);
+            };
+            timer.Start();
+        }
+
+        static IEnumerable<Control> All(Control c)
+        {
+            return c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(All(k)));
+        }
+
+        [Fact]
+        public void EachFrameGetsATabWithItsIconAndKeepsItsOwnZoomAndPanAcrossAPanOffset()
+        {
+            using (Chart chart = new Chart(new NullAction(), Grey(40, 30, 1, (x, y) => 100 * x), Grey(40, 30, 1, (x, y) => 50 * y), Grey(40, 30, 1, (x, y) => x + y)))
+            {
+                Assert.Equal(new[] { "f1", "f2", "f3" }, chart.Tabs.Select(t => t.Text).ToArray());
+                // The first frame is the reference: its tab shows the reference icon as soon as the display opens.
+                Assert.NotNull(chart.Tabs[0].TabImage);
+                Assert.Null(chart.Tabs[1].TabImage);
+
+                // Markers 3 and 2 pixels apart give f2 the pan offset (13, 12), added once to its pan.
+                chart.Frames[0].SetImageMarker(new ImageMarker(new Point(10, 10)));
+                chart.Frames[1].SetImageMarker(new ImageMarker(new Point(13, 12)));
+                ImageDisplayPanel panel = chart.Show(1);
+                Assert.Same(chart.Frames[1], panel.frame);
+                Assert.Equal(new[] { 13f, 12f }, new[] { panel.display.DisplayOrigin.x, panel.display.DisplayOrigin.y });
+
+                // A drag 20 left and 10 up moves the origin by as much; a wheel notch zooms by 1.05 about the pointer.
+                Mouse(panel.display, "OnMouseDown", MouseButtons.Left, 50, 40);
+                Mouse(panel.display, "OnMouseMove", MouseButtons.Left, 30, 30);
+                Mouse(panel.display, "OnMouseUp", MouseButtons.Left, 30, 30);
+                Assert.Equal(new[] { 33f, 22f }, new[] { panel.display.DisplayOrigin.x, panel.display.DisplayOrigin.y });
+                Mouse(panel.display, "OnMouseWheel", MouseButtons.None, 40, 40, 0, 120);
+                Assert.Equal(1.05f, panel.display.Zoom);
+                Assert.Equal(new[] { 34f, 23f }, new[] { panel.display.DisplayOrigin.x, panel.display.DisplayOrigin.y });
+
+                // The other tab has its own view; coming back restores this one.
+                Assert.Equal(1f, chart.Show(0).display.Zoom);
+                panel = chart.Show(1);
+                Assert.Equal(1.05f, panel.display.Zoom);
+                Assert.Equal(new[] { 34f, 23f }, new[] { panel.display.DisplayOrigin.x, panel.display.DisplayOrigin.y });
+            }
+        }
+
+        [Fact]
+        public void PointerShowsPixelValueStatisticsAndSizeUnderTheImageStatisticsCaption()
+        {
+            using (Chart chart = new Chart(new NullAction(), Grey(8, 6, 1, (x, y) => 100 * y + x)))
+            {
+                Form1 form = chart.Form;
+                ImageDisplayPanel panel = chart.Show(0);
+                Call(panel.display, "OnMouseEnter", EventArgs.Empty);
+                Assert.Equal("Image statistics", form.dockableWindow3.Text);
+                Mouse(panel.display, "OnMouseMove", MouseButtons.None, 3, 2, 0);
+                Assert.Equal("(x, y): [value] = (3, 2):   [203]", form.currentPixelText.Text);
+                Assert.Equal(string.Format("Min, Max = {0,10:F0}, {1,10:F0}", 0, 507), form.imagePixelsText1.Text);
+                Assert.Equal(string.Format("Mean = {0,10:F2}", 253.5), form.imagePixelsText2.Text);
+                Assert.Equal("width, height =      8,      6", form.imageSizeText.Text);
+                Call(panel.display, "OnMouseLeave", EventArgs.Empty);
+                Assert.Equal("Actions", form.dockableWindow3.Text);
+            }
+        }
+
+        [Fact]
+        public void DoubleClickSetsAMarkerThatDragsAndDeletesAndEachChangeReprocessesDownstream()
+        {
+            using (Chart chart = new Chart(new NullAction(), Grey(16, 12, 1, (x, y) => x * y), Grey(16, 12, 1, (x, y) => x)))
+            {
+                Frame frame = chart.Frames[0];
+                ImageDisplayPanel panel = chart.Show(0);
+                Frame output = chart.Output.frameList[0];
+                Mouse(panel.display, "OnMouseDoubleClick", MouseButtons.Left, 5, 4, 2);
+                ImageMarker marker = (ImageMarker)frame.imageAnnotations.Single();
+                Assert.Equal(new System.Drawing.Point(5, 4), marker.ImageLocation);
+                Assert.NotSame(output, output = chart.Output.frameList[0]);
+
+                // Pressing on the marker drags it instead of panning.
+                Mouse(panel.display, "OnMouseDown", MouseButtons.Left, 5, 4);
+                Mouse(panel.display, "OnMouseMove", MouseButtons.Left, 9, 6, 0);
+                Mouse(panel.display, "OnMouseUp", MouseButtons.Left, 9, 6);
+                Assert.Equal(new[] { 9f, 6f }, new[] { marker.imageLocation.x, marker.imageLocation.y });
+                Assert.Equal(new[] { 0f, 0f }, new[] { panel.display.DisplayOrigin.x, panel.display.DisplayOrigin.y });
+                Assert.NotSame(output, output = chart.Output.frameList[0]);
+
+                Call(panel, "OnDeleteMarker", null, EventArgs.Empty);
+                Assert.Empty(frame.imageAnnotations);
+                Assert.NotSame(output, chart.Output.frameList[0]);
+            }
+        }
+
+        [Fact]
+        public void MenuSetsReferenceAndExclusionWithTheirIconsCopiesZoomAndSavesTheShownImage()
+        {
+            using (Chart chart = new Chart(new NullAction(), Grey(12, 9, 1, (x, y) => 300 * x), Grey(12, 9, 1, (x, y) => 200 * y), Grey(12, 9, 1, (x, y) => x)))
+            {
+                ImageDisplayPanel panel = chart.Show(2);
+                Call(panel, "OnExcludeFrame", null, EventArgs.Empty);
+                Assert.True(chart.Frames[2].excluded);
+                Assert.NotNull(chart.Tabs[2].TabImage);
+                Assert.Equal(new[] { "Out1", "Out2" }, chart.Output.frameList.Select(f => f.name).ToArray());
+
+                panel = chart.Show(1);
+                Call(panel, "OnUseAsReferenceFrame", null, EventArgs.Empty);
+                Assert.Same(chart.Frames[1], chart.Input.frameList.referenceFrame);
+                Assert.Null(chart.Tabs[0].TabImage);
+                Assert.NotNull(chart.Tabs[1].TabImage);
+
+                Mouse(panel.display, "OnMouseWheel", MouseButtons.None, 0, 0, 0, 120);
+                Call(panel, "OnCopyZoomPan", null, EventArgs.Empty);
+                panel = chart.Show(0);
+                Call(panel, "OnPasteZoomPan", null, EventArgs.Empty);
+                Assert.Equal(1.05f, panel.display.Zoom);
+                Call(panel, "OnHelp", null, EventArgs.Empty);
+
+                // The shown 12 x 9 image, saved through the dialog, reads back at that size in each format.
+                string folder = Path.Combine(Path.GetTempPath(), "DawnViewing" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(folder);
+                try
+                {
+                    foreach (string name in new[] { "shown.bmp", "shown.jpg", "shown.tif" })
+                    {
+                        OnDialog(dialog =>
+                        {
+                            All(dialog).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.Text == "").Text = Path.Combine(folder, name);
+                            All(dialog).OfType<Button>().First(b => b.Text == "Save").PerformClick();
+                        }, chart.Form);
+                        Call(panel, "OnSaveImage", null, EventArgs.Empty);
+                        using (System.Drawing.Bitmap saved = new System.Drawing.Bitmap(Path.Combine(folder, name)))
+                            Assert.Equal(new System.Drawing.Size(12, 9), saved.Size);
+                    }
+                    using (System.Drawing.Bitmap saved = new System.Drawing.Bitmap(Path.Combine(folder, "shown.bmp")))
+                        Assert.Equal((int)panel.scaledImage[5, 0], saved.GetPixel(5, 0).R);
+                }
+                finally
+                {
+                    Directory.Delete(folder, true);
+                }
+            }
+        }
+
+        [Fact]
+        public void HistogramCountsEveryPixelAndItsMaximumLineRemapsTheImageLive()
+        {
+            // Ranged, the three column bands are 0, 8191 and 16383: bins 0, 255 and 511 of 32 counts.
+            using (Chart chart = new Chart(new NullAction(), Grey(16, 8, 1, (x, y) => x < 8 ? 0 : x < 12 ? 500 : 1000)))
+            {
+                ImageDisplayPanel panel = chart.Show(0);
+                Call(panel, "OnShowScaleControl", null, EventArgs.Empty);
+                ScaleControl scale = panel.scaleControl;
+                Assert.True(scale.Visible);
+                GraphPane pane = ((ZedGraphControl)Get(scale, "zedGraphControl")).GraphPane;
+                Assert.Equal(AxisType.Log, pane.YAxis.Type);
+                IPointList sticks = ((CurveItem[])Get(scale, "histGraph"))[0].Points;
+                Assert.Equal(new[] { 64.0, 32.0, 32.0 }, new[] { sticks[0].Y, sticks[255].Y, sticks[511].Y });
+                Assert.Equal(256, pane.CurveList[0].Points.Count);
+
+                // Dragging the maximum line from 16383 to 8192 counts turns the middle band white.
+                ZedGraphControl graph = (ZedGraphControl)Get(scale, "zedGraphControl");
+                double before = panel.scaledImage[10, 0];
+                System.Drawing.PointF from = pane.GeneralTransform(16383.0 / 32, 128, CoordType.AxisXY2Scale);
+                System.Drawing.PointF to = pane.GeneralTransform(256, 128, CoordType.AxisXY2Scale);
+                Mouse(graph, "OnMouseMove", MouseButtons.None, (int)from.X, (int)from.Y, 0);
+                Assert.Equal(Cursors.NoMoveHoriz, scale.Cursor);
+                Call(scale, "OnMouseDown", graph, new MouseEventArgs(MouseButtons.Left, 1, (int)from.X, (int)from.Y, 0));
+                Call(scale, "OnMouseMove", graph, new MouseEventArgs(MouseButtons.Left, 0, (int)to.X, (int)to.Y, 0));
+                Call(scale, "OnMouseUp", graph, new MouseEventArgs(MouseButtons.Left, 1, (int)to.X, (int)to.Y, 0));
+                Assert.InRange(scale.rangeMax, 8192 - 64, 8192 + 64);
+                Assert.Equal(scale.rangeMax, chart.Frames[0].scaleInfo.rangeMax);
+                Assert.True(panel.scaledImage[10, 0] > before + 40);
+                Assert.Equal(255, panel.scaledImage[15, 0]);
+
+                Call(scale, "RestoreDefaultMapping", null, EventArgs.Empty);
+                Assert.Equal(before, panel.scaledImage[10, 0]);
+            }
+        }
+
+        [Fact]
+        public void ScaleMappingFollowsTheQuasiGammalogCurveAndItsSolvedLogFactor()
+        {
+            // exp((d/255)^0.27 ln 16383) is 8.8 for d = 1 and 13.8 for d = 2, so pixels 0..7 show 0 and 8..12 show 1.
+            using (Image ranged = new Image(6, 1, 1, 1, 1, PixelTypes.Pixel2Byte))
+            {
+                ranged.SetPixels(0, 0, 0, 0, 0, new ushort[,] { { 0, 7, 8, 12, 13, 16383 } });
+                ushort[,] shown = new ushort[1, 6];
+                ScaleControl.RemapNondisplayedImage(ranged, new ScaleInfo()).GetPixels(0, 0, 0, 0, 0, shown);
+                Assert.Equal(new ushort[] { 0, 0, 1, 1, 2, 255 }, shown.Cast<ushort>().ToArray());
+            }
+            // Dragging the curve through display 128 at pixel 1000 solves for the factor whose curve passes there.
+            ScaleControl scale = new ScaleControl();
+            double factor = (double)Call(scale, "SolveForLogFactor", 128.0, 1000.0);
+            Assert.Equal(0.49, factor, 2);
+            Assert.InRange((ushort)Call(typeof(ScaleControl), "ReverseTransform", 128, 0.0, 16383.0, factor), 999, 1000);
+        }
+
+        [Fact]
+        public void MarkerIsHitWithinFivePixelsAndPlacedAtTheImagePointUnderTheClick()
+        {
+            ImageMarker marker = new ImageMarker(new Point(10, 10));
+            Assert.True(marker.HitByPoint(new Point(13, 13.9f)));
+            Assert.False(marker.HitByPoint(new Point(13, 14)));
+            // Zoom 2 with the origin at image (5, 5): client (110, 30) is image (60, 20).
+            ImageMarker placed = new ImageMarker(new System.Drawing.Point(110, 30), new System.Drawing.Drawing2D.Matrix(2, 0, 0, 2, -10, -10));
+            Assert.Equal(new System.Drawing.Point(60, 20), placed.ImageLocation);
+        }
+
+        [Fact]
+        public void ColourBalanceSlidersSpinsAndAutomaticRecolourTheShownFrameAndPersistWithTheRgbNode()
+        {
+            using (Image colour = Grey(10, 8, 3, (x, y) => 1000 + 500 * x))
+            using (Chart chart = new Chart(new NullAction(), colour))
+            {
+                Frame frame = chart.Frames[0];
+                for (int i = 0; i < 3; i++)
+                    frame.pixelStats.monoPixelStats[i] = new MonoPixelStats(1000, 5500, 3250, 1400);
+                ImageDisplayPanel panel = chart.Show(0);
+                Call(panel, "OnShowScaleControl", null, EventArgs.Empty);
+                Assert.Equal(3, All(panel.scaleControl).OfType<Button>().Count(b => b.Visible));
+
+                RGB rgb = new RGB();
+                ColourBalancer balancer = (ColourBalancer)Get(rgb, "colourBalancer");
+                balancer.SetImageData(colour, frame);
+                ((CheckBox)Get(balancer, "automaticButton")).Checked = false;
+                Assert.False(balancer.automatic);
+                ((NumericUpDown)Get(balancer, "scaleSpinRed")).Value = 0.5m;
+                Assert.Equal(500, ((TrackBar)Get(balancer, "scaleSliderRed")).Value);
+                ((TrackBar)Get(balancer, "scaleSliderGreen")).Value = 250;
+                Image shown = panel.display.Image;
+                Assert.True(shown[9, 0, 0, 0, 0] > shown[9, 0, 0, 0, 1] + 5);
+
+                StringBuilder xml = new StringBuilder();
+                using (XmlWriter writer = XmlWriter.Create(xml, new XmlWriterSettings { OmitXmlDeclaration = true }))
+                {
+                    writer.WriteStartElement("node");
+                    rgb.WriteXml(writer);
+                    writer.WriteEndElement();
+                }
+                RGB restored = new RGB();
+                using (XmlReader reader = XmlReader.Create(new StringReader(xml.ToString())))
+                {
+                    reader.MoveToContent();
+                    restored.ReadXml(reader);
+                }
+                BalanceInfo info = ((ColourBalancer)Get(restored, "colourBalancer")).balanceInfo;
+                Assert.Equal(new[] { 0.5, 0.25, 1.0 }, info.monoBalanceInfo.Select(m => m.stretch).ToArray());
+
+                // Automatic balancing evens the three equal bands out again.
+                ((CheckBox)Get(balancer, "automaticButton")).Checked = true;
+                shown = panel.display.Image;
+                Assert.Equal(shown[9, 0, 0, 0, 0], shown[9, 0, 0, 0, 1]);
+            }
+        }
+
+        [Fact]
+        public void FilterPreviewShowsTheSharpenedInputFollowsItsSlidersAndOkWritesTheValuesBack()
+        {
+            Filter filter = new Filter();
+            using (Chart chart = new Chart(filter, Grey(20, 16, 1, (x, y) => x > 6 && x < 13 && y > 5 && y < 10 ? 9000 : 1000 + 10 * x)))
+            {
+                float width = 0;
+                int[] unfiltered = null, sharpened = null;
+                OnDialog(dialog =>
+                {
+                    UnsharpPreview preview = (UnsharpPreview)dialog;
+                    ImageDisplay display = (ImageDisplay)Get(preview, "imageDisplay");
+                    Display shown = ((ImageDisplayPanel)Get(display.GetVisibleTabs()[0], "imageDisplayPanel")).display;
+                    Call(preview, "OnMouseDownShowUnfilteredImageButton", null, null);
+                    unfiltered = (int[])Get(shown, "m_mapped");
+                    ((TrackBar)Get(preview, "filterWidthTrackbar")).Value = 40;
+                    Call(preview, "OnMouseDownTrackbar", null, null);
+                    Call(preview, "OnScrollTrackbar", null, EventArgs.Empty);
+                    Call(preview, "OnMouseUpTrackbar", null, null);
+                    width = preview.filterWidth;
+                    sharpened = (int[])Get(shown, "m_mapped");
+                    ((Button)Get(preview, "okayButton")).PerformClick();
+                }, chart.Form);
+                Call(filter, "OnPreviewUnsharpMask", null, EventArgs.Empty);
+                Assert.Equal(20f, width);
+                Assert.NotEqual(unfiltered, sharpened);
+                Assert.Equal(20f, (float)Get(filter, "unsharpFilterRadius"));
+                Assert.Single(chart.Output.frameList);
+            }
+        }
+    }
+}
