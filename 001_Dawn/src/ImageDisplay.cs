@@ -205,7 +205,7 @@ namespace Dawn
                 tabList.Add(new ImageDisplayTab(sandDockManager, this, frame));
             opening = false;
             
-            // Visibility is settled once all tabs exist; each tab then shows its reference or excluded icon.
+            // Visibility is settled once all tabs exist.
             SortOutTabListVisibility();
             UpdateTabs();
         }

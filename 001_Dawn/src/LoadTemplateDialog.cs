@@ -14,7 +14,7 @@ namespace Dawn
         private ListBox nameList = new ListBox();
         private TextBox descriptionBox = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
         private Button okButton;
-        private List<string> filePathList = new List<string>();
+        private List<string> filePathList;
 
         /// <summary>
         /// Path of the selected template, null when none is selected.

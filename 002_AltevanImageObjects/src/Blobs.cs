@@ -20,10 +20,9 @@ namespace Altevan.ImageObjects
 		#endregion
 
 		/// <summary>
-		/// Adds the 8-connected regions of pixels above threshold in the image's first plane, each
-		/// with the 4-connected background regions it encloses as its holes and the image as its
-		/// intensity image. Rows are scanned as alternating runs over x = -1..sizeX, padded with
-		/// background on every side so that the outer background is one region.
+		/// Adds the 8-connected regions above threshold in the first plane, with the 4-connected
+		/// background they enclose as holes and the image as intensity image. Rows are runs over
+		/// x = -1..sizeX, padded with background so that the outer background is one region.
 		/// </summary>
 		public void Analyse(Image image, double threshold)
 		{

@@ -189,11 +189,7 @@ namespace Altevan.ImageObjects
 			if(null == patches) throw new ArgumentNullException();
 			int bands = sourceImage.SizeB, w = sourceImage.SizeX, h = sourceImage.SizeY;
 			double[][,] planes = new double[bands][,];
-			for(int b = 0; b < bands; ++b)
-			{
-				planes[b] = new double[h, w];
-				sourceImage.GetPixels(0, 0, 0, 0, b, planes[b]);
-			}
+			for(int b = 0; b < bands; ++b) planes[b] = sourceImage.Plane(0, 0, b);
 			List<double[]> pixels = new List<double[]>();
 			foreach(Patch patch in patches)
 			{

@@ -77,7 +77,7 @@ namespace Altevan.ImageObjects
 		}
 
 		/// <summary>
-		/// Manual maps RangeMinimum..RangeMaximum to 0..255; Automatic maps the image's own minimum and maximum.
+		/// Every caller sets Manual: RangeMinimum..RangeMaximum map to 0..255.
 		/// </summary>
 		public RangeModes RangeMode
 		{
@@ -229,16 +229,10 @@ namespace Altevan.ImageObjects
 			if (m_mapped != null || m_image == null || !m_image.IsCreated) return m_mapped;
 			int width = m_image[Axes.X], height = m_image[Axes.Y];
 			int bands = m_image[Axes.B] >= 3 ? 3 : 1;
-			float[][,] planes = new float[bands][,];
+			double[][,] planes = new double[bands][,];
 			double min = m_rangeMinimum, max = m_rangeMaximum;
-			if (m_rangeMode == RangeModes.Automatic) { min = double.MaxValue; max = double.MinValue; }
 			for (int b = 0; b < bands; b++)
-			{
-				planes[b] = new float[height, width];
-				m_image.GetPixels(0, 0, 0, 0, b, planes[b]);
-				if (m_rangeMode == RangeModes.Automatic)
-					foreach (float v in planes[b]) { min = Math.Min(min, v); max = Math.Max(max, v); }
-			}
+				planes[b] = m_image.Plane(0, 0, b);
 			double scale = max > min ? 255.0 / (max - min) : 0.0;
 			int[] mapped = new int[width * height];
 			for (int y = 0; y < height; y++)
@@ -256,6 +250,21 @@ namespace Altevan.ImageObjects
 		}
 
 		/// <summary>
+		/// Draws width x height ARGB pixels, row by row, unscaled at the origin.
+		/// </summary>
+		internal static void DrawArgb(Graphics graphics, int[] argb, int width, int height)
+		{
+			using (Bitmap bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb))
+			{
+				BitmapData data = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+				for (int y = 0; y < height; y++)
+					Marshal.Copy(argb, y * width, new IntPtr(data.Scan0.ToInt64() + (long)y * data.Stride), width);
+				bitmap.UnlockBits(data);
+				graphics.DrawImage(bitmap, new Rectangle(0, 0, width, height), 0, 0, width, height, GraphicsUnit.Pixel);
+			}
+		}
+
+		/// <summary>
 		/// Each client pixel shows the image pixel under its centre; then the annotations are drawn with the Transform.
 		/// </summary>
 		protected override void OnPaint(PaintEventArgs e)
@@ -269,24 +278,18 @@ namespace Altevan.ImageObjects
 				int[] column = new int[cw];
 				for (int cx = 0; cx < cw; cx++)
 					column[cx] = (int)Math.Floor((cx + 0.5f) / m_zoom + m_displayOrigin.x);
-				int[] row = new int[cw];
+				int[] client = new int[cw * ch];
 				int back = BackColor.ToArgb();
-				using (Bitmap bitmap = new Bitmap(cw, ch, PixelFormat.Format32bppArgb))
+				for (int cy = 0; cy < ch; cy++)
 				{
-					BitmapData data = bitmap.LockBits(new Rectangle(0, 0, cw, ch), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-					for (int cy = 0; cy < ch; cy++)
+					int iy = (int)Math.Floor((cy + 0.5f) / m_zoom + m_displayOrigin.y);
+					for (int cx = 0; cx < cw; cx++)
 					{
-						int iy = (int)Math.Floor((cy + 0.5f) / m_zoom + m_displayOrigin.y);
-						for (int cx = 0; cx < cw; cx++)
-						{
-							int ix = column[cx];
-							row[cx] = (iy >= 0 && iy < height && ix >= 0 && ix < width) ? mapped[iy * width + ix] : back;
-						}
-						Marshal.Copy(row, 0, new IntPtr(data.Scan0.ToInt64() + (long)cy * data.Stride), cw);
+						int ix = column[cx];
+						client[cy * cw + cx] = (iy >= 0 && iy < height && ix >= 0 && ix < width) ? mapped[iy * width + ix] : back;
 					}
-					bitmap.UnlockBits(data);
-					graphics.DrawImage(bitmap, new Rectangle(0, 0, cw, ch), 0, 0, cw, ch, GraphicsUnit.Pixel);
 				}
+				DrawArgb(graphics, client, cw, ch);
 			}
 			if (m_annotations != null)
 			{

@@ -17,9 +17,7 @@ namespace Altevan.ImageObjects
 			Add(DIOFileType.eFileTypes.Bmp, "Bitmap (*.bmp)|*.bmp", "bmp", "Windows bitmap");
 			Add(DIOFileType.eFileTypes.Png, "PNG (*.png)|*.png", "png", "Portable network graphics");
 			Add(DIOFileType.eFileTypes.Jpeg, "JPEG (*.jpg)|*.jpg", "jpg", "JPEG image");
-			Add(DIOFileType.eFileTypes.Jpeg, "JPEG (*.jpeg)|*.jpeg", "jpeg", "JPEG image");
 			Add(DIOFileType.eFileTypes.Tiff, "TIFF (*.tif)|*.tif", "tif", "Tagged image file");
-			Add(DIOFileType.eFileTypes.Tiff, "TIFF (*.tiff)|*.tiff", "tiff", "Tagged image file");
 			Add(DIOFileType.eFileTypes.Gif, "GIF (*.gif)|*.gif", "gif", "Graphics interchange format");
 		}
 

@@ -1,7 +1,5 @@
 using System;
 using System.Drawing;
-using System.Drawing.Imaging;
-using System.Runtime.InteropServices;
 
 namespace Altevan.ImageObjects
 {
@@ -24,14 +22,7 @@ namespace Altevan.ImageObjects
 					double v = (Convert.ToDouble(pixels.GetValue(y, x)) - rangeMinimum) / (rangeMaximum - rangeMinimum);
 					argb[y * w + x] = colourMap[Math.Max(0, Math.Min(last, (int)Math.Round(v * last)))].ToArgb();
 				}
-			using (Bitmap bitmap = new Bitmap(w, h, PixelFormat.Format32bppArgb))
-			{
-				BitmapData data = bitmap.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-				for (int y = 0; y < h; y++)
-					Marshal.Copy(argb, y * w, new IntPtr(data.Scan0.ToInt64() + (long)y * data.Stride), w);
-				bitmap.UnlockBits(data);
-				graphics.DrawImage(bitmap, 0, 0, w, h);
-			}
+			Display.DrawArgb(graphics, argb, w, h);
 		}
 	}
 }

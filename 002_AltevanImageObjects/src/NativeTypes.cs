@@ -30,11 +30,10 @@ public unsafe struct Syn_LineOfPixels
 public struct Syn_LineOfPixelsWithMaths { }
 public struct Syn_LineOfLongs { }
 /// <summary>
-/// Native structuring element sequence: for each of its m_count kernels, the hit and miss vectors.
+/// Native structuring element sequence: for each of its kernels, the hit and miss vectors.
 /// </summary>
 public unsafe struct Syn_StructuringElement
 {
-	public int m_count;
 	public Syn_VectorList* m_hits;
 	public Syn_VectorList* m_misses;
 }

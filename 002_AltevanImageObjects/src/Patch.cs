@@ -21,16 +21,12 @@ namespace Altevan.ImageObjects
 		/// </summary>
 		public Patch(List<System.Drawing.Point> polygon)
 		{
-			float[] x = new float[polygon.Count], y = new float[polygon.Count];
-			for (int i = 0; i < polygon.Count; i++) { x[i] = polygon[i].X; y[i] = polygon[i].Y; }
-			FillPolygon(x, y);
+			FillPolygon(polygon.ConvertAll(p => (float)p.X).ToArray(), polygon.ConvertAll(p => (float)p.Y).ToArray());
 		}
 
 		public Patch(Points polygon)
 		{
-			float[] x = new float[polygon.Count], y = new float[polygon.Count];
-			for (int i = 0; i < polygon.Count; i++) { x[i] = polygon[i].x; y[i] = polygon[i].y; }
-			FillPolygon(x, y);
+			FillPolygon(polygon.ConvertAll(p => p.x).ToArray(), polygon.ConvertAll(p => p.y).ToArray());
 		}
 
 		/// <summary>

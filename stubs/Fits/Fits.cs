@@ -1,4 +1,4 @@
-// Stands in for nom.tam.fits / nom.tam.util (a FITS library): reads HDU headers from a file, writes 16-bit images in 2880-byte blocks.
+// Stands in for nom.tam.fits / nom.tam.util (a FITS library): reads the primary header from a file, writes 16-bit images in 2880-byte blocks.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -26,19 +26,11 @@ namespace nom.tam.fits
 			input = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
 		}
 
-		/// <summary>Reads the headers up to the n-th HDU, skipping the data in between; null past the end of the file.</summary>
+		/// <summary>The n-th HDU; from a file only the primary one (n = 0) is read, its header only.</summary>
 		public BasicHDU GetHDU(int n)
 		{
-			while (hdus.Count <= n && input != null)
-			{
-				if (hdus.Count > 0)
-					input.Seek(Padded(hdus[hdus.Count - 1].Header.DataSize()), SeekOrigin.Current);
-				if (input.Position >= input.Length)
-					return null;
-				Header header = Header.Read(input, hdus.Count == 0);
-				string extension = header.GetStringValue("XTENSION");
-				hdus.Add(extension == null || extension == "IMAGE" ? new ImageHDU(header, null) : new BasicHDU(header));
-			}
+			if (hdus.Count == 0 && input != null)
+				hdus.Add(new ImageHDU(Header.Read(input), null));
 			return n < hdus.Count ? hdus[n] : null;
 		}
 
@@ -72,7 +64,7 @@ namespace nom.tam.fits
 	}
 
 	/// <summary>A header and data unit.</summary>
-	public class BasicHDU
+	public abstract class BasicHDU
 	{
 		public Header Header { get; }
 
@@ -81,10 +73,7 @@ namespace nom.tam.fits
 			Header = header;
 		}
 
-		internal virtual byte[] DataBytes()
-		{
-			return new byte[0];
-		}
+		internal abstract byte[] DataBytes();
 	}
 
 	/// <summary>An image HDU; Axes lists NAXISn last axis first (rows, then columns for a 2-D image).</summary>
@@ -109,11 +98,9 @@ namespace nom.tam.fits
 			}
 		}
 
-		/// <summary>The rows in order, each value big-endian.</summary>
+		/// <summary>The rows in order, each value big-endian (written HDUs only).</summary>
 		internal override byte[] DataBytes()
 		{
-			if (rows == null)
-				return new byte[0];
 			byte[] bytes = new byte[rows.Length * (rows.Length > 0 ? rows[0].Length : 0) * 2];
 			int index = 0;
 			foreach (short[] row in rows)
@@ -199,7 +186,7 @@ namespace nom.tam.fits
 		}
 
 		/// <summary>Reads whole blocks up to the one holding END, so the stream is left at the data.</summary>
-		internal static Header Read(Stream input, bool primary)
+		internal static Header Read(Stream input)
 		{
 			Header header = new Header();
 			byte[] block = new byte[Fits.BlockSize];
@@ -213,25 +200,13 @@ namespace nom.tam.fits
 				for (int offset = 0; offset < block.Length; offset += 80)
 				{
 					HeaderCard card = new HeaderCard(Encoding.ASCII.GetString(block, offset, 80));
-					if (header.cards.Count == 0 && card.Key != (primary ? "SIMPLE" : "XTENSION"))
-						throw new IOException("Not a FITS header");
+					if (header.cards.Count == 0 && card.Key != "SIMPLE")
+						throw new IOException("Not a FITS file");
 					if (card.Key == "END")
 						return header;
 					header.cards.Add(card);
 				}
 			}
-		}
-
-		internal long DataSize()
-		{
-			int naxis = GetIntValue("NAXIS");
-			if (naxis == 0)
-				return 0;
-			long count = 1;
-			for (int i = 1; i <= naxis; i++)
-				count *= GetIntValue("NAXIS" + i);
-			long groups = ContainsKey("GCOUNT") ? GetIntValue("GCOUNT") : 1;
-			return Math.Abs(GetIntValue("BITPIX")) / 8 * groups * (GetIntValue("PCOUNT") + count);
 		}
 
 		internal byte[] ToBytes()

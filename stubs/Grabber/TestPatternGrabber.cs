@@ -13,7 +13,6 @@ namespace Altevan.ImageObjects
 	{
 		private static readonly GrabberInfo s_info =
 			new GrabberInfo(typeof(TestPatternGrabber), "Test pattern camera", "Test", GrabberType.Source, null);
-		private bool m_open;
 
 		public int Width { get; set; } = 64;
 		public int Height { get; set; } = 48;
@@ -22,13 +21,10 @@ namespace Altevan.ImageObjects
 		public double StepY { get; set; } = 64;
 
 		/// <summary>
-		/// Computes the frame [Y,X] and makes im a Width x Height image holding it; the device
-		/// must be open.
+		/// Computes the frame [Y,X] and makes im a Width x Height image holding it.
 		/// </summary>
 		private ushort[,] ReadFrame(Image im)
 		{
-			if (!m_open)
-				throw new InvalidOperationException("The test pattern camera is not open");
 			ushort[,] pixels = new ushort[Height, Width];
 			for (int y = 0; y < Height; y++)
 				for (int x = 0; x < Width; x++)
@@ -54,8 +50,8 @@ namespace Altevan.ImageObjects
 			get { return axis == Axes.X ? (uint)Width : axis == Axes.Y ? (uint)Height : 1u; }
 		}
 		public override PixelTypes PixelType { get { return PixelTypes.Pixel2Byte; } }
-		public override void Open() { m_open = true; }
-		public override void Close() { m_open = false; }
+		public override void Open() { }
+		public override void Close() { }
 		public override double RangeMinimum { get { return 0; } }
 		public override double RangeMaximum { get { return 65535; } }
 		public override GrabberInfoBase Info { get { return s_info; } }

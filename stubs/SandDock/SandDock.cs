@@ -103,7 +103,6 @@ namespace TD.SandDock
 	/// <summary>Docking behaviour of a manager; the stand-in only records it.</summary>
 	public enum DockingManager
 	{
-		Standard,
 		None
 	}
 
@@ -136,7 +135,6 @@ namespace TD.SandDock
 			}
 		}
 
-		public event EventHandler<DockControlClosingEventArgs> Closing;
 		public event EventHandler Closed;
 
 		/// <summary>Adds the tab if it is not open yet and brings it to the top.</summary>
@@ -151,13 +149,9 @@ namespace TD.SandDock
 			Open();
 		}
 
-		/// <summary>Unless a Closing handler cancels, hides the document (so its contents see VisibleChanged), removes its tab and raises Closed.</summary>
+		/// <summary>Hides the document (so its contents see VisibleChanged), removes its tab and raises Closed.</summary>
 		public void Close()
 		{
-			DockControlClosingEventArgs e = new DockControlClosingEventArgs();
-			Closing?.Invoke(this, e);
-			if (e.Cancel)
-				return;
 			Visible = false;
 			Manager?.Remove(this);
 			Closed?.Invoke(this, EventArgs.Empty);
@@ -207,8 +201,8 @@ namespace TD.SandDock
 		}
 	}
 
-	/// <summary>Closing arguments; setting Cancel keeps the document open.</summary>
-	public class DockControlClosingEventArgs : CancelEventArgs
+	/// <summary>Arguments of a closing document, as ImageDisplay's closing handler names them.</summary>
+	public class DockControlClosingEventArgs : EventArgs
 	{
 	}
 
@@ -240,38 +234,22 @@ namespace TD.SandDock
 		}
 	}
 
-	/// <summary>Layout description for a DockContainer; the stand-in holds it only.</summary>
+	/// <summary>Layout description for a DockContainer; the stand-in lays out by docking and keeps none of it.</summary>
 	public abstract class LayoutSystemBase
 	{
-		public SizeF WorkingSize { get; }
-
-		protected LayoutSystemBase(SizeF workingSize)
-		{
-			WorkingSize = workingSize;
-		}
 	}
 
 	public class SplitLayoutSystem : LayoutSystemBase
 	{
-		public Orientation SplitMode { get; }
-		public LayoutSystemBase[] LayoutSystems { get; }
-
-		public SplitLayoutSystem(SizeF workingSize, Orientation splitMode, LayoutSystemBase[] layoutSystems) : base(workingSize)
+		public SplitLayoutSystem(SizeF workingSize, Orientation splitMode, LayoutSystemBase[] layoutSystems)
 		{
-			SplitMode = splitMode;
-			LayoutSystems = layoutSystems;
 		}
 	}
 
 	public class ControlLayoutSystem : LayoutSystemBase
 	{
-		public DockControl[] Controls { get; }
-		public DockControl SelectedControl { get; }
-
-		public ControlLayoutSystem(SizeF workingSize, DockControl[] controls, DockControl selectedControl) : base(workingSize)
+		public ControlLayoutSystem(SizeF workingSize, DockControl[] controls, DockControl selectedControl)
 		{
-			Controls = controls;
-			SelectedControl = selectedControl;
 		}
 	}
 }

@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Altevan.ImageObjects;
 using Dawn;
 using Xunit;
+using static Dawn.Tests.Kit;
 using Image = Altevan.ImageObjects.Image;
 
 namespace Dawn.Tests
@@ -19,33 +19,18 @@ namespace Dawn.Tests
     {
         readonly Form1 form = new Form1();
         readonly string folder = Path.Combine(Path.GetTempPath(), "DawnActionTests" + Guid.NewGuid().ToString("N"));
-        readonly Timer messageCloser = new Timer { Interval = 50 };
-        readonly List<string> messages = new List<string>();
-        Frame template;
+        readonly Answerer answerer = new Answerer();
+        readonly Frame template = Template();
 
         public ActionTests()
         {
-            Directory.CreateDirectory(GlobalProperties.imageDataFolder);
             Directory.CreateDirectory(folder);
             form.flowDisplay.DeleteWorkflowBackup();
-            // A message box would wait for a click: each one is noted and closed.
-            messageCloser.Tick += delegate
-            {
-                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
-                {
-                    messages.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
-                    box.Close();
-                }
-            };
-            messageCloser.Start();
-            string file = Path.Combine(folder, "template.fit");
-            FitsTests.WriteFits(file, 4, 4, (x, row) => 0);
-            template = new Frame(new FrameList(null), file);
         }
 
         public void Dispose()
         {
-            messageCloser.Dispose();
+            answerer.Dispose();
             form.flowDisplay.DeleteWorkflowBackup();
             form.Dispose();
             Directory.Delete(folder, true);
@@ -56,8 +41,7 @@ namespace Dawn.Tests
         /// </summary>
         List<DataNode> Drop(string id)
         {
-            typeof(Form1).GetMethod("OnDragDropDisplay", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form,
-                new object[] { null, new DragEventArgs(new DataObject(DataFormats.Text, id), 0, -1000, -1000, DragDropEffects.Copy, DragDropEffects.Copy) });
+            Call(form, "OnDragDropDisplay", null, new DragEventArgs(new DataObject(DataFormats.Text, id), 0, -1000, -1000, DragDropEffects.Copy, DragDropEffects.Copy));
             return form.flowDisplay.rootNodes.Cast<DataNode>().ToList();
         }
 
@@ -80,17 +64,6 @@ namespace Dawn.Tests
             return (DataNode)source.OutputNode.OutputNode;
         }
 
-        static Image Picture(int width, int height, Func<int, int, double> value)
-        {
-            ushort[,] pixels = new ushort[height, width];
-            for (int y = 0; y < height; y++)
-                for (int x = 0; x < width; x++)
-                    pixels[y, x] = (ushort)Math.Round(value(x, y));
-            Image image = new Image(width, height, 1, 1, 1, PixelTypes.Pixel2Byte);
-            image.SetPixels(0, 0, 0, 0, 0, pixels);
-            return image;
-        }
-
         /// <summary>
         /// Fills a source node with frames made from the pictures; the caller then processes its action, as a file load does.
         /// </summary>
@@ -99,14 +72,6 @@ namespace Dawn.Tests
             Frame[] frames = pictures.Select((p, i) => new Frame(template, source.frameList, p, source.Name + i)).ToArray();
             source.frameList.SetData(frames.ToList());
             return frames;
-        }
-
-        static ushort[,,,,] Pixels(Frame frame)
-        {
-            ushort[,,,,] pixels = new ushort[frame.bSize, 1, 1, frame.ySize, frame.xSize];
-            using (Image image = frame.RetrieveRawImage())
-                image.GetPixels(0, 0, 0, 0, 0, pixels);
-            return pixels;
         }
 
         static readonly int[,] stars = { { 15, 20 }, { 40, 12 }, { 30, 35 }, { 50, 45 }, { 20, 50 }, { 45, 28 }, { 10, 36 } };
@@ -122,11 +87,6 @@ namespace Dawn.Tests
             return v;
         }
 
-        static MenuItem Item(ActionNode action, string text)
-        {
-            return action.RightClickMenu().MenuItems.Cast<MenuItem>().SelectMany(m => new[] { m }.Concat(m.MenuItems.Cast<MenuItem>())).First(m => m.Text == text);
-        }
-
         [Fact]
         public void SubtractGivesLightMinusDark()
         {
@@ -139,7 +99,7 @@ namespace Dawn.Tests
             Assert.Equal(1000 + 10 * 7 - 100 - 3, Pixels(result[0])[0, 0, 0, 7, 3]);
             // Clipped at zero where the dark is brighter.
             Assert.Equal(0, Pixels(result[1])[0, 0, 0, 7, 3]);
-            Assert.Empty(messages);
+            Assert.Empty(answerer.Messages);
         }
 
         [Fact]
@@ -153,7 +113,7 @@ namespace Dawn.Tests
             ushort[,,,,] result = Pixels(Output(sources[0]).frameList[0]);
             Assert.InRange(result[0, 0, 0, 0, 0], result[0, 0, 0, 8, 10] - 2, result[0, 0, 0, 8, 10] + 2);
             Assert.InRange(result[0, 0, 0, 5, 5] / (double)result[0, 0, 0, 15, 19], 1.49, 1.51);
-            Assert.Empty(messages);
+            Assert.Empty(answerer.Messages);
         }
 
         [Fact]
@@ -169,7 +129,7 @@ namespace Dawn.Tests
             Assert.Equal(32 + 2, marker.y, 1);
             Assert.True(result[0].IsReferenceFrame());
             Assert.Equal(3 + 10, result[1].GetPanOffset().x, 1);
-            Assert.Empty(messages);
+            Assert.Empty(answerer.Messages);
         }
 
         [Fact]
@@ -183,7 +143,7 @@ namespace Dawn.Tests
             ushort[,,,,] result = Pixels(Output(sources[0]).frameList[0]);
             for (int s = 0; s < 3; s++)
                 Assert.InRange(result[0, 0, 0, stars[s, 1], stars[s, 0]], Sky(stars[s, 0], stars[s, 1], 0, 0) + 49, Sky(stars[s, 0], stars[s, 1], 0, 0) + 51);
-            Assert.Empty(messages);
+            Assert.Empty(answerer.Messages);
         }
 
         [Fact]
@@ -198,7 +158,7 @@ namespace Dawn.Tests
             // Below 4 frames any value off the mean counts, but only round(3 x 0.2) = 1 value may go: 400 is dropped, 130 kept.
             Assert.Equal(115, result[0, 0, 0, 3, 2]);
             Assert.Equal(100, result[0, 0, 0, 3, 3]);
-            Assert.Empty(messages);
+            Assert.Empty(answerer.Messages);
         }
 
         [Fact]
@@ -212,7 +172,7 @@ namespace Dawn.Tests
             ushort[,,,,] result = Pixels(Output(sources[0]).frameList[0]);
             Assert.InRange(result[0, 0, 0, 20, 12], 990, 1030);
             Assert.InRange(result[0, 0, 0, 5, 5], 990, 1030);
-            Assert.Empty(messages);
+            Assert.Empty(answerer.Messages);
         }
 
         [Fact]
@@ -232,7 +192,7 @@ namespace Dawn.Tests
             // Blue's stars are put back on the red ones.
             for (int s = 0; s < 3; s++)
                 Assert.True(pixels[2, 0, 0, stars[s, 1], stars[s, 0]] > pixels[2, 0, 0, stars[s, 1] + 2, stars[s, 0] + 3] + 10000);
-            Assert.Empty(messages);
+            Assert.Empty(answerer.Messages);
         }
 
         /// <summary>
@@ -258,7 +218,7 @@ namespace Dawn.Tests
                 for (int c = 0; c < 3; c++)
                     Assert.All(new[] { pixels[c, 0, 0, 0, 0], pixels[c, 0, 0, 3, 4], pixels[c, 0, 0, 5, 7] }, v => Assert.Equal(1000 * (c + 1), v));
             }
-            Assert.Empty(messages);
+            Assert.Empty(answerer.Messages);
         }
 
         [Fact]
@@ -271,7 +231,7 @@ namespace Dawn.Tests
             sources[0].LoadFiles(new[] { file });
             ushort[,,,,] pixels = Pixels(Output(sources[0]).frameList[0]);
             Assert.Equal(new ushort[] { 1000, 2000, 3000 }, new[] { pixels[0, 0, 0, 2, 3], pixels[1, 0, 0, 2, 3], pixels[2, 0, 0, 2, 3] });
-            Assert.Empty(messages);
+            Assert.Empty(answerer.Messages);
         }
 
         [Fact]
@@ -284,7 +244,7 @@ namespace Dawn.Tests
             ushort[,,,,] result = Pixels(Output(source).frameList[0]);
             Assert.InRange(result[0, 0, 0, 10, 10], 1, 2000);
             Assert.True(result[0, 0, 0, 10, 12] > 0);
-            Assert.Empty(messages);
+            Assert.Empty(answerer.Messages);
         }
 
         [Fact]
@@ -298,7 +258,7 @@ namespace Dawn.Tests
             FrameList result = Output(source).frameList;
             Assert.Single(result);
             Assert.Equal(Pixels(frames[0]), Pixels(result[0]));
-            Assert.Empty(messages);
+            Assert.Empty(answerer.Messages);
         }
 
         [Fact]
@@ -318,7 +278,7 @@ namespace Dawn.Tests
                 string[] lines = System.IO.File.ReadAllLines(Path.Combine(desktop, "blobs.txt"));
                 Assert.Equal(result.imageAnnotations.Count + 1, lines.Length);
                 Assert.True(result.imageAnnotations.Count >= 3);
-                Assert.Empty(messages);
+                Assert.Empty(answerer.Messages);
             }
             finally
             {
@@ -326,60 +286,6 @@ namespace Dawn.Tests
                 if (made)
                     Directory.Delete(desktop);
             }
-        }
-
-        [Fact]
-        public void FitsHeaderScalesAndBayerOffsetAreAppliedToRowsReadBottomUp()
-        {
-            string file = Path.Combine(folder, "scaled.fit");
-            foreach (var (cards, offset, scale, zero) in new[] {
-                (new string[0], 0, 1, 0),
-                (new[] { "BSCALE  =                  2.0" }, 0, 2, 0),
-                (new[] { "BZERO   =              32768.0" }, -32768, 1, 32768),
-                (new[] { "BSCALE  =                  2.0", "BZERO   =                100.0" }, 0, 2, 100) })
-            {
-                // Stored 100 x file row + x + offset gives BZERO + BSCALE x stored; file row 3 is image row 0.
-                FitsTests.WriteFits(file, 6, 4, (x, row) => 100 * row + x + offset, cards.Concat(new[] { "BAYOFFX =                    1", "BAYOFFY =                    0" }).ToArray());
-                Frame frame = new Frame(new FrameList(null), file);
-                ushort[,,,,] pixels = Pixels(frame);
-                Assert.Equal(zero + scale * (305 + offset), pixels[0, 0, 0, 0, 5]);
-                Assert.Equal(zero + scale * (2 + offset), pixels[0, 0, 0, 3, 2]);
-                Assert.Equal(30.0, frame.exposureTime);
-                Assert.Equal(new System.Drawing.Point(1, 0), frame.bayerOffset);
-            }
-        }
-
-        static void Rewrite(string file, Func<byte[], int, byte[]> data)
-        {
-            byte[] bytes = System.IO.File.ReadAllBytes(file);
-            byte[] changed = data(bytes.Skip(2880).Take(30 * 40 * 2).ToArray(), 30 * 2);
-            Array.Copy(changed, 0, bytes, 2880, changed.Length);
-            System.IO.File.WriteAllBytes(file, bytes);
-        }
-
-        [Fact]
-        public void ChecksumPassesFlatSavedTurnedAndFlippedFramesAndRefusesAChangedOne()
-        {
-            // A flat frame, square or not, carries no checksum and loads.
-            string flat = Path.Combine(folder, "flat.fit");
-            FitsTests.WriteFits(flat, 60, 20, (x, row) => 500);
-            Assert.Equal(60, new Frame(new FrameList(null), flat).xSize);
-
-            // A 30 x 40 frame saved by Dawn loads after another program turned it by 180 degrees or flipped it top to bottom.
-            string saved = Path.Combine(folder, "saved.fit");
-            new Frame(template, new FrameList(null), Picture(30, 40, (x, y) => 300 * y + 7 * x + (x * y) % 5), "saved").Save(saved);
-            string turned = Path.Combine(folder, "turned.fit"), flipped = Path.Combine(folder, "flipped.fit"), changed = Path.Combine(folder, "changed.fit");
-            foreach (string copy in new[] { turned, flipped, changed })
-                System.IO.File.Copy(saved, copy);
-            Rewrite(turned, (d, stride) => Enumerable.Range(0, d.Length / 2).Reverse().SelectMany(i => new[] { d[2 * i], d[2 * i + 1] }).ToArray());
-            Rewrite(flipped, (d, stride) => Enumerable.Range(0, d.Length / stride).Reverse().SelectMany(r => d.Skip(r * stride).Take(stride)).ToArray());
-            Rewrite(changed, (d, stride) => { d[20 * stride + 30] ^= 0x10; return d; });
-            foreach (string file in new[] { saved, turned, flipped })
-                Assert.Equal(40, new Frame(new FrameList(null), file).ySize);
-            Assert.Empty(messages);
-
-            Assert.Throws<FileLoadException>(() => new Frame(new FrameList(null), changed));
-            Assert.Equal(new[] { "Error loading FITS file - image not recognized as an Ixsalin image" }, messages);
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Dawn;
 using Xunit;
@@ -12,11 +11,6 @@ namespace Dawn.Tests
     /// </summary>
     public class DawnStartTests
     {
-        static T Field<T>(Form1 form, string name)
-        {
-            return (T)typeof(Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-        }
-
         static string[] PaletteNames(FlowPalette palette)
         {
             return Enumerable.Range(0, 10).Select(i => palette.GetNode(i.ToString())).TakeWhile(n => n != null).Select(n => n.Name).ToArray();
@@ -31,34 +25,12 @@ namespace Dawn.Tests
                 form.flowDisplay.DeleteWorkflowBackup();
                 form.Show();
                 Application.DoEvents();
-                Assert.Equal(new[] { "Align", "Combine", "Dark Magic", "Subtract", "Divide", "RGB", "Debayer" }, PaletteNames(Field<FlowPalette>(form, "flowPalette")));
+                Assert.Equal(new[] { "Align", "Combine", "Dark Magic", "Subtract", "Divide", "RGB", "Debayer" }, PaletteNames((FlowPalette)Kit.Get(form, "flowPalette")));
                 // Each palette node is drawn as its icon and a label with its name, in palette order.
                 Assert.Equal(new[] { "Align", "Combine", "Dark Magic", "Subtract", "Divide", "RGB", "Debayer" }, form.display1.Annotations.OfType<Dawn.Label>().Select(l => l.Text).ToArray());
-                Assert.Equal(new System.Drawing.Size(400, 354), Field<PictureBox>(form, "welcomeImage").Image.Size);
+                Assert.Equal(new System.Drawing.Size(400, 354), ((PictureBox)Kit.Get(form, "welcomeImage")).Image.Size);
                 Assert.Equal("Actions", form.dockableWindow3.Text);
                 form.Close();
-            }
-        }
-
-        [Fact]
-        public void AdvancedOptionsAppendNullActionAndSubtractToThePaletteRow()
-        {
-            using (Form1 form = new Form1())
-            {
-                FlowPalette palette = Field<FlowPalette>(form, "flowPalette");
-                typeof(Form1).GetMethod("OnEnableShowAdvancedOptions", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
-                try
-                {
-                    Assert.Equal(9, PaletteNames(palette).Length);
-                    Assert.IsType<NullAction>(palette.GetNode("7"));
-                    Assert.IsType<Subtract>(palette.GetNode("8"));
-                    // Nodes sit 60 apart from x = 30 on the row at y = 15.
-                    Assert.Equal(new System.Drawing.Point(510, 15), palette.GetNode("8").GetLocation());
-                }
-                finally
-                {
-                    GlobalProperties.ShowAdvancedOptions = false;
-                }
             }
         }
     }

@@ -7,6 +7,9 @@ using Xunit;
 using Image = Altevan.ImageObjects.Image;
 using Point = System.Drawing.Point;
 
+// WinForms under Mono runs one message loop at a time: test classes that open windows run in turn.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Dawn.Tests
 {
 	/// <summary>
@@ -130,19 +133,11 @@ namespace Dawn.Tests
 		}
 
 		[Fact]
-		public void ColourForThreeBandsClampsToRangeAndAutomaticUsesImageRange()
+		public void ColourForThreeBandsClampsToRange()
 		{
 			MouseDisplay display = OnForm(Filled(4, 4, 3, (x, y, b) => b == 0 ? 1000f : b == 1 ? 100f : -50f), 10f, 0f, 0f);
 			using (Bitmap bitmap = Render(display))
 				Assert.Equal(Color.FromArgb(255, 100, 0).ToArgb(), bitmap.GetPixel(5, 5).ToArgb());
-
-			display.Image = Filled(4, 4, 1, (x, y, b) => x < 2 ? 10f : 30f);
-			display.RangeMode = RangeModes.Automatic;
-			using (Bitmap bitmap = Render(display))
-			{
-				Assert.Equal(Grey(0).ToArgb(), bitmap.GetPixel(5, 5).ToArgb());
-				Assert.Equal(Grey(255).ToArgb(), bitmap.GetPixel(35, 5).ToArgb());
-			}
 		}
 
 		[Fact]

@@ -3,17 +3,31 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Altevan.ImageObjects;
 using Dawn;
 using Xunit;
+using static Dawn.Tests.Kit;
 
 namespace Dawn.Tests
 {
     /// <summary>
     /// FITS frames through Dawn's Frame: loaded by Frame(FrameList, fileName), written by Frame.Save.
     /// </summary>
-    public class FitsTests
+    public class FitsTests : IDisposable
     {
+        readonly string folder = Path.Combine(Path.GetTempPath(), "DawnFitsTests" + Guid.NewGuid().ToString("N"));
+        readonly Answerer answerer = new Answerer();
+
+        public FitsTests()
+        {
+            Directory.CreateDirectory(folder);
+        }
+
+        public void Dispose()
+        {
+            answerer.Dispose();
+            Directory.Delete(folder, true);
+        }
+
         /// <summary>
         /// A camera's FITS file: header cards and END, then big-endian 16-bit rows from the first FITS row, each part padded to 2880 bytes.
         /// </summary>
@@ -29,59 +43,73 @@ namespace Dawn.Tests
             System.IO.File.WriteAllBytes(path, bytes.ToArray());
         }
 
-        static ushort[,,,,] Pixels(Frame frame)
-        {
-            ushort[,,,,] pixels = new ushort[1, 1, 1, frame.ySize, frame.xSize];
-            using (Image image = frame.RetrieveRawImage())
-                image.GetPixels(0, 0, 0, 0, 0, pixels);
-            return pixels;
-        }
-
         [Fact]
         public void FrameSavedToFitsLoadsBackWithItsSizeAndPixels()
         {
-            Directory.CreateDirectory(GlobalProperties.imageDataFolder);
-            string folder = Path.Combine(Path.GetTempPath(), "DawnFitsTests" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            try
-            {
-                // 6 x 4 is too small for Dawn to compute a checksum, so this file loads as written.
-                // The first FITS row is the bottom one: it lands in the image's last row.
-                string cameraFile = Path.Combine(folder, "camera.fit");
-                WriteFits(cameraFile, 6, 4, (x, row) => 1000 * row + x);
-                FrameList frameList = new FrameList(null);
-                Frame template = new Frame(frameList, cameraFile);
-                Assert.Equal(new[] { 6, 4 }, new[] { template.xSize, template.ySize });
-                Assert.Equal(30.0, template.exposureTime);
-                ushort[,,,,] small = Pixels(template);
-                Assert.Equal(3005, small[0, 0, 0, 0, 5]);
-                Assert.Equal(2, small[0, 0, 0, 3, 2]);
+            // A non-square frame made in code, with values above 32767; Save embeds the checksum in the low bits of the
+            // first 128 pixels, so the saved file loads back.
+            string savedFile = Path.Combine(folder, "gradient.fit");
+            new Frame(Template(), new FrameList(null), Picture(40, 30, (x, y) => 1500 * y + 37 * x + 7), "gradient").Save(savedFile);
+            Frame loaded = new Frame(new FrameList(null), savedFile);
 
-                // A larger, non-square frame made in code, with values above 32767; Save embeds the
-                // checksum in the low bits of the first 128 pixels, so the saved file loads back.
-                ushort[,,,,] written = new ushort[1, 1, 1, 30, 40];
-                for (int y = 0; y < 30; y++)
-                    for (int x = 0; x < 40; x++)
-                        written[0, 0, 0, y, x] = (ushort)(1500 * y + 37 * x + 7);
-                Frame frame;
-                using (Image image = new Image(40, 30, 1, 1, 1, PixelTypes.Pixel2Byte))
-                {
-                    image.SetPixels(0, 0, 0, 0, 0, written);
-                    frame = new Frame(template, frameList, image, "gradient");
-                }
-                string savedFile = Path.Combine(folder, "gradient.fit");
-                frame.Save(savedFile);
-                Frame loaded = new Frame(frameList, savedFile);
+            Assert.Equal(new[] { 40, 30 }, new[] { loaded.xSize, loaded.ySize });
+            ushort[,,,,] read = Pixels(loaded);
+            for (int i = 0; i < 40 * 30; i++)
+                Assert.InRange(read[0, 0, 0, i / 40, i % 40] - (1500 * (i / 40) + 37 * (i % 40) + 7), i < 128 ? -1 : 0, i < 128 ? 1 : 0);
+        }
 
-                Assert.Equal(new[] { 40, 30 }, new[] { loaded.xSize, loaded.ySize });
-                ushort[,,,,] read = Pixels(loaded);
-                for (int i = 0; i < 40 * 30; i++)
-                    Assert.InRange(read[0, 0, 0, i / 40, i % 40] - written[0, 0, 0, i / 40, i % 40], i < 128 ? -1 : 0, i < 128 ? 1 : 0);
-            }
-            finally
+        [Fact]
+        public void FitsHeaderScalesAndBayerOffsetAreAppliedToRowsReadBottomUp()
+        {
+            string file = Path.Combine(folder, "scaled.fit");
+            foreach (var (cards, offset, scale, zero) in new[] {
+                (new string[0], 0, 1, 0),
+                (new[] { "BSCALE  =                  2.0" }, 0, 2, 0),
+                (new[] { "BZERO   =              32768.0" }, -32768, 1, 32768),
+                (new[] { "BSCALE  =                  2.0", "BZERO   =                100.0" }, 0, 2, 100) })
             {
-                Directory.Delete(folder, true);
+                // Stored 100 x file row + x + offset gives BZERO + BSCALE x stored; file row 3 is image row 0.
+                WriteFits(file, 6, 4, (x, row) => 100 * row + x + offset, cards.Concat(new[] { "BAYOFFX =                    1", "BAYOFFY =                    0" }).ToArray());
+                Frame frame = new Frame(new FrameList(null), file);
+                ushort[,,,,] pixels = Pixels(frame);
+                Assert.Equal(zero + scale * (305 + offset), pixels[0, 0, 0, 0, 5]);
+                Assert.Equal(zero + scale * (2 + offset), pixels[0, 0, 0, 3, 2]);
+                Assert.Equal(30.0, frame.exposureTime);
+                Assert.Equal(new System.Drawing.Point(1, 0), frame.bayerOffset);
             }
+        }
+
+        static void Rewrite(string file, Func<byte[], int, byte[]> data)
+        {
+            byte[] bytes = System.IO.File.ReadAllBytes(file);
+            byte[] changed = data(bytes.Skip(2880).Take(30 * 40 * 2).ToArray(), 30 * 2);
+            Array.Copy(changed, 0, bytes, 2880, changed.Length);
+            System.IO.File.WriteAllBytes(file, bytes);
+        }
+
+        [Fact]
+        public void ChecksumPassesFlatSavedTurnedAndFlippedFramesAndRefusesAChangedOne()
+        {
+            // A flat frame, square or not, carries no checksum and loads.
+            string flat = Path.Combine(folder, "flat.fit");
+            WriteFits(flat, 60, 20, (x, row) => 500);
+            Assert.Equal(60, new Frame(new FrameList(null), flat).xSize);
+
+            // A 30 x 40 frame saved by Dawn loads after another program turned it by 180 degrees or flipped it top to bottom.
+            string saved = Path.Combine(folder, "saved.fit");
+            new Frame(Template(), new FrameList(null), Picture(30, 40, (x, y) => 300 * y + 7 * x + (x * y) % 5), "saved").Save(saved);
+            string turned = Path.Combine(folder, "turned.fit"), flipped = Path.Combine(folder, "flipped.fit"), changed = Path.Combine(folder, "changed.fit");
+            foreach (string copy in new[] { turned, flipped, changed })
+                System.IO.File.Copy(saved, copy);
+            Rewrite(turned, (d, stride) => Enumerable.Range(0, d.Length / 2).Reverse().SelectMany(i => new[] { d[2 * i], d[2 * i + 1] }).ToArray());
+            Rewrite(flipped, (d, stride) => Enumerable.Range(0, d.Length / stride).Reverse().SelectMany(r => d.Skip(r * stride).Take(stride)).ToArray());
+            Rewrite(changed, (d, stride) => { d[20 * stride + 30] ^= 0x10; return d; });
+            foreach (string file in new[] { turned, flipped })
+                Assert.Equal(40, new Frame(new FrameList(null), file).ySize);
+            Assert.Empty(answerer.Messages);
+
+            Assert.Throws<FileLoadException>(() => new Frame(new FrameList(null), changed));
+            Assert.Equal(new[] { "Error loading FITS file - image not recognized as an Ixsalin image" }, answerer.Messages);
         }
     }
 }

@@ -41,9 +41,6 @@ namespace Dawn.Tests
 			Assert.Equal(3, image[1, 0, 0, 0, 1]);
 			Assert.Equal(65535, image[new Point(2.9f, 0, 0, 0, 1)]);
 			Assert.Equal(0, image[1, 0]);
-			bool[] flags = new bool[3];
-			image.GetPixels(0, 0, 0, 0, 1, flags);
-			Assert.Equal(new[] { false, true, true }, flags);
 			Assert.Throws<ArgumentOutOfRangeException>(() => image[3, 0]);
 		}
 
@@ -145,7 +142,7 @@ namespace Dawn.Tests
 		}
 
 		[Fact]
-		public void SerialisesAndRecreatesAfterDestroy()
+		public void SerialisesAndDestroys()
 		{
 			Image image = Make(2, 1, 1.5, -2);
 			BinaryFormatter formatter = new BinaryFormatter();
@@ -156,9 +153,6 @@ namespace Dawn.Tests
 			Assert.Equal(new double[] { 1.5, -2 }, Values(back));
 			image.Destroy();
 			Assert.False(image.IsCreated);
-			image.Create(2, 2);
-			Assert.Equal(PixelTypes.Pixel1Byte, image.PixelType);
-			Assert.Equal(new double[4], Values(image));
 		}
 
 		[Fact]

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.Serialization;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml;
@@ -14,6 +12,7 @@ using Xunit;
 using ZedGraph;
 using Image = Altevan.ImageObjects.Image;
 using Point = Altevan.ImageObjects.Point;
+using static Dawn.Tests.Kit;
 
 namespace Dawn.Tests
 {
@@ -22,42 +21,9 @@ namespace Dawn.Tests
     /// </summary>
     public class ViewingTests
     {
-        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-
-        static object Get(object o, string name)
-        {
-            return o.GetType().GetField(name, Any).GetValue(o);
-        }
-
-        static object Call(object o, string name, params object[] args)
-        {
-            for (Type t = o as Type ?? o.GetType(); t != null; t = t.BaseType)
-            {
-                MethodInfo m = t.GetMethods(Any).FirstOrDefault(x => x.Name == name && x.DeclaringType == t && x.GetParameters().Length == args.Length
-                    && x.GetParameters().Zip(args, (p, a) => a == null || p.ParameterType.IsInstanceOfType(a)).All(ok => ok));
-                if (m != null)
-                    return m.Invoke(o is Type ? null : o, args);
-            }
-            throw new MissingMethodException(name);
-        }
-
         static void Mouse(Control c, string what, MouseButtons button, int x, int y, int clicks = 1, int delta = 0)
         {
             Call(c, what, new MouseEventArgs(button, clicks, x, y, delta));
-        }
-
-        static Image Grey(int width, int height, int bands, Func<int, int, int> value)
-        {
-            Image image = new Image(width, height, 1, 1, bands, PixelTypes.Pixel2Byte);
-            for (int b = 0; b < bands; b++)
-            {
-                ushort[,] plane = new ushort[height, width];
-                for (int y = 0; y < height; y++)
-                    for (int x = 0; x < width; x++)
-                        plane[y, x] = (ushort)value(x, y);
-                image.SetPixels(0, 0, 0, 0, b, plane);
-            }
-            return image;
         }
 
         /// <summary>
@@ -82,7 +48,7 @@ namespace Dawn.Tests
                 Input = action.AddInputNode();
                 Output = new DataNode("Out");
                 Output.SetInputNode(action);
-                Frame template = (Frame)FormatterServices.GetUninitializedObject(typeof(Frame));
+                Frame template = Template();
                 Frames = images.Select((image, i) => new Frame(template, Input.frameList, image, "f" + (i + 1))).ToList();
                 Input.frameList.SetData(Frames);
                 action.Process(true);
@@ -110,21 +76,6 @@ namespace Dawn.Tests
             }
         }
 
-        /// <summary>Runs act on the first modal form other than the given ones once it is open.</summary>
-        static void OnDialog(Action<Form> act, params Form[] not)
-        {
-            Timer timer = new Timer { Interval = 200 };
-            timer.Tick += delegate
-            {
-                Form dialog = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(f => f.Modal && !not.Contains(f));
-                if (dialog == null)
-                    return;
-                timer.Stop();
-                act(dialog);
-            };
-            timer.Start();
-        }
-
         static IEnumerable<Control> All(Control c)
         {
             return c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(All(k)));
@@ -133,7 +84,7 @@ namespace Dawn.Tests
         [Fact]
         public void EachFrameGetsATabWithItsIconAndKeepsItsOwnZoomAndPanAcrossAPanOffset()
         {
-            using (Chart chart = new Chart(new NullAction(), Grey(40, 30, 1, (x, y) => 100 * x), Grey(40, 30, 1, (x, y) => 50 * y), Grey(40, 30, 1, (x, y) => x + y)))
+            using (Chart chart = new Chart(new NullAction(), Picture(40, 30, (x, y) => 100 * x), Picture(40, 30, (x, y) => 50 * y), Picture(40, 30, (x, y) => x + y)))
             {
                 Assert.Equal(new[] { "f1", "f2", "f3" }, chart.Tabs.Select(t => t.Text).ToArray());
                 // The first frame is the reference: its tab shows the reference icon as soon as the display opens.
@@ -167,7 +118,7 @@ namespace Dawn.Tests
         [Fact]
         public void PointerShowsPixelValueStatisticsAndSizeUnderTheImageStatisticsCaption()
         {
-            using (Chart chart = new Chart(new NullAction(), Grey(8, 6, 1, (x, y) => 100 * y + x)))
+            using (Chart chart = new Chart(new NullAction(), Picture(8, 6, (x, y) => 100 * y + x)))
             {
                 Form1 form = chart.Form;
                 ImageDisplayPanel panel = chart.Show(0);
@@ -186,7 +137,7 @@ namespace Dawn.Tests
         [Fact]
         public void DoubleClickSetsAMarkerThatDragsAndDeletesAndEachChangeReprocessesDownstream()
         {
-            using (Chart chart = new Chart(new NullAction(), Grey(16, 12, 1, (x, y) => x * y), Grey(16, 12, 1, (x, y) => x)))
+            using (Chart chart = new Chart(new NullAction(), Picture(16, 12, (x, y) => x * y), Picture(16, 12, (x, y) => x)))
             {
                 Frame frame = chart.Frames[0];
                 ImageDisplayPanel panel = chart.Show(0);
@@ -213,7 +164,7 @@ namespace Dawn.Tests
         [Fact]
         public void MenuSetsReferenceAndExclusionWithTheirIconsCopiesZoomAndSavesTheShownImage()
         {
-            using (Chart chart = new Chart(new NullAction(), Grey(12, 9, 1, (x, y) => 300 * x), Grey(12, 9, 1, (x, y) => 200 * y), Grey(12, 9, 1, (x, y) => x)))
+            using (Chart chart = new Chart(new NullAction(), Picture(12, 9, (x, y) => 300 * x), Picture(12, 9, (x, y) => 200 * y), Picture(12, 9, (x, y) => x)))
             {
                 ImageDisplayPanel panel = chart.Show(2);
                 Call(panel, "OnExcludeFrame", null, EventArgs.Empty);
@@ -239,13 +190,14 @@ namespace Dawn.Tests
                 Directory.CreateDirectory(folder);
                 try
                 {
+                    using (Answerer answerer = new Answerer())
                     foreach (string name in new[] { "shown.bmp", "shown.jpg", "shown.tif" })
                     {
-                        OnDialog(dialog =>
+                        answerer.Reply = dialog =>
                         {
                             All(dialog).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.Text == "").Text = Path.Combine(folder, name);
                             All(dialog).OfType<Button>().First(b => b.Text == "Save").PerformClick();
-                        }, chart.Form);
+                        };
                         Call(panel, "OnSaveImage", null, EventArgs.Empty);
                         using (System.Drawing.Bitmap saved = new System.Drawing.Bitmap(Path.Combine(folder, name)))
                             Assert.Equal(new System.Drawing.Size(12, 9), saved.Size);
@@ -264,7 +216,7 @@ namespace Dawn.Tests
         public void HistogramCountsEveryPixelAndItsMaximumLineRemapsTheImageLive()
         {
             // Ranged, the three column bands are 0, 8191 and 16383: bins 0, 255 and 511 of 32 counts.
-            using (Chart chart = new Chart(new NullAction(), Grey(16, 8, 1, (x, y) => x < 8 ? 0 : x < 12 ? 500 : 1000)))
+            using (Chart chart = new Chart(new NullAction(), Picture(16, 8, (x, y) => x < 8 ? 0 : x < 12 ? 500 : 1000)))
             {
                 ImageDisplayPanel panel = chart.Show(0);
                 Call(panel, "OnShowScaleControl", null, EventArgs.Empty);
@@ -328,7 +280,7 @@ namespace Dawn.Tests
         [Fact]
         public void ColourBalanceSlidersSpinsAndAutomaticRecolourTheShownFrameAndPersistWithTheRgbNode()
         {
-            using (Image colour = Grey(10, 8, 3, (x, y) => 1000 + 500 * x))
+            using (Image colour = Picture(10, 8, (x, y) => 1000 + 500 * x, 3))
             using (Chart chart = new Chart(new NullAction(), colour))
             {
                 Frame frame = chart.Frames[0];
@@ -376,11 +328,11 @@ namespace Dawn.Tests
         public void FilterPreviewShowsTheSharpenedInputFollowsItsSlidersAndOkWritesTheValuesBack()
         {
             Filter filter = new Filter();
-            using (Chart chart = new Chart(filter, Grey(20, 16, 1, (x, y) => x > 6 && x < 13 && y > 5 && y < 10 ? 9000 : 1000 + 10 * x)))
+            using (Chart chart = new Chart(filter, Picture(20, 16, (x, y) => x > 6 && x < 13 && y > 5 && y < 10 ? 9000 : 1000 + 10 * x)))
             {
                 float width = 0;
                 int[] unfiltered = null, sharpened = null;
-                OnDialog(dialog =>
+                using (new Answerer { Reply = dialog =>
                 {
                     UnsharpPreview preview = (UnsharpPreview)dialog;
                     ImageDisplay display = (ImageDisplay)Get(preview, "imageDisplay");
@@ -394,8 +346,8 @@ namespace Dawn.Tests
                     width = preview.filterWidth;
                     sharpened = (int[])Get(shown, "m_mapped");
                     ((Button)Get(preview, "okayButton")).PerformClick();
-                }, chart.Form);
-                Call(filter, "OnPreviewUnsharpMask", null, EventArgs.Empty);
+                } })
+                    Call(filter, "OnPreviewUnsharpMask", null, EventArgs.Empty);
                 Assert.Equal(20f, width);
                 Assert.NotEqual(unfiltered, sharpened);
                 Assert.Equal(20f, (float)Get(filter, "unsharpFilterRadius"));

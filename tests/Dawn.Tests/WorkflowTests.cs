@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Dawn;
 using Xunit;
+using static Dawn.Tests.Kit;
 using Point = System.Drawing.Point;
 
 namespace Dawn.Tests
@@ -19,10 +19,7 @@ namespace Dawn.Tests
     {
         readonly Form1 form;
         readonly string folder = Path.Combine(Path.GetTempPath(), "DawnWorkflowTests" + Guid.NewGuid().ToString("N"));
-        readonly System.Windows.Forms.Timer answerer = new System.Windows.Forms.Timer { Interval = 50 };
-        readonly List<string> messages = new List<string>();
-        readonly HashSet<Form> answered = new HashSet<Form>();
-        Action<Form> dialogReply;
+        readonly Answerer answerer = new Answerer();
 
         public WorkflowTests()
         {
@@ -32,18 +29,6 @@ namespace Dawn.Tests
             Directory.CreateDirectory(folder);
             form = new Form1();
             form.flowDisplay.DeleteWorkflowBackup();
-            answerer.Tick += delegate
-            {
-                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Modal && answered.Add(f)).ToArray())
-                    if (box.GetType().Name == "MessageBoxForm")
-                    {
-                        messages.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
-                        box.DialogResult = DialogResult.No;
-                    }
-                    else
-                        dialogReply(box);
-            };
-            answerer.Start();
             form.Show();
             Application.DoEvents();
         }
@@ -56,16 +41,10 @@ namespace Dawn.Tests
             Directory.Delete(folder, true);
         }
 
-        // Calls a control's protected event raiser (OnMouseDown, OnDragDrop, OnKeyDown ...), as the window system does.
-        static void Raise(Control control, string handler, EventArgs args)
-        {
-            typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { args.GetType() }, null).Invoke(control, new object[] { args });
-        }
-
         // Raises a mouse event (OnMouseDown, OnMouseMove, ...) on the canvas at a client point, as the window system does.
         void Mouse(string handler, MouseButtons button, Point at, int delta = 0)
         {
-            Raise(form.display, handler, new MouseEventArgs(button, 1, at.X, at.Y, delta));
+            Call(form.display, handler, new MouseEventArgs(button, 1, at.X, at.Y, delta));
         }
 
         void Click(Point at)
@@ -89,7 +68,7 @@ namespace Dawn.Tests
         {
             Point screen = form.display.PointToScreen(at);
             DragEventArgs args = new DragEventArgs(data, 0, screen.X, screen.Y, DragDropEffects.Copy, DragDropEffects.Copy);
-            Raise(form.display, handler, args);
+            Call(form.display, handler, args);
             return args.Effect;
         }
 
@@ -128,7 +107,7 @@ namespace Dawn.Tests
         // Each node of the chart as "type name [inputs] -> output ~actual", by position in the chart's node list.
         List<string> Chart()
         {
-            List<Node> nodes = (List<Node>)typeof(FlowControl).GetField("nodeList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form.flowDisplay);
+            List<Node> nodes = (List<Node>)Get(form.flowDisplay, "nodeList");
             return nodes.Select(n => string.Format("{0} {1} [{2}] -> {3} ~{4}", n.GetType().Name, n is DataNode ? n.Name : "",
                 string.Join(",", n.InputNodes.Select(i => nodes.IndexOf(i))), nodes.IndexOf(n.OutputNode),
                 n is DataNode && ((DataNode)n).isVirtual ? nodes.IndexOf(((DataNode)n).actualNode) : -1)).ToList();
@@ -175,17 +154,17 @@ namespace Dawn.Tests
 
             foreach (Node target in new Node[] { Roots[0].OutputNode, combined })
                 DropFiles(target.GetCentre(), light);
-            Assert.Equal(new[] { "Illegal target for file load", "Illegal target for file load" }, messages);
+            Assert.Equal(new[] { "Illegal target for file load", "Illegal target for file load" }, answerer.Messages);
 
             string workflow = Path.Combine(folder, "chart.dawn");
             form.flowDisplay.SaveWorkflow(workflow, true);
             List<string> saved = Chart();
             DropFiles(new Point(300, 500), workflow, light);
-            Assert.Equal("Only one workflow file can be loaded at once", messages.Last());
+            Assert.Equal("Only one workflow file can be loaded at once", answerer.Messages.Last());
             DropAction("0", new Point(300, 500));
             // The unsaved Align is offered for saving (answered No), then the file replaces the chart and its files reload.
             DropFiles(new Point(300, 500), workflow);
-            Assert.Equal("Save workflow before loading a new one?", messages.Last());
+            Assert.Equal("Save workflow before loading a new one?", answerer.Messages.Last());
             Assert.Equal(saved, Chart());
             Assert.Equal("light1", Roots[1].frameList.Single().name);
         }
@@ -196,7 +175,7 @@ namespace Dawn.Tests
             SubtractFeedingCombine();
             DropFiles(Roots[1].GetCentre(), WriteFrame("light1"), WriteFrame("light2"));
             DropFiles(Roots[0].GetCentre(), WriteFrame("dark1"));
-            TD.SandDock.SandDockManager documents = (TD.SandDock.SandDockManager)typeof(Form1).GetField("sandDockManager1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            TD.SandDock.SandDockManager documents = (TD.SandDock.SandDockManager)Get(form, "sandDockManager1");
             Click(Roots[1].GetCentre());
             Pump(() => Roots[1].GetImageDisplay() != null);
             ImageDisplay lights = Roots[1].GetImageDisplay();
@@ -298,7 +277,7 @@ namespace Dawn.Tests
             Mouse("OnMouseWheel", MouseButtons.None, new Point(300, 600), 120);
             Assert.Equal(1.05f, form.display.Zoom, 4);
             foreach (Keys key in new[] { Keys.Add, Keys.I, Keys.Subtract, Keys.O, Keys.O })
-                Raise(form.display, "OnKeyDown", new KeyEventArgs(key));
+                Call(form.display, "OnKeyDown", new KeyEventArgs(key));
             Mouse("OnMouseWheel", MouseButtons.None, new Point(300, 600), -360);
             Assert.Equal(1 / 1.05f, form.display.Zoom, 4);
         }
@@ -335,7 +314,7 @@ namespace Dawn.Tests
             TextBox box = form.display.Controls.OfType<TextBox>().Single();
             Assert.Equal("Light frames", box.Text);
             box.Text = "Lights";
-            Raise(box, "OnKeyDown", new KeyEventArgs(Keys.Return));
+            Call(box, "OnKeyDown", new KeyEventArgs(Keys.Return));
             Assert.Empty(form.display.Controls.OfType<TextBox>());
             Assert.Equal(new[] { "Lights", "Lights" }, new[] { light.Name, Roots[2].Name });
             Assert.Equal("Lights", light.GetImageDisplay().Text);
@@ -364,17 +343,17 @@ namespace Dawn.Tests
             DropAction("0", combined.GetCentre());
             ActionNode align = (ActionNode)combined.OutputNode;
             ActionNode combine = (ActionNode)combined.InputNodes[0];
-            combine.RightClickMenu().MenuItems.Cast<MenuItem>().Single(m => m.Text == "Delete").PerformClick();
+            Item(combine, "Delete").PerformClick();
             DataNode subtracted = (DataNode)subtract.OutputNode;
             Assert.Same(align, subtracted.OutputNode);
             Assert.Same(subtracted, align.InputNodes[0]);
             Assert.Equal(6, Chart().Count);
 
             // With two, its source nodes go and its output stays as a root that still feeds Align.
-            subtract.RightClickMenu().MenuItems.Cast<MenuItem>().Single(m => m.Text == "Delete").PerformClick();
+            Item(subtract, "Delete").PerformClick();
             Assert.Equal(new[] { subtracted }, Roots);
             Assert.Equal(new[] { "DataNode Subtract [-1] -> 2 ~-1", "DataNode Align [2] -> -1 ~-1", "Align  [0] -> 1 ~-1" }, Chart());
-            Assert.Empty(messages);
+            Assert.Empty(answerer.Messages);
         }
 
         [Fact]
@@ -411,7 +390,7 @@ namespace Dawn.Tests
             Assert.Equal(350, form.splitContainer1.SplitterDistance);
             Assert.Equal("dark1", Roots[0].frameList.Single().name);
             Assert.Same(Roots[1], Roots[2].actualNode);
-            Assert.Empty(messages);
+            Assert.Empty(answerer.Messages);
         }
 
         [Fact]
@@ -425,13 +404,13 @@ namespace Dawn.Tests
 
             System.IO.File.WriteAllText(file, text.Replace("B3.0.7", "B2.9.9"));
             form.flowDisplay.LoadWorkflow(file, true);
-            Assert.Equal(new[] { "Invalid checksum", "Error loading workflow file" }, messages);
+            Assert.Equal(new[] { "Invalid checksum", "Error loading workflow file" }, answerer.Messages);
 
             // A changed file still loads, after the warning.
             System.IO.File.WriteAllText(file, text.Replace("<description />", "<description>edited</description>"));
             DropAction("0", new Point(300, 300));
             form.flowDisplay.LoadWorkflow(file, true);
-            Assert.Equal("Invalid checksum", messages[2]);
+            Assert.Equal("Invalid checksum", answerer.Messages[2]);
             Assert.Equal(saved, Chart());
             Assert.Equal("edited", form.flowDisplay.description);
         }
@@ -446,7 +425,7 @@ namespace Dawn.Tests
                 SubtractFeedingCombine();
                 DropFiles(Roots[0].GetCentre(), WriteFrame("dark1"));
                 List<string> saved = Chart();
-                dialogReply = dialog =>
+                answerer.Reply = dialog =>
                 {
                     TextBox[] boxes = dialog.Controls.OfType<TextBox>().ToArray();
                     boxes[0].Text = name;
@@ -462,7 +441,7 @@ namespace Dawn.Tests
                 if (Directory.Exists(TemplateFileHandling.commonTemplateFolder) && !Directory.EnumerateFileSystemEntries(TemplateFileHandling.commonTemplateFolder).Any())
                     Directory.Delete(TemplateFileHandling.commonTemplateFolder);
                 string shown = null;
-                dialogReply = dialog =>
+                answerer.Reply = dialog =>
                 {
                     ListBox list = dialog.Controls.OfType<ListBox>().Single();
                     list.SelectedIndex = list.Items.IndexOf(name);
@@ -510,27 +489,27 @@ namespace Dawn.Tests
             // This window's chart is left unsaved, as by a crash: the next start offers it.
             DropAction("3", new Point(60, 300));
             Assert.True(form.flowDisplay.WorkflowBackupExists());
-            dialogReply = dialog => ((Button)dialog.AcceptButton).PerformClick();
+            answerer.Reply = dialog => ((Button)dialog.AcceptButton).PerformClick();
             using (Form1 next = new Form1())
             {
                 next.Show();
                 Pump(() => next.flowDisplay.rootNodes.Count > 0);
-                Assert.IsType<RestoreDialog>(answered.Single());
+                Assert.IsType<RestoreDialog>(answerer.Answered.Single());
                 Assert.Equal(new[] { "Master dark", "Light frames" }, next.flowDisplay.rootNodes.Select(n => n.Name));
                 Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is ModelessMessage && f.Visible);
                 // Closing with the backup present asks to save; No drops the backup.
                 next.Close();
-                Assert.Equal("Save workflow before exiting?", messages.Single());
+                Assert.Equal("Save workflow before exiting?", answerer.Messages.Single());
                 Assert.False(next.flowDisplay.WorkflowBackupExists());
             }
 
             // Declined at start, the backup is deleted.
             form.flowDisplay.BackupWorkflow();
-            dialogReply = dialog => ((Button)dialog.CancelButton).PerformClick();
+            answerer.Reply = dialog => ((Button)dialog.CancelButton).PerformClick();
             using (Form1 next = new Form1())
             {
                 next.Show();
-                Pump(() => answered.Count > 1);
+                Pump(() => answerer.Answered.Count > 1);
                 Application.DoEvents();
                 Assert.Empty(next.flowDisplay.rootNodes);
                 Assert.False(next.flowDisplay.WorkflowBackupExists());

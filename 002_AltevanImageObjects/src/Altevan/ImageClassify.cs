@@ -123,10 +123,7 @@ namespace Altevan.ImageObjects
 			{
 				planes[p] = new double[bands][,];
 				for (int b = 0; b < bands; ++b)
-				{
-					planes[p][b] = new double[h, w];
-					From.GetSetPixels(0, 0, p / sizeT, p % sizeT, b, planes[p][b], 0);
-				}
+					planes[p][b] = From.Plane(p / sizeT, p % sizeT, b);
 			}
 			Create(outX, outY, sizeZ, sizeT, 1, PixelTypes.Pixel2Byte);
 			double[,] labels = new double[outY, outX];

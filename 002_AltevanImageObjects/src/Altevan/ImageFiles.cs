@@ -41,10 +41,7 @@ namespace Altevan.ImageObjects
 			int w = SizeX, h = SizeY;
 			double[][,] planes = new double[SizeB >= 3 ? 3 : 1][,];
 			for (int b = 0; b < planes.Length; ++b)
-			{
-				planes[b] = new double[h, w];
-				GetSetPixels(0, 0, 0, 0, b, planes[b], 0);
-			}
+				planes[b] = Plane(0, 0, b);
 			double[,] red = planes[0], green = planes[planes.Length / 2], blue = planes[planes.Length - 1];
 			using (Bitmap bitmap = new Bitmap(w, h, PixelFormat.Format24bppRgb))
 			{
@@ -120,20 +117,11 @@ namespace Altevan.ImageObjects
 
 	public partial class File
 	{
-		private string m_valuesFileName;
-		private DateTime m_valuesWriteTime;
-
 		/// <summary>
-		/// Reads the file's pixel type and sizes into the file values, again only when the name or the file's write
-		/// time has changed; false when the file cannot be read.
+		/// Reads the file's pixel type and sizes into the file values; false when the file cannot be read.
 		/// </summary>
 		private unsafe bool EnsureFileValuesCurrent()
 		{
-			if (m_fileName == null || !System.IO.File.Exists(m_fileName))
-				return false;
-			DateTime writeTime = System.IO.File.GetLastWriteTimeUtc(m_fileName);
-			if (m_fileName == m_valuesFileName && writeTime == m_valuesWriteTime)
-				return true;
 			double[][,] planes = Image.Decode(m_fileName);
 			if (planes == null)
 				return false;
@@ -143,8 +131,6 @@ namespace Altevan.ImageObjects
 			m_pFileValues->m_SizeValue[2] = 1;
 			m_pFileValues->m_SizeValue[3] = 1;
 			m_pFileValues->m_SizeValue[4] = planes.Length;
-			m_valuesFileName = m_fileName;
-			m_valuesWriteTime = writeTime;
 			return true;
 		}
 	}

@@ -45,9 +45,7 @@ namespace Altevan.ImageObjects
 		/// </summary>
 		public void Copy(Image source)
 		{
-			if (!IsCreated)
-				CreateLike(source);
-			else if (!SameExtent(source))
+			if (IsCreated && !SameExtent(source))
 				CreateLike(source, PixelType);
 			Apply(source, null, (u, _) => u);
 		}
@@ -176,28 +174,26 @@ namespace Altevan.ImageObjects
 		}
 
 		/// <summary>
-		/// Copies a width x height window of the source whose top-left is at origin, sampling every
-		/// 1/zoom pixels with the given resampling; samples outside the source are 0. The image
-		/// takes the window's extent (the source's Z, T and B) and keeps its own pixel type. The
-		/// flag is not used: both callers pass false.
+		/// Copies the width x height window at origin (0 outside the source), keeping this image's
+		/// pixel type; zoom and flag are unused (callers pass 1 and false).
 		/// </summary>
 		public void ExtractRectangle(Image source, ResamplingTypes resampling, Point origin, int width, int height, float zoom, bool flag)
 		{
 			int[] es = source.Extent();
 			int[] e = { width, height, es[2], es[3], es[4] };
-			int[] firstX, firstY;
-			double[][] weightsX = Taps(resampling, origin.x, 1.0 / zoom, width, out firstX), weightsY = Taps(resampling, origin.y, 1.0 / zoom, height, out firstY);
+			int fx, fy;
+			double[] wx = Taps(resampling, origin.x, out fx), wy = Taps(resampling, origin.y, out fy);
 			double[] v = source.ReadAll(), result = new double[(long)width * height * es[2] * es[3] * es[4]];
 			long plane = (long)es[0] * es[1], j = 0;
 			for (long p = 0; p < (long)es[2] * es[3] * es[4]; p++)
 				for (int y = 0; y < height; y++)
 					for (int x = 0; x < width; x++, j++)
-						for (int ty = 0; ty < weightsY[y].Length; ty++)
-							for (int tx = 0; tx < weightsX[x].Length; tx++)
+						for (int ty = 0; ty < wy.Length; ty++)
+							for (int tx = 0; tx < wx.Length; tx++)
 							{
-								int sx = firstX[x] + tx, sy = firstY[y] + ty;
+								int sx = fx + x + tx, sy = fy + y + ty;
 								if ((uint)sx < (uint)es[0] && (uint)sy < (uint)es[1])
-									result[j] += weightsY[y][ty] * weightsX[x][tx] * v[p * plane + (long)sy * es[0] + sx];
+									result[j] += wy[ty] * wx[tx] * v[p * plane + (long)sy * es[0] + sx];
 							}
 			if (!IsCreated || SizeX != width || SizeY != height || SizeZ != es[2] || SizeT != es[3] || SizeB != es[4])
 				Create(width, height, es[2], es[3], es[4], IsCreated ? PixelType : source.PixelType);
@@ -205,37 +201,27 @@ namespace Altevan.ImageObjects
 		}
 
 		/// <summary>
-		/// For count samples at start, start + step, ...: the first source pixel each one reads and
-		/// the weights of the pixels from there (nearest: 1, bilinear: 2, bicubic: 4 Catmull-Rom).
+		/// For a sample at position at: the first source pixel it reads and the weights of the pixels
+		/// from there (nearest: 1, bilinear: 2, bicubic: 4 Catmull-Rom).
 		/// </summary>
-		private static double[][] Taps(ResamplingTypes resampling, double start, double step, int count, out int[] first)
+		private static double[] Taps(ResamplingTypes resampling, double at, out int first)
 		{
-			double[][] weights = new double[count][];
-			first = new int[count];
-			for (int i = 0; i < count; i++)
+			double f = at - Math.Floor(at), f2 = f * f, f3 = f2 * f;
+			first = (int)Math.Floor(at);
+			if (resampling == ResamplingTypes.NearestNeighbour)
 			{
-				double at = start + i * step, f = at - Math.Floor(at), f2 = f * f, f3 = f2 * f;
-				first[i] = (int)Math.Floor(at);
-				if (resampling == ResamplingTypes.NearestNeighbour)
-				{
-					first[i] = (int)Math.Floor(at + 0.5);
-					weights[i] = new double[] { 1 };
-				}
-				else if (resampling == ResamplingTypes.Bilinear)
-					weights[i] = new double[] { 1 - f, f };
-				else
-				{
-					first[i]--;
-					weights[i] = new double[] { (-f3 + 2 * f2 - f) / 2, (3 * f3 - 5 * f2 + 2) / 2, (-3 * f3 + 4 * f2 + f) / 2, (f3 - f2) / 2 };
-				}
+				first = (int)Math.Floor(at + 0.5);
+				return new double[] { 1 };
 			}
-			return weights;
+			if (resampling == ResamplingTypes.Bilinear)
+				return new double[] { 1 - f, f };
+			first--;
+			return new double[] { (-f3 + 2 * f2 - f) / 2, (3 * f3 - 5 * f2 + 2) / 2, (-3 * f3 + 4 * f2 + f) / 2, (f3 - f2) / 2 };
 		}
 
 		/// <summary>
-		/// First-order recursive smoothing, y[i] = (1-w)x[i] + w y[i-1], run forwards and
-		/// backwards along X and then Y. Ends start from their own value, so the gain at DC is 1
-		/// and the filter stays linear.
+		/// y[i] = (1-w)x[i] + w y[i-1], forwards and backwards along X, then Y; ends start from
+		/// their own value, so the gain at DC is 1.
 		/// </summary>
 		public void RecursiveSpatialFilter(Image source, float w)
 		{
@@ -254,9 +240,8 @@ namespace Altevan.ImageObjects
 		}
 
 		/// <summary>
-		/// Gaussian smoothing with standard deviation radius (taps out to 3 radii), borders
-		/// extended. The flag and operation are not used: every caller passes false and
-		/// ExtendBorders.
+		/// Gaussian smoothing, standard deviation radius (taps to 3 radii), borders extended; flag
+		/// and operation are unused (every caller passes false and ExtendBorders).
 		/// </summary>
 		public void FilterWithGaussian(Image source, bool flag, FirOperations operation, float radius)
 		{
@@ -315,15 +300,14 @@ namespace Altevan.ImageObjects
 		}
 
 		/// <summary>
-		/// Kernel entries {dx, dy, weight}: centre weight minus the mean over the shape's offsets.
+		/// Kernel entries {dx, dy, weight}: centre weight minus the mean over the square's or circle's offsets.
 		/// </summary>
 		private static List<double[]> MeanKernel(int size, KernelShapes shape, double centre)
 		{
 			List<double[]> kernel = new List<double[]>();
 			for (int dy = -size; dy <= size; dy++)
 				for (int dx = -size; dx <= size; dx++)
-					if ((shape != KernelShapes.Horizontal || dy == 0) && (shape != KernelShapes.Vertical || dx == 0)
-						&& (shape != KernelShapes.Circle || dx * dx + dy * dy <= size * size))
+					if (shape != KernelShapes.Circle || dx * dx + dy * dy <= size * size)
 						kernel.Add(new double[] { dx, dy, 0 });
 			foreach (double[] k in kernel)
 				k[2] = -1.0 / kernel.Count + (k[0] == 0 && k[1] == 0 ? centre : 0);

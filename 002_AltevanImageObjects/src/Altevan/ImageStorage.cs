@@ -36,13 +36,10 @@ namespace Altevan.ImageObjects
 		public void Create(int sizeX, int sizeY, int sizeZ, int sizeT, int sizeB) { Create(sizeX, sizeY, sizeZ, sizeT, sizeB, PixelTypes.Pixel1Byte); }
 
 		/// <summary>
-		/// (Re)allocates zero-filled pixels and clears the region of interest; after Destroy a new
-		/// native object is made first.
+		/// (Re)allocates zero-filled pixels and clears the region of interest.
 		/// </summary>
 		public unsafe void Create(int sizeX, int sizeY, int sizeZ, int sizeT, int sizeB, PixelTypes pixelType)
 		{
-			if (m_pObject == null)
-				CreateCOMObject();
 			m_pObject->m_pIOImage->Allocate(sizeX, sizeY, sizeZ, sizeT, sizeB, (int)pixelType, PixelSize(pixelType));
 			SetROINone();
 			UpdateLastChangedAt();
@@ -113,10 +110,9 @@ namespace Altevan.ImageObjects
 		}
 
 		/// <summary>
-		/// Copies between the image and an array (direction 0 reads into it, 1 writes from it). The
-		/// array's rank picks the trailing axes of [B,T,Z,Y,X], starting at (x,y,z,t,b); elements
-		/// outside the image are skipped. Values convert to the receiving type, integers rounded
-		/// and clamped to their range. The region of interest is not used.
+		/// Copies between the image and an array (direction 0 reads, 1 writes) whose rank picks the
+		/// trailing axes of [B,T,Z,Y,X] from (x,y,z,t,b), skipping what lies outside; values convert
+		/// to the receiving type (integers rounded and clamped). The region of interest is not used.
 		/// </summary>
 		public unsafe void GetSetPixels(int x, int y, int z, int t, int b, Array a, int direction)
 		{
@@ -125,17 +121,10 @@ namespace Altevan.ImageObjects
 			int[] n = { 1, 1, 1, 1, 1 };
 			for (int r = 0; r < a.Rank; r++)
 				n[a.Rank - 1 - r] = a.GetLength(r);
-			// bool arrays cannot be pinned: they are copied through bytes
-			Array buffer = a;
-			if (arrayType == PixelTypes.PixelBoolean)
-			{
-				buffer = new byte[a.Length];
-				Buffer.BlockCopy(a, 0, buffer, 0, a.Length);
-			}
 			int x0 = Math.Max(0, -x), x1 = Math.Min(n[0], e[0] - x);
 			PixelTypes type = PixelType;
 			int size = type == PixelTypes.None ? 0 : PixelSize(type);
-			GCHandle handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+			GCHandle handle = GCHandle.Alloc(a, GCHandleType.Pinned);
 			try
 			{
 				byte* ap = (byte*)handle.AddrOfPinnedObject();
@@ -171,8 +160,6 @@ namespace Altevan.ImageObjects
 			{
 				handle.Free();
 			}
-			if (direction == 0 && buffer != a)
-				Buffer.BlockCopy(buffer, 0, a, 0, a.Length);
 			if (direction != 0)
 				UpdateLastChangedAt();
 		}
@@ -283,19 +270,25 @@ namespace Altevan.ImageObjects
 			return v;
 		}
 
+		/// <summary>
+		/// Plane (z, t, b) as a [Y,X] array.
+		/// </summary>
+		internal double[,] Plane(int z, int t, int b)
+		{
+			double[,] plane = new double[SizeY, SizeX];
+			GetSetPixels(0, 0, z, t, b, plane, 0);
+			return plane;
+		}
+
 		private static int PixelSize(PixelTypes type)
 		{
 			switch (type)
 			{
 				case PixelTypes.PixelBoolean:
 				case PixelTypes.Pixel1Byte:
-				case PixelTypes.Pixel1ByteSigned:
 					return 1;
 				case PixelTypes.Pixel2Byte:
-				case PixelTypes.Pixel2ByteSigned:
 					return 2;
-				case PixelTypes.Pixel4Byte:
-				case PixelTypes.Pixel4ByteSigned:
 				case PixelTypes.PixelFloat:
 					return 4;
 				case PixelTypes.PixelDouble:
@@ -308,13 +301,8 @@ namespace Altevan.ImageObjects
 		{
 			switch (Type.GetTypeCode(t))
 			{
-				case TypeCode.Boolean: return PixelTypes.PixelBoolean;
 				case TypeCode.Byte: return PixelTypes.Pixel1Byte;
-				case TypeCode.SByte: return PixelTypes.Pixel1ByteSigned;
 				case TypeCode.UInt16: return PixelTypes.Pixel2Byte;
-				case TypeCode.Int16: return PixelTypes.Pixel2ByteSigned;
-				case TypeCode.UInt32: return PixelTypes.Pixel4Byte;
-				case TypeCode.Int32: return PixelTypes.Pixel4ByteSigned;
 				case TypeCode.Single: return PixelTypes.PixelFloat;
 				case TypeCode.Double: return PixelTypes.PixelDouble;
 			}
@@ -327,11 +315,7 @@ namespace Altevan.ImageObjects
 			{
 				case PixelTypes.PixelBoolean:
 				case PixelTypes.Pixel1Byte: return p[i];
-				case PixelTypes.Pixel1ByteSigned: return ((sbyte*)p)[i];
 				case PixelTypes.Pixel2Byte: return ((ushort*)p)[i];
-				case PixelTypes.Pixel2ByteSigned: return ((short*)p)[i];
-				case PixelTypes.Pixel4Byte: return ((uint*)p)[i];
-				case PixelTypes.Pixel4ByteSigned: return ((int*)p)[i];
 				case PixelTypes.PixelFloat: return ((float*)p)[i];
 				case PixelTypes.PixelDouble: return ((double*)p)[i];
 			}
@@ -339,9 +323,8 @@ namespace Altevan.ImageObjects
 		}
 
 		/// <summary>
-		/// Stores v as the given type: boolean as v != 0, integers clamped to the type's range (NaN
-		/// as its low end) and rounded (halves away from zero) or, for computed results, truncated
-		/// as a C cast does, so that 65535 / 4 stays 16383.
+		/// Stores v as the type: boolean as v != 0, integers clamped (NaN low) and rounded half away
+		/// from zero, or for computed results truncated like a C cast (65535 / 4 stays 16383).
 		/// </summary>
 		private static unsafe void Write(byte* p, long i, PixelTypes type, double v, bool round)
 		{
@@ -349,11 +332,7 @@ namespace Altevan.ImageObjects
 			{
 				case PixelTypes.PixelBoolean: p[i] = (byte)(v != 0 ? 1 : 0); return;
 				case PixelTypes.Pixel1Byte: p[i] = (byte)Whole(v, byte.MinValue, byte.MaxValue, round); return;
-				case PixelTypes.Pixel1ByteSigned: ((sbyte*)p)[i] = (sbyte)Whole(v, sbyte.MinValue, sbyte.MaxValue, round); return;
 				case PixelTypes.Pixel2Byte: ((ushort*)p)[i] = (ushort)Whole(v, ushort.MinValue, ushort.MaxValue, round); return;
-				case PixelTypes.Pixel2ByteSigned: ((short*)p)[i] = (short)Whole(v, short.MinValue, short.MaxValue, round); return;
-				case PixelTypes.Pixel4Byte: ((uint*)p)[i] = (uint)Whole(v, uint.MinValue, uint.MaxValue, round); return;
-				case PixelTypes.Pixel4ByteSigned: ((int*)p)[i] = (int)Whole(v, int.MinValue, int.MaxValue, round); return;
 				case PixelTypes.PixelFloat: ((float*)p)[i] = (float)v; return;
 				case PixelTypes.PixelDouble: ((double*)p)[i] = v; return;
 			}

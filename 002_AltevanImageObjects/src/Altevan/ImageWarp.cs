@@ -44,10 +44,7 @@ namespace Altevan.ImageObjects
 			int planesZ = Math.Min(outZ, fromZ);
 			double[][,] planes = new double[planesZ * fromT * fromB][,];
 			for (int k = 0; k < planes.Length; ++k)
-			{
-				planes[k] = new double[fromY, fromX];
-				From.GetSetPixels(0, 0, k / (fromT * fromB), k / fromB % fromT, k % fromB, planes[k], 0);
-			}
+				planes[k] = From.Plane(k / (fromT * fromB), k / fromB % fromT, k % fromB);
 
 			// Source positions are the same for every plane.
 			double[,] sx = new double[outY, outX], sy = new double[outY, outX];
@@ -123,43 +120,20 @@ namespace Altevan.ImageObjects
 		}
 
 		/// <summary>
-		/// The plane's value at (x, y) by nearest neighbour, bilinear or bicubic (Keys, a = -0.5) interpolation, with
-		/// neighbours beyond the edge taken from the edge; 0 outside the plane.
+		/// The plane's value at (x, y) with ExtractRectangle's taps, neighbours beyond the edge taken from the edge;
+		/// 0 outside the plane.
 		/// </summary>
 		private static double Sample(double[,] plane, double x, double y, ResamplingTypes resampling)
 		{
-			int w = plane.GetLength(1), h = plane.GetLength(0);
-			if (resampling == ResamplingTypes.NearestNeighbour)
-			{
-				int xi = (int)Math.Floor(x + 0.5), yi = (int)Math.Floor(y + 0.5);
-				return xi >= 0 && xi < w && yi >= 0 && yi < h ? plane[yi, xi] : 0;
-			}
-			if (x < 0 || x > w - 1 || y < 0 || y > h - 1)
+			int w = plane.GetLength(1), h = plane.GetLength(0), fx, fy;
+			double[] wx = Taps(resampling, x, out fx), wy = Taps(resampling, y, out fy);
+			if (resampling == ResamplingTypes.NearestNeighbour ? (uint)fx >= (uint)w || (uint)fy >= (uint)h : x < 0 || x > w - 1 || y < 0 || y > h - 1)
 				return 0;
-			int x0 = (int)Math.Floor(x), y0 = (int)Math.Floor(y);
-			double fx = x - x0, fy = y - y0;
-			int first = resampling == ResamplingTypes.Bilinear ? 0 : -1, last = resampling == ResamplingTypes.Bilinear ? 1 : 2;
 			double sum = 0;
-			for (int j = first; j <= last; ++j)
-			{
-				double wy = Weight(j - fy, resampling);
-				int yy = Math.Min(Math.Max(y0 + j, 0), h - 1);
-				for (int i = first; i <= last; ++i)
-					sum += wy * Weight(i - fx, resampling) * plane[yy, Math.Min(Math.Max(x0 + i, 0), w - 1)];
-			}
+			for (int j = 0; j < wy.Length; ++j)
+				for (int i = 0; i < wx.Length; ++i)
+					sum += wy[j] * wx[i] * plane[Math.Min(Math.Max(fy + j, 0), h - 1), Math.Min(Math.Max(fx + i, 0), w - 1)];
 			return sum;
-		}
-
-		private static double Weight(double d, ResamplingTypes resampling)
-		{
-			d = Math.Abs(d);
-			if (resampling == ResamplingTypes.Bilinear)
-				return Math.Max(0, 1 - d);
-			if (d < 1)
-				return (1.5 * d - 2.5) * d * d + 1;
-			if (d < 2)
-				return ((-0.5 * d + 2.5) * d - 4) * d + 2;
-			return 0;
 		}
 	}
 }
