@@ -63,7 +63,6 @@ namespace Dawn
 			// The scaled images shown here use a fixed display range of 0 to 255.
 			display.RangeMinimum = 0.0;
             display.RangeMaximum = 255.0;
-            display.KeyDown += display_KeyDown;
 
 			zoomTool = new Altevan.ImageObjects.ZoomTool(display);
 
@@ -174,19 +173,6 @@ namespace Dawn
             
             // Initialise display itself
             display.Annotations = this.frame.imageAnnotations;
-        }
-
-        void display_KeyDown(object sender, KeyEventArgs e)
-        {
-            if (e.KeyCode == Keys.I)
-            {
-                SendKeys.Send("{ADD}");
-            }
-
-            if (e.KeyCode == Keys.O)
-            {
-                SendKeys.Send("{SUBTRACT}");
-            }
         }
 
         private void ImageDisplayTab_Enter(object sender, EventArgs e)

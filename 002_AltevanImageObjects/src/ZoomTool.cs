@@ -4,7 +4,7 @@ using System.Windows.Forms;
 namespace Altevan.ImageObjects
 {
 	/// <summary>
-	/// Zooms a display about the cursor: each wheel notch or +/- key scales the zoom by 1.05.
+	/// Zooms a display about the cursor: each wheel notch or +/I, -/O key scales the zoom by 1.05.
 	/// </summary>
 	public class ZoomTool
 	{
@@ -25,8 +25,8 @@ namespace Altevan.ImageObjects
 
 		private void HandleKeyDown(object sender, KeyEventArgs e)
 		{
-			bool zoomIn = e.KeyCode == Keys.Add || e.KeyCode == Keys.Oemplus;
-			if (zoomIn || e.KeyCode == Keys.Subtract || e.KeyCode == Keys.OemMinus)
+			bool zoomIn = e.KeyCode == Keys.Add || e.KeyCode == Keys.Oemplus || e.KeyCode == Keys.I;
+			if (zoomIn || e.KeyCode == Keys.Subtract || e.KeyCode == Keys.OemMinus || e.KeyCode == Keys.O)
 				ZoomAbout(m_display.PointToClient(Control.MousePosition), zoomIn);
 		}
 

@@ -112,6 +112,12 @@ namespace Dawn.Tests
                 panel = chart.Show(1);
                 Assert.Equal(1.05f, panel.display.Zoom);
                 Assert.Equal(new[] { 34f, 23f }, new[] { panel.display.DisplayOrigin.x, panel.display.DisplayOrigin.y });
+
+                // I zooms in and O out by the same step.
+                Call(panel.display, "OnKeyDown", new KeyEventArgs(Keys.I));
+                Assert.Equal(1.05f * 1.05f, panel.display.Zoom, 4);
+                Call(panel.display, "OnKeyDown", new KeyEventArgs(Keys.O));
+                Assert.Equal(1.05f, panel.display.Zoom, 4);
             }
         }
 
