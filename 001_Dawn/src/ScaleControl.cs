@@ -818,7 +818,6 @@ namespace Dawn
                 else if (draggingLine == minLine)
                 {
                     rangeMin = Math.Max(graphX * binSize, 0);
-                    rangeMin = graphX * binSize;
                     // Keeps at least one count between rangeMin and rangeMax, so the range stays
                     // at least 1 and ln(range) in the reverse transform is never negative.
                     rangeMin = Math.Min(rangeMin, rangeMax - 1);
@@ -826,7 +825,6 @@ namespace Dawn
                 else if (draggingLine == maxLine)
                 {
                     rangeMax = Math.Min(graphX * binSize, defaultRangeMax);
-                    rangeMax = graphX * binSize;
                     // The same one-count gap, kept from the maximum side.
                     rangeMax = Math.Max(rangeMax, rangeMin+1);
                 }

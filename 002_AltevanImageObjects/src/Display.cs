@@ -107,12 +107,13 @@ namespace Altevan.ImageObjects
 		}
 
 		/// <summary>
-		/// Center keeps DisplayOrigin on whole image pixels, so each pixel shows as a whole block; Off leaves it as set.
+		/// Center reads DisplayOrigin in pixel-centre coordinates (pixel i centred on i, as ExtractRectangle samples),
+		/// half a pixel less than the top-left based origin it is set to and the Transform uses; Off reads it as set.
 		/// </summary>
 		public SnapModes SnapMode
 		{
 			get { return m_snapMode; }
-			set { m_snapMode = value; DisplayOrigin = m_displayOrigin; }
+			set { m_snapMode = value; Invalidate(); }
 		}
 
 		/// <summary>
@@ -125,14 +126,14 @@ namespace Altevan.ImageObjects
 		}
 
 		/// <summary>
-		/// Image coordinates of the client's top-left corner.
+		/// Image coordinates of the client's top-left corner, read as SnapMode says.
 		/// </summary>
 		public Point DisplayOrigin
 		{
-			get { return m_displayOrigin; }
+			get { return m_snapMode == SnapModes.Center ? new Point(m_displayOrigin.x - 0.5f, m_displayOrigin.y - 0.5f) : m_displayOrigin; }
 			set
 			{
-				m_displayOrigin = m_snapMode == SnapModes.Center ? new Point((float)Math.Floor(value.x), (float)Math.Floor(value.y)) : value;
+				m_displayOrigin = value;
 				Invalidate();
 			}
 		}

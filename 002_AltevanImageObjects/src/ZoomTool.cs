@@ -31,14 +31,14 @@ namespace Altevan.ImageObjects
 		}
 
 		/// <summary>
-		/// The image point under the client point stays there: origin' = point/zoom + origin - point/zoom'.
+		/// The image point under the client point stays there: origin' = image point - client point/zoom'.
 		/// </summary>
 		private void ZoomAbout(System.Drawing.Point client, bool zoomIn)
 		{
-			float zoom = m_display.Zoom, newZoom = zoomIn ? zoom * ZoomStep : zoom / ZoomStep;
-			Point origin = m_display.DisplayOrigin;
-			m_display.Zoom = newZoom;
-			m_display.DisplayOrigin = new Point(origin.x + client.X / zoom - client.X / newZoom, origin.y + client.Y / zoom - client.Y / newZoom);
+			bool inside;
+			PointF image = m_display.ClientToImage(client, out inside);
+			m_display.Zoom = zoomIn ? m_display.Zoom * ZoomStep : m_display.Zoom / ZoomStep;
+			m_display.DisplayOrigin = new Point(image.X - client.X / m_display.Zoom, image.Y - client.Y / m_display.Zoom);
 		}
 	}
 }

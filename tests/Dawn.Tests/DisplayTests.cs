@@ -209,7 +209,7 @@ namespace Dawn.Tests
 		}
 
 		[Fact]
-		public void DraggingACornerHandleResizesAboutTheCentreAndCentreSnapFloorsTheOrigin()
+		public void DraggingACornerHandleResizesAboutTheCentre()
 		{
 			MouseDisplay display = OnForm(Filled(40, 30, 1, (x, y, b) => 0f), 2f, 0f, 0f);
 			AnnotationRectangle rectangle = new AnnotationRectangle(new Rectangle(10, 10, 20, 10), Color.Red);
@@ -222,11 +222,6 @@ namespace Dawn.Tests
 			display.Up(MouseButtons.Left, 72, 50);
 
 			Assert.Equal(new Rectangle(4, 5, 32, 20), rectangle.Rectangle);
-
-			display.SnapMode = SnapModes.Center;
-			display.DisplayOrigin = new Altevan.ImageObjects.Point(2.7f, -0.2f);
-			Assert.Equal(2f, display.DisplayOrigin.x);
-			Assert.Equal(-1f, display.DisplayOrigin.y);
 		}
 	}
 }

@@ -76,6 +76,46 @@ namespace Dawn.Tests
             }
         }
 
+        /// <summary>The image point under a point of the panel's display.</summary>
+        static float[] Under(ImageDisplayPanel panel, int x, int y)
+        {
+            bool inside;
+            System.Drawing.PointF p = panel.display.ClientToImage(new System.Drawing.PointF(x, y), out inside);
+            return new[] { p.X, p.Y };
+        }
+
+        sealed class Close : IEqualityComparer<float>
+        {
+            readonly float within;
+            public Close(float within) { this.within = within; }
+            public bool Equals(float a, float b) { return Math.Abs(a - b) <= within; }
+            public int GetHashCode(float a) { return 0; }
+        }
+
+        [Fact]
+        public void ZoomingInAndOutAtOnePointAndASlowDragAtHighZoomKeepTheImageUnderThePointer()
+        {
+            using (Chart chart = new Chart(new NullAction(), Picture(40, 30, (x, y) => 100 * x)))
+            {
+                ImageDisplayPanel panel = chart.Show(0);
+                float[] start = Under(panel, 0, 0);
+                for (int i = 0; i < 30; i++)
+                    Mouse(panel.display, "OnMouseWheel", MouseButtons.None, 57, 43, 0, i < 15 ? 120 : -120);
+                Assert.Equal(1f, panel.display.Zoom, 4);
+                Assert.Equal(start, Under(panel, 0, 0), new Close(0.01f));
+
+                // At zoom 8.2 an 80-pixel drag in 2-pixel steps moves the image 80 pixels: the point under the press ends under the release.
+                for (int i = 0; i < 43; i++)
+                    Mouse(panel.display, "OnMouseWheel", MouseButtons.None, 57, 43, 0, 120);
+                float[] pressed = Under(panel, 10, 10);
+                Mouse(panel.display, "OnMouseDown", MouseButtons.Left, 10, 10);
+                for (int x = 12; x <= 90; x += 2)
+                    Mouse(panel.display, "OnMouseMove", MouseButtons.Left, x, 10);
+                Mouse(panel.display, "OnMouseUp", MouseButtons.Left, 90, 10);
+                Assert.Equal(pressed, Under(panel, 90, 10), new Close(1 / panel.display.Zoom));
+            }
+        }
+
         static IEnumerable<Control> All(Control c)
         {
             return c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(All(k)));
@@ -91,27 +131,28 @@ namespace Dawn.Tests
                 Assert.NotNull(chart.Tabs[0].TabImage);
                 Assert.Null(chart.Tabs[1].TabImage);
 
-                // Markers 3 and 2 pixels apart give f2 the pan offset (13, 12), added once to its pan.
+                // Markers 3 and 2 pixels apart give f2 the pan offset (13, 12), added once to its pan; the
+                // panel's Center mode reads the origin half a pixel less.
                 chart.Frames[0].SetImageMarker(new ImageMarker(new Point(10, 10)));
                 chart.Frames[1].SetImageMarker(new ImageMarker(new Point(13, 12)));
                 ImageDisplayPanel panel = chart.Show(1);
                 Assert.Same(chart.Frames[1], panel.frame);
-                Assert.Equal(new[] { 13f, 12f }, new[] { panel.display.DisplayOrigin.x, panel.display.DisplayOrigin.y });
+                Assert.Equal(new[] { 12.5f, 11.5f }, new[] { panel.display.DisplayOrigin.x, panel.display.DisplayOrigin.y });
 
                 // A drag 20 left and 10 up moves the origin by as much; a wheel notch zooms by 1.05 about the pointer.
                 Mouse(panel.display, "OnMouseDown", MouseButtons.Left, 50, 40);
                 Mouse(panel.display, "OnMouseMove", MouseButtons.Left, 30, 30);
                 Mouse(panel.display, "OnMouseUp", MouseButtons.Left, 30, 30);
-                Assert.Equal(new[] { 33f, 22f }, new[] { panel.display.DisplayOrigin.x, panel.display.DisplayOrigin.y });
+                Assert.Equal(new[] { 32.5f, 21.5f }, new[] { panel.display.DisplayOrigin.x, panel.display.DisplayOrigin.y });
                 Mouse(panel.display, "OnMouseWheel", MouseButtons.None, 40, 40, 0, 120);
                 Assert.Equal(1.05f, panel.display.Zoom);
-                Assert.Equal(new[] { 34f, 23f }, new[] { panel.display.DisplayOrigin.x, panel.display.DisplayOrigin.y });
+                Assert.Equal(new[] { 73f, 62f }, Under(panel, 40, 40), new Close(0.001f));
 
                 // The other tab has its own view; coming back restores this one.
                 Assert.Equal(1f, chart.Show(0).display.Zoom);
                 panel = chart.Show(1);
                 Assert.Equal(1.05f, panel.display.Zoom);
-                Assert.Equal(new[] { 34f, 23f }, new[] { panel.display.DisplayOrigin.x, panel.display.DisplayOrigin.y });
+                Assert.Equal(new[] { 73f, 62f }, Under(panel, 40, 40), new Close(0.001f));
 
                 // I zooms in and O out by the same step.
                 Call(panel.display, "OnKeyDown", new KeyEventArgs(Keys.I));
@@ -158,7 +199,7 @@ namespace Dawn.Tests
                 Mouse(panel.display, "OnMouseMove", MouseButtons.Left, 9, 6, 0);
                 Mouse(panel.display, "OnMouseUp", MouseButtons.Left, 9, 6);
                 Assert.Equal(new[] { 9f, 6f }, new[] { marker.imageLocation.x, marker.imageLocation.y });
-                Assert.Equal(new[] { 0f, 0f }, new[] { panel.display.DisplayOrigin.x, panel.display.DisplayOrigin.y });
+                Assert.Equal(new[] { 0f, 0f }, Under(panel, 0, 0));
                 Assert.NotSame(output, output = chart.Output.frameList[0]);
 
                 Call(panel, "OnDeleteMarker", null, EventArgs.Empty);
@@ -251,6 +292,15 @@ namespace Dawn.Tests
 
                 Call(scale, "RestoreDefaultMapping", null, EventArgs.Empty);
                 Assert.Equal(before, panel.scaledImage[10, 0]);
+
+                // The minimum line dragged past the chart's left edge stops at 0.
+                from = pane.GeneralTransform(0, 128, CoordType.AxisXY2Scale);
+                to = pane.GeneralTransform(-40, 128, CoordType.AxisXY2Scale);
+                Call(scale, "OnMouseDown", graph, new MouseEventArgs(MouseButtons.Left, 1, (int)from.X, (int)from.Y, 0));
+                Call(scale, "OnMouseMove", graph, new MouseEventArgs(MouseButtons.Left, 0, (int)to.X, (int)to.Y, 0));
+                Call(scale, "OnMouseUp", graph, new MouseEventArgs(MouseButtons.Left, 1, (int)to.X, (int)to.Y, 0));
+                Assert.Equal(0, scale.rangeMin);
+                Assert.Equal(0, panel.scaledImage[0, 0]);
             }
         }
 
