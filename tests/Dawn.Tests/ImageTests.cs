@@ -138,7 +138,10 @@ namespace Dawn.Tests
 			Assert.Equal(new double[] { 0, 4, 0, 0 }, Values(image));
 			Image half = new Image();
 			half.ExtractRectangle(Make(2, 1, 2, 4), ResamplingTypes.Bilinear, new Point(0.5f, 0), 2, 1, 1f, false);
-			Assert.Equal(new double[] { 3, 2 }, Values(half));
+			Assert.Equal(new double[] { 3, 0 }, Values(half));
+			Image flat = new Image(3, 1, 1, 1, 1, PixelTypes.Pixel2Byte);
+			flat.ExtractRectangle(Make(3, 3, Enumerable.Repeat(1000.0, 9).ToArray()), ResamplingTypes.Bicubic, new Point(0.3f, 1), 3, 1, 1f, false);
+			Assert.Equal(new double[] { 1000, 1000, 0 }, Values(flat));
 		}
 
 		[Fact]

@@ -181,20 +181,15 @@ namespace Altevan.ImageObjects
 		{
 			int[] es = source.Extent();
 			int[] e = { width, height, es[2], es[3], es[4] };
-			int fx, fy;
-			double[] wx = Taps(resampling, origin.x, out fx), wy = Taps(resampling, origin.y, out fy);
-			double[] v = source.ReadAll(), result = new double[(long)width * height * es[2] * es[3] * es[4]];
-			long plane = (long)es[0] * es[1], j = 0;
-			for (long p = 0; p < (long)es[2] * es[3] * es[4]; p++)
+			double[] result = new double[(long)width * height * es[2] * es[3] * es[4]];
+			long j = 0;
+			for (int p = 0; p < es[2] * es[3] * es[4]; p++)
+			{
+				double[,] plane = source.Plane(p % es[2], p / es[2] % es[3], p / (es[2] * es[3]));
 				for (int y = 0; y < height; y++)
 					for (int x = 0; x < width; x++, j++)
-						for (int ty = 0; ty < wy.Length; ty++)
-							for (int tx = 0; tx < wx.Length; tx++)
-							{
-								int sx = fx + x + tx, sy = fy + y + ty;
-								if ((uint)sx < (uint)es[0] && (uint)sy < (uint)es[1])
-									result[j] += wy[ty] * wx[tx] * v[p * plane + (long)sy * es[0] + sx];
-							}
+						result[j] = Sample(plane, origin.x + (double)x, origin.y + (double)y, resampling);
+			}
 			if (!IsCreated || SizeX != width || SizeY != height || SizeZ != es[2] || SizeT != es[3] || SizeB != es[4])
 				Create(width, height, es[2], es[3], es[4], IsCreated ? PixelType : source.PixelType);
 			Store(source, result, e);
