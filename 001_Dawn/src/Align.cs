@@ -65,7 +65,7 @@ namespace Dawn
 				inputNode.ShowErrorMessage("The reference image has defaulted to the first image in the group");
 			}
 
-            Aligner aligner = new Aligner();
+            Aligner aligner = new Aligner(this);
 			if (!aligner.DoAlign(input, output, true))
 			{
 				outputNode.ShowErrorMessage("Not all frames aligned successfully");
@@ -365,6 +365,25 @@ namespace Dawn
 			private Int32 xSize, ySize;
 
 			private StreamWriter batchOutputFile;
+
+			public Aligner() {}
+
+			// Takes the settings of the Align node that runs it.
+			public Aligner(Align node)
+			{
+				showBriefSuccessDetails = node.showBriefSuccessDetails;
+				showBriefFailureDetails = node.showBriefFailureDetails;
+				showVerboseDiagnostics = node.showVerboseDiagnostics;
+				saveBlobListDetailsToDisk = node.saveBlobListDetailsToDisk;
+				filterWidth = node.filterWidth;
+				blobExtractionThreshold = node.blobExtractionThreshold;
+				blobAreaSelectionThreshold = node.blobAreaSelectionThreshold;
+				maximumMatchPoints = node.maximumMatchPoints;
+				searchRadiusInImageExtents = node.searchRadiusInImageExtents;
+				matchRadiusInBlobRadii = node.matchRadiusInBlobRadii;
+				deltaThetaLimit = node.deltaThetaLimit;
+				useQuickBackgroundRemoval = node.useQuickBackgroundRemoval;
+			}
 
 			/// <summary>
 			/// Tries each reference star in turn as a beacon and pairs it with every input star
