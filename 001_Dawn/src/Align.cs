@@ -771,6 +771,7 @@ namespace Dawn
 
 			private void WriteBlobListPropertiesToFile(Blobs blobList, string fileName)
 			{
+                Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
                 var fileWriter = new StreamWriter(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), fileName));
 
 				//                                                                                                                       Total     Min    Max   Mean 

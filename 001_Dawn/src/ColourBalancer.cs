@@ -497,12 +497,7 @@ namespace Dawn
             {
                 BalanceInfo sliderValues = this.GetSliderValues();
                 this.changeSuppressed = true;
-                this.offsetSpinRed.Value = (int)sliderValues.monoBalanceInfo[0].shift;
-                this.offsetSpinGreen.Value = (int)sliderValues.monoBalanceInfo[1].shift;
-                this.offsetSpinBlue.Value = (int)sliderValues.monoBalanceInfo[2].shift;
-                this.scaleSpinRed.Text = string.Format("{0,4:F2}", sliderValues.monoBalanceInfo[0].stretch);
-                this.scaleSpinGreen.Text = string.Format("{0,4:F2}", sliderValues.monoBalanceInfo[1].stretch);
-                this.scaleSpinBlue.Text = string.Format("{0,4:F2}", sliderValues.monoBalanceInfo[2].stretch);
+                this.SetSpinValues(sliderValues);
                 this.SetColourBalance(sliderValues, false);
                 this.changeSuppressed = false;
             }
@@ -647,12 +642,7 @@ namespace Dawn
             this.scaleSliderRed.Value = (int)(balanceInfo.monoBalanceInfo[0].stretch * 1000.0);
             this.scaleSliderGreen.Value = (int)(balanceInfo.monoBalanceInfo[1].stretch * 1000.0);
             this.scaleSliderBlue.Value = (int)(balanceInfo.monoBalanceInfo[2].stretch * 1000.0);
-            this.offsetSpinRed.Text = balanceInfo.monoBalanceInfo[0].shift.ToString();
-            this.offsetSpinGreen.Text = balanceInfo.monoBalanceInfo[1].shift.ToString();
-            this.offsetSpinBlue.Text = balanceInfo.monoBalanceInfo[2].shift.ToString();
-            this.scaleSpinRed.Text = string.Format("{0,4:F2}", balanceInfo.monoBalanceInfo[0].stretch).ToString();
-            this.scaleSpinGreen.Text = string.Format("{0,4:F2}", balanceInfo.monoBalanceInfo[1].stretch).ToString();
-            this.scaleSpinBlue.Text = string.Format("{0,4:F2}", balanceInfo.monoBalanceInfo[2].stretch).ToString();
+            this.SetSpinValues(balanceInfo);
             this.changeSuppressed = changeSuppressed;
         }
 
@@ -672,6 +662,20 @@ namespace Dawn
             this.scaleSliderGreen.Maximum = num;
             this.scaleSliderBlue.Maximum = num;
             this.live = true;
+        }
+
+        /// <summary>
+        /// Sets Value, not Text: on Mono a spin box's Value does not follow a Text set from code.
+        /// Scales are rounded to the two places the boxes show, as a typed value would be.
+        /// </summary>
+        private void SetSpinValues(BalanceInfo balanceInfo)
+        {
+            this.offsetSpinRed.Value = (decimal)balanceInfo.monoBalanceInfo[0].shift;
+            this.offsetSpinGreen.Value = (decimal)balanceInfo.monoBalanceInfo[1].shift;
+            this.offsetSpinBlue.Value = (decimal)balanceInfo.monoBalanceInfo[2].shift;
+            this.scaleSpinRed.Value = Math.Round((decimal)balanceInfo.monoBalanceInfo[0].stretch, 2, MidpointRounding.AwayFromZero);
+            this.scaleSpinGreen.Value = Math.Round((decimal)balanceInfo.monoBalanceInfo[1].stretch, 2, MidpointRounding.AwayFromZero);
+            this.scaleSpinBlue.Value = Math.Round((decimal)balanceInfo.monoBalanceInfo[2].stretch, 2, MidpointRounding.AwayFromZero);
         }
 
         public void Show(Altevan.ImageObjects.Image image, Frame frame)

@@ -173,6 +173,7 @@ namespace Dawn
             // values.
             blobs.Analyse(flattenedImage, threshold);
 
+            System.IO.Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
             System.IO.StreamWriter sw = new System.IO.StreamWriter(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "blobs.txt"));
 
             int countBlobs = 0;

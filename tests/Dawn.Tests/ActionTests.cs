@@ -278,7 +278,6 @@ namespace Dawn.Tests
         {
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
             bool made = !Directory.Exists(desktop);
-            Directory.CreateDirectory(desktop);
             try
             {
                 Type testType = typeof(Frame).Assembly.GetType("Dawn.Test");

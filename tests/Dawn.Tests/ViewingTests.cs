@@ -381,6 +381,30 @@ namespace Dawn.Tests
         }
 
         [Fact]
+        public void ColourBalancerKeepsItsAutomaticBalanceOnABackgroundClickAndATypedScaleChangesOnlyItsBand()
+        {
+            using (Image colour = Picture(10, 8, (x, y) => 3000 + 1000 * x, 3))
+            using (Chart chart = new Chart(new NullAction(), colour))
+            using (ColourBalancer balancer = (ColourBalancer)Get(new RGB(), "colourBalancer"))
+            {
+                // Red, green and blue span 20000, 40000 and 10000 from 1000, 2000 and 3000.
+                for (int i = 0; i < 3; i++)
+                    chart.Frames[0].pixelStats.monoPixelStats[i] = new MonoPixelStats(1000 * (i + 1), 1000 * (i + 1) + new[] { 20000, 40000, 10000 }[i], 0, 0);
+                balancer.Show(colour, chart.Frames[0]);
+                CheckBox automatic = (CheckBox)Get(balancer, "automaticButton");
+                automatic.Checked = false;
+                automatic.Checked = true;
+                Call(balancer, "ColourBalancer_MouseClick", null, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+                MonoBalanceInfo[] info = balancer.balanceInfo.monoBalanceInfo;
+                Assert.Equal(new[] { -1000.0, -2000, -3000, 0.5, 0.25, 1 }, info.Select(m => m.shift).Concat(info.Select(m => m.stretch)).ToArray());
+
+                automatic.Checked = false;
+                ((NumericUpDown)Get(balancer, "scaleSpinRed")).Value = 0.75m;
+                Assert.Equal(new[] { 0.75, 0.25, 1 }, balancer.balanceInfo.monoBalanceInfo.Select(m => m.stretch).ToArray());
+            }
+        }
+
+        [Fact]
         public void FilterPreviewShowsTheSharpenedInputFollowsItsSlidersAndOkWritesTheValuesBack()
         {
             Filter filter = new Filter();
