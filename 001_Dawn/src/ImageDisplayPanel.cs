@@ -89,7 +89,7 @@ namespace Dawn
             Image sourceImage = new Image(width, height, 1, 1, 1, PixelTypes.Pixel2Byte);
 
             // Extract a rectangle into the new image
-            sourceImage.ExtractRectangle(rawImage, ResamplingTypes.Bilinear, new Altevan.ImageObjects.Point(display.DisplayOrigin.x + 0.5F, display.DisplayOrigin.y + 0.5F), width, height, 1.0F, false);
+            sourceImage.ExtractRectangle(rawImage, ResamplingTypes.Bilinear, OriginAsSet(), width, height, 1.0F, false);
 
             return sourceImage;
         }
@@ -128,8 +128,8 @@ namespace Dawn
 
             // Create a Point representing the top left of the display
             Altevan.ImageObjects.Point position = new Altevan.ImageObjects.Point
-            ((float)Math.Round(display.DisplayOrigin.x + 0.5F),
-            (float)Math.Round(display.DisplayOrigin.y + 0.5F));
+            ((float)Math.Round(OriginAsSet().x),
+            (float)Math.Round(OriginAsSet().y));
 
             // Overwrite the appropriate pixels of the zoomed image in the display
             // with the newly altered data
@@ -339,8 +339,8 @@ namespace Dawn
 			if(newPanOffset != null)
 			{
 				// Convert to offset coordinates, in case we are switching offsets
-                float newX = display.DisplayOrigin.x + 0.5F + newPanOffset.x - panOffset.x;
-                float newY = display.DisplayOrigin.y + 0.5F + newPanOffset.y - panOffset.y;
+                float newX = OriginAsSet().x + newPanOffset.x - panOffset.x;
+                float newY = OriginAsSet().y + newPanOffset.y - panOffset.y;
 				display.DisplayOrigin = new Altevan.ImageObjects.Point(newX, newY);
 
 				panOffset = newPanOffset;
@@ -348,11 +348,19 @@ namespace Dawn
 			}
 		}
 
+		/// <summary>
+		/// The display origin as it was set: the display's Center mode reads it half a pixel less
+		/// (the pan above adds the half pixel itself).
+		/// </summary>
+		private Altevan.ImageObjects.Point OriginAsSet()
+		{
+			return new Altevan.ImageObjects.Point(display.DisplayOrigin.x + 0.5F, display.DisplayOrigin.y + 0.5F);
+		}
+
 		private void display_MouseWheelImage(Display param0, MouseImageEventArgs param1)
 		{
             // The display has already zoomed; this passes its new zoom and origin, less the pan offset, on to the tab.
-            // Like the pan, it adds the half pixel that the display's Center mode reads less than it is set to.
-            parentImageDisplayTab.SetZoomAndPan(display.Zoom, new Altevan.ImageObjects.Point(display.DisplayOrigin.x + 0.5F - panOffset.x, display.DisplayOrigin.y + 0.5F - panOffset.y));
+            parentImageDisplayTab.SetZoomAndPan(display.Zoom, new Altevan.ImageObjects.Point(OriginAsSet().x - panOffset.x, OriginAsSet().y - panOffset.y));
 		}
 
         private void OnDisplayMouseMoveImage(Altevan.ImageObjects.Display param0,
@@ -699,7 +707,7 @@ namespace Dawn
             // Static fields share one copied view across all panels. The stored origin includes
             // this panel's pan offset.
             ImageDisplay.ZoomFactorForCopyPaste = display.Zoom;
-            ImageDisplay.PanPositionForCopyPaste = new Altevan.ImageObjects.Point(display.DisplayOrigin.x + 0.5F, display.DisplayOrigin.y + 0.5F);
+            ImageDisplay.PanPositionForCopyPaste = OriginAsSet();
 		}
 
         /// <summary>
@@ -737,13 +745,13 @@ namespace Dawn
 			// The copied origin is applied as is, without adjusting for this panel's own offset.
 			display.Zoom = ImageDisplay.ZoomFactorForCopyPaste;
 			display.DisplayOrigin = ImageDisplay.PanPositionForCopyPaste;
-			parentImageDisplayTab.SetZoomAndPan(display.Zoom, new Altevan.ImageObjects.Point(display.DisplayOrigin.x + 0.5F - panOffset.x, display.DisplayOrigin.y + 0.5F - panOffset.y));
+			parentImageDisplayTab.SetZoomAndPan(display.Zoom, new Altevan.ImageObjects.Point(OriginAsSet().x - panOffset.x, OriginAsSet().y - panOffset.y));
 		}
 
 		private void OnToggleZoomLock(object sender, EventArgs e)
 		{
 			parentImageDisplay.ToggleLockZoom();
-			parentImageDisplayTab.SetZoomAndPan(display.Zoom, new Altevan.ImageObjects.Point(display.DisplayOrigin.x + 0.5F - panOffset.x, display.DisplayOrigin.y + 0.5F - panOffset.y));
+			parentImageDisplayTab.SetZoomAndPan(display.Zoom, new Altevan.ImageObjects.Point(OriginAsSet().x - panOffset.x, OriginAsSet().y - panOffset.y));
 		}
 
 		private void OnSaveImage(object sender, EventArgs e)
