@@ -72,14 +72,14 @@ namespace Dawn
 		}
 
         /// <summary>
-        /// Samples the visible part of rawImage, using bilinear resampling at the unrounded display
-        /// origin, into a new single-band 16-bit image. The size is control pixels divided by zoom,
-        /// so an 800-pixel-wide display at zoom 2 gives 400 pixels.
+        /// Copies the visible part of rawImage, from the display origin rounded to whole pixels
+        /// (where SetVisibleSubImage writes it back), into a new single-band 16-bit image. The size
+        /// is control pixels divided by zoom, so an 800-pixel-wide display at zoom 2 gives 400 pixels.
         /// </summary>
         public Image GetVisibleSubImage()
         {
-            double x1 = Math.Round(display.DisplayOrigin.x);
-            double y1 = Math.Round(display.DisplayOrigin.y);
+            double x1 = Math.Round(OriginAsSet().x);
+            double y1 = Math.Round(OriginAsSet().y);
 
             // Find the number of pixels visible
             int width = (int)Math.Round(display.Width / display.Zoom);
@@ -89,7 +89,7 @@ namespace Dawn
             Image sourceImage = new Image(width, height, 1, 1, 1, PixelTypes.Pixel2Byte);
 
             // Extract a rectangle into the new image
-            sourceImage.ExtractRectangle(rawImage, ResamplingTypes.Bilinear, OriginAsSet(), width, height, 1.0F, false);
+            sourceImage.ExtractRectangle(rawImage, ResamplingTypes.Bilinear, new Altevan.ImageObjects.Point((float)x1, (float)y1), width, height, 1.0F, false);
 
             return sourceImage;
         }

@@ -408,7 +408,7 @@ namespace Dawn.Tests
         public void FilterPreviewShowsTheSharpenedInputFollowsItsSlidersAndOkWritesTheValuesBack()
         {
             Filter filter = new Filter();
-            using (Chart chart = new Chart(filter, Picture(20, 16, (x, y) => x > 6 && x < 13 && y > 5 && y < 10 ? 9000 : 1000 + 10 * x)))
+            using (Chart chart = new Chart(filter, Picture(20, 16, (x, y) => x > 6 && x < 13 && y > 5 && y < 10 ? 9000 : x * 100 + y == 1504 || x * 100 + y == 1912 || x * 100 + y == 513 ? 20000 : 1000 + 10 * x)))
             {
                 float width = 0;
                 int[] unfiltered = null, sharpened = null;
@@ -416,7 +416,20 @@ namespace Dawn.Tests
                 {
                     UnsharpPreview preview = (UnsharpPreview)dialog;
                     ImageDisplay display = (ImageDisplay)Get(preview, "imageDisplay");
-                    Display shown = ((ImageDisplayPanel)Get(display.GetVisibleTabs()[0], "imageDisplayPanel")).display;
+                    ImageDisplayPanel panel = (ImageDisplayPanel)Get(display.GetVisibleTabs()[0], "imageDisplayPanel");
+                    Display shown = panel.display;
+                    // Held at zoom 14.6 from the origin (3.47, 2.65), the scale slider filters the part from (3, 3) on and shows each
+                    // star and the block on the pixels where the release shows them; no row or column of that part turns black.
+                    panel.SetZoomAndPan(14.6f, new Point(3.47f, 2.65f));
+                    Call(preview, "OnMouseDownTrackbar", null, null);
+                    ((TrackBar)Get(preview, "scaleFactorTrackbar")).Value = 50;
+                    Call(preview, "OnScrollTrackbar", null, EventArgs.Empty);
+                    int[] held = (int[])Call(shown, "MappedImage");
+                    Call(preview, "OnMouseUpTrackbar", null, null);
+                    int[] released = (int[])Call(shown, "MappedImage");
+                    Func<int[], int[]> saturated = mapped => Enumerable.Range(0, mapped.Length).Where(i => (mapped[i] & 255) == 255).ToArray();
+                    Assert.Equal(saturated(released), saturated(held));
+                    Assert.DoesNotContain(0, Enumerable.Range(60, 260).Where(i => i % 20 >= 3).Select(i => held[i] & 255));
                     Call(preview, "OnMouseDownShowUnfilteredImageButton", null, null);
                     unfiltered = (int[])Get(shown, "m_mapped");
                     ((TrackBar)Get(preview, "filterWidthTrackbar")).Value = 40;
