@@ -118,7 +118,7 @@ namespace Dawn
         }
         
         /// <summary>
-        /// Writes into scaledImage, not rawImage, at the display origin rounded to whole pixels.
+        /// Writes into scaledImage, not rawImage, at the display origin rounded to whole pixels, and shows scaledImage.
         /// </summary>
         public void SetVisibleSubImage(Image subImage)
         {
@@ -134,6 +134,7 @@ namespace Dawn
             // Overwrite the appropriate pixels of the zoomed image in the display
             // with the newly altered data
             scaledImage.SetPixels(position, data);
+            display.Image = scaledImage;
         }
 
         public void SetSubImage(ushort[,] subImageArray, Altevan.ImageObjects.Point insertionPoint)

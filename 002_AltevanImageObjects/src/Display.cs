@@ -24,9 +24,10 @@ namespace Altevan.ImageObjects
 		private float m_zoom = 1.0f;
 		private Point m_displayOrigin = new Point(0f, 0f);
 		/// <summary>
-		/// The image mapped to ARGB, row by row; null until the next paint builds it.
+		/// The image mapped to ARGB, row by row, and its size; null until setting Image or the next paint builds it.
 		/// </summary>
 		private int[] m_mapped;
+		private int m_mappedWidth, m_mappedHeight;
 
 		public event MouseDownImageEventHandler MouseDownImage;
 		public event MouseMoveImageEventHandler MouseMoveImage;
@@ -42,7 +43,8 @@ namespace Altevan.ImageObjects
 		}
 
 		/// <summary>
-		/// The image shown; setting it (again) redraws it from its pixels.
+		/// The image shown; setting it (again) maps it from its pixels at once, so the display goes on
+		/// showing it after its caller disposes it.
 		/// </summary>
 		public Image Image
 		{
@@ -53,6 +55,7 @@ namespace Altevan.ImageObjects
 				m_image = value;
 				if (m_image != null) m_image.OnImageChange += HandleImageChange;
 				Remap();
+				MappedImage();
 			}
 		}
 
@@ -228,7 +231,7 @@ namespace Altevan.ImageObjects
 		private int[] MappedImage()
 		{
 			if (m_mapped != null || m_image == null || !m_image.IsCreated) return m_mapped;
-			int width = m_image[Axes.X], height = m_image[Axes.Y];
+			int width = m_mappedWidth = m_image[Axes.X], height = m_mappedHeight = m_image[Axes.Y];
 			int bands = m_image[Axes.B] >= 3 ? 3 : 1;
 			double[][,] planes = new double[bands][,];
 			double min = m_rangeMinimum, max = m_rangeMaximum;
@@ -275,7 +278,7 @@ namespace Altevan.ImageObjects
 			int cw = ClientSize.Width, ch = ClientSize.Height;
 			if (mapped != null && cw > 0 && ch > 0)
 			{
-				int width = m_image[Axes.X], height = m_image[Axes.Y];
+				int width = m_mappedWidth, height = m_mappedHeight;
 				int[] column = new int[cw];
 				for (int cx = 0; cx < cw; cx++)
 					column[cx] = (int)Math.Floor((cx + 0.5f) / m_zoom + m_displayOrigin.x);

@@ -421,15 +421,32 @@ namespace Dawn.Tests
                     // Held at zoom 14.6 from the origin (3.47, 2.65), the scale slider filters the part from (3, 3) on and shows each
                     // star and the block on the pixels where the release shows them; no row or column of that part turns black.
                     panel.SetZoomAndPan(14.6f, new Point(3.47f, 2.65f));
-                    Call(preview, "OnMouseDownTrackbar", null, null);
-                    ((TrackBar)Get(preview, "scaleFactorTrackbar")).Value = 50;
-                    Call(preview, "OnScrollTrackbar", null, EventArgs.Empty);
-                    int[] held = (int[])Call(shown, "MappedImage");
-                    Call(preview, "OnMouseUpTrackbar", null, null);
-                    int[] released = (int[])Call(shown, "MappedImage");
+                    // The part shown while the scale slider is held at a position, then after its release.
+                    Func<int, int[][]> hold = position =>
+                    {
+                        Call(preview, "OnMouseDownTrackbar", null, null);
+                        ((TrackBar)Get(preview, "scaleFactorTrackbar")).Value = position;
+                        Call(preview, "OnScrollTrackbar", null, EventArgs.Empty);
+                        int[] whileHeld = (int[])Call(shown, "MappedImage");
+                        Call(preview, "OnMouseUpTrackbar", null, null);
+                        return new[] { whileHeld, (int[])Call(shown, "MappedImage") };
+                    };
+                    int[][] first = hold(50);
                     Func<int[], int[]> saturated = mapped => Enumerable.Range(0, mapped.Length).Where(i => (mapped[i] & 255) == 255).ToArray();
-                    Assert.Equal(saturated(released), saturated(held));
-                    Assert.DoesNotContain(0, Enumerable.Range(60, 260).Where(i => i % 20 >= 3).Select(i => held[i] & 255));
+                    Func<int[], int[]> part = mapped => Enumerable.Range(60, 260).Where(i => i % 20 >= 3).Select(i => mapped[i]).ToArray();
+                    Assert.Equal(saturated(first[1]), saturated(first[0]));
+                    Assert.DoesNotContain(0, part(first[0]).Select(argb => argb & 255));
+                    // Held again after that release, the part shows the new scale on the pixels its release shows it, and a repaint
+                    // after the release, whose image the preview has disposed, still draws it.
+                    int[][] again = hold(100);
+                    Assert.NotEqual(part(first[1]), part(again[0]));
+                    Assert.Equal(saturated(again[1]), saturated(again[0]));
+                    using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(shown.Width, shown.Height))
+                    {
+                        shown.DrawToBitmap(bitmap, new System.Drawing.Rectangle(0, 0, shown.Width, shown.Height));
+                        System.Drawing.PointF under = shown.ClientToImage(new System.Drawing.PointF(100.5f, 100.5f), out bool inside);
+                        Assert.Equal(again[1][(int)under.Y * 20 + (int)under.X], bitmap.GetPixel(100, 100).ToArgb());
+                    }
                     Call(preview, "OnMouseDownShowUnfilteredImageButton", null, null);
                     unfiltered = (int[])Get(shown, "m_mapped");
                     ((TrackBar)Get(preview, "filterWidthTrackbar")).Value = 40;
