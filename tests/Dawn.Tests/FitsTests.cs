@@ -20,6 +20,7 @@ namespace Dawn.Tests
         public FitsTests()
         {
             Directory.CreateDirectory(folder);
+            Directory.CreateDirectory(GlobalProperties.imageDataFolder);
         }
 
         public void Dispose()
