@@ -710,8 +710,9 @@ namespace Altevan.ImageObjects
 				// Setting the same image again keeps the cached intensity data.
 				if ((object)value != (object)m_intensityImage)
 				{
-					m_intensityImage = value; 
+					// The handler is unhooked from the old image before the new one takes its place.
 					InvalidateIntensityData();
+					m_intensityImage = value; 
 				}
 			}
 		}

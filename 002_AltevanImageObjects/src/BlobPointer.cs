@@ -92,14 +92,15 @@ namespace Altevan.ImageObjects
 					// PATH COMPRESSION
 
 					// as far as possible rather than the next
-					if (m_parentRedirect.m_parentRedirect != null)
+					if (m_parentRedirect.m_blobRedirect != null)
 					{
 						do
 						{
-                            // Compresses the parent redirect chain in the same way as BlobPtr.
-                            m_parentRedirect = m_parentRedirect.m_parentRedirect;
+                            // The parent may itself have been merged away: follow its merge
+                            // redirects, as BlobPtr does, not its own parent's.
+                            m_parentRedirect = m_parentRedirect.m_blobRedirect;
 						}
-						while (m_parentRedirect.m_parentRedirect != null);
+						while (m_parentRedirect.m_blobRedirect != null);
 					}
 
 					return m_parentRedirect;

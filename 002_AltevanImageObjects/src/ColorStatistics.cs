@@ -109,9 +109,9 @@ namespace Altevan.ImageObjects
 		{			
 			Area = count;
 			
-			// Dividing by count - 1 gives sample variances; a count of 1 divides by zero here and
-			// a count of 0 gives -1.
-			double scale = 1.0 / (count - 1);
+			// Dividing by count - 1 gives sample variances; a single pixel divides by 1, so its
+			// zero sums give zero rather than NaN.
+			double scale = 1.0 / Math.Max(count - 1, 1);
 			for(int i = 0; i < bands; ++i)
 			{
 				double *pMean = Module1.ctu(mean, (uint)i);
@@ -182,7 +182,8 @@ namespace Altevan.ImageObjects
 
 		/// <summary>
 		/// Statistics of every band of the source image over the pixels of the patches (plane z = t = 0), as Set
-		/// computes them: sample variances and covariances, dividing by count - 1. Chords beyond the image are clipped.
+		/// computes them: sample variances and covariances, dividing by count - 1 (by 1 for a single pixel). Chords
+		/// beyond the image are clipped.
 		/// </summary>
 		public void Create(Image sourceImage, List<Patch> patches)
 		{
@@ -212,7 +213,7 @@ namespace Altevan.ImageObjects
 			m_covariance = new float[bands, bands];
 			int count = pixels.Count;
 			Area = count;
-			double scale = 1.0 / (count - 1);
+			double scale = 1.0 / Math.Max(count - 1, 1);
 			double[] mean = new double[bands];
 			for(int i = 0; i < bands; ++i)
 			{

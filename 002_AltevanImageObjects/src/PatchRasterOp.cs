@@ -9,15 +9,16 @@ namespace Altevan.ImageObjects
     internal class PatchLineSequencer
     {
         /// <summary>
-        /// Starting at index 0 yields the run before the first transition (0 to first-1) first; ~0
-        /// is -1, which also takes that first branch.
+        /// Starting at index 0 yields the patch's own runs, pair by pair; starting at ~0 (-1)
+        /// yields the gaps between them, from the run before the first transition (0 to first-1)
+        /// to the run after the last one.
         /// </summary>
         public PatchLineSequencer(Patch patch, int y, int sizeX, bool invert)
         {
             m_sizeX = sizeX;
-            // invert chooses which runs are delivered: starting at 0 returns the leading run and
-            // then pairs from index 0 onward, while -1 also emits the leading run from column 0.
-            m_index = invert ? 0 : ~0;
+            // invert chooses which runs are delivered: starting at 0 returns the pairs from index 0
+            // onward, while -1 first emits the leading run from column 0 and then the gaps.
+            m_index = invert ? ~0 : 0;
             m_transitions = patch.TransitionsAt(y);
         }
 
@@ -28,7 +29,7 @@ namespace Altevan.ImageObjects
         public void Initialize(Patch patch, int y, int sizeX, bool invert)
         {
             m_sizeX = sizeX;
-            m_index = invert ? 0 : ~0;
+            m_index = invert ? ~0 : 0;
             m_transitions = patch.TransitionsAt(y);
         }
 
@@ -42,12 +43,13 @@ namespace Altevan.ImageObjects
             int index = m_index;
             if (index > maxIndex)
                 return false;
-            // Both 0 and -1 land here and give [0, transitions[0]-1] without advancing the index,
-            // so repeated calls keep returning this run.
-            if (index < 1)
+            // Only -1 lands here and gives [0, transitions[0]-1] (the whole line when it has no
+            // transitions); the gaps then continue from index 1.
+            if (index < 0)
             {
                 xStart = 0;
-                xEnd = m_transitions[0] - 1;
+                xEnd = (maxIndex < 0 ? m_sizeX : m_transitions[0]) - 1;
+                m_index = 1;
             }
             else if (index == maxIndex)
             {

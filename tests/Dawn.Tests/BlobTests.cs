@@ -159,5 +159,36 @@ namespace Dawn.Tests
 			chords.GetXYLimits(out xMin, out xMax, out yMin, out yMax);
 			Assert.Equal(new[] { 0, 6, 0, 5 }, new[] { xMin, xMax, yMin, yMax });
 		}
+
+		[Fact]
+		public void ParentOfAMergedBlobIsWhereItsParentWasMerged()
+		{
+			Blobs holes = new Blobs();
+			BlobPointer background = new BlobPointer(holes);
+			BlobPointer parent = new BlobPointer(background), other = new BlobPointer(background);
+			BlobPointer child = new BlobPointer(parent), sibling = new BlobPointer(parent);
+			BlobPointer.Merge(sibling, child);
+			BlobPointer.Merge(other, parent);
+			Assert.Same(other.Blob, child.ParentBlob);
+		}
+
+		[Fact]
+		public void LineSequencerDeliversEachRunOnce()
+		{
+			Patch patch = new Patch();
+			patch.AddChord(1, 2, 4);
+			patch.AddChord(1, 7, 8);
+			foreach (int y in new[] { 0, 1 })
+				foreach (bool invert in new[] { false, true })
+				{
+					PatchLineSequencer sequencer = new PatchLineSequencer(patch, y, 10, invert);
+					List<int> runs = new List<int>();
+					int xStart = 0, xEnd = 0;
+					while (runs.Count < 20 && sequencer.NextChord(ref xStart, ref xEnd))
+						runs.AddRange(new[] { xStart, xEnd });
+					int[] expected = y == 0 ? (invert ? new[] { 0, 9 } : new int[0]) : invert ? new[] { 0, 1, 5, 6, 9, 9 } : new[] { 2, 4, 7, 8 };
+					Assert.Equal(expected, runs);
+				}
+		}
 	}
 }

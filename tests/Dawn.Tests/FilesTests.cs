@@ -181,5 +181,19 @@ namespace Dawn.Tests
 				Assert.Empty(got);
 			}
 		}
+
+		[Fact]
+		public void ColourStatisticsOfOnePixelHaveNoSpread()
+		{
+			Patch pixel = new Patch();
+			pixel.AddChord(2, 3, 3);
+			using (ColorStatistics statistics = new ColorStatistics())
+			{
+				statistics.Create(MakeImage(2), pixel);
+				Assert.Equal(1, statistics.Area);
+				Assert.Equal(new[] { 90f, 150f }, new[] { statistics.get_Mean(0), statistics.get_Mean(1) });
+				Assert.Equal(new[] { 0f, 0f, 0f }, new[] { statistics[0, 0], statistics.get_StandardDeviation(1), statistics[0, 1] });
+			}
+		}
 	}
 }
