@@ -176,8 +176,8 @@ namespace Altevan.ImageObjects
         public void ConfigureGrabber()
         {
             // The dialog receives this connection so it can rebuild the chain through Input.
-            GrabberDialog grabberDialog = new GrabberDialog(this);
-            grabberDialog.ShowDialog();
+            using (GrabberDialog grabberDialog = new GrabberDialog(this))
+                grabberDialog.ShowDialog();
         }
 
         #endregion
@@ -226,10 +226,15 @@ namespace Altevan.ImageObjects
 			// unread.
 			if("GrabberConnection" == reader.Name)
 			{
-				// Steps inside the wrapper so the device elements can be read as a sequence.
+				// Steps inside the wrapper so the device elements can be read as a sequence; an
+				// empty wrapper, saved with no device, has no content or end tag to read.
+				bool empty = reader.IsEmptyElement;
 				reader.Read();
-				ReadXmlContent(reader);
-				reader.ReadEndElement();
+				if(!empty)
+				{
+					ReadXmlContent(reader);
+					reader.ReadEndElement();
+				}
 			}
 		}
 

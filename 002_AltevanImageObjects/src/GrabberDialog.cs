@@ -421,8 +421,9 @@ namespace Altevan.ImageObjects
                     // and the head grabber just above "(End)".
                     m_listConfig.Items.Insert(0, info.Name, info.Name);
                     m_grabberTabControl.TabPages.Add(grabber.PropertyTab);
-                    grabber = grabber.Input;
                 }
+                // A grabber without info gets no row, and the walk still moves on to its input.
+                grabber = grabber.Input;
             } while(null != grabber);
             // The "(End)" row gives a target below the head, where Add inserts at position 0.
             m_listConfig.Items.Add("(End)");

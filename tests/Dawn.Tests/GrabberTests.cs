@@ -23,6 +23,15 @@ namespace Dawn.Tests
 
 	public class PassImproverB : PassImproverA { }
 
+	/// <summary>
+	/// An improver that offers no info; it takes an argument so that GrabbersAvailable skips it.
+	/// </summary>
+	public class NoInfoImprover : PassImproverA
+	{
+		public NoInfoImprover(IGrabber input) { m_input = input; }
+		public override GrabberInfoBase Info { get { return null; } }
+	}
+
 	public class GrabberTests
 	{
 		const string Camera = "Test pattern camera";
@@ -89,6 +98,31 @@ namespace Dawn.Tests
 			{
 				restored.Read(im);
 				Assert.Equal(218, Pixels(im)[2, 4]);
+			}
+		}
+
+		[Fact]
+		public void ConnectionWithoutDeviceRoundTripsAsXml()
+		{
+			XmlSerializer serializer = new XmlSerializer(typeof(GrabberConnection[]));
+			StringWriter xml = new StringWriter();
+			serializer.Serialize(xml, new[] { new GrabberConnection(), new GrabberConnection() });
+			GrabberConnection[] restored = (GrabberConnection[])serializer.Deserialize(new StringReader(xml.ToString()));
+			Assert.Equal(2, restored.Length);
+			Assert.Null(restored[1].Input);
+		}
+
+		[Fact]
+		public void DialogListsAChainWithAGrabberThatOffersNoInfo()
+		{
+			GrabberConnection connection = new GrabberConnection();
+			connection.Input = new NoInfoImprover(new TestPatternGrabber());
+			using (GrabberDialog dialog = new GrabberDialog(connection))
+			{
+				dialog.Show();
+				Application.DoEvents();
+				Assert.Equal(new[] { Camera, "(End)" }, Texts(Field<ListView>(dialog, "m_listConfig")));
+				dialog.Close();
 			}
 		}
 
