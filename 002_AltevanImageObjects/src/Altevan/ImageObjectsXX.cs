@@ -562,14 +562,12 @@ using System.Runtime.Serialization;
                     case PixelTypes.PixelFloat:
                     case PixelTypes.Comp16:
                     case PixelTypes.RGBA8:
+                    case PixelTypes.Pixel4Byte:
                         pixelSize = 4;
                         break;
-                    case PixelTypes.Pixel4Byte:
                     case PixelTypes.PixelComplexFloat:
-                        pixelSize = 8;
-                        break;
                     case PixelTypes.PixelDouble:
-                        pixelSize = 16;
+                        pixelSize = 8;
                         break;
 
                 }
