@@ -67,9 +67,12 @@ namespace Altevan.ImageObjects
             // The box is detached from the display before disposal. This dereferences m_textBox
             // first, so a null box throws before the null check.
             m_textBox.Parent = null;
+            // The box does not dispose the scaled font that CreateTextBox gave it.
+            System.IDisposable font = m_textBox.Font;
             System.IDisposable dtb = m_textBox;
             if (null != dtb)
                 dtb.Dispose();
+            font.Dispose();
             m_textBox = null;
         }
 

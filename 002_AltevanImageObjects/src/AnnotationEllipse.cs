@@ -21,11 +21,11 @@ namespace Altevan.ImageObjects
 
         public override void Draw(Graphics graphics)
         {
-            graphics.DrawEllipse(m_linePen, m_rectangle);
-
             Brush fillBrush = m_fillBrush;
             if (fillBrush != null)
                 graphics.FillEllipse(fillBrush, m_rectangle);
+
+            graphics.DrawEllipse(m_linePen, m_rectangle);
 
             if (Selected)
                 DrawHandles(graphics);

@@ -216,6 +216,7 @@ namespace Altevan.ImageObjects
             {
                 // Save starting point (no second point yet, so line is drawn as a point)
                 m_fromPoint = new System.Drawing.Point((int)args.ImageX, (int)args.ImageY);
+                m_toPoint = m_fromPoint;
                 OnInvalidated();
                 // Handle 1 is the To point, so the following drag stretches the line out from the
                 // press position.

@@ -48,11 +48,12 @@ namespace Altevan.ImageObjects
             {
                 // Convert vector to array for DrawPolygon call
                 System.Drawing.Point[] vertices = m_points.ToArray();
-                graphics.DrawPolygon(m_linePen, vertices);
-
+                // The fill goes first so the outline is drawn whole over it.
                 Brush fillBrush = m_fillBrush;
                 if (fillBrush != null)
                     graphics.FillPolygon(fillBrush, vertices);
+
+                graphics.DrawPolygon(m_linePen, vertices);
 
                 if (Selected)
                     DrawHandles(graphics);
@@ -237,6 +238,9 @@ namespace Altevan.ImageObjects
 
         public override void HandleMouseUpImage(Display display, MouseImageEventArgs args)
         {
+            // A mouse up after the edit has ended, e.g. by a double-click, has nothing to finish.
+            if (m_editContext == null)
+                return;
             PointF location = args.ImageLocation;
             Cursor newCursor = CursorForEdit(location, display.Transform);
             m_editContext.SetDisplayCursor(newCursor);
@@ -251,6 +255,8 @@ namespace Altevan.ImageObjects
             }
             else
             {
+                // Base EndEdit does not know the double-click handler added in BeginEdit.
+                m_editContext.m_display.DoubleClick -= new EventHandler(HandleDoubleClick);
                 EndEdit();
             }
         }
@@ -288,8 +294,8 @@ namespace Altevan.ImageObjects
                     OnInvalidated();
                 }
 
-                // Base EndEdit is called directly because this class does not override it to
-                // remove the handler.
+                // This class does not override EndEdit to remove the handler, so each place that
+                // ends the edit removes it first.
                 m_editContext.m_display.DoubleClick -= new EventHandler(HandleDoubleClick);
                 base.EndEdit();
             }

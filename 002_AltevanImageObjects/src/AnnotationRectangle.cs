@@ -19,12 +19,13 @@ namespace Altevan.ImageObjects
 
         public override void Draw(Graphics graphics)
         {
-            // The fill is painted after the outline and so covers the inner half of its stroke.
-            graphics.DrawRectangle(m_linePen, m_rectangle);
-
+            // The fill is painted before the outline, so it does not cover the inner half of its
+            // stroke.
             Brush fillBrush = m_fillBrush;
             if (fillBrush != null)
                 graphics.FillRectangle(fillBrush, m_rectangle);
+
+            graphics.DrawRectangle(m_linePen, m_rectangle);
 
             if (Selected)
                 DrawHandles(graphics);

@@ -448,8 +448,8 @@ namespace Altevan.ImageObjects
 				// shape by half a handle.
 				RectangleF handleTouchRect=new RectangleF(point.X-HandleSize/2f, 
 					point.Y-HandleSize/2f, HandleSize, HandleSize);
-				return HitByRectangle(handleTouchRect, matrix) && 
-					(HitByRectangle(touchRect, matrix) || HandleContainingPoint(point, matrix)>=0);
+				return (HitByRectangle(handleTouchRect, matrix) && HitByRectangle(touchRect, matrix)) || 
+					HandleContainingPoint(point, matrix)>=0;
 			}
 			else
 			{

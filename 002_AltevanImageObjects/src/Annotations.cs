@@ -543,10 +543,13 @@ namespace Altevan.ImageObjects
 
 				if (editAnnotation != null)
 				{
-					// Only editable children are cloned. Plain annotations are dropped from the
-					// copy, and the cloned items are added directly to the list, so the copy does
-					// not subscribe to them.
-					result.m_list.Add((IAnnotation)editAnnotation.Clone());
+					// Editable children are cloned; Add subscribes the copy to each item.
+					result.Add((IAnnotation)editAnnotation.Clone());
+				}
+				else
+				{
+					// Plain annotations cannot be cloned, so the copy shares them.
+					result.Add(p);
 				}
 			}
 
@@ -591,8 +594,9 @@ namespace Altevan.ImageObjects
         	// move the annotation
         	MoveBy(move, display.Transform);
         	
-        	// remember for next mouse move
-        	m_editContext.m_lastPoint = newPoint;
+        	// remember where the children now are, so the fraction MoveBy rounds off carries on to
+        	// the next mouse move
+        	m_editContext.m_lastPoint += Size.Round(move);
 		}
 
 		/// <summary>
@@ -621,7 +625,7 @@ namespace Altevan.ImageObjects
             OnInvalidated();
 			
 			// The delta is rounded once, so every child moves by the same whole number of units;
-			// the fractional part is dropped on each mouse move.
+			// HandleMouseMoveImage keeps the fraction for the next mouse move.
 			Size rounded = Size.Round(delta);
             foreach (IAnnotation item in this.m_list)
             {

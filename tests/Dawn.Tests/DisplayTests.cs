@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 using Altevan.ImageObjects;
 using Xunit;
@@ -21,6 +22,19 @@ namespace Dawn.Tests
 		public void Move(MouseButtons button, int x, int y) { OnMouseMove(new MouseEventArgs(button, 0, x, y, 0)); }
 		public void Up(MouseButtons button, int x, int y) { OnMouseUp(new MouseEventArgs(button, 1, x, y, 0)); }
 		public void Wheel(int x, int y, int delta) { OnMouseWheel(new MouseEventArgs(MouseButtons.None, 0, x, y, delta)); }
+		public void DoubleClickHere() { OnDoubleClick(EventArgs.Empty); }
+
+		/// <summary>
+		/// How many handlers the DoubleClick event holds (Mono keys it by Control.DoubleClickEvent).
+		/// </summary>
+		public int DoubleClickHandlers
+		{
+			get
+			{
+				Delegate handlers = Events[typeof(Control).GetField("DoubleClickEvent", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)];
+				return handlers == null ? 0 : handlers.GetInvocationList().Length;
+			}
+		}
 	}
 
 	public class DisplayTests : IDisposable
@@ -222,6 +236,63 @@ namespace Dawn.Tests
 			display.Up(MouseButtons.Left, 72, 50);
 
 			Assert.Equal(new Rectangle(4, 5, 32, 20), rectangle.Rectangle);
+		}
+
+		[Fact]
+		public void NewLineStartsAsAPointAndStretchesAboutThePress()
+		{
+			MouseDisplay display = OnForm(Filled(40, 30, 1, (x, y, b) => 0f), 2f, 0f, 0f);
+			AnnotationLine line = new AnnotationLine(new Point(0, 0), new Point(0, 0), Color.Red);
+			line.ResizePreservesCentre = true;
+			display.Annotations.Add(line);
+
+			Assert.True(line.BeginEdit(display, new MouseImageEventArgs(MouseButtons.Left, 1, 20, 10, 0, true, 10f, 5f), null, true));
+			Assert.Equal(new Point(10, 5), line.To);
+			display.Move(MouseButtons.Left, 28, 14);
+			display.Up(MouseButtons.Left, 28, 14);
+
+			Assert.Equal(new Point(14, 7), line.To);
+			Assert.Equal(new Point(6, 3), line.From);
+		}
+
+		[Fact]
+		public void GroupFollowsADragInStepsSmallerThanAPixel()
+		{
+			MouseDisplay display = OnForm(Filled(40, 30, 1, (x, y, b) => 0f), 4f, 0f, 0f);
+			AnnotationRectangle rectangle = new AnnotationRectangle(new Rectangle(2, 2, 6, 6), Color.Red);
+			Annotations group = new Annotations();
+			group.Add(rectangle);
+			display.Annotations.Add(group);
+
+			Assert.True(group.BeginEdit(display, new MouseImageEventArgs(MouseButtons.Left, 1, 20, 20, 0, true, 5f, 5f), null, false));
+			for (int x = 21; x <= 28; x++)
+				display.Move(MouseButtons.Left, x, 20);
+			display.Up(MouseButtons.Left, 28, 20);
+
+			Assert.Equal(new Rectangle(4, 2, 6, 6), rectangle.Rectangle);
+		}
+
+		[Fact]
+		public void PolygonEditsLeaveNoDoubleClickHandlerBehind()
+		{
+			MouseDisplay display = OnForm(Filled(40, 30, 1, (x, y, b) => 0f), 2f, 0f, 0f);
+			AnnotationPolygon polygon = new AnnotationPolygon(new List<Point> { new Point(2, 2), new Point(12, 2), new Point(2, 12) }, Color.Red);
+			display.Annotations.Add(polygon);
+			int handlers = display.DoubleClickHandlers;
+			MouseImageEventArgs press = new MouseImageEventArgs(MouseButtons.Left, 1, 8, 8, 0, true, 4f, 4f);
+
+			// A drag ended by mouse up.
+			Assert.True(polygon.BeginEdit(display, press, null, false));
+			display.Move(MouseButtons.Left, 10, 8);
+			display.Up(MouseButtons.Left, 10, 8);
+			Assert.Equal(new Point(3, 2), polygon.Points[0]);
+			Assert.Equal(handlers, display.DoubleClickHandlers);
+
+			// An edit ended by a double-click, with its mouse up coming after.
+			Assert.True(polygon.BeginEdit(display, press, null, false));
+			display.DoubleClickHere();
+			polygon.HandleMouseUpImage(display, press);
+			Assert.Equal(handlers, display.DoubleClickHandlers);
 		}
 	}
 }
