@@ -180,6 +180,8 @@ namespace Altevan.ImageObjects
             // The pen is shared with the original, not copied, so changing its colour or width
             // affects both.
             newAnn.m_linePen = m_linePen;
+            newAnn.m_fromPoint = m_fromPoint;
+            newAnn.m_toPoint = m_toPoint;
 
             CloneMembers(newAnn);
             return newAnn;

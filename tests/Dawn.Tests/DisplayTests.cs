@@ -294,5 +294,14 @@ namespace Dawn.Tests
 			polygon.HandleMouseUpImage(display, press);
 			Assert.Equal(handlers, display.DoubleClickHandlers);
 		}
+
+		[Fact]
+		public void ClonedGroupKeepsTheEndsOfItsLines()
+		{
+			Annotations group = new Annotations();
+			group.Add(new AnnotationLine(new Point(1, 2), new Point(5, 6), Color.Red));
+			AnnotationLine copy = (AnnotationLine)((Annotations)group.Clone())[0];
+			Assert.Equal(new[] { new Point(1, 2), new Point(5, 6) }, new[] { copy.From, copy.To });
+		}
 	}
 }
