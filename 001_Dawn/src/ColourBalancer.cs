@@ -69,7 +69,8 @@ namespace Dawn
             BalanceInfo balanceInfo = new BalanceInfo();
             for (int j = 0; j < 3; j++)
             {
-                balanceInfo.monoBalanceInfo[j].stretch = (float)(65535.0 / numArray[j]);
+                // A band of one value has nothing to stretch, so it keeps the default stretch of 1.
+                balanceInfo.monoBalanceInfo[j].stretch = numArray[j] > 0 ? (float)(65535.0 / numArray[j]) : 1.0;
                 // Shift cancels the band minimum, rounded to a multiple of 5 like the offset
                 // sliders. A minimum of 1234 gives -1235.
                 balanceInfo.monoBalanceInfo[j].shift = Math.Round((double)(-pixelStats.monoPixelStats[j].pixelMin / 5.0)) * 5.0;

@@ -199,8 +199,8 @@ namespace Dawn
 		{
 			string str = RemoveDigits(frame.name).ToLower();
 
-			// no prevailing indication of colour in names
-			if (nameColourIndex < 0)
+			// no prevailing indication of colour in names, or a name too short to hold one
+			if (nameColourIndex < 0 || nameColourIndex >= str.Length)
 				return -1;
 				
 			switch (str[nameColourIndex])
@@ -303,7 +303,8 @@ namespace Dawn
 					// what colour band is this frame
 					int colourBand = ColourBand (frame);
 
-					if (frame.excluded)
+					// With RGB on, a frame whose name gives no colour has no band to go into.
+					if (frame.excluded || (rgbEnabled && colourBand < 0))
 						continue;
 
 					// When aligning, frames without a marker are left out of the stack. The
@@ -498,8 +499,8 @@ namespace Dawn
 			else
 				exclusionThreshold = 16;
 
-			// report pixel statistics
-			if (reportPixelStatistics)
+			// report pixel statistics, for a report pixel that lies inside the reference frame
+			if (reportPixelStatistics && reportPixelX < xSize && reportPixelY < ySize)
 			{
 				// get the array for averaging and calculate the statistics
 				string strMsg = string.Format("Sigma Combine at pixel ({0}, {1}):", reportPixelX, reportPixelY);
@@ -510,8 +511,8 @@ namespace Dawn
 				int n = 0;
 				foreach (ushort[,] imageArray in arrayList)
 				{
-					// The report pixel is indexed as [y, x] in every frame array, so both
-					// coordinates must lie inside the reference frame size.
+					// The report pixel is indexed as [y, x] in every frame array; both
+					// coordinates were checked against the reference frame size above.
 					vals[n++] = imageArray[reportPixelY, reportPixelX];
 
 					strMsg += string.Format("  {0}", imageArray[reportPixelY, reportPixelX]);
@@ -636,6 +637,7 @@ namespace Dawn
 
 			MenuItem pEnableRgb = new MenuItem("Enable RGB");
 			pEnableRgb.Checked = rgbEnabled;
+			pMenu.MenuItems.Add(pEnableRgb);
 			pEnableRgb.Click += new EventHandler(OnToggleRgbEnabled);
 
 

@@ -247,8 +247,15 @@ namespace Dawn
 		{
 			Dialog dialog = new Dialog("Dark Magic", "Defect mask threshold", defectMaskThreshold.ToString());
 			dialog.ShowDialog();
-			// Parsed with the current culture; text that is not a number throws.
-			defectMaskThreshold = Convert.ToDouble(dialog.Value);
+			// Parsed with the current culture; text that is not a number is refused with a
+			// message and the old value kept.
+			double value;
+			if (!Double.TryParse(dialog.Value, out value))
+			{
+				MessageBox.Show("Illegal value");
+				return;
+			}
+			defectMaskThreshold = value;
 			Process(false);
 		}
 		
@@ -256,7 +263,13 @@ namespace Dawn
 		{
 			Dialog dialog = new Dialog("Dark Magic", "Defect mask erode mask size", defectMaskErodeMaskSize.ToString());
 			dialog.ShowDialog();
-			defectMaskErodeMaskSize = Convert.ToDouble(dialog.Value);
+			double value;
+			if (!Double.TryParse(dialog.Value, out value))
+			{
+				MessageBox.Show("Illegal value");
+				return;
+			}
+			defectMaskErodeMaskSize = value;
 			Invalidate();
 			Process(false);
 		}
@@ -265,7 +278,13 @@ namespace Dawn
 		{
 			Dialog dialog = new Dialog("Dark Magic", "Background map filter width", backgroundMapFilterWidth.ToString());
 			dialog.ShowDialog();
-			backgroundMapFilterWidth = Convert.ToDouble(dialog.Value);
+			double value;
+			if (!Double.TryParse(dialog.Value, out value))
+			{
+				MessageBox.Show("Illegal value");
+				return;
+			}
+			backgroundMapFilterWidth = value;
 			Process(false);
 		}
 		
@@ -273,7 +292,13 @@ namespace Dawn
 		{
 			Dialog dialog = new Dialog("Dark Magic", "Pixel repair filter width", pixelRepairFilterWidth.ToString());
 			dialog.ShowDialog();
-			pixelRepairFilterWidth = Convert.ToDouble(dialog.Value);
+			double value;
+			if (!Double.TryParse(dialog.Value, out value))
+			{
+				MessageBox.Show("Illegal value");
+				return;
+			}
+			pixelRepairFilterWidth = value;
 			Process(false);
 		}
 		

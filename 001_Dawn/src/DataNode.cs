@@ -273,9 +273,11 @@ namespace Dawn
             else 
             {
                 this.errorMessage = null;
-                // OutputNode must be set, and so must each virtual node's OutputNode. Processing
-                // with true replaces the frame lists downstream.
-                this.OutputNode.Process (true);
+                // A node not yet joined to an action has nothing downstream to process; each
+                // virtual node has an OutputNode. Processing with true replaces the frame lists
+                // downstream.
+                if (this.OutputNode != null)
+                    this.OutputNode.Process (true);
 
                 foreach (DataNode node in this.virtualNodes)
                     node.OutputNode.Process (true);

@@ -378,9 +378,9 @@ namespace Dawn
                     scaleMenuItem.Click += new EventHandler(OnChangeUnsharpScaleFactor);
                     menu.MenuItems.Add(scaleMenuItem);
                     MenuItem previewMenuItem = new MenuItem("Preview...");
-                    // Preview needs a reference frame, so this item stays disabled until the input
-                    // frame list has one. The cast assumes the input node is a DataNode.
-                    previewMenuItem.Enabled = ((DataNode)GetInputNode()).frameList.referenceFrame != null;
+                    // Preview needs a reference frame, so this item stays disabled until an input
+                    // node is attached and its frame list has one.
+                    previewMenuItem.Enabled = GetInputNode() is DataNode inputNode && inputNode.frameList.referenceFrame != null;
                     previewMenuItem.Click += new EventHandler(OnPreviewUnsharpMask);
                     menu.MenuItems.Add(previewMenuItem);
                     break;

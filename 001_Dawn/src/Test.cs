@@ -172,6 +172,8 @@ namespace Dawn
             // Analysis runs on the flattened image, so the threshold sees background-removed
             // values.
             blobs.Analyse(flattenedImage, threshold);
+            // The file and the markers list the blobs in the order chosen from the menu.
+            blobs.Sort(CompareBlobs);
 
             System.IO.Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
             System.IO.StreamWriter sw = new System.IO.StreamWriter(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "blobs.txt"));

@@ -67,9 +67,10 @@ namespace Dawn
 
         void OnScrollTrackbar(object sender, EventArgs e) {
           UpdateParameters();
-          // Filters only the visible part, using the sub-image captured on mouse down, so each
-          // drag step starts from unfiltered pixels.
-          UpdateVisibleSubImage();
+          // While the mouse holds a slider, filters only the visible part, using the sub-image
+          // captured on mouse down, so each drag step starts from unfiltered pixels. A key moves
+          // the slider without mouse down or up, so the whole image is filtered at once.
+          if (rawSubImage != null) UpdateVisibleSubImage(); else UpdateWholeImage();
         }
 
         /// <summary>
@@ -98,6 +99,7 @@ namespace Dawn
         }
 
         void OnMouseUpTrackbar(object sender, MouseEventArgs e) {
+          rawSubImage = null;
           UpdateWholeImage();
         }
 

@@ -65,6 +65,34 @@ namespace Dawn.Tests
         }
 
         /// <summary>
+        /// An item of a node's menu as it shows with advanced options on.
+        /// </summary>
+        static MenuItem Advanced(Node node, string text)
+        {
+            GlobalProperties.ShowAdvancedOptions = true;
+            try
+            {
+                return Item(node, text);
+            }
+            finally
+            {
+                GlobalProperties.ShowAdvancedOptions = false;
+            }
+        }
+
+        /// <summary>
+        /// Replies to the next value dialog with this text and OK.
+        /// </summary>
+        void Type(string text)
+        {
+            answerer.Reply = dialog =>
+            {
+                dialog.Controls.OfType<TextBox>().Single().Text = text;
+                ((Button)dialog.AcceptButton).PerformClick();
+            };
+        }
+
+        /// <summary>
         /// Fills a source node with frames made from the pictures; the caller then processes its action, as a file load does.
         /// </summary>
         Frame[] Load(DataNode source, params Image[] pictures)
@@ -174,6 +202,36 @@ namespace Dawn.Tests
         }
 
         [Fact]
+        public void SigmaCombineReportsTheChosenPixelOnlyWhenItLiesInTheFrame()
+        {
+            List<DataNode> sources = Drop("1");
+            Load(sources[0], Picture(8, 8, (x, y) => 100), Picture(8, 8, (x, y) => 100 + y), Picture(8, 8, (x, y) => 400));
+            ActionNode combine = (ActionNode)sources[0].OutputNode;
+            Item(combine, "Stack images using sigma combine").PerformClick();
+            Advanced(combine, "Report pixel statistics").PerformClick();
+            Type("20");
+            Advanced(combine, "Y coordinate of report pixel (0)...").PerformClick();
+            Assert.Empty(answerer.Messages);
+            Assert.Equal(100, Pixels(Output(sources[0]).frameList[0])[0, 0, 0, 0, 0]);
+            Type("3");
+            Advanced(combine, "Y coordinate of report pixel (20)...").PerformClick();
+            Assert.StartsWith("Sigma Combine at pixel (0, 3):", answerer.Messages.Single());
+        }
+
+        [Fact]
+        public void CombineWithRgbPutsEachFrameInTheBandItsNameGives()
+        {
+            List<DataNode> sources = Drop("1");
+            // Digits are ignored; "m_c1" names no colour and "m5" is too short to name one: both are left out.
+            string[] names = { "m_r1", "m_g1", "m_b1", "m_c1", "m5" };
+            sources[0].frameList.SetData(names.Select((name, i) => new Frame(template, sources[0].frameList, Picture(8, 8, (x, y) => 100 * (i + 1)), name)).ToList());
+            Item((ActionNode)sources[0].OutputNode, "Enable RGB").PerformClick();
+            ushort[,,,,] result = Pixels(Output(sources[0]).frameList[0]);
+            Assert.Equal(new ushort[] { 100, 200, 300 }, new[] { result[0, 0, 0, 3, 3], result[1, 0, 0, 3, 3], result[2, 0, 0, 3, 3] });
+            Assert.Empty(answerer.Messages);
+        }
+
+        [Fact]
         public void DarkMagicRepairsAHotPixel()
         {
             List<DataNode> sources = Drop("2");
@@ -185,6 +243,16 @@ namespace Dawn.Tests
             Assert.InRange(result[0, 0, 0, 20, 12], 990, 1030);
             Assert.InRange(result[0, 0, 0, 5, 5], 990, 1030);
             Assert.Empty(answerer.Messages);
+        }
+
+        [Fact]
+        public void DarkMagicRefusesASettingThatIsNoNumber()
+        {
+            List<DataNode> sources = Drop("2");
+            Type("five");
+            foreach (string text in new[] { "Defect mask threshold...", "Defect mask erode mask size...", "Background map filter width...", "Pixel repair filter width..." })
+                Advanced(sources[0].OutputNode, text).PerformClick();
+            Assert.Equal(Enumerable.Repeat("Illegal value", 4), answerer.Messages);
         }
 
         [Fact]
@@ -205,6 +273,21 @@ namespace Dawn.Tests
             for (int s = 0; s < 3; s++)
                 Assert.True(pixels[2, 0, 0, stars[s, 1], stars[s, 0]] > pixels[2, 0, 0, stars[s, 1] + 2, stars[s, 0] + 3] + 10000);
             Assert.Empty(answerer.Messages);
+        }
+
+        [Fact]
+        public void RgbBalancesAFrameWhoseBlueIsOneLevel()
+        {
+            List<DataNode> sources = Drop("5");
+            Load(sources[0], Picture(64, 64, (x, y) => Sky(x, y, 0, 0)));
+            Load(sources[1], Picture(64, 64, (x, y) => Sky(x, y, 0, 0)));
+            Load(sources[2], Picture(64, 64, (x, y) => 500));
+            sources[2].OutputNode.Process(true);
+            ushort[,,,,] pixels = Pixels(Output(sources[0]).frameList[0]);
+            // The dark band is shifted to 0; red and green, of one range, keep a stretch of 1 after their shift.
+            Assert.Equal(0, pixels[2, 0, 0, 20, 15]);
+            Assert.InRange(pixels[0, 0, 0, 20, 15], Sky(15, 20, 0, 0) - 1001, Sky(15, 20, 0, 0) - 999);
+            Assert.Equal(new[] { "RGB: cannot align all colour channels" }, answerer.Messages);
         }
 
         /// <summary>
@@ -260,6 +343,61 @@ namespace Dawn.Tests
         }
 
         [Fact]
+        public void FilterMenuIsBuiltBeforeAnInputIsJoined()
+        {
+            // A workflow file's filter whose input slot is joined to nothing.
+            Filter unjoined = new Filter();
+            unjoined.AddInputNode(null);
+            Assert.False(Item(unjoined, "Preview...").Enabled);
+            Filter filter = new Filter();
+            Load(Wire(filter), Picture(8, 8, (x, y) => 100));
+            Assert.True(Item(filter, "Preview...").Enabled);
+        }
+
+        [Fact]
+        public void FilterPreviewFollowsASliderMovedByAKey()
+        {
+            Filter filter = new Filter();
+            Load(Wire(filter), Picture(20, 16, (x, y) => x == 10 && y == 8 ? 20000 : 1000 + 10 * x));
+            Exception failure = null;
+            float width = 0;
+            answerer.Reply = dialog =>
+            {
+                UnsharpPreview preview = (UnsharpPreview)dialog;
+                try
+                {
+                    Application.DoEvents();
+                    // A key moves the slider and raises Scroll, with no mouse down or up.
+                    ((TrackBar)Get(preview, "filterWidthTrackbar")).Value = 40;
+                    Call(preview, "OnScrollTrackbar", null, EventArgs.Empty);
+                    width = preview.filterWidth;
+                }
+                catch (Exception e)
+                {
+                    failure = e;
+                }
+                ((Button)Get(preview, "okayButton")).PerformClick();
+            };
+            Item(filter, "Preview...").PerformClick();
+            Assert.Null(failure);
+            Assert.Equal(20f, width);
+            Assert.Equal(20f, (float)Get(filter, "unsharpFilterRadius"));
+        }
+
+        [Fact]
+        public void FilesLoadIntoASourceNodeNotYetJoinedToAnAction()
+        {
+            DataNode lone = new DataNode("Lights");
+            form.flowDisplay.AddRootNode(lone);
+            string file = Path.Combine(folder, "light.fit");
+            FitsTests.WriteFits(file, 6, 4, (x, row) => 700);
+            lone.LoadFiles(new[] { file });
+            Assert.Single(lone.frameList);
+            Assert.Null(lone.errorMessage);
+            Assert.Equal(Cursors.Default, form.Cursor);
+        }
+
+        [Fact]
         public void NullActionCopiesTheFramesNotExcluded()
         {
             NullAction nullAction = new NullAction();
@@ -289,6 +427,13 @@ namespace Dawn.Tests
                 string[] lines = System.IO.File.ReadAllLines(Path.Combine(desktop, "blobs.txt"));
                 Assert.Equal(result.imageAnnotations.Count + 1, lines.Length);
                 Assert.True(result.imageAnnotations.Count >= 3);
+                // Each sort from the menu orders the listed blobs by their centre of mass, x (column 5) or y (column 6).
+                foreach (var (sort, column) in new[] { ("SortByX", 5), ("SortByY", 6) })
+                {
+                    Item(test, sort).PerformClick();
+                    double[] keys = System.IO.File.ReadAllLines(Path.Combine(desktop, "blobs.txt")).Skip(1).Select(l => double.Parse(l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[column])).ToArray();
+                    Assert.Equal(keys.OrderBy(k => k), keys);
+                }
                 Assert.Empty(answerer.Messages);
             }
             finally
