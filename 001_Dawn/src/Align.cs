@@ -583,7 +583,12 @@ namespace Dawn
 					}
 				}
 
-				if (showBriefFailureDetails)
+				// With no stars in either list there is no beacon or candidate to name, only the counts.
+				if (showBriefFailureDetails && (counterA == 0 || counterB == 0))
+				{
+					MessageBox.Show(String.Format("*** FAILED ***\nStar counts = {0}, {1}", counterA, counterB));
+				}
+				else if (showBriefFailureDetails)
 				{
 					MessageBox.Show(String.Format("*** FAILED ***\nNarrowest failure: {0}({1},{2})\nBest winner: {3}({4},{5})[{6}]\nBest runner-up: {7}({8},{9})[{10}]\nStar counts = {11}, {12}" , 
 							                       bestBeaconStar, starsA[bestBeaconStar].x, starsA[bestBeaconStar].y,
@@ -654,6 +659,8 @@ namespace Dawn
 				minY = meanY - stdDevs * stdDev;
 				maxY = meanY + stdDevs * stdDev;
 				mask.SetWhereWithin(workspace2, (float)minY, (float)maxY);
+				workspace1.Dispose();
+				workspace2.Dispose();
 
 				return mask;
 			}
@@ -689,6 +696,10 @@ namespace Dawn
 							Image workspace2 = CreateImage(inputImage, PixelTypes.PixelFloat);
 							workspace2.RecursiveSpatialFilter(mask, 0.97f);
                             backgroundRemoved.Divide(workspace1, workspace2);
+							mask.Dispose();
+							workspace0.Dispose();
+							workspace1.Dispose();
+							workspace2.Dispose();
 						}
                         // This subtracts the background estimate, leaving stars on a level near
                         // zero.

@@ -253,9 +253,11 @@ namespace Dawn
                 Image tempImage = new Image();
                 tempImage.Subtract(inputImage, blurredImage);
                 blurredImage.Multiply(tempImage, scaleFactor, 0, 0xffff);
+                tempImage.Dispose();
 
                 outputImage.Add(inputImage, blurredImage, 0, 0xffff);
                 }
+            inputImage.Dispose();
 
             return outputImage;
             }

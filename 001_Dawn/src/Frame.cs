@@ -605,7 +605,7 @@ namespace Dawn
             name = Path.GetFileNameWithoutExtension(fileName);
 
             // load image
-            Fits myFits;
+            Fits myFits = null;
             ImageHDU imageHDU;
 
             try
@@ -615,6 +615,11 @@ namespace Dawn
             }
             catch
             {
+                if (myFits != null)
+                {
+                    myFits.Close();
+                }
+
                 MessageBox.Show("Error - unable to read FITS file");
                 throw new FileLoadException();
             }
@@ -740,8 +745,9 @@ namespace Dawn
                     {
                         pijel[1] = byteArray[index++];
                         pijel[0] = byteArray[index++];
-                        // For example, a stored 1000 with BZERO 32768 becomes 33768.
-                        valArray1[0, 0, 0, xSize2, ySize2] = (ushort)(BitConverter.ToUInt16(pijel, 0) + bZero);
+                        // BITPIX 16 samples are signed, as Save writes them. For example, a stored
+                        // 1000 with BZERO 32768 becomes 33768, and a stored -32768 becomes 0.
+                        valArray1[0, 0, 0, xSize2, ySize2] = (ushort)(BitConverter.ToInt16(pijel, 0) + bZero);
                     }
                 }
             }
@@ -753,7 +759,7 @@ namespace Dawn
                     {
                         pijel[1] = byteArray[index++];
                         pijel[0] = byteArray[index++];
-                        valArray1[0, 0, 0, xSize2, ySize2] = (ushort)(BitConverter.ToUInt16(pijel, 0) * bScale + bZero);
+                        valArray1[0, 0, 0, xSize2, ySize2] = (ushort)(BitConverter.ToInt16(pijel, 0) * bScale + bZero);
                     }
                 }
             }
@@ -1042,6 +1048,7 @@ namespace Dawn
 
                 // range the image
                 Image rangedImage = RangeImage(rawImage);
+                rawImage.Dispose();
 
                 // store the ranged image
                 StoreImage(rangedImage, rangedDataFileInfo);
@@ -1063,7 +1070,9 @@ namespace Dawn
             else
             {
                 // get the scaled image
-                Image scaledImage = ScaleImage(GetRangedImage());
+                Image rangedImage = GetRangedImage();
+                Image scaledImage = ScaleImage(rangedImage);
+                rangedImage.Dispose();
 
                 // store the scaled image
                 StoreImage(scaledImage, scaledDataFileInfo);

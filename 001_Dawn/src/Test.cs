@@ -213,6 +213,8 @@ namespace Dawn
                                 );
                 countBlobs++;
             }
+            // The text file is closed once written, so a failure further on leaves it closed.
+            sw.Close();
 
 
             //
@@ -246,9 +248,6 @@ namespace Dawn
             //
 
             PropagateProcess(replaceFrameList);
-
-            // The text file is closed only here, after the downstream steps have run.
-            sw.Close();
         }
 
         //************************************************************************************

@@ -173,6 +173,16 @@ namespace Dawn.Tests
         }
 
         [Fact]
+        public void AlignReportsAFailureAgainstAFrameWithoutStars()
+        {
+            List<DataNode> sources = Drop("0");
+            Load(sources[0], Picture(64, 64, (x, y) => Sky(x, y, 0, 0)), Picture(64, 64, (x, y) => 1000));
+            Advanced(sources[0].OutputNode, "Show brief failure details").PerformClick();
+            Assert.StartsWith("*** FAILED ***", answerer.Messages.Single());
+            Assert.Equal("  Not all frames aligned successfully", Output(sources[0]).errorMessage);
+        }
+
+        [Fact]
         public void CombineStacksAlignedFramesToTheirMean()
         {
             List<DataNode> sources = Drop("1");

@@ -80,6 +80,27 @@ namespace Dawn.Tests
             }
         }
 
+        [Fact]
+        public void UnsignedFitsWithBzeroLoadsAndSavesBackTheSameSamples()
+        {
+            // Signed samples with BZERO 32768 (standard unsigned 16-bit), and with BSCALE 0.5 and BZERO 16384; 5 x 2 frames carry no checksum.
+            string file = Path.Combine(folder, "unsigned.fit"), saved = Path.Combine(folder, "saved.fit");
+            foreach (var (cards, zero, scale) in new[] { (new[] { "BZERO   =              32768.0" }, 32768, 1.0),
+                (new[] { "BSCALE  =                  0.5", "BZERO   =              16384.0" }, 16384, 0.5) })
+            {
+                Func<int, int, int> stored = (x, row) => 14562 * (x + 5 * row) % 65536 - 32768;
+                WriteFits(file, 5, 2, stored, cards);
+                Frame frame = new Frame(new FrameList(null), file);
+                ushort[,,,,] pixels = Pixels(frame);
+                for (int i = 0; i < 10; i++)
+                    Assert.Equal(zero + scale * stored(i % 5, i / 5), pixels[0, 0, 0, 1 - i / 5, i % 5]);
+                frame.Save(saved);
+                byte[] data = System.IO.File.ReadAllBytes(saved).Skip(2880).Take(20).ToArray();
+                Assert.Equal(Enumerable.Range(0, 10).Select(i => (short)stored(i % 5, i / 5)), Enumerable.Range(0, 10).Select(i => (short)(data[2 * i] << 8 | data[2 * i + 1])));
+                Assert.Equal(pixels, Pixels(new Frame(new FrameList(null), saved)));
+            }
+        }
+
         static void Rewrite(string file, Func<byte[], int, byte[]> data)
         {
             byte[] bytes = System.IO.File.ReadAllBytes(file);
