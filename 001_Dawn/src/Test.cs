@@ -172,6 +172,8 @@ namespace Dawn
             // Analysis runs on the flattened image, so the threshold sees background-removed
             // values.
             blobs.Analyse(flattenedImage, threshold);
+            // The file and the markers list the blobs in the order chosen from the menu.
+            blobs.Sort(CompareBlobs);
 
             System.IO.Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
             System.IO.StreamWriter sw = new System.IO.StreamWriter(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "blobs.txt"));
@@ -211,6 +213,8 @@ namespace Dawn
                                 );
                 countBlobs++;
             }
+            // The text file is closed once written, so a failure further on leaves it closed.
+            sw.Close();
 
 
             //
@@ -244,9 +248,6 @@ namespace Dawn
             //
 
             PropagateProcess(replaceFrameList);
-
-            // The text file is closed only here, after the downstream steps have run.
-            sw.Close();
         }
 
         //************************************************************************************
