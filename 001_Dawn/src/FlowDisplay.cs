@@ -88,7 +88,8 @@ namespace Dawn
         /// </summary>
         /// <param name="fileName">name of file to read contents from</param>
         /// <param name="restoreImageData">true to restore the image data, otherwise just restore the image names</param>
-        public void LoadWorkflow(String fileName, bool restoreImageData)
+        /// <returns>true when the chart was rebuilt from the file</returns>
+        public bool LoadWorkflow(String fileName, bool restoreImageData)
         {
             try
             {
@@ -146,12 +147,14 @@ namespace Dawn
                 }
 
                 }
+                return workflowNodeList != null;
             }
             catch
             {
                 // Any exception while reading or rebuilding ends here with a single message and is
-                // not rethrown.
+                // not rethrown; the false result tells the caller.
                 MessageBox.Show("Error loading workflow file");
+                return false;
             }
         }
 
@@ -248,8 +251,8 @@ namespace Dawn
                         {
                             Node rootNode = rootNodes[i];
                             // Only roots whose chain shares no node below this one with this
-                            // node's chain count toward maxY.
-                            if (NearestCommonDownstreamNode(rootNode, node) == null)
+                            // node's chain, and that do not end at this node, count toward maxY.
+                            if (NearestCommonDownstreamNode(rootNode, node) == null && GetLeafNode(rootNode) != node)
                                 maxY = Math.Max(maxY, GetLeafNode(rootNode).GetLocation().Y);
                         }
                         // if parent node overlaps maximum y, reposition it and all nodes downstream of it
@@ -306,10 +309,11 @@ namespace Dawn
                 return;
             }
                 
-            // Both extremes start from the first input, and null inputs are skipped. With no
-            // inputs the method shows a message and returns 0 for both.
-            parentXMin = node.InputNodes[0].GetLocation().X;
-            parentXMax = node.InputNodes[0].GetLocation().X;
+            // Both extremes start from the first attached input, and null inputs are skipped. With
+            // no inputs the method shows a message and returns 0 for both.
+            Node firstParent = node.InputNodes.Find(input => input != null);
+            parentXMin = firstParent.GetLocation().X;
+            parentXMax = firstParent.GetLocation().X;
             foreach (Node parent in node.InputNodes)
                 if (parent != null)
                 {
@@ -499,7 +503,10 @@ namespace Dawn
             if (node.InputCount == 1)
                 return NoOverlapsBetweenUpstreamFlows(node.InputNodes[0]);
             
-            // node.InputCount >= 2
+            // node.InputCount >= 2: input 0's own upstream flows first, then each later input's and its
+            // overlap with the one before
+            if (!NoOverlapsBetweenUpstreamFlows(node.InputNodes[0]))
+                return false;
             for (int i = 1; i < node.InputCount; i++)
                     if (BranchesOverlap(node.InputNodes[i-1], node.InputNodes[i]) || !NoOverlapsBetweenUpstreamFlows(node.InputNodes[i]))
                         return false;

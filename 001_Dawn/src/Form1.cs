@@ -907,8 +907,9 @@ public class Form1 : Form{
             fileName = fileDialog.FileName;
         }
 
-        flowDisplay.LoadWorkflow(fileName, true);
-        flowDisplay.DeleteWorkflowBackup();
+        // A chart that failed to load is not the file's, so its backup stays.
+        if (flowDisplay.LoadWorkflow(fileName, true))
+            flowDisplay.DeleteWorkflowBackup();
     }
 
     public virtual void OnLoadWorkflow(object sender, EventArgs e){

@@ -57,9 +57,14 @@ namespace Dawn
             AnnotationRectangle annotationRectangle = new AnnotationRectangle(rectangle, color);
             annotationRectangle.FillBrush = new SolidBrush(color);
             annotationRectangle.Draw(graphics);
-            // The text is drawn in the font it was measured with.
+            annotationRectangle.FillBrush.Dispose();
+            // The text is drawn in the font it was measured with, which goes with its family once
+            // drawn.
             m_font = font;
             base.Draw(graphics);
+            m_font = null;
+            font.Dispose();
+            fontFamily.Dispose();
         }
 
         /// <summary>

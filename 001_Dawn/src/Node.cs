@@ -127,13 +127,16 @@ namespace Dawn
 		}
 
 		/// <summary>
-		/// Removing an input also removes its slot, so InputCount shrinks by one.
+		/// Removing an input empties its slot, so a new input can be set there, and the removed
+		/// node no longer has this node as its output.
 		/// </summary>
 		public void RemoveInputNode( Node inputNode )
 		{
-            if (InputNodes.Remove(inputNode))
+            int inputIndex = InputNodes.IndexOf(inputNode);
+            if (inputNode != null && inputIndex != -1)
             {
-                InputCount--;
+                InputNodes[inputIndex] = null;
+                inputNode.OutputNode = null;
             }
 		}
 
@@ -154,7 +157,8 @@ namespace Dawn
 		{
 			int count = 0;
 
-			for( int i = 0; i < InputCount; i++ )
+			// Slots past the filled list hold no input yet.
+			for( int i = 0; i < InputNodes.Count; i++ )
 			{
 				if( InputNodes[i] != null )
 				{

@@ -100,10 +100,12 @@ namespace Dawn
 
                     linePen = new Pen(Brushes.Gray);
                     linePen.Width = 2;
+                    linePen.Dispose();
                     linePen = new Pen(Brushes.Gray);
                     linePen.Width = 2;
                     graphics.DrawLine(linePen, middle, middle2);
                     graphics.DrawLine(linePen, middle2, dataNode.GetCentre());
+                    linePen.Dispose();
                 }
             }
 
@@ -122,6 +124,7 @@ namespace Dawn
                 graphics.DrawLine(linePen, GetCentre(), point1);
                 graphics.DrawLine(linePen, point1, point2);
                 graphics.DrawLine(linePen, point2, parent.OutputNode.GetMiddleTop());
+                linePen.Dispose();
 
                 // These lighter lines run 2 pixels either side of the two vertical legs only,
                 // flanking the black line. The horizontal leg has none.
@@ -132,6 +135,7 @@ namespace Dawn
                 graphics.DrawLine(linePen, new Point(point2.X - 2, point2.Y), new Point(src1op.X - 2, src1op.Y));
                 graphics.DrawLine(linePen, new Point(point2.X + 2, point2.Y), new Point(src1op.X + 2, src1op.Y));
             }
+            linePen.Dispose();
 
             // draw the icon
             graphics.DrawImage(parent.Icon, Rectangle);

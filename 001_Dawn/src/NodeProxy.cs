@@ -105,12 +105,16 @@ namespace Dawn
             node = (Node)Activator.CreateInstance(nodeType);
             node.ReadXml(xmlReader);
 
+            // A node with no inputs has them written as a self-closing element, which
+            // ReadStartElement alone consumes.
+            bool noInputs = xmlReader.IsEmptyElement;
             xmlReader.ReadStartElement("inputs");
-            while (xmlReader.NodeType != XmlNodeType.EndElement)
+            while (!noInputs && xmlReader.NodeType != XmlNodeType.EndElement)
                 {
                 inputs.Add(xmlReader.ReadElementContentAsInt());
                 }
-            xmlReader.ReadEndElement();
+            if (!noInputs)
+                xmlReader.ReadEndElement();
 
             xmlReader.ReadStartElement("outputs");
             while (xmlReader.NodeType != XmlNodeType.EndElement)

@@ -35,7 +35,7 @@ namespace Dawn
                 // The name match ignores case and extension. A user file therefore hides a common
                 // file of the same name, while two files in one folder that differ only in
                 // extension are both kept.
-                if (!FilePathListContainsFileName(filePathList, fileName))
+                if (!FilePathListContainsFileName(userFilePathList, fileName))
                     filePathList.Add(path);
                 }
 

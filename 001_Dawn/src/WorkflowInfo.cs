@@ -22,7 +22,7 @@ namespace Dawn
             // These elements must stay in this order, because ReadXml reads them in sequence.
             xmlWriter.WriteElementString("dawnVersion", GlobalProperties.dawnVersion);                
             xmlWriter.WriteElementString("description", GlobalProperties.topLevelForm.flowDisplay.description);
-            xmlWriter.WriteElementString("workflowZoom", GlobalProperties.topLevelForm.display.Zoom.ToString());
+            xmlWriter.WriteElementString("workflowZoom", GlobalProperties.topLevelForm.display.Zoom.ToString(System.Globalization.CultureInfo.InvariantCulture));
             xmlWriter.WriteElementString("splitterDistance", GlobalProperties.topLevelForm.splitContainer1.SplitterDistance.ToString());
 
             xmlWriter.WriteStartElement("nodeProxyList");
@@ -53,7 +53,7 @@ namespace Dawn
             // description, zoom and splitter already changed.
             GlobalProperties.topLevelForm.flowDisplay.description = description;
 
-            float zoom = float.Parse(xmlReader.ReadElementString("workflowZoom"));
+            float zoom = float.Parse(xmlReader.ReadElementString("workflowZoom"), System.Globalization.CultureInfo.InvariantCulture);
             GlobalProperties.topLevelForm.display.Zoom = zoom;
 
 			int position = int.Parse(xmlReader.ReadElementString("splitterDistance"));

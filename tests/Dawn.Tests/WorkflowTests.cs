@@ -230,6 +230,60 @@ namespace Dawn.Tests
         }
 
         [Fact]
+        public void AnOrderThatSplitsAFlowAboveAFirstInputIsUndoneAndAnUnattachedFirstInputIsLaidOut()
+        {
+            // Subtract fed by Subtract, then Divide fed by that: each new root goes first, so the roots are Divide's light frames,
+            // the second Subtract's, then the first Subtract's master dark and light frames.
+            DropAction("3", new Point(60, 300));
+            DataNode subtracted = (DataNode)Roots[0].OutputNode.OutputNode;
+            DropAction("3", subtracted.GetCentre());
+            DropAction("4", subtracted.OutputNode.OutputNode.GetCentre());
+            List<DataNode> before = Roots;
+            Assert.Equal(new[] { "Light frames", "Light frames", "Master dark", "Light frames" }, before.Select(n => n.Name));
+            Assert.Same(subtracted.OutputNode, before[1].OutputNode);
+            // The second Subtract's light frames between the first Subtract's roots would split that flow: the drag is undone.
+            Drag(before[1].GetCentre(), new Point((before[2].GetCentre().X + before[3].GetCentre().X) / 2, 60));
+            Assert.Equal(before, Roots);
+
+            // An action whose first slot is empty is placed under the inputs it has.
+            Subtract subtract = new Subtract();
+            DataNode light = new DataNode("Light frames");
+            light.AddInputNode(null);
+            subtract.SetInputNode(light, 1);
+            form.flowDisplay.AddRootNode(light, new System.Drawing.PointF(600, 60));
+            form.flowDisplay.LayoutFlowchart();
+            Assert.Equal(new Point(light.GetLocation().X, light.GetLocation().Y + 50), subtract.GetLocation());
+        }
+
+        [Fact]
+        public void InputsAreCountedAsAttachedAndARemovedOneFreesItsSlot()
+        {
+            Subtract subtract = new Subtract();
+            DataNode dark = subtract.AddInputNode();
+            Assert.Equal(1, subtract.NumberOfAttachedInputs());
+            DataNode light = subtract.AddInputNode();
+            subtract.RemoveInputNode(dark);
+            Assert.Null(dark.OutputNode);
+            Assert.Equal(new[] { null, light }, subtract.InputNodes);
+            Assert.Equal(1, subtract.NumberOfAttachedInputs());
+            subtract.SetInputNode(dark, 0);
+            Assert.Equal(new[] { dark, light }, subtract.InputNodes);
+            Assert.Same(subtract, dark.OutputNode);
+        }
+
+        [Fact]
+        public void AWorkflowNodeWithNoInputsSavesAndLoadsBack()
+        {
+            string file = Path.Combine(folder, "loose.dawn");
+            PersistenceManager.SerializeNodeList(new List<Node> { new DataNode("Loose"), new Subtract() }, file, true);
+            Assert.Contains("<inputs />", System.IO.File.ReadAllText(file));
+            List<Node> loaded = PersistenceManager.DeserializeNodeList(file, true);
+            Assert.Equal(new[] { "Loose", "Subtract" }, loaded.Select(n => n.Name));
+            Assert.All(loaded, n => Assert.Empty(n.InputNodes));
+            Assert.Empty(answerer.Messages);
+        }
+
+        [Fact]
         public void OutputNodesPullOffAndJoinAndRootsBecomeVirtualAndBack()
         {
             DataNode combined = SubtractFeedingCombine();
