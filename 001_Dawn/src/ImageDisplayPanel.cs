@@ -510,8 +510,9 @@ namespace Dawn
 				frame.SetImageMarker(draggingMarker);
 			}
 
-			// Cleared on every release, so a marker drag never outlasts the button press.
+			// Cleared on every release, so neither a marker nor a colour drag outlasts the button press.
 			draggingMarker = null;
+			draggingColour = false;
 		}
 
         private void OnDisplayMouseDown(object sender, MouseEventArgs e)
@@ -819,6 +820,7 @@ namespace Dawn
                 }
 
                 bitmap.Save(saveFileDialog.FileName, imageFormat);
+                bitmap.Dispose();
             }
         }
 

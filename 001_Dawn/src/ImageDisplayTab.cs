@@ -187,7 +187,8 @@ namespace Dawn
             this.zoomFactor = zoomFactor;
             this.panPosition = panPosition;
             
-            if (Visible)
+            // A visible tab holds no panel while its display opens or clears.
+            if (imageDisplayPanel != null)
             {
                 imageDisplayPanel.SetZoomAndPan(zoomFactor, panPosition);
             }
@@ -199,7 +200,7 @@ namespace Dawn
             // The scale is also passed to the frame, so it outlasts the borrowed panel.
             frame.SetScaleParameters(scaleInfo);
             
-            if (Visible)
+            if (imageDisplayPanel != null)
             {
                 imageDisplayPanel.ReloadScaledImage();
             }

@@ -296,8 +296,7 @@ namespace Dawn
                 (rawPixelMax * (zedGraphControl.GraphPane.XAxis.Scale.Max - binCount) / binCount); // IS X2!!!!!!
             zedGraphControl.GraphPane.X2Axis.Scale.Max =
                 rawPixelMin +
-                (rawPixelMax - rawPixelMin) * (zedGraphControl.GraphPane.XAxis.Scale.Max -
-                                               zedGraphControl.GraphPane.XAxis.Scale.Min) / binCount;
+                (rawPixelMax - rawPixelMin) * zedGraphControl.GraphPane.XAxis.Scale.Max / binCount;
 
             // Applies the table that CalculateMappingCurves built at the top of this method, so
             // that call must come first.
@@ -813,7 +812,11 @@ namespace Dawn
                     pVal = graphX * binSize;
                     pVal = Math.Max(pVal, 0);
                     pVal = Math.Min(pVal, defaultRangeMax);
-                    logFactor = SolveForLogFactor(dVal, pVal);
+                    // Outside 0 < dVal < dMax and rangeMin + 1 < pVal < rangeMax no finite positive
+                    // factor passes through the cursor, and the curve keeps the last one.
+                    double factor = SolveForLogFactor(dVal, pVal);
+                    if (factor > 0 && !double.IsInfinity(factor))
+                        logFactor = factor;
                 }
                 else if (draggingLine == minLine)
                 {

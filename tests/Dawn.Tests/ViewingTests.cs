@@ -305,6 +305,67 @@ namespace Dawn.Tests
         }
 
         [Fact]
+        public void TheCurveDraggedToTheGraphsEdgesKeepsAFactorThatMapsTheImage()
+        {
+            using (Chart chart = new Chart(new NullAction(), Picture(16, 8, (x, y) => 100 * x)))
+            {
+                ImageDisplayPanel panel = chart.Show(0);
+                Call(panel, "OnShowScaleControl", null, EventArgs.Empty);
+                ScaleControl scale = panel.scaleControl;
+                ZedGraphControl graph = (ZedGraphControl)Get(scale, "zedGraphControl");
+                GraphPane pane = graph.GraphPane;
+                // The default curve shows pixel 3150 (bin 98) as 128; it is pressed there and dragged to the top, then far left.
+                System.Drawing.PointF on = pane.GeneralTransform(98.4, 128, CoordType.AxisXY2Scale);
+                Call(scale, "OnMouseDown", graph, new MouseEventArgs(MouseButtons.Left, 1, (int)on.X, (int)on.Y, 0));
+                foreach (System.Drawing.PointF to in new[] { pane.GeneralTransform(98.4, 400, CoordType.AxisXY2Scale), pane.GeneralTransform(-200, 128, CoordType.AxisXY2Scale) })
+                {
+                    Call(scale, "OnMouseMove", graph, new MouseEventArgs(MouseButtons.Left, 0, (int)to.X, (int)to.Y, 0));
+                    Assert.Equal(0.27, scale.logFactor, 2);
+                }
+                Call(scale, "OnMouseUp", graph, new MouseEventArgs(MouseButtons.Left, 1, (int)on.X, (int)on.Y, 0));
+                Assert.Equal(0.27, chart.Frames[0].scaleInfo.logFactor, 2);
+                Assert.InRange(panel.scaledImage[5, 0], 100, 254);
+            }
+        }
+
+        [Fact]
+        public void AVisibleTabWithoutAPanelKeepsZoomPanAndScaleForItsNextPanel()
+        {
+            using (Chart chart = new Chart(new NullAction(), Picture(40, 30, (x, y) => 100 * x)))
+            {
+                chart.Show(0);
+                ImageDisplayTab tab = chart.Tabs[0];
+                // As while its display opens or clears: shown, but no panel borrowed.
+                tab.Depopulate();
+                Assert.True(tab.Visible);
+                tab.SetZoomAndPan(2f, new Point(5, 4));
+                tab.SetScale(new ScaleInfo(0, 8191, 0.27));
+                tab.SortOutVisibility();
+                ImageDisplayPanel panel = (ImageDisplayPanel)Get(tab, "imageDisplayPanel");
+                Assert.Equal(2f, panel.display.Zoom);
+                Assert.Equal(255, panel.scaledImage[30, 0]);
+            }
+        }
+
+        [Fact]
+        public void AColourDragEndsWithItsReleaseSoALaterDragPans()
+        {
+            using (Chart chart = new Chart(new NullAction(), Picture(40, 30, (x, y) => 100 * x)))
+            {
+                ImageDisplayPanel panel = chart.Show(0);
+                // The colour dragger sits where the menu last opened, at (0, 0) here.
+                panel.SavedOnChromaticEqualizer(null, EventArgs.Empty);
+                Mouse(panel.display, "OnMouseDown", MouseButtons.Left, 1, 1);
+                Mouse(panel.display, "OnMouseUp", MouseButtons.Left, 1, 1);
+                float[] pressed = Under(panel, 30, 20);
+                Mouse(panel.display, "OnMouseDown", MouseButtons.Left, 30, 20);
+                Mouse(panel.display, "OnMouseMove", MouseButtons.Left, 20, 10);
+                Mouse(panel.display, "OnMouseUp", MouseButtons.Left, 20, 10);
+                Assert.Equal(pressed, Under(panel, 20, 10), new Close(0.01f));
+            }
+        }
+
+        [Fact]
         public void ScaleMappingFollowsTheQuasiGammalogCurveAndItsSolvedLogFactor()
         {
             // exp((d/255)^0.27 ln 16383) is 8.8 for d = 1 and 13.8 for d = 2, so pixels 0..7 show 0 and 8..12 show 1.
