@@ -1072,7 +1072,9 @@ namespace Dawn
             ScaleInfo scaleInfo) {
             Image rangedImage = frame.GetRangedImage();
             Image scaledImage = RemapNondisplayedImage(rangedImage, scaleInfo);
+            rangedImage.Dispose();
             frame.StoreScaledImage(scaledImage);
+            scaledImage.Dispose();
         }
 
         /// <summary>
