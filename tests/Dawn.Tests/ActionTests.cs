@@ -165,10 +165,7 @@ namespace Dawn.Tests
         {
             List<DataNode> sources = Drop("0");
             Load(sources[0], Picture(64, 64, (x, y) => Sky(x, y, 0, 0)), Picture(64, 64, (x, y) => Sky(x, y, 3, 2)));
-            GlobalProperties.ShowAdvancedOptions = true;
-            MenuItem item = Item((ActionNode)sources[0].OutputNode, "Show brief success details");
-            GlobalProperties.ShowAdvancedOptions = false;
-            item.PerformClick();
+            Advanced(sources[0].OutputNode, "Show brief success details").PerformClick();
             Assert.StartsWith("Star ", answerer.Messages.Single());
         }
 
