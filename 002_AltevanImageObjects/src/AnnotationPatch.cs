@@ -59,22 +59,20 @@ namespace Altevan.ImageObjects
         public AnnotationPatch(Patch patch)
         {
             m_patch = patch;
-            Color colour = Color.White;
-            m_linePen = new Pen(colour);
+            m_linePen = new Pen(Color.White);
         }
 
         public AnnotationPatch()
         {
             m_patch = null;
-            Color colour = Color.White;
-            m_linePen = new Pen(colour);
+            m_linePen = new Pen(Color.White);
         }
 
         public virtual void Draw(Graphics graphics)
         {
             int y = 0;
-            int exInt = 0;
-            int exLimit = 0;
+            int xStart = 0;
+            int xEnd = 0;
 
             if (m_patch != null)
             {
@@ -82,13 +80,13 @@ namespace Altevan.ImageObjects
 
                 // The first Next call fills y and the span limits; the loop draws only while spans
                 // remain.
-                if (psq.Next(ref y, ref exInt, ref exLimit))
+                if (psq.Next(ref y, ref xStart, ref xEnd))
                 {
                     do
                     {
                         // Span limits and rows are drawn as given, with no matrix applied.
-                        graphics.DrawLine(m_linePen, exInt, y, exLimit, y);
-                    } while (psq.Next(ref y, ref exInt, ref exLimit));
+                        graphics.DrawLine(m_linePen, xStart, y, xEnd, y);
+                    } while (psq.Next(ref y, ref xStart, ref xEnd));
                 }
             }
         }
