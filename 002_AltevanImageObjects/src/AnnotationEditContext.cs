@@ -46,10 +46,8 @@ namespace Altevan.ImageObjects
             bool clipped;
             System.Drawing.Rectangle rect =
                 System.Drawing.Rectangle.Round(m_display.ImageToClient(imageRect, out clipped));
-            System.Drawing.Point point = rect.Location;
-            m_textBox.Location = point;
-            System.Drawing.Size size = rect.Size;
-            m_textBox.Size = size;
+            m_textBox.Location = rect.Location;
+            m_textBox.Size = rect.Size;
             System.Drawing.Font font = (null == annotationFont ? System.Drawing.SystemFonts.DefaultFont : annotationFont);
             // The font is scaled by zoom so the text matches the size of the annotation as drawn
             // on the image.
@@ -69,9 +67,8 @@ namespace Altevan.ImageObjects
             m_textBox.Parent = null;
             // The box does not dispose the scaled font that CreateTextBox gave it.
             System.IDisposable font = m_textBox.Font;
-            System.IDisposable dtb = m_textBox;
-            if (null != dtb)
-                dtb.Dispose();
+            if (null != m_textBox)
+                m_textBox.Dispose();
             font.Dispose();
             m_textBox = null;
         }

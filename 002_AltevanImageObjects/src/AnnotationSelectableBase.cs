@@ -108,8 +108,7 @@ namespace Altevan.ImageObjects
 				new MouseUpImageEventHandler(HandleMouseUpImage);
 			// The edit context is dropped after disposal so later EditContext* accessors fail
 			// rather than reuse a finished edit.
-			IDisposable dsp = m_editContext;
-			if (dsp != null) dsp.Dispose();
+			if (m_editContext != null) m_editContext.Dispose();
 			m_editContext = null;
 		}
 
