@@ -80,16 +80,14 @@ namespace Altevan.ImageObjects
         {
             get
             {
-                Size newSize = new Size(m_toPoint.X - m_fromPoint.X, m_toPoint.Y - m_fromPoint.Y);
-                return newSize;
+                return new Size(m_toPoint.X - m_fromPoint.X, m_toPoint.Y - m_fromPoint.Y);
             }
             set
             {
                 OnInvalidated();
                 // To becomes From offset by the size, e.g. From (10,20) plus size (5,-3) gives To
                 // (15,17).
-                System.Drawing.Point newStart = m_fromPoint + value;
-                m_toPoint = newStart;
+                m_toPoint = m_fromPoint + value;
                 OnInvalidated();
                 OnInvalidated();
             }
@@ -284,7 +282,7 @@ namespace Altevan.ImageObjects
             m_editContext.m_dragHandle = handle;
             // Offset of the press from From, kept so a body drag moves the line without jumping to
             // the cursor.
-            m_editContext.m_offsetPoint = (PointF)new System.Drawing.Point((int)(args.ImageX - m_fromPoint.X), (int)(args.ImageY - m_fromPoint.Y));
+            m_editContext.m_offsetPoint = new System.Drawing.Point((int)(args.ImageX - m_fromPoint.X), (int)(args.ImageY - m_fromPoint.Y));
         }
 
         public override void HandleMouseMoveImage(Display display, MouseImageEventArgs args)
@@ -292,7 +290,7 @@ namespace Altevan.ImageObjects
             // A negative handle means the press missed both ends, so the whole line is dragged.
             if (m_editContext.m_dragHandle >= 0)
             {
-                PointF newPoint = (PointF)System.Drawing.Point.Round(args.ImageLocation);
+                PointF newPoint = System.Drawing.Point.Round(args.ImageLocation);
                 PositionHandle(m_editContext.m_dragHandle, newPoint, ResizePreservesCentre);
             }
             else

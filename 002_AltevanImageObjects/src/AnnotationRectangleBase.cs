@@ -54,8 +54,7 @@ namespace Altevan.ImageObjects
 			// included; a 4 pixel pen adds 3 on each side.
 			boardRect.Inflate((int)(m_linePen.Width*0.5f+1),
 				(int)(m_linePen.Width*0.5f+1));
-			Rectangle vb = GeometryHelper.TransformRectangle(boardRect, matrix);
-			return vb;
+			return GeometryHelper.TransformRectangle(boardRect, matrix);
 		}
 
 		public override bool BeginEdit(Display display, MouseImageEventArgs args, EventHandler completionEventHandler, bool newAnnotation)
@@ -166,9 +165,7 @@ namespace Altevan.ImageObjects
 			m_editContext.m_dragHandle = handle;
 			// Offset from the rectangle's top-left to the mouse, kept so the shape does not jump
 			// to the cursor during a drag; truncated to whole pixels.
-			System.Drawing.Point imageLocationPoint = new System.Drawing.Point((int) (args.ImageX-m_rectangle.X), (int)(args.ImageY-m_rectangle.Y));
-			PointF imageOffsetPoint = (PointF) imageLocationPoint;
-			m_editContext.m_offsetPoint = imageOffsetPoint;
+			m_editContext.m_offsetPoint = new System.Drawing.Point((int) (args.ImageX-m_rectangle.X), (int)(args.ImageY-m_rectangle.Y));
 		}
 
 		/// <summary>
