@@ -136,10 +136,8 @@ namespace Altevan.ImageObjects
             {
                 // Start new polygon with two identical points
                 m_points.Clear();
-                System.Drawing.Point point1 = new System.Drawing.Point((int)args.ImageX, (int)args.ImageY);
-                m_points.Add(point1);
-                System.Drawing.Point point2 = new System.Drawing.Point((int)args.ImageX, (int)args.ImageY);
-                m_points.Add(point2);
+                m_points.Add(new System.Drawing.Point((int)args.ImageX, (int)args.ImageY));
+                m_points.Add(new System.Drawing.Point((int)args.ImageX, (int)args.ImageY));
                 m_editContext.m_dragHandle = 1;
             }
             else
@@ -147,11 +145,10 @@ namespace Altevan.ImageObjects
                 PointF location = args.ImageLocation;
                 short handle = HandleContainingPoint(location, display.Transform);
                 m_editContext.m_dragHandle = handle;
-                PointF location2 = args.ImageLocation;
-                m_editContext.m_lastPoint = location2;
+                m_editContext.m_lastPoint = args.ImageLocation;
                 // Offset of the press from the first vertex, used to drag the whole polygon
                 // without a jump.
-                m_editContext.m_offsetPoint = (PointF)new System.Drawing.Point((int)(args.ImageX - m_points[0].X), (int)(args.ImageY - m_points[0].Y));
+                m_editContext.m_offsetPoint = new System.Drawing.Point((int)(args.ImageX - m_points[0].X), (int)(args.ImageY - m_points[0].Y));
             }
 
             return true;
@@ -213,15 +210,13 @@ namespace Altevan.ImageObjects
             // instead of dragging.
             if (m_editContext.m_newAnnotation && args.Button == MouseButtons.Left)
             {
-                Cursor newCursor = Cursors.Cross;
-                m_editContext.SetDisplayCursor(newCursor);
+                m_editContext.SetDisplayCursor(Cursors.Cross);
                 if (AddNewPoint(display, args, false))
                     HandleDoubleClick(display, args);
             }
             else if (m_editContext.m_dragHandle >= 0)
             {
-                Cursor newCursor = Cursors.SizeAll;
-                m_editContext.SetDisplayCursor(newCursor);
+                m_editContext.SetDisplayCursor(Cursors.SizeAll);
 
                 PositionHandle(m_editContext.m_dragHandle, location, ResizePreservesCentre);
             }
@@ -242,11 +237,9 @@ namespace Altevan.ImageObjects
             if (m_editContext == null)
                 return;
             PointF location = args.ImageLocation;
-            Cursor newCursor = CursorForEdit(location, display.Transform);
-            m_editContext.SetDisplayCursor(newCursor);
+            m_editContext.SetDisplayCursor(CursorForEdit(location, display.Transform));
 
-            AnnotationEditContext editContext = m_editContext;
-            if ((editContext != null) && editContext.m_newAnnotation)
+            if ((m_editContext != null) && m_editContext.m_newAnnotation)
             {
                 // Mouse up always adds its point, even a duplicate, then closes the polygon if the
                 // outline met its start.
@@ -274,20 +267,20 @@ namespace Altevan.ImageObjects
                     OnInvalidated();
                     // The first vertex is appended to close the outline before filtering.
                     m_points.Add(m_points[0]);
-                    Points c = new Points();
+                    Points curve = new Points();
                     int size = m_points.Count;
                     for (int pointNdx = 0; pointNdx < size; pointNdx++)
-                        c.Add(new Point((float)m_points[pointNdx].X, (float)m_points[pointNdx].Y));
+                        curve.Add(new Point(m_points[pointNdx].X, m_points[pointNdx].Y));
 
                     // The curve is filtered in place with a zero parameter and the polygon rebuilt
                     // from the result, truncating to whole pixels.
-                    c.FilterCurve(c, 0.0f);
+                    curve.FilterCurve(curve, 0.0f);
 
                     m_points.Clear();
-                    int dcSize = c.Count;
-                    for (int offset = 0; offset < dcSize; offset++)
+                    int curveSize = curve.Count;
+                    for (int offset = 0; offset < curveSize; offset++)
                     {
-                        System.Drawing.Point point = new System.Drawing.Point((int)c[offset].x, (int)c[offset].y);
+                        System.Drawing.Point point = new System.Drawing.Point((int)curve[offset].x, (int)curve[offset].y);
                         m_points.Add(point);
                     }
 
