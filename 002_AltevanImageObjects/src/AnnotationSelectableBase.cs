@@ -180,8 +180,8 @@ namespace Altevan.ImageObjects
 			for (int i=0; i<handleCentres.Length; i++)
 			{
 				System.Drawing.Point centre=handleCentres[i];
-				Rectangle handle2Rect=this.HandleRectangleAt(centre);
-				graphics.FillRectangle(br, handle2Rect);						//fill with black
+				Rectangle fillRect=this.HandleRectangleAt(centre);
+				graphics.FillRectangle(br, fillRect);						//fill with black
 				Rectangle handleRect=this.HandleRectangleAt(centre);
 				ControlPaint.DrawGrabHandle(graphics, handleRect, false, true); //outline with black
 			}

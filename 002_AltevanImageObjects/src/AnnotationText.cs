@@ -57,7 +57,7 @@ namespace Altevan.ImageObjects
             if (fnt == null)
                 fnt = SystemFonts.DefaultFont;
 
-            RectangleF rect = (RectangleF)m_rectangle;
+            RectangleF rect = m_rectangle;
             graphics.DrawString(m_text, fnt, brush, rect, m_format);
 
             if (Selected)
@@ -131,9 +131,7 @@ namespace Altevan.ImageObjects
 
         public void HandleLeave(Object sender, EventArgs args)
         {
-            TextBox textBox = m_editContext.m_textBox;
-
-            m_text = textBox.Text;
+            m_text = m_editContext.m_textBox.Text;
             OnInvalidated();
 
             // Must run before DestroyTextBox, which clears m_textBox.

@@ -192,12 +192,11 @@ namespace Altevan.ImageObjects
         {
             // Invalidate all annotations in the list
             InvalidatedEventHandler handler = ItemInvalidated;
-            EventArgs args = EventArgs.Empty;
             if (handler != null)
             {
                 // A null annotation is passed to listeners as a request to redraw the whole
                 // collection rather than one item.
-                handler(null, args);
+                handler(null, EventArgs.Empty);
             }
 
             // Remove all handlers
@@ -341,11 +340,10 @@ namespace Altevan.ImageObjects
         {
             // Invalidate all annotations in the list
             InvalidatedEventHandler handler = ItemInvalidated;
-            EventArgs args = EventArgs.Empty;
             if (handler != null)
             {
                 // As with Clear, a null source tells listeners to redraw everything.
-                handler(null, args);
+                handler(null, EventArgs.Empty);
             }
 
         	// Remove the handler from all annotations that match
@@ -544,7 +542,7 @@ namespace Altevan.ImageObjects
 				if (editAnnotation != null)
 				{
 					// Editable children are cloned; Add subscribes the copy to each item.
-					result.Add((IAnnotation)editAnnotation.Clone());
+					result.Add(editAnnotation.Clone());
 				}
 				else
 				{

@@ -81,8 +81,7 @@ namespace Altevan.ImageObjects
             {
                 // Built from the same fields as ImageX and ImageY, so it is equally undefined when
                 // InsideImage is false.
-                PointF pt = new PointF(m_imageX,m_imageY);
-                return pt;
+                return new PointF(m_imageX,m_imageY);
             }
         }
 
