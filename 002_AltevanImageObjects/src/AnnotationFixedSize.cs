@@ -93,7 +93,7 @@ namespace Altevan.ImageObjects
         /// </summary>
         /// <param name="annotation">Annotation to report</param>
         /// <param name="args">Event arguments</param>
-        protected virtual void raise_Invalidated(IAnnotation annotation, EventArgs args)
+        protected virtual void RaiseInvalidated(IAnnotation annotation, EventArgs args)
         {
             // The delegate is copied to a local so a handler removed on another thread between the
             // check and the call cannot leave it null.
@@ -109,7 +109,7 @@ namespace Altevan.ImageObjects
         /// </summary>
         public virtual void OnInvalidated()
         {
-            raise_Invalidated(this, EventArgs.Empty);
+            RaiseInvalidated(this, EventArgs.Empty);
         }
 
         /// <summary>

@@ -35,7 +35,7 @@ namespace Altevan.ImageObjects
         /// <summary>
         /// Raise the Item Invalidated event
         /// </summary>
-        protected void raise_ItemInvalidated(IAnnotation annotation, EventArgs args)
+        protected void RaiseItemInvalidated(IAnnotation annotation, EventArgs args)
         {
             InvalidatedEventHandler handler = this.ItemInvalidated;
             if (handler != null)
