@@ -8,5 +8,5 @@ namespace Altevan.ImageObjects
 	public delegate void ImageChangeEventHandler(Image image, ImageChangeEvents e);
 
 	/// <summary> Event Handler delegate for Display Objects when image needs redrawn e.g. after zoom</summary>
-	public delegate void InvalidatedEventHandler(IAnnotation g, EventArgs e);
+	public delegate void InvalidatedEventHandler(IAnnotation annotation, EventArgs e);
 }
