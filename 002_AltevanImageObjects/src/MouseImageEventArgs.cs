@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using System.Drawing;
-using System.Runtime.InteropServices;
 
 namespace Altevan.ImageObjects
 {
@@ -43,7 +42,6 @@ namespace Altevan.ImageObjects
         /// </summary>
         public bool InsideImage
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
 				return m_insideImage;
