@@ -247,11 +247,11 @@ using System.Runtime.Serialization;
                 int x = 0, y = 0, z = 0, t = 0, b = 0;
                 if (position != null)
                 {
-                    x = (int)(double)position.x;
-                    y = (int)(double)position.y;
-                    z = (int)(double)position.z;
-                    t = (int)(double)position.t;
-                    b = (int)(double)position.b;
+                    x = (int)position.x;
+                    y = (int)position.y;
+                    z = (int)position.z;
+                    t = (int)position.t;
+                    b = (int)position.b;
                 }
                 GetSetPixels(x, y, z, t, b, a, 0);
             }
@@ -304,11 +304,11 @@ using System.Runtime.Serialization;
                 int x = 0, y = 0, z = 0, t = 0, b = 0;
                 if (position != null)
                 {
-                    x = (int)(double)position.x;
-                    y = (int)(double)position.y;
-                    z = (int)(double)position.z;
-                    t = (int)(double)position.t;
-                    b = (int)(double)position.b;
+                    x = (int)position.x;
+                    y = (int)position.y;
+                    z = (int)position.z;
+                    t = (int)position.t;
+                    b = (int)position.b;
                 }
                 GetSetPixels(x, y, z, t, b, a, 1);
                 if (OnImageChange != null)
@@ -326,53 +326,43 @@ using System.Runtime.Serialization;
             /// </summary>
             public double get_Pixel(int x, int y, int z, int t, int b)
             {
-                Point p = new Point((float)x, (float)y, (float)z, (float)t, (float)b);
-                return get_Pixel(p);
+                return get_Pixel(new Point(x, y, z, t, b));
             }
             public void set_Pixel(int x, int y, int z, int t, int b, double v)
             {
-                Point p = new Point((float)x, (float)y, (float)z, (float)t, (float)b);
-                set_Pixel(p, v);
+                set_Pixel(new Point(x, y, z, t, b), v);
             }
             public double get_Pixel(int x, int y, int z, int t)
             {
-                Point p = new Point((float)x, (float)y, (float)z, (float)t,0f);
-                return get_Pixel(p);
+                return get_Pixel(new Point(x, y, z, t,0f));
             }
             public void set_Pixel(int x, int y, int z, int t, double v)
             {
-                Point p = new Point((float)x, (float)y, (float)z, (float)t, 0f);
-                set_Pixel(p, v);
+                set_Pixel(new Point(x, y, z, t, 0f), v);
             }
             public double get_Pixel(int x, int y, int z)
             {
-                Point p = new Point((float)x, (float)y, (float)z,0f,0f);
-                return get_Pixel(p);
+                return get_Pixel(new Point(x, y, z,0f,0f));
             }
             public void set_Pixel(int x, int y, int z, double v)
             {
-                Point p = new Point((float)x, (float)y, (float)z,0f,0f);
-                set_Pixel(p, v);
+                set_Pixel(new Point(x, y, z,0f,0f), v);
             }
             public double get_Pixel(int x, int y)
             {
-                Point p = new Point((float)x, (float)y,0f,0f,0f);
-                return get_Pixel(p);
+                return get_Pixel(new Point(x, y,0f,0f,0f));
             }
             public void set_Pixel(int x, int y, double v)
             {
-                Point p = new Point((float)x, (float)y, 0f,0f,0f);
-                set_Pixel(p, v);
+                set_Pixel(new Point(x, y, 0f,0f,0f), v);
             }
             public double get_Pixel(int x)
             {
-                Point p = new Point((float)x,0f,0f,0f,0f);
-                return get_Pixel(p);
+                return get_Pixel(new Point(x,0f,0f,0f,0f));
             }
             public void set_Pixel(int x, double v)
             {
-                Point p = new Point((float)x,0f,0f,0f,0f);
-                set_Pixel(p, v);
+                set_Pixel(new Point(x,0f,0f,0f,0f), v);
             }
             public double get_Item(Point position)
             {
