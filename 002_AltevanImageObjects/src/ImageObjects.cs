@@ -85,7 +85,7 @@ using System.Runtime.Serialization;
             /// Initialises the native vector before filling all five components, and returns the
             /// same pointer for chaining.
             /// </summary>
-            internal unsafe Syn_Vector* op_Implicit(Syn_Vector* a)
+            internal unsafe Syn_Vector* CopyToVector(Syn_Vector* a)
             {
                 a->Init();
                 a->m_x = m_x;

@@ -96,7 +96,7 @@ namespace Altevan.ImageObjects
 			foreach (Vector vector in source)
 			{
 				Syn_Vector v;
-				vector.op_Implicit(&v);
+				vector.CopyToVector(&v);
 				list->Add(v);
 			}
 		}
