@@ -179,10 +179,10 @@ using System.Runtime.Serialization;
             }
 
             public event ImageChangeEventHandler OnImageChange;
-            protected void raise_OnImageChange(Image value0, ImageChangeEvents value1)
+            protected void raise_OnImageChange(Image image, ImageChangeEvents e)
             {
                 if (OnImageChange != null)
-                    OnImageChange(value0, value1);
+                    OnImageChange(image, e);
             }
 
             public void NotifyImageChange(int extras)
