@@ -631,13 +631,13 @@ using System.Runtime.Serialization;
             {
                 if (existing != null)
                 {
-                    ATL.CIOImage* pm = ATL.CIOImage.GetObjectRefOf(existing);
-                    if (pm != null)
+                    ATL.CIOImage* pImage = ATL.CIOImage.GetObjectRefOf(existing);
+                    if (pImage != null)
                     {
-                        CIOImageWrapper* pw = pm->_pIOImageWrapper;
-                        if (pw != null)
+                        CIOImageWrapper* pWrapper = pImage->_pIOImageWrapper;
+                        if (pWrapper != null)
                         {
-                            IntPtr managed = new IntPtr(pw->_managedCSharpWrapper);
+                            IntPtr managed = new IntPtr(pWrapper->_managedCSharpWrapper);
                             // The wrapper holds a GCHandle to the managed Image as an integer;
                             // converting it back yields the same object that was wrapped.
                             GCHandle gchandle = (GCHandle)managed;
@@ -653,16 +653,16 @@ using System.Runtime.Serialization;
             /// </summary>
             unsafe public static Image ObtainFor(IntPtr existing)
             {
-                IDispatch* ia = (IDispatch*)(void*)existing;
-                if (ia != null)
+                IDispatch* pDispatch = (IDispatch*)(void*)existing;
+                if (pDispatch != null)
                 {
-                    ATL.CIOImage* pm = ATL.CIOImage.GetObjectRefOf(ia);
-                    if (pm != null)
+                    ATL.CIOImage* pImage = ATL.CIOImage.GetObjectRefOf(pDispatch);
+                    if (pImage != null)
                     {
-                        CIOImageWrapper* pw = pm->_pIOImageWrapper;
-                        if (pw != null)
+                        CIOImageWrapper* pWrapper = pImage->_pIOImageWrapper;
+                        if (pWrapper != null)
                         {
-                            IntPtr managed = new IntPtr(pw->_managedCSharpWrapper);
+                            IntPtr managed = new IntPtr(pWrapper->_managedCSharpWrapper);
                             GCHandle gchandle = (GCHandle)managed;
                             return (Image)gchandle.Target;
                         }
