@@ -741,13 +741,13 @@ namespace Altevan.ImageObjects
 					CalculateIntensityData();
 				}
 										
-				float meanSquared = MeanIntensity;
+				float mean = MeanIntensity;
 				// Variance is computed as E[I^2] - E[I]^2; rounding can make it slightly negative,
 				// and that case returns 0.
-				float stdDev = m_blobExtension.m_sumIntensitySquared / m_area - meanSquared * meanSquared;
-				if(stdDev > 0.0F)
+				float variance = m_blobExtension.m_sumIntensitySquared / m_area - mean * mean;
+				if(variance > 0.0F)
 				{
-					return((float)Math.Sqrt(stdDev));
+					return((float)Math.Sqrt(variance));
 				}
 				else
 				{
