@@ -593,25 +593,25 @@ namespace Altevan.ImageObjects
 		/// </summary>
 		public float get_Feret(float angle)
 		{
-			float x = (float)Math.Sin(angle);
+			float sine = (float)Math.Sin(angle);
 			// At axis-aligned angles this returns the cheaper extent properties.
-			if (0 == x)
+			if (0 == sine)
 			{
 				return FeretX;
 			}
 					
-			float y = (float)Math.Cos(angle);
-			if (0 == y)
+			float cosine = (float)Math.Cos(angle);
+			if (0 == cosine)
 			{
 				return FeretY;
 			}
 					
 			// Flipping both components gives the same direction with a positive cosine, so the
 			// projection keeps one orientation.
-			if (0 > y)
+			if (0 > cosine)
 			{
-				y = -y;
-				x = -x;
+				cosine = -cosine;
+				sine = -sine;
 			}
 					
 			if (0 == this.m_patch.ChordCount)
@@ -619,32 +619,32 @@ namespace Altevan.ImageObjects
 				return 0;
 			}
 					
-			float m, k;
+			float maxProjection, minProjection;
 					
 			bool anyChords = false;
-			k = 0;
-			m = 0;
+			minProjection = 0;
+			maxProjection = 0;
 			for (int i = 0; i < this.m_patch.YCount; ++i)
 			{
 				int y1 =  this.m_patch.YValues[i];
 				PatchLine transitions = this.m_patch.TransitionsAtIndex(i);
 				int xFirst = transitions.XFirst;
-				float product0 = y1 * x;
-				float min = xFirst * y + product0;
-				float max = transitions.XLast * y + product0;
-				if(!anyChords || min < k)
+				float product0 = y1 * sine;
+				float min = xFirst * cosine + product0;
+				float max = transitions.XLast * cosine + product0;
+				if(!anyChords || min < minProjection)
 				{
-					k = min;
+					minProjection = min;
 				}
-				if(!anyChords || max > m)
+				if(!anyChords || max > maxProjection)
 				{
-					m = max;
+					maxProjection = max;
 				}
 				anyChords = true;
 			}
 					
 			// Plus one counts the inclusive pixel at the far end, as in FeretX.
-			return m - k + 1;
+			return maxProjection - minProjection + 1;
 		}
 
 		[IndexerName("ContainsPoint")]
