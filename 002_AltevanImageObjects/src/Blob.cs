@@ -235,7 +235,7 @@ namespace Altevan.ImageObjects
 			if(m_area > 0)
 			{
 				float sumArea = 0.0F;
-				float sumXA = 0.0F;
+				float sumYA = 0.0F;
 				float sumXXA = 0.0F;
 				float sumYYA = 0.0F;
 				float sumXYA = 0.0F;
@@ -243,7 +243,7 @@ namespace Altevan.ImageObjects
 				int row = 0;
 				int xMin = 0;
 				int xMax = 0;
-				float x;
+				float dy;
 				float left;
 				float right;
 				float leftProduct;
@@ -254,7 +254,7 @@ namespace Altevan.ImageObjects
 				PatchSequencer seq = new PatchSequencer(this.m_patch);
 				while(seq.Next(ref row, ref xMin, ref xMax))
 				{		
-					x = row - yr;
+					dy = row - yr;
 					left = xMin - xr;
 					right = xMax - xr;
 					// Twice the sum of the integers from left to right equals (right+1)*right -
@@ -263,10 +263,10 @@ namespace Altevan.ImageObjects
 					rightProduct = (right + 1) * right;
 					areaSlice = rightProduct - leftProduct;
 					sumArea += areaSlice;
-					widthSlice = (right - left + 1) * x;
-					sumXA += widthSlice;
-					sumYYA += widthSlice * x;
-					sumXYA += areaSlice * x;
+					widthSlice = (right - left + 1) * dy;
+					sumYA += widthSlice;
+					sumYYA += widthSlice * dy;
+					sumXYA += areaSlice * dy;
 					// This term is the sum of 6*x squared over the chord, built from closed-form
 					// differences; for left=0, right=1 it gives 3*2-0=6=6*(0+1).
 					sumXXA += (right * 2 + 1) * rightProduct - (left * 2 - 1) * leftProduct;
@@ -276,7 +276,7 @@ namespace Altevan.ImageObjects
 				// shifted back out of reference coordinates.
 				float xMean = sumArea/(2.0F * m_area);
 				blobExtension.m_meanX = xMean + xr;
-				float yMean = sumXA / m_area;
+				float yMean = sumYA / m_area;
 				blobExtension.m_meanY = yMean + yr;
 				float area = m_area;
 				// The raw sums become central second moments by dividing by the area and
