@@ -1325,8 +1325,8 @@ namespace Altevan.ImageObjects
 			{
 				return s_root1PlusNSquaredTable[length];
 			}
-			float Length = length;
-			return (float)Math.Sqrt(Length * Length + 1.0F);
+			float flength = length;
+			return (float)Math.Sqrt(flength * flength + 1.0F);
 		}
 				
 		/// <summary>		
