@@ -365,27 +365,27 @@ namespace Altevan.ImageObjects
 		public unsafe bool Next(int* x, int* neighbourhood)
 		{
 			bool xCont0 = m_xIndex0 < m_transitions0.Count;
-			int x1 = m_xIndex1;
-			bool xCont1 = x1 < m_transitions1.Count;
+			int xIndex1 = m_xIndex1;
+			bool xCont1 = xIndex1 < m_transitions1.Count;
 			
 			bool inc1 = false, inc0 = false;
-			int _x0=0, _x1=0;
+			int thisX0=0, thisX1=0;
 
 			if( xCont0 && xCont1 )
 			{
-				_x0 = m_transitions0[m_xIndex0];
-				_x1 = m_transitions1[m_xIndex1];
-				inc0 = _x0 <= _x1 ? true : false;
-				inc1 = _x1 <= _x0 ? true : false;
+				thisX0 = m_transitions0[m_xIndex0];
+				thisX1 = m_transitions1[m_xIndex1];
+				inc0 = thisX0 <= thisX1 ? true : false;
+				inc1 = thisX1 <= thisX0 ? true : false;
 			}
 			else if( xCont0 )
 			{
-				_x0 = m_transitions0[m_xIndex0];
+				thisX0 = m_transitions0[m_xIndex0];
 				inc0 = true;
 			}
 			else if( xCont1 )
 			{
-				_x1 = m_transitions1[x1];
+				thisX1 = m_transitions1[xIndex1];
 				inc1 = true;
 			}
 			else
@@ -396,13 +396,13 @@ namespace Altevan.ImageObjects
 			if( inc0 )
 			{
 				++m_xIndex0;
-				*x = _x0;
+				*x = thisX0;
 				n = 1;
 			}
 			if( inc1 )
 			{
 				++m_xIndex1;
-				*x = _x1;
+				*x = thisX1;
 				n |= 1 << 1;
 			}
 		
