@@ -27,12 +27,12 @@ namespace Altevan.ImageObjects
 				// is reported.
 				if(0 != m_fileTypeExternal)
 				{
-					Syn_ImageFileInterface* syn_ImageFileInterface = FileTypes.GetFileInterface();
-					if(null != syn_ImageFileInterface)
+					Syn_ImageFileInterface* fileInterface = FileTypes.GetFileInterface();
+					if(null != fileInterface)
 					{
 						// The external index is 1-based while the native call expects a 0-based
 						// one.
-						return (int)Module1.dxw(syn_ImageFileInterface, (uint)(m_fileTypeExternal - 1));
+						return (int)Module1.dxw(fileInterface, (uint)(m_fileTypeExternal - 1));
 					}
 				}
 				return 1;
