@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.IO;
 using IOGrabberInterfaces;
-using IOLib;
 using System.Xml;
 using System.Security.Permissions;
 using System.Runtime.Serialization;

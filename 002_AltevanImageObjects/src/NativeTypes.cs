@@ -103,7 +103,3 @@ namespace std
 	[StructLayout(LayoutKind.Sequential, Size = 16)]
 	public struct aem { }
 }
-
-namespace IOLib
-{
-}
