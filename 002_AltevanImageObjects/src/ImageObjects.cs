@@ -562,11 +562,11 @@ using System.Runtime.Serialization;
                 }
                 // Each axis size is taken as a count, so an image with any axis of size zero
                 // reports zero bytes and adds no memory pressure.
-                int maxX = this[Axes.X], maxY = this[Axes.Y], maxZ = this[Axes.Z], maxT = this[Axes.T], maxB = this[Axes.B];
+                int sizeX = this[Axes.X], sizeY = this[Axes.Y], sizeZ = this[Axes.Z], sizeT = this[Axes.T], sizeB = this[Axes.B];
                 // The product is computed in int before the cast to uint, so a large extent can
                 // overflow; for example 1000 x 1000 x 1 x 1 x 1 UInt16 pixels gives 1000000 * 2 =
                 // 2000000 bytes.
-                return (uint)(maxX * maxY * maxZ * maxT * maxB) * pixelSize;
+                return (uint)(sizeX * sizeY * sizeZ * sizeT * sizeB) * pixelSize;
             }
 
             protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]bool disposing)
