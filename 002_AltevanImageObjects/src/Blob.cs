@@ -235,7 +235,7 @@ namespace Altevan.ImageObjects
 			if(m_area > 0)
 			{
 				float sumArea = 0.0F;
-				float sumXA = 0.0F;
+				float sumYA = 0.0F;
 				float sumXXA = 0.0F;
 				float sumYYA = 0.0F;
 				float sumXYA = 0.0F;
@@ -243,7 +243,7 @@ namespace Altevan.ImageObjects
 				int row = 0;
 				int xMin = 0;
 				int xMax = 0;
-				float x;
+				float dy;
 				float left;
 				float right;
 				float leftProduct;
@@ -254,7 +254,7 @@ namespace Altevan.ImageObjects
 				PatchSequencer seq = new PatchSequencer(this.m_patch);
 				while(seq.Next(ref row, ref xMin, ref xMax))
 				{		
-					x = row - yr;
+					dy = row - yr;
 					left = xMin - xr;
 					right = xMax - xr;
 					// Twice the sum of the integers from left to right equals (right+1)*right -
@@ -263,10 +263,10 @@ namespace Altevan.ImageObjects
 					rightProduct = (right + 1) * right;
 					areaSlice = rightProduct - leftProduct;
 					sumArea += areaSlice;
-					widthSlice = (right - left + 1) * x;
-					sumXA += widthSlice;
-					sumYYA += widthSlice * x;
-					sumXYA += areaSlice * x;
+					widthSlice = (right - left + 1) * dy;
+					sumYA += widthSlice;
+					sumYYA += widthSlice * dy;
+					sumXYA += areaSlice * dy;
 					// This term is the sum of 6*x squared over the chord, built from closed-form
 					// differences; for left=0, right=1 it gives 3*2-0=6=6*(0+1).
 					sumXXA += (right * 2 + 1) * rightProduct - (left * 2 - 1) * leftProduct;
@@ -276,7 +276,7 @@ namespace Altevan.ImageObjects
 				// shifted back out of reference coordinates.
 				float xMean = sumArea/(2.0F * m_area);
 				blobExtension.m_meanX = xMean + xr;
-				float yMean = sumXA / m_area;
+				float yMean = sumYA / m_area;
 				blobExtension.m_meanY = yMean + yr;
 				float area = m_area;
 				// The raw sums become central second moments by dividing by the area and
@@ -593,25 +593,25 @@ namespace Altevan.ImageObjects
 		/// </summary>
 		public float get_Feret(float angle)
 		{
-			float x = (float)Math.Sin(angle);
+			float sine = (float)Math.Sin(angle);
 			// At axis-aligned angles this returns the cheaper extent properties.
-			if (0 == x)
+			if (0 == sine)
 			{
 				return FeretX;
 			}
 					
-			float y = (float)Math.Cos(angle);
-			if (0 == y)
+			float cosine = (float)Math.Cos(angle);
+			if (0 == cosine)
 			{
 				return FeretY;
 			}
 					
 			// Flipping both components gives the same direction with a positive cosine, so the
 			// projection keeps one orientation.
-			if (0 > y)
+			if (0 > cosine)
 			{
-				y = -y;
-				x = -x;
+				cosine = -cosine;
+				sine = -sine;
 			}
 					
 			if (0 == this.m_patch.ChordCount)
@@ -619,32 +619,32 @@ namespace Altevan.ImageObjects
 				return 0;
 			}
 					
-			float m, k;
+			float maxProjection, minProjection;
 					
 			bool anyChords = false;
-			k = 0;
-			m = 0;
+			minProjection = 0;
+			maxProjection = 0;
 			for (int i = 0; i < this.m_patch.YCount; ++i)
 			{
 				int y1 =  this.m_patch.YValues[i];
 				PatchLine transitions = this.m_patch.TransitionsAtIndex(i);
 				int xFirst = transitions.XFirst;
-				float product0 = y1 * x;
-				float min = xFirst * y + product0;
-				float max = transitions.XLast * y + product0;
-				if(!anyChords || min < k)
+				float product0 = y1 * sine;
+				float min = xFirst * cosine + product0;
+				float max = transitions.XLast * cosine + product0;
+				if(!anyChords || min < minProjection)
 				{
-					k = min;
+					minProjection = min;
 				}
-				if(!anyChords || max > m)
+				if(!anyChords || max > maxProjection)
 				{
-					m = max;
+					maxProjection = max;
 				}
 				anyChords = true;
 			}
 					
 			// Plus one counts the inclusive pixel at the far end, as in FeretX.
-			return m - k + 1;
+			return maxProjection - minProjection + 1;
 		}
 
 		[IndexerName("ContainsPoint")]
@@ -741,13 +741,13 @@ namespace Altevan.ImageObjects
 					CalculateIntensityData();
 				}
 										
-				float meanSquared = MeanIntensity;
+				float mean = MeanIntensity;
 				// Variance is computed as E[I^2] - E[I]^2; rounding can make it slightly negative,
 				// and that case returns 0.
-				float stdDev = m_blobExtension.m_sumIntensitySquared / m_area - meanSquared * meanSquared;
-				if(stdDev > 0.0F)
+				float variance = m_blobExtension.m_sumIntensitySquared / m_area - mean * mean;
+				if(variance > 0.0F)
 				{
-					return((float)Math.Sqrt(stdDev));
+					return((float)Math.Sqrt(variance));
 				}
 				else
 				{
@@ -1325,8 +1325,8 @@ namespace Altevan.ImageObjects
 			{
 				return s_root1PlusNSquaredTable[length];
 			}
-			float Length = length;
-			return (float)Math.Sqrt(Length * Length + 1.0F);
+			float flength = length;
+			return (float)Math.Sqrt(flength * flength + 1.0F);
 		}
 				
 		/// <summary>		

@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.IO;
 using IOGrabberInterfaces;
-using IOLib;
 using System.Xml;
 using System.Security.Permissions;
 using System.Runtime.Serialization;
@@ -85,7 +84,7 @@ using System.Runtime.Serialization;
             /// Initialises the native vector before filling all five components, and returns the
             /// same pointer for chaining.
             /// </summary>
-            internal unsafe Syn_Vector* op_Implicit(Syn_Vector* a)
+            internal unsafe Syn_Vector* CopyToVector(Syn_Vector* a)
             {
                 a->Init();
                 a->m_x = m_x;
@@ -179,10 +178,10 @@ using System.Runtime.Serialization;
             }
 
             public event ImageChangeEventHandler OnImageChange;
-            protected void raise_OnImageChange(Image value0, ImageChangeEvents value1)
+            protected void raise_OnImageChange(Image image, ImageChangeEvents e)
             {
                 if (OnImageChange != null)
-                    OnImageChange(value0, value1);
+                    OnImageChange(image, e);
             }
 
             public void NotifyImageChange(int extras)
@@ -247,11 +246,11 @@ using System.Runtime.Serialization;
                 int x = 0, y = 0, z = 0, t = 0, b = 0;
                 if (position != null)
                 {
-                    x = (int)(double)position.x;
-                    y = (int)(double)position.y;
-                    z = (int)(double)position.z;
-                    t = (int)(double)position.t;
-                    b = (int)(double)position.b;
+                    x = (int)position.x;
+                    y = (int)position.y;
+                    z = (int)position.z;
+                    t = (int)position.t;
+                    b = (int)position.b;
                 }
                 GetSetPixels(x, y, z, t, b, a, 0);
             }
@@ -304,11 +303,11 @@ using System.Runtime.Serialization;
                 int x = 0, y = 0, z = 0, t = 0, b = 0;
                 if (position != null)
                 {
-                    x = (int)(double)position.x;
-                    y = (int)(double)position.y;
-                    z = (int)(double)position.z;
-                    t = (int)(double)position.t;
-                    b = (int)(double)position.b;
+                    x = (int)position.x;
+                    y = (int)position.y;
+                    z = (int)position.z;
+                    t = (int)position.t;
+                    b = (int)position.b;
                 }
                 GetSetPixels(x, y, z, t, b, a, 1);
                 if (OnImageChange != null)
@@ -326,53 +325,43 @@ using System.Runtime.Serialization;
             /// </summary>
             public double get_Pixel(int x, int y, int z, int t, int b)
             {
-                Point p = new Point((float)x, (float)y, (float)z, (float)t, (float)b);
-                return get_Pixel(p);
+                return get_Pixel(new Point(x, y, z, t, b));
             }
             public void set_Pixel(int x, int y, int z, int t, int b, double v)
             {
-                Point p = new Point((float)x, (float)y, (float)z, (float)t, (float)b);
-                set_Pixel(p, v);
+                set_Pixel(new Point(x, y, z, t, b), v);
             }
             public double get_Pixel(int x, int y, int z, int t)
             {
-                Point p = new Point((float)x, (float)y, (float)z, (float)t,0f);
-                return get_Pixel(p);
+                return get_Pixel(new Point(x, y, z, t,0f));
             }
             public void set_Pixel(int x, int y, int z, int t, double v)
             {
-                Point p = new Point((float)x, (float)y, (float)z, (float)t, 0f);
-                set_Pixel(p, v);
+                set_Pixel(new Point(x, y, z, t, 0f), v);
             }
             public double get_Pixel(int x, int y, int z)
             {
-                Point p = new Point((float)x, (float)y, (float)z,0f,0f);
-                return get_Pixel(p);
+                return get_Pixel(new Point(x, y, z,0f,0f));
             }
             public void set_Pixel(int x, int y, int z, double v)
             {
-                Point p = new Point((float)x, (float)y, (float)z,0f,0f);
-                set_Pixel(p, v);
+                set_Pixel(new Point(x, y, z,0f,0f), v);
             }
             public double get_Pixel(int x, int y)
             {
-                Point p = new Point((float)x, (float)y,0f,0f,0f);
-                return get_Pixel(p);
+                return get_Pixel(new Point(x, y,0f,0f,0f));
             }
             public void set_Pixel(int x, int y, double v)
             {
-                Point p = new Point((float)x, (float)y, 0f,0f,0f);
-                set_Pixel(p, v);
+                set_Pixel(new Point(x, y, 0f,0f,0f), v);
             }
             public double get_Pixel(int x)
             {
-                Point p = new Point((float)x,0f,0f,0f,0f);
-                return get_Pixel(p);
+                return get_Pixel(new Point(x,0f,0f,0f,0f));
             }
             public void set_Pixel(int x, double v)
             {
-                Point p = new Point((float)x,0f,0f,0f,0f);
-                set_Pixel(p, v);
+                set_Pixel(new Point(x,0f,0f,0f,0f), v);
             }
             public double get_Item(Point position)
             {
@@ -573,11 +562,11 @@ using System.Runtime.Serialization;
                 }
                 // Each axis size is taken as a count, so an image with any axis of size zero
                 // reports zero bytes and adds no memory pressure.
-                int maxX = this[Axes.X], maxY = this[Axes.Y], maxZ = this[Axes.Z], maxT = this[Axes.T], maxB = this[Axes.B];
+                int sizeX = this[Axes.X], sizeY = this[Axes.Y], sizeZ = this[Axes.Z], sizeT = this[Axes.T], sizeB = this[Axes.B];
                 // The product is computed in int before the cast to uint, so a large extent can
                 // overflow; for example 1000 x 1000 x 1 x 1 x 1 UInt16 pixels gives 1000000 * 2 =
                 // 2000000 bytes.
-                return (uint)(maxX * maxY * maxZ * maxT * maxB) * pixelSize;
+                return (uint)(sizeX * sizeY * sizeZ * sizeT * sizeB) * pixelSize;
             }
 
             protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]bool disposing)
@@ -641,13 +630,13 @@ using System.Runtime.Serialization;
             {
                 if (existing != null)
                 {
-                    ATL.CIOImage* pm = ATL.CIOImage.GetObjectRefOf(existing);
-                    if (pm != null)
+                    ATL.CIOImage* pImage = ATL.CIOImage.GetObjectRefOf(existing);
+                    if (pImage != null)
                     {
-                        CIOImageWrapper* pw = pm->_pIOImageWrapper;
-                        if (pw != null)
+                        CIOImageWrapper* pWrapper = pImage->_pIOImageWrapper;
+                        if (pWrapper != null)
                         {
-                            IntPtr managed = new IntPtr(pw->_managedCSharpWrapper);
+                            IntPtr managed = new IntPtr(pWrapper->_managedCSharpWrapper);
                             // The wrapper holds a GCHandle to the managed Image as an integer;
                             // converting it back yields the same object that was wrapped.
                             GCHandle gchandle = (GCHandle)managed;
@@ -663,16 +652,16 @@ using System.Runtime.Serialization;
             /// </summary>
             unsafe public static Image ObtainFor(IntPtr existing)
             {
-                IDispatch* ia = (IDispatch*)(void*)existing;
-                if (ia != null)
+                IDispatch* pDispatch = (IDispatch*)(void*)existing;
+                if (pDispatch != null)
                 {
-                    ATL.CIOImage* pm = ATL.CIOImage.GetObjectRefOf(ia);
-                    if (pm != null)
+                    ATL.CIOImage* pImage = ATL.CIOImage.GetObjectRefOf(pDispatch);
+                    if (pImage != null)
                     {
-                        CIOImageWrapper* pw = pm->_pIOImageWrapper;
-                        if (pw != null)
+                        CIOImageWrapper* pWrapper = pImage->_pIOImageWrapper;
+                        if (pWrapper != null)
                         {
-                            IntPtr managed = new IntPtr(pw->_managedCSharpWrapper);
+                            IntPtr managed = new IntPtr(pWrapper->_managedCSharpWrapper);
                             GCHandle gchandle = (GCHandle)managed;
                             return (Image)gchandle.Target;
                         }
