@@ -91,7 +91,7 @@ namespace Altevan.ImageObjects
             } finally {if (!success) Dispose();}
         }
 
-        private void eat() {
+        private void DisposeComponents() {
             if(components != null) components.Dispose();
         }
 
@@ -334,7 +334,7 @@ namespace Altevan.ImageObjects
         protected override void Dispose(bool disposing) {
             if(disposing) {
                 try {
-                    eat();
+                    DisposeComponents();
                 } finally {
                     base.Dispose(true);
                 }
