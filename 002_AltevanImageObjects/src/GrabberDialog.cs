@@ -576,7 +576,7 @@ namespace Altevan.ImageObjects
         /// 2, so list row 0 is index 2 and "(End)" row 3 is -1.
         /// </summary>
         private/* zero at the bottom */ int SelectedChainIndex() {
-            return ((int)SourceChainIndex() - (int)SelectedIndex(m_listConfig));
+            return (SourceChainIndex() - SelectedIndex(m_listConfig));
         }
 
         private bool SingleSelectedChain() { return SingleSelected(m_listConfig); }
