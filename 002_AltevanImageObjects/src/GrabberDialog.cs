@@ -39,7 +39,7 @@ namespace Altevan.ImageObjects
         /// <summary>
         /// Returns E_NOTIMPL, telling the page that this site does not translate accelerator keys.
         /// </summary>
-        unsafe public virtual UInt32 TranslateAcceleratorAHide(Message* msg) { return 0x80004001; }
+        unsafe public virtual UInt32 TranslateAccelerator(Message* msg) { return 0x80004001; }
     }
 
     public class GrabberDialog : System.Windows.Forms.Form

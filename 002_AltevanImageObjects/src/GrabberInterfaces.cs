@@ -48,7 +48,7 @@ namespace Altevan.ImageObjects
 		/// </summary>
 		[PreserveSig]
 		unsafe uint
-		TranslateAcceleratorAHide
+		TranslateAccelerator
 		(
 		  [In]
 		  Message* msg
