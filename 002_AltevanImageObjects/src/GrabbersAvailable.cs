@@ -143,8 +143,7 @@ namespace Altevan.ImageObjects {
                         System.Runtime.InteropServices.Marshal.ReadByte(pElems, (int)(i * 16 + j));
                     // The Guid byte constructor reads the same field layout that ToByteArray
                     // writes, so SetPages and GetPages round trip.
-                    Guid readfrom = new Guid(bytesRead);
-                    guids[i] = readfrom;
+                    guids[i] = new Guid(bytesRead);
                 }
                 /// Having read the pages we don't need pElems as a pointer any more,
                 /// so re-initialise and free the block.
