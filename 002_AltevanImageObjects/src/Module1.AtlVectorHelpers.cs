@@ -146,12 +146,12 @@ internal partial class Module1
     internal static unsafe _variant_t* crv(_variant_t* self, short sSrc, ushort vtSrc) {
         // Offset 0 selects tag 2 and offset 9 selects tag 11; anything else raises. For example,
         // vtSrc 11 gives offset 9.
-        int offset = (int)(vtSrc - 2);
+        int offset = vtSrc - 2;
         if (offset != 0) {
             bool isBool = offset == 9;
             if (isBool) {
                 *(short*)self = 11;
-                bool isTrue = (int)sSrc != 0;
+                bool isTrue = sSrc != 0;
                 short boolValue;
                 if (isTrue) {
                     boolValue = -1;
@@ -306,7 +306,7 @@ internal partial class Module1
         float halfDifference = (sigmaXX - sigmaYY) * 0.5f;
         // The radius is a square root, so it is never negative, and the max moment is always at
         // least the min moment.
-        float radius = (float)Math.Sqrt((double)(halfDifference * halfDifference + sigmaXY * sigmaXY));
+        float radius = (float)Math.Sqrt(halfDifference * halfDifference + sigmaXY * sigmaXY);
         float mean = trace * 0.5f;
         float minMoment = mean - radius;
         minPrincipalMoment = minMoment;
@@ -332,7 +332,7 @@ internal partial class Module1
         else {
             // Halving atan2 gives radians in [-pi/2, pi/2]. A line and its reverse are the same
             // axis, so this range covers every orientation.
-            angle = Math.Atan2((double)sigmaXY, (double)halfDifference) * 0.5;
+            angle = Math.Atan2(sigmaXY, halfDifference) * 0.5;
         }
         angleOfLongAxis = (float)angle;
     }
@@ -353,7 +353,7 @@ internal partial class Module1
     internal static unsafe _variant_t* crv(_variant_t* self, double dblSrc, ushort vtSrc) {
         // Offset 0 selects tag 5 and offset 2 selects tag 7. Both store the 8-byte double at
         // offset 8; any other tag raises.
-        int offset = (int)(vtSrc - 5);
+        int offset = vtSrc - 5;
         if (offset != 0) {
             if (offset != 2) {
                 Module1._com_issue_error(-2147024809);

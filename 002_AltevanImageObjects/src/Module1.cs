@@ -164,7 +164,7 @@ internal partial class Module1
     
     internal static unsafe void CComBstrDestroy(ATL.CComBSTR* pThis)
     {
-        SysFreeString(((uint)*((uint*)pThis)));
+        SysFreeString(*((uint*)pThis));
     }
     
     /// <summary>
@@ -215,20 +215,20 @@ internal partial class Module1
     {
         void* hSrc = ((void*)*((uint*)h));
         *((uint*)h) = 0;
-        *((int*)pThis) = ((int)(void*)hSrc);
+        *((int*)pThis) = ((int)hSrc);
         return pThis;
     }
     
     internal static unsafe void CHandleAttach(ATL.CHandle* pThis, void* h)
     {
-        *((int*)pThis) = ((int)(void*)h);
+        *((int*)pThis) = ((int)h);
     }
     
     internal static unsafe void* CHandleDetach(ATL.CHandle* pThis)
     {
         void* h = ((void*)*((uint*)pThis));
         *((uint*)pThis) = 0;
-        return ((void*)h);
+        return h;
     }
     
     internal static unsafe ATL.CAtlReleaseManagedClassFactories* InitReleaseManagedClassFactories(ATL.CAtlReleaseManagedClassFactories* pThis)
@@ -269,7 +269,7 @@ internal partial class Module1
     
     internal static unsafe void StringDispIdDestroy(ATL.CComTypeInfoHolder.stringdispid* pThis)
     {
-        SysFreeString(((uint)*((uint*)pThis)));
+        SysFreeString(*((uint*)pThis));
     }
     
     /// <summary>
@@ -334,7 +334,7 @@ internal partial class Module1
         {
             buu(-2147024809);
         }
-        node = ((ATL._ATL_SAFE_ALLOCA_IMPL.et.CAtlSafeAllocBufferNode*)malloc(((uint)nRealRequestedSize)));
+        node = ((ATL._ATL_SAFE_ALLOCA_IMPL.et.CAtlSafeAllocBufferNode*)malloc(nRealRequestedSize));
         // Allocation failure returns null rather than raising, and the list is left unchanged.
         if ((node == null))
         {
@@ -449,7 +449,7 @@ internal partial class Module1
             // Length includes the terminator, so the output is null-terminated. The first guess
             // allows 4 bytes per wide char; 10 chars give 11 * 4 = 44 bytes.
             int nLengthW = lstrlenW(psz) + 1;
-            nLengthA = ((int)(nLengthW*4));
+            nLengthA = nLengthW*4;
             AllocateConvertBuffer(((sbyte**)pThis), nLengthA, (sbyte*)pThis+4, 128);
             if ((0 == WideCharToMultiByte(nConvertCodePage, 0, psz, nLengthW, *((sbyte**)pThis), nLengthA, null, null)))
             {
@@ -484,7 +484,7 @@ internal partial class Module1
             buu(-2147024882);
         }
         
-        *((int*)pThis) = ((int)(void*)pBuffer);
+        *((int*)pThis) = ((int)pBuffer);
     }
     
     /// <summary>
@@ -497,7 +497,7 @@ internal partial class Module1
         {
             return -2147024809;
         }
-        *((uint*)ptResult) = ((uint)(tLeft+tRight));
+        *ptResult = tLeft+tRight;
         return 0;
     }
     
@@ -511,7 +511,7 @@ internal partial class Module1
         tResult = 0;
         if ((0xFFFFFFFF-tLeft >= tRight))
         {
-            tResult = (uint)(tLeft+tRight);
+            tResult = tLeft+tRight;
         }
         else
         {
@@ -574,7 +574,7 @@ internal partial class Module1
         uint pBuff = ((uint)*((int*)ppBuff));
         // The pointer currently holds a heap block, so it must be reallocated or freed here rather
         // than dropped.
-        if (((sbyte*)(void*)pBuff != pszFixedBuffer))
+        if (((sbyte*)pBuff != pszFixedBuffer))
         {
             if ((nLength > nFixedBufferLength))
             {
@@ -584,7 +584,7 @@ internal partial class Module1
                     buu(-2147024882);
                 }
                 
-                *((int*)ppBuff) = ((int)(void*)pBuffRealloced);
+                *((int*)ppBuff) = ((int)pBuffRealloced);
             }
             else
             {
@@ -811,7 +811,7 @@ internal partial class Module1
         {
             return -2147467261;
         }
-        *((IConnectionPoint**)ppCP) = null;
+        *ppCP = null;
         return -2147220992;
     }
     
@@ -843,7 +843,7 @@ internal partial class Module1
         {
             return -2147467261;
         }
-        *((uint*)pctinfo) = 1;
+        *pctinfo = 1;
         return 0;
     }
     
@@ -867,7 +867,7 @@ internal partial class Module1
         {
             return -2147467261;
         }
-        *((IConnectionPoint**)ppCP) = null;
+        *ppCP = null;
         return -2147220992;
     }
     
@@ -946,7 +946,7 @@ internal partial class Module1
         {
             return -2147467261;
         }
-        *((uint*)pctinfo) = 1;
+        *pctinfo = 1;
         return 0;
     }
     
@@ -956,7 +956,7 @@ internal partial class Module1
         // The handle slot must already hold an allocated GCHandle; only its target is replaced, so
         // the handle itself stays valid.
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)(System.IntPtr)(*((int*)pThis + 1));
-        handle.Target = (System.Object)t;
+        handle.Target = t;
         return pThis;
     }
     
@@ -992,7 +992,7 @@ internal partial class Module1
         {
             return -2147467261;
         }
-        *((uint*)pctinfo) = 1;
+        *pctinfo = 1;
         return 0;
     }
     
@@ -1044,7 +1044,7 @@ internal partial class Module1
         {
             return -2147467261;
         }
-        *((uint*)pctinfo) = 1;
+        *pctinfo = 1;
         return 0;
     }
     
@@ -1075,7 +1075,7 @@ internal partial class Module1
         {
             return -2147467261;
         }
-        *((uint*)pctinfo) = 1;
+        *pctinfo = 1;
         return 0;
     }
     
@@ -1101,7 +1101,7 @@ internal partial class Module1
         {
             _Count = (*((int*)((sbyte*)pThis + 8+8))-((int)_Mylast)) >> 2;
         }
-        *((int*)pVal) = _Count;
+        *pVal = _Count;
         return 0;
     }
     
@@ -1126,7 +1126,7 @@ internal partial class Module1
         {
             return -2147467261;
         }
-        *((uint*)pctinfo) = 1;
+        *pctinfo = 1;
         return 0;
     }
     
@@ -1142,7 +1142,7 @@ internal partial class Module1
         {
             return -2147467261;
         }
-        *((IConnectionPoint**)ppCP) = null;
+        *ppCP = null;
         return -2147220992;
     }
     
@@ -1167,7 +1167,7 @@ internal partial class Module1
         {
             return -2147467261;
         }
-        *((uint*)pctinfo) = 1;
+        *pctinfo = 1;
         return 0;
     }
     
