@@ -97,7 +97,7 @@ internal partial class Module1
         // This is a move. After self is cleared, the 16 raw bytes are copied and the source's type
         // tag is reset to 0, so the source no longer owns what moved. Without that reset, both
         // variants would release the same resources.
-        Module1.memcpy_s((void*)self, 16u, (void*)varSrc, 16u);
+        Module1.memcpy_s(self, 16u, varSrc, 16u);
         *(short*)varSrc = 0;
     }
     internal static unsafe void crt(_variant_t* self) {
@@ -574,7 +574,7 @@ internal partial class Module1
     /// The count is ignored; the whole buffer is released by delete.
     /// </summary>
     internal static unsafe void cun(std.afg* self, Syn_LineOfFloats** _Ptr, uint count) {
-        Module1.delete((void*)_Ptr);
+        Module1.delete(_Ptr);
     }
     internal static unsafe std.aew* cuo(std.ael* self, std.aew* result) {
         double* ptr = (double*)(*(int*)((byte*)self + 4));
@@ -658,7 +658,7 @@ internal partial class Module1
     /// The count is ignored; the whole buffer is released by delete.
     /// </summary>
     internal static unsafe void cuw(std.afa* self, double* _Ptr, uint count) {
-        Module1.delete((void*)_Ptr);
+        Module1.delete(_Ptr);
     }
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool cux(std.aem* self, uint _Capacity) {
@@ -689,7 +689,7 @@ internal partial class Module1
         Module1.cwa(_First, _Last, (std.afc*)self);
     }
     internal static unsafe void cva(std.afc* self, std.ael* _Ptr, uint count) {
-        Module1.delete((void*)_Ptr);
+        Module1.delete(_Ptr);
     }
     /// <summary>
     /// Capacity is measured to end at offset 12, not to last. With first at 0x1000 and end at
@@ -780,7 +780,7 @@ internal partial class Module1
         double* end = (double*)((byte*)_Dest + byteCount);
         bool hasItems = count > 0;
         if (hasItems) {
-            Module1.memmove_s((void*)_Dest, (uint)byteCount, (void*)_First, (uint)byteCount);
+            Module1.memmove_s(_Dest, (uint)byteCount, _First, (uint)byteCount);
         }
         return end;
     }
@@ -792,7 +792,7 @@ internal partial class Module1
         double* end = (double*)((byte*)_Ptr + byteCount);
         bool hasItems = count > 0;
         if (hasItems) {
-            Module1.memmove_s((void*)_Ptr, (uint)byteCount, (void*)_First, (uint)byteCount);
+            Module1.memmove_s(_Ptr, (uint)byteCount, _First, (uint)byteCount);
         }
         return end;
     }
@@ -821,7 +821,7 @@ internal partial class Module1
         double* ptr = (double*)((byte*)_Dest - byteCount);
         bool hasItems = count > 0;
         if (hasItems) {
-            Module1.memmove_s((void*)ptr, (uint)byteCount, (void*)_First, (uint)byteCount);
+            Module1.memmove_s(ptr, (uint)byteCount, _First, (uint)byteCount);
         }
         return ptr;
     }
@@ -899,7 +899,7 @@ internal partial class Module1
         double* end = (double*)((byte*)_Dest + byteCount);
         bool hasItems = count > 0;
         if (hasItems) {
-            Module1.memmove_s((void*)_Dest, (uint)byteCount, (void*)_First, (uint)byteCount);
+            Module1.memmove_s(_Dest, (uint)byteCount, _First, (uint)byteCount);
         }
         return end;
     }
@@ -911,7 +911,7 @@ internal partial class Module1
         double* end = (double*)((byte*)_Dest + byteCount);
         bool hasItems = count > 0;
         if (hasItems) {
-            Module1.memmove_s((void*)_Dest, (uint)byteCount, (void*)_First, (uint)byteCount);
+            Module1.memmove_s(_Dest, (uint)byteCount, _First, (uint)byteCount);
         }
         return end;
     }
@@ -938,7 +938,7 @@ internal partial class Module1
         double* ptr = (double*)((byte*)_Dest - byteCount);
         bool hasItems = count > 0;
         if (hasItems) {
-            Module1.memmove_s((void*)ptr, (uint)byteCount, (void*)_First, (uint)byteCount);
+            Module1.memmove_s(ptr, (uint)byteCount, _First, (uint)byteCount);
         }
         return ptr;
     }
@@ -986,7 +986,7 @@ internal partial class Module1
     /// memory.
     /// </summary>
     internal static unsafe void cwv(std.afc* allocator, std.ael* _Ptr, std.ael* _Val) {
-        void* memory = (void*)_Ptr;
+        void* memory = _Ptr;
         std.ael* target = _Ptr;
         bool constructed = false;
         try {
@@ -1002,7 +1002,7 @@ internal partial class Module1
         finally
         {
             if (!constructed) {
-                Module1.delete((void*)target, memory);
+                Module1.delete(target, memory);
             }
         }
     }

@@ -171,7 +171,7 @@ internal partial class Module1
             cvu(where, last, ptr);
             if (first != null)
             {
-                delete((void*)first);
+                delete(first);
             }
             *(int*)((byte*)self + 4) = (int)buffer;
             *(int*)((byte*)self + 8) = (int)(buffer + size + _Count);

@@ -342,7 +342,7 @@ internal partial class Module1
         }
         *((int*)node) = *((int*)pThis);
         *((int*)pThis) = (int)node;
-        return ((void*)((sbyte*)node + 8));
+        return ((sbyte*)node + 8);
     }
     
     internal static unsafe ATL.ey* TempBufferInit(ATL.ey* pThis)
@@ -406,7 +406,7 @@ internal partial class Module1
         sbyte* pBuffer = *((sbyte**)pThis);
         if ((pBuffer != (sbyte*)pThis + 4))
         {
-            free(((void*)pBuffer));
+            free(pBuffer);
         }
     }
     
@@ -430,7 +430,7 @@ internal partial class Module1
     
     internal static unsafe void TempBufferFreeHeap(ATL.ey* pThis)
     {
-        free(((void*)*((sbyte**)pThis)));
+        free(*((sbyte**)pThis));
     }
     
     /// <summary>
@@ -473,7 +473,7 @@ internal partial class Module1
     
     internal static unsafe void* SafeAllocNodeData(ATL._ATL_SAFE_ALLOCA_IMPL.et.CAtlSafeAllocBufferNode* pThis)
     {
-        return ((void*)((sbyte*)pThis + 8));
+        return ((sbyte*)pThis + 8);
     }
     
     internal static unsafe void TempBufferAllocateHeap(ATL.ey* pThis, uint nBytes)
@@ -545,7 +545,7 @@ internal partial class Module1
     {
         if ((pBuff != pszFixedBuffer))
         {
-            free(((void*)pBuff));
+            free(pBuff);
         }
     }
     
@@ -771,9 +771,9 @@ internal partial class Module1
         cam(pThis);
         if (((flags & 0x01) != 0))
         {
-            delete(((void*)pThis));
+            delete(pThis);
         }
-        return ((void*)pThis);
+        return pThis;
     }
     
     /// <summary>
