@@ -645,8 +645,7 @@ internal partial class Module1
         bool hasItems = _Count > 0;
         if (hasItems) {
             do {
-                double value = *_Val;
-                *ptr = value;
+                *ptr = *_Val;
                 remaining -= 1;
                 ptr += 1;
             }
@@ -804,8 +803,7 @@ internal partial class Module1
         bool hasItems = _First != _Last;
         if (hasItems) {
             do {
-                double value = *_Val;
-                *ptr = value;
+                *ptr = *_Val;
                 ptr += 1;
             }
             while (ptr != _Last);
@@ -831,8 +829,7 @@ internal partial class Module1
         bool hasItems = _Count > 0;
         if (hasItems) {
             do {
-                double value = *_Val;
-                *ptr = value;
+                *ptr = *_Val;
                 remaining -= 1;
                 ptr += 1;
             }
@@ -874,12 +871,10 @@ internal partial class Module1
         return self;
     }
     internal static unsafe std._Int_iterator_tag cwg(int* value) {
-        std._Int_iterator_tag result = default(std._Int_iterator_tag);
-        return result;
+        return default(std._Int_iterator_tag);
     }
     internal static unsafe std._Scalar_ptr_iterator_tag cwi(Syn_LineOfFloats*** first, Syn_LineOfFloats*** last) {
-        std._Scalar_ptr_iterator_tag result = default(std._Scalar_ptr_iterator_tag);
-        return result;
+        return default(std._Scalar_ptr_iterator_tag);
     }
     internal static unsafe void cvt(Syn_LineOfFloats** _First, Syn_LineOfFloats** _Last, std.afg* _Al, std._Scalar_ptr_iterator_tag iteratorTag) {
     }
@@ -890,8 +885,7 @@ internal partial class Module1
         return self;
     }
     internal static unsafe std._Scalar_ptr_iterator_tag cwl(double** first, double** last) {
-        std._Scalar_ptr_iterator_tag result = default(std._Scalar_ptr_iterator_tag);
-        return result;
+        return default(std._Scalar_ptr_iterator_tag);
     }
     internal static unsafe double* cwm(double* _First, double* _Last, double* _Dest, std.random_access_iterator_tag categoryTag, std._Scalar_ptr_iterator_tag scalarTag, std._Range_checked_iterator_tag checkedTag) {
         int count = (int)((nint)_Last - (nint)_First >> 3);
@@ -926,8 +920,7 @@ internal partial class Module1
         }
     }
     internal static unsafe std._Undefined_move_tag cwp(double** iterator) {
-        std._Undefined_move_tag result = default(std._Undefined_move_tag);
-        return result;
+        return default(std._Undefined_move_tag);
     }
     /// <summary>
     /// Places the range so it ends at _Dest, as cvy does.
@@ -948,8 +941,7 @@ internal partial class Module1
         bool hasItems = _Count > 0;
         if (hasItems) {
             do {
-                double value = *_Val;
-                *ptr = value;
+                *ptr = *_Val;
                 remaining -= 1;
                 ptr += 1;
             }
@@ -957,8 +949,7 @@ internal partial class Module1
         }
     }
     internal static unsafe std._Nonscalar_ptr_iterator_tag cws(std.ael** first, std.ael** last) {
-        std._Nonscalar_ptr_iterator_tag result = default(std._Nonscalar_ptr_iterator_tag);
-        return result;
+        return default(std._Nonscalar_ptr_iterator_tag);
     }
     /// <summary>
     /// Same teardown as the other cwa, but stepping by element start.
