@@ -371,15 +371,15 @@ internal partial class Module1
     internal static unsafe sbyte* TempBufferAllocate(ATL.ey* pThis, uint nElements)
     {
         uint nBytes;
-        ulong ullResult1;
+        ulong ullResult;
         
         nBytes = 0;
         // Element size is 1 here, so the overflow check can never fail and the byte count equals
         // the element count.
-        ullResult1 = nElements;
-        if (ullResult1 <= 0xFFFFFFFFul)
+        ullResult = nElements;
+        if (ullResult <= 0xFFFFFFFFul)
         {
-            nBytes = ((uint)(ullResult1));
+            nBytes = ((uint)(ullResult));
         }
         else
         {
@@ -525,14 +525,14 @@ internal partial class Module1
     /// </summary>
     internal static uint MultiplyUInt32Checked(uint tLeft, uint tRight)
     {
-        ulong ullResult2;
+        ulong ullResult;
         uint tResult;
         
         tResult = 0;
-        ullResult2 = (ulong)tLeft * (ulong)tRight;
-        if (ullResult2 <= 0xFFFFFFFFul)
+        ullResult = (ulong)tLeft * (ulong)tRight;
+        if (ullResult <= 0xFFFFFFFFul)
         {
-            tResult = ((uint)(ullResult2));
+            tResult = ((uint)(ullResult));
         }
         else
         {
