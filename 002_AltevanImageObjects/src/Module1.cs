@@ -282,17 +282,17 @@ internal partial class Module1
         if ((alf & 1) == 0)
         {
             alf = alf | 1;
-            bool fRaiseException = false;
+            bool fVersionTested = false;
             try
             {
                 // The high bit of GetVersion is set on the Win9x family, and akl records that
                 // result.
                 akl = (byte)(GetVersion() >> 31) != 0;
-                fRaiseException = true;
+                fVersionTested = true;
             }
             finally
             {
-                if (!fRaiseException)
+                if (!fVersionTested)
                 {
                     alf = alf & 0xFFFFFFFE;
                 }
