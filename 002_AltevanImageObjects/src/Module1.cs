@@ -1092,14 +1092,14 @@ internal partial class Module1
     internal static unsafe int GetVectorCount(xj* pThis, int* pVal)
     {
         int _Count;
-        uint _Mylast = ((uint)*((int*)((sbyte*)pThis + 8+4)));
-        if ((_Mylast == 0))
+        uint _Myfirst = ((uint)*((int*)((sbyte*)pThis + 8+4)));
+        if ((_Myfirst == 0))
         {
             _Count = 0;
         }
         else
         {
-            _Count = (*((int*)((sbyte*)pThis + 8+8))-((int)_Mylast)) >> 2;
+            _Count = (*((int*)((sbyte*)pThis + 8+8))-((int)_Myfirst)) >> 2;
         }
         *pVal = _Count;
         return 0;
