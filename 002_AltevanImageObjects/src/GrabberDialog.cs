@@ -39,7 +39,7 @@ namespace Altevan.ImageObjects
         /// <summary>
         /// Returns E_NOTIMPL, telling the page that this site does not translate accelerator keys.
         /// </summary>
-        unsafe public virtual UInt32 TranslateAcceleratorAHide(Message* msg) { return 0x80004001; }
+        unsafe public virtual UInt32 TranslateAccelerator(Message* msg) { return 0x80004001; }
     }
 
     public class GrabberDialog : System.Windows.Forms.Form
@@ -91,7 +91,7 @@ namespace Altevan.ImageObjects
             } finally {if (!success) Dispose();}
         }
 
-        private void eat() {
+        private void DisposeComponents() {
             if(components != null) components.Dispose();
         }
 
@@ -334,7 +334,7 @@ namespace Altevan.ImageObjects
         protected override void Dispose(bool disposing) {
             if(disposing) {
                 try {
-                    eat();
+                    DisposeComponents();
                 } finally {
                     base.Dispose(true);
                 }
@@ -576,7 +576,7 @@ namespace Altevan.ImageObjects
         /// 2, so list row 0 is index 2 and "(End)" row 3 is -1.
         /// </summary>
         private/* zero at the bottom */ int SelectedChainIndex() {
-            return ((int)SourceChainIndex() - (int)SelectedIndex(m_listConfig));
+            return (SourceChainIndex() - SelectedIndex(m_listConfig));
         }
 
         private bool SingleSelectedChain() { return SingleSelected(m_listConfig); }

@@ -97,7 +97,7 @@ internal partial class Module1
         // This is a move. After self is cleared, the 16 raw bytes are copied and the source's type
         // tag is reset to 0, so the source no longer owns what moved. Without that reset, both
         // variants would release the same resources.
-        Module1.memcpy_s((void*)self, 16u, (void*)varSrc, 16u);
+        Module1.memcpy_s(self, 16u, varSrc, 16u);
         *(short*)varSrc = 0;
     }
     internal static unsafe void crt(_variant_t* self) {
@@ -146,12 +146,12 @@ internal partial class Module1
     internal static unsafe _variant_t* crv(_variant_t* self, short sSrc, ushort vtSrc) {
         // Offset 0 selects tag 2 and offset 9 selects tag 11; anything else raises. For example,
         // vtSrc 11 gives offset 9.
-        int offset = (int)(vtSrc - 2);
+        int offset = vtSrc - 2;
         if (offset != 0) {
             bool isBool = offset == 9;
             if (isBool) {
                 *(short*)self = 11;
-                bool isTrue = (int)sSrc != 0;
+                bool isTrue = sSrc != 0;
                 short boolValue;
                 if (isTrue) {
                     boolValue = -1;
@@ -306,7 +306,7 @@ internal partial class Module1
         float halfDifference = (sigmaXX - sigmaYY) * 0.5f;
         // The radius is a square root, so it is never negative, and the max moment is always at
         // least the min moment.
-        float radius = (float)Math.Sqrt((double)(halfDifference * halfDifference + sigmaXY * sigmaXY));
+        float radius = (float)Math.Sqrt(halfDifference * halfDifference + sigmaXY * sigmaXY);
         float mean = trace * 0.5f;
         float minMoment = mean - radius;
         minPrincipalMoment = minMoment;
@@ -332,7 +332,7 @@ internal partial class Module1
         else {
             // Halving atan2 gives radians in [-pi/2, pi/2]. A line and its reverse are the same
             // axis, so this range covers every orientation.
-            angle = Math.Atan2((double)sigmaXY, (double)halfDifference) * 0.5;
+            angle = Math.Atan2(sigmaXY, halfDifference) * 0.5;
         }
         angleOfLongAxis = (float)angle;
     }
@@ -353,7 +353,7 @@ internal partial class Module1
     internal static unsafe _variant_t* crv(_variant_t* self, double dblSrc, ushort vtSrc) {
         // Offset 0 selects tag 5 and offset 2 selects tag 7. Both store the 8-byte double at
         // offset 8; any other tag raises.
-        int offset = (int)(vtSrc - 5);
+        int offset = vtSrc - 5;
         if (offset != 0) {
             if (offset != 2) {
                 Module1._com_issue_error(-2147024809);
@@ -574,7 +574,7 @@ internal partial class Module1
     /// The count is ignored; the whole buffer is released by delete.
     /// </summary>
     internal static unsafe void cun(std.afg* self, Syn_LineOfFloats** _Ptr, uint count) {
-        Module1.delete((void*)_Ptr);
+        Module1.delete(_Ptr);
     }
     internal static unsafe std.aew* cuo(std.ael* self, std.aew* result) {
         double* ptr = (double*)(*(int*)((byte*)self + 4));
@@ -645,8 +645,7 @@ internal partial class Module1
         bool hasItems = _Count > 0;
         if (hasItems) {
             do {
-                double value = *_Val;
-                *ptr = value;
+                *ptr = *_Val;
                 remaining -= 1;
                 ptr += 1;
             }
@@ -658,7 +657,7 @@ internal partial class Module1
     /// The count is ignored; the whole buffer is released by delete.
     /// </summary>
     internal static unsafe void cuw(std.afa* self, double* _Ptr, uint count) {
-        Module1.delete((void*)_Ptr);
+        Module1.delete(_Ptr);
     }
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool cux(std.aem* self, uint _Capacity) {
@@ -689,7 +688,7 @@ internal partial class Module1
         Module1.cwa(_First, _Last, (std.afc*)self);
     }
     internal static unsafe void cva(std.afc* self, std.ael* _Ptr, uint count) {
-        Module1.delete((void*)_Ptr);
+        Module1.delete(_Ptr);
     }
     /// <summary>
     /// Capacity is measured to end at offset 12, not to last. With first at 0x1000 and end at
@@ -780,7 +779,7 @@ internal partial class Module1
         double* end = (double*)((byte*)_Dest + byteCount);
         bool hasItems = count > 0;
         if (hasItems) {
-            Module1.memmove_s((void*)_Dest, (uint)byteCount, (void*)_First, (uint)byteCount);
+            Module1.memmove_s(_Dest, (uint)byteCount, _First, (uint)byteCount);
         }
         return end;
     }
@@ -792,7 +791,7 @@ internal partial class Module1
         double* end = (double*)((byte*)_Ptr + byteCount);
         bool hasItems = count > 0;
         if (hasItems) {
-            Module1.memmove_s((void*)_Ptr, (uint)byteCount, (void*)_First, (uint)byteCount);
+            Module1.memmove_s(_Ptr, (uint)byteCount, _First, (uint)byteCount);
         }
         return end;
     }
@@ -804,8 +803,7 @@ internal partial class Module1
         bool hasItems = _First != _Last;
         if (hasItems) {
             do {
-                double value = *_Val;
-                *ptr = value;
+                *ptr = *_Val;
                 ptr += 1;
             }
             while (ptr != _Last);
@@ -821,7 +819,7 @@ internal partial class Module1
         double* ptr = (double*)((byte*)_Dest - byteCount);
         bool hasItems = count > 0;
         if (hasItems) {
-            Module1.memmove_s((void*)ptr, (uint)byteCount, (void*)_First, (uint)byteCount);
+            Module1.memmove_s(ptr, (uint)byteCount, _First, (uint)byteCount);
         }
         return ptr;
     }
@@ -831,8 +829,7 @@ internal partial class Module1
         bool hasItems = _Count > 0;
         if (hasItems) {
             do {
-                double value = *_Val;
-                *ptr = value;
+                *ptr = *_Val;
                 remaining -= 1;
                 ptr += 1;
             }
@@ -874,12 +871,10 @@ internal partial class Module1
         return self;
     }
     internal static unsafe std._Int_iterator_tag cwg(int* value) {
-        std._Int_iterator_tag result = default(std._Int_iterator_tag);
-        return result;
+        return default(std._Int_iterator_tag);
     }
     internal static unsafe std._Scalar_ptr_iterator_tag cwi(Syn_LineOfFloats*** first, Syn_LineOfFloats*** last) {
-        std._Scalar_ptr_iterator_tag result = default(std._Scalar_ptr_iterator_tag);
-        return result;
+        return default(std._Scalar_ptr_iterator_tag);
     }
     internal static unsafe void cvt(Syn_LineOfFloats** _First, Syn_LineOfFloats** _Last, std.afg* _Al, std._Scalar_ptr_iterator_tag iteratorTag) {
     }
@@ -890,8 +885,7 @@ internal partial class Module1
         return self;
     }
     internal static unsafe std._Scalar_ptr_iterator_tag cwl(double** first, double** last) {
-        std._Scalar_ptr_iterator_tag result = default(std._Scalar_ptr_iterator_tag);
-        return result;
+        return default(std._Scalar_ptr_iterator_tag);
     }
     internal static unsafe double* cwm(double* _First, double* _Last, double* _Dest, std.random_access_iterator_tag categoryTag, std._Scalar_ptr_iterator_tag scalarTag, std._Range_checked_iterator_tag checkedTag) {
         int count = (int)((nint)_Last - (nint)_First >> 3);
@@ -899,7 +893,7 @@ internal partial class Module1
         double* end = (double*)((byte*)_Dest + byteCount);
         bool hasItems = count > 0;
         if (hasItems) {
-            Module1.memmove_s((void*)_Dest, (uint)byteCount, (void*)_First, (uint)byteCount);
+            Module1.memmove_s(_Dest, (uint)byteCount, _First, (uint)byteCount);
         }
         return end;
     }
@@ -911,7 +905,7 @@ internal partial class Module1
         double* end = (double*)((byte*)_Dest + byteCount);
         bool hasItems = count > 0;
         if (hasItems) {
-            Module1.memmove_s((void*)_Dest, (uint)byteCount, (void*)_First, (uint)byteCount);
+            Module1.memmove_s(_Dest, (uint)byteCount, _First, (uint)byteCount);
         }
         return end;
     }
@@ -926,8 +920,7 @@ internal partial class Module1
         }
     }
     internal static unsafe std._Undefined_move_tag cwp(double** iterator) {
-        std._Undefined_move_tag result = default(std._Undefined_move_tag);
-        return result;
+        return default(std._Undefined_move_tag);
     }
     /// <summary>
     /// Places the range so it ends at _Dest, as cvy does.
@@ -938,7 +931,7 @@ internal partial class Module1
         double* ptr = (double*)((byte*)_Dest - byteCount);
         bool hasItems = count > 0;
         if (hasItems) {
-            Module1.memmove_s((void*)ptr, (uint)byteCount, (void*)_First, (uint)byteCount);
+            Module1.memmove_s(ptr, (uint)byteCount, _First, (uint)byteCount);
         }
         return ptr;
     }
@@ -948,8 +941,7 @@ internal partial class Module1
         bool hasItems = _Count > 0;
         if (hasItems) {
             do {
-                double value = *_Val;
-                *ptr = value;
+                *ptr = *_Val;
                 remaining -= 1;
                 ptr += 1;
             }
@@ -957,8 +949,7 @@ internal partial class Module1
         }
     }
     internal static unsafe std._Nonscalar_ptr_iterator_tag cws(std.ael** first, std.ael** last) {
-        std._Nonscalar_ptr_iterator_tag result = default(std._Nonscalar_ptr_iterator_tag);
-        return result;
+        return default(std._Nonscalar_ptr_iterator_tag);
     }
     /// <summary>
     /// Same teardown as the other cwa, but stepping by element start.
@@ -986,7 +977,7 @@ internal partial class Module1
     /// memory.
     /// </summary>
     internal static unsafe void cwv(std.afc* allocator, std.ael* _Ptr, std.ael* _Val) {
-        void* memory = (void*)_Ptr;
+        void* memory = _Ptr;
         std.ael* target = _Ptr;
         bool constructed = false;
         try {
@@ -1002,7 +993,7 @@ internal partial class Module1
         finally
         {
             if (!constructed) {
-                Module1.delete((void*)target, memory);
+                Module1.delete(target, memory);
             }
         }
     }
