@@ -35,15 +35,15 @@ namespace Dawn
         /// <summary>
         /// call-back from underlying Display; responds to mouse down event
         /// </summary>
-        /// <param name="param0">the Display on which the flowchart is shown</param>
-        /// <param name="param1">data associated with the mouse down event</param>
-        public void OnMouseDownImage(Altevan.ImageObjects.Display param0, MouseImageEventArgs param1)
+        /// <param name="sender">the Display on which the flowchart is shown</param>
+        /// <param name="e">data associated with the mouse down event</param>
+        public void OnMouseDownImage(Altevan.ImageObjects.Display sender, MouseImageEventArgs e)
         {
-            String hitId = GetHitId(param1);
-            if (param1.Button == MouseButtons.Left && hitId != null)
+            String hitId = GetHitId(e);
+            if (e.Button == MouseButtons.Left && hitId != null)
                 display.DoDragDrop(hitId, DragDropEffects.Copy);
 
-            if (param1.Button == MouseButtons.Right)
+            if (e.Button == MouseButtons.Right)
             {
                 ContextMenu contextMenu = new ContextMenu();
                 MenuItem helpItem = new MenuItem("Help...");
@@ -52,7 +52,7 @@ namespace Dawn
                 // otherwise it opens at the node's helpKeyword.
                 helpItem.Tag = hitId == null ? "workflow palette" : GetNode(hitId).helpKeyword;
                 contextMenu.MenuItems.Add(helpItem);
-                contextMenu.Show(param0, param1.Location);
+                contextMenu.Show(sender, e.Location);
             }
                 
         }        

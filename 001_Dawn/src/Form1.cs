@@ -507,26 +507,26 @@ public class Form1 : Form{
         }
     }
 
-    void OnMouseDownImage(Display param0, MouseImageEventArgs param1){
+    void OnMouseDownImage(Display sender, MouseImageEventArgs e){
         CurtailLabelEditing();
 
         mouseMoved = false;
 
-        if (param1.Button == MouseButtons.Left)
-            panOrigin = param1.Location;
+        if (e.Button == MouseButtons.Left)
+            panOrigin = e.Location;
 
-        Node hitNode = flowDisplay.GetHitNode(param1);
+        Node hitNode = flowDisplay.GetHitNode(e);
         if (hitNode == null){                                        // Not hit a node = right click for context menu
-            if (param1.Button == MouseButtons.Right)
-                OnRightClick(param0, param1);
+            if (e.Button == MouseButtons.Right)
+                OnRightClick(sender, e);
             }
-        else if (param1.Button == MouseButtons.Left){               // Hit a node - left click to select or drag it
+        else if (e.Button == MouseButtons.Left){                    // Hit a node - left click to select or drag it
             draggingNode = hitNode;
-            dragOrigin = param1.Location;
+            dragOrigin = e.Location;
             nodeDetached = false;
 
             Point nodeLocation = hitNode.GetLocation();
-            Point imageLocation = new Point((int)param1.ImageLocation.X, (int)param1.ImageLocation.Y);
+            Point imageLocation = new Point((int)e.ImageLocation.X, (int)e.ImageLocation.Y);
             dragStage = imageLocation;                                  // ApplyDrag steps are in image pixels
             int xOffset = nodeLocation.X - imageLocation.X;
             int yOffset = nodeLocation.Y - imageLocation.Y;
@@ -549,26 +549,26 @@ public class Form1 : Form{
                 }
             }
         }
-        else if (param1.Button == MouseButtons.Right){                  // Right click on a node
-            hitNode.OnRightClick(param0, param1.Location);
+        else if (e.Button == MouseButtons.Right){                       // Right click on a node
+            hitNode.OnRightClick(sender, e.Location);
         }
 
     }
 
-    void OnMouseMoveImage(Display param0, MouseImageEventArgs param1){      // Image x and y locations are in image pixel coordinate system, with top left = 0,0 of first pixel
+    void OnMouseMoveImage(Display sender, MouseImageEventArgs e){           // Image x and y locations are in image pixel coordinate system, with top left = 0,0 of first pixel
         mouseMoved = true;
         if (draggingNode is ActionNode){
             ActionNode actionNode = draggingNode as ActionNode;
             // ApplyDrag is given only the step since the previous move event, and dragStage then
             // records this position, so the steps add up to the whole drag.
-            flowDisplay.ApplyDrag(actionNode, new Point((int)param1.ImageLocation.X - dragStage.X, (int)param1.ImageLocation.Y - dragStage.Y));
-            dragStage = new Point((int)param1.ImageLocation.X, (int)param1.ImageLocation.Y);
+            flowDisplay.ApplyDrag(actionNode, new Point((int)e.ImageLocation.X - dragStage.X, (int)e.ImageLocation.Y - dragStage.Y));
+            dragStage = new Point((int)e.ImageLocation.X, (int)e.ImageLocation.Y);
             flowDisplay.Refresh();
         }
         else if (draggingNode is DataNode){
             DataNode dataNode = draggingNode as DataNode;
-            dataNode.SetLocation(new Point((int)param1.ImageLocation.X + dragOffset.X, (int)param1.ImageLocation.Y + dragOffset.Y));
-            double dragDistance = Math.Pow(param1.Location.X - dragOrigin.X, 2) + Math.Pow(param1.Location.Y - dragOrigin.Y, 2);
+            dataNode.SetLocation(new Point((int)e.ImageLocation.X + dragOffset.X, (int)e.ImageLocation.Y + dragOffset.Y));
+            double dragDistance = Math.Pow(e.Location.X - dragOrigin.X, 2) + Math.Pow(e.Location.Y - dragOrigin.Y, 2);
 
             // dragDistance is the squared distance in display pixels, so 500 means about 22 pixels
             // from the press point. nodeDetached makes the break happen at most once per drag.
@@ -602,10 +602,10 @@ public class Form1 : Form{
             flowDisplay.LayoutFlowchart(draggingNode);
             flowDisplay.Refresh();
         }
-        else if (param1.Button == MouseButtons.Left)                    // No node selected - drag image
-            ChangePan(param1.Location);
+        else if (e.Button == MouseButtons.Left)                         // No node selected - drag image
+            ChangePan(e.Location);
         else {                                                          // Not dragging a node => show diagnostic message if over node
-            DataNode node = flowDisplay.GetHitNode(param1) as DataNode;
+            DataNode node = flowDisplay.GetHitNode(e) as DataNode;
 
             if (node != null && node.errorMessage != null){
                 diagnosticsVisible = true;
@@ -631,14 +631,14 @@ public class Form1 : Form{
         }
     }
 
-    void OnMouseUpImage(Display param0, MouseImageEventArgs param1){        // Finish dragging image pan or node
+    void OnMouseUpImage(Display sender, MouseImageEventArgs e){             // Finish dragging image pan or node
         // Without movement this was a plain click, and the link logic is skipped. OnMouseClick
         // handles the click.
         if (draggingNode != null && mouseMoved){
             if (draggingNode is ActionNode)
                 flowDisplay.ReorderInputBranches(draggingNode as ActionNode);
             else if (draggingNode is DataNode && draggingNode.OutputNode != null){
-                DataNode hitNode = flowDisplay.GetHitNode(param1, draggingNode) as DataNode;
+                DataNode hitNode = flowDisplay.GetHitNode(e, draggingNode) as DataNode;
                
                 if (hitNode != null){
                     if (hitNode.OutputNode == null){                            // Add new node as new input on target
@@ -690,7 +690,7 @@ public class Form1 : Form{
                     }
                 }else if (flowDisplay.rootNodes.Contains(draggingNode)){       // Hit empty space - check the new component index doesn't break (eg) a flowchart dependancy
                     List<Node> rootNodes = flowDisplay.CopyRootNodes();
-                    flowDisplay.ChangeRootNodeIndexPosition(draggingNode, param1.ImageLocation);
+                    flowDisplay.ChangeRootNodeIndexPosition(draggingNode, e.ImageLocation);
                     if (!flowDisplay.FlowLayoutIsValid())
                         flowDisplay.SetRootNodes(rootNodes);
                 }
@@ -959,8 +959,8 @@ public class Form1 : Form{
             ChangeZoom(-1);
     }
 
-    void OnMouseWheelImage(Display param0, MouseImageEventArgs param1){
-        ChangeZoom(Math.Sign(param1.Delta));
+    void OnMouseWheelImage(Display sender, MouseImageEventArgs e){
+        ChangeZoom(Math.Sign(e.Delta));
     }
 
     void ChangeZoom(int zoomDirection){
