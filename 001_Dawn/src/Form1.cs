@@ -465,9 +465,9 @@ public class Form1 : Form{
 
             if (otherNode == null){                                         // Dropped onto space
                 otherNode = node.AddInputNode();
-                PointF displayPoint = (PointF)(display.PointToClient(new Point(eventArgs.X, eventArgs.Y)));
-                bool notInImage;
-                PointF imagePoint = display.ClientToImage(displayPoint, out notInImage);
+                PointF displayPoint = display.PointToClient(new Point(eventArgs.X, eventArgs.Y));
+                bool insideImage;
+                PointF imagePoint = display.ClientToImage(displayPoint, out insideImage);
                 flowDisplay.AddRootNode(otherNode, imagePoint);
             }
             else                                                            // Dropped onto existing input node
@@ -806,7 +806,7 @@ public class Form1 : Form{
 
         int x = (int)(display.DisplayOrigin.x + 0.5 + xPixelOffset);
         int y = (int)(display.DisplayOrigin.y + 0.5 + yPixelOffset);
-        display.DisplayOrigin = new Altevan.ImageObjects.Point((float)x, (float)y);
+        display.DisplayOrigin = new Altevan.ImageObjects.Point(x, y);
         display.Refresh();
         // The new position becomes the next reference point, so each move event pans only by its
         // own increment.
