@@ -47,7 +47,7 @@ public class Form1 : Form{
     /// selectedNode is static, so the selection is shared by every form instance.
     /// </summary>
     public static DataNode selectedNode;
-    System.Windows.Forms.Label label = new System.Windows.Forms.Label();
+    System.Windows.Forms.Label diagnosticLabel = new System.Windows.Forms.Label();
     Label selectedLabel;
     Node draggingNode;
     Point dragOffset;
@@ -482,9 +482,9 @@ public class Form1 : Form{
             // Input 0 was already set above, so this adds only the extra inputs. An action with
             // InputCount 3 gets two more root nodes, each placed relative to the one before it.
             for (int i = 1; i < node.InputCount; i++){
-                Node node1 = otherNode;
+                Node previousNode = otherNode;
                 otherNode = node.AddInputNode();
-                flowDisplay.AddRootNode(otherNode, node1);
+                flowDisplay.AddRootNode(otherNode, previousNode);
             }
 
             // The flowchart is laid out and drawn before Process, so the new nodes are visible
@@ -544,7 +544,7 @@ public class Form1 : Form{
                 // Pressing on a data node also hides any hover diagnostic.
                 if(diagnosticsVisible){
                     diagnosticsVisible = false;
-                    display.Controls.Remove(label);
+                    display.Controls.Remove(diagnosticLabel);
                     display.Refresh();
                 }
             }
@@ -581,14 +581,14 @@ public class Form1 : Form{
 
                     dataNode.OutputNode = null;
 
-                    DataNode dataNode1 = new DataNode(dataNode.Name);   // Create new data node
-                    dataNode1.SetInputNode(null);                       // Don't link to action node yet - do on mouse up
-                    dataNode1.OutputNode = node;                        // Actually set output of branching data node
-                    node.SetInputNode(dataNode, dataNode1);             // Set new input - replacing virtual input with new data node (problem if consecutive virtual inputs).
+                    DataNode newNode = new DataNode(dataNode.Name);     // Create new data node
+                    newNode.SetInputNode(null);                         // Don't link to action node yet - do on mouse up
+                    newNode.OutputNode = node;                          // Actually set output of branching data node
+                    node.SetInputNode(dataNode, newNode);               // Set new input - replacing virtual input with new data node (problem if consecutive virtual inputs).
 
-                    flowDisplay.AddRootNode(dataNode1);                 // Root node gets re-laid, but rootComponentSize not adjusted for new node.
+                    flowDisplay.AddRootNode(newNode);                   // Root node gets re-laid, but rootComponentSize not adjusted for new node.
 
-                    draggingNode = dataNode1;                           // Continue dragging existing node and keep existing one where it is.
+                    draggingNode = newNode;                             // Continue dragging existing node and keep existing one where it is.
                     nodeDetached = true;
                 }
                 else if (dataNode.isVirtual){                       // Virtual node
@@ -609,23 +609,23 @@ public class Form1 : Form{
 
             if (node != null && node.errorMessage != null){
                 diagnosticsVisible = true;
-                label.AutoSize = true;
+                diagnosticLabel.AutoSize = true;
                 Point location = node.GetLocation();
                 // The label goes 25 image pixels right of the node and is converted to display
                 // pixels. A node at x=100 with origin 40 and zoom 2 gives (100-40+25)*2 = 170.
                 float xLoc = (location.X - display.DisplayOrigin.x + 25) * display.Zoom;
                 float yLoc = (node.GetLocation().Y - display.DisplayOrigin.y) * display.Zoom;
-                label.Location = new Point((int)xLoc, (int)yLoc);
-                label.Text = node.errorMessage;
-                label.Visible = true;
-                label.BackColor = Color.White;
-                display.Controls.Add(label);
+                diagnosticLabel.Location = new Point((int)xLoc, (int)yLoc);
+                diagnosticLabel.Text = node.errorMessage;
+                diagnosticLabel.Visible = true;
+                diagnosticLabel.BackColor = Color.White;
+                display.Controls.Add(diagnosticLabel);
                 display.Refresh();
             }
 
             else if (diagnosticsVisible){
                 diagnosticsVisible = false;
-                display.Controls.Remove(label);
+                display.Controls.Remove(diagnosticLabel);
                 display.Refresh();
             }
         }
