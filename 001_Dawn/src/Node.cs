@@ -145,7 +145,7 @@ namespace Dawn
 			// Bounded by the filled list, not InputCount. A slot that was never padded throws.
 			if( inputIndex < InputNodes.Count )
 			{
-				return (Node) InputNodes[inputIndex];
+				return InputNodes[inputIndex];
 			}
 			else
 			{

@@ -47,7 +47,7 @@ namespace Dawn
             {
                 if (nodeProxy.index == index)
                 {
-                    return (Node) nodeProxy.node;
+                    return nodeProxy.node;
                 }
             }
             return null;
@@ -179,13 +179,13 @@ namespace Dawn
                 workflowFile.Close();
             }
 
-            // List order matches the saved indices, so index n in the file is gNodeList[n].
-            List <Node> gNodeList = new List<Node>();
+            // List order matches the saved indices, so index n in the file is nodeList[n].
+            List <Node> nodeList = new List<Node>();
 
             // Create (deserialize) the list of node objects from the proxies
             foreach (NodeProxy nodeProxy in workflowInfo.nodeProxyList)
             {
-                gNodeList.Add((Node)(nodeProxy.node));
+                nodeList.Add(nodeProxy.node);
             }
 
             // Create tree of nodes using input and output node lists. Algorithm is
@@ -220,7 +220,7 @@ namespace Dawn
                 }
             }
 
-            return gNodeList;
+            return nodeList;
         }
 
         /// <summary>
