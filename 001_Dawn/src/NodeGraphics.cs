@@ -100,9 +100,6 @@ namespace Dawn
 
                     linePen = new Pen(Brushes.Gray);
                     linePen.Width = 2;
-                    linePen.Dispose();
-                    linePen = new Pen(Brushes.Gray);
-                    linePen.Width = 2;
                     graphics.DrawLine(linePen, middle, middle2);
                     graphics.DrawLine(linePen, middle2, dataNode.GetCentre());
                     linePen.Dispose();
@@ -131,9 +128,9 @@ namespace Dawn
                 linePen = new Pen(Color.FromArgb(109, 109, 109), 2);
                 graphics.DrawLine(linePen, new Point(GetCentre().X - 2, GetCentre().Y), new Point(point1.X - 2, point1.Y));
                 graphics.DrawLine(linePen, new Point(GetCentre().X + 2, GetCentre().Y), new Point(point1.X + 2, point1.Y));
-                Point src1op = parent.OutputNode.GetMiddleTop();
-                graphics.DrawLine(linePen, new Point(point2.X - 2, point2.Y), new Point(src1op.X - 2, src1op.Y));
-                graphics.DrawLine(linePen, new Point(point2.X + 2, point2.Y), new Point(src1op.X + 2, src1op.Y));
+                Point outputTop = parent.OutputNode.GetMiddleTop();
+                graphics.DrawLine(linePen, new Point(point2.X - 2, point2.Y), new Point(outputTop.X - 2, outputTop.Y));
+                graphics.DrawLine(linePen, new Point(point2.X + 2, point2.Y), new Point(outputTop.X + 2, outputTop.Y));
             }
             linePen.Dispose();
 
