@@ -45,10 +45,10 @@ namespace Dawn
         /// </summary>
         public DataNode AddInputNode()
         {
-            int inputCount = InputNodes.Count;
-            if (inputCount < InputCount)
+            int nextSlot = InputNodes.Count;
+            if (nextSlot < InputCount)
             {
-                DataNode dataNode = new DataNode(inputNodeNames[inputCount]);
+                DataNode dataNode = new DataNode(inputNodeNames[nextSlot]);
                 // The null entry gives the new data node an upstream slot, so OnDelete can read
                 // InputNodes[0] and see null, meaning there is no upstream action.
                 dataNode.AddInputNode(null);

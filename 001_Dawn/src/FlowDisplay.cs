@@ -629,8 +629,8 @@ namespace Dawn
             foreach (Node input in node.InputNodes)
                 if (input != null)
                 {
-                    Node node2 = FindExtremeBranchMember(input, side);
-                    int index = rootNodes.IndexOf(node2);
+                    Node inputExtremeMember = FindExtremeBranchMember(input, side);
+                    int index = rootNodes.IndexOf(inputExtremeMember);
                     if (index == -1)
                         MessageBox.Show("Crash coming...");
                     extremeIndex = (side == Sides.Lefthand) ? Math.Min(index, extremeIndex) : Math.Max(index, extremeIndex);
