@@ -4,7 +4,7 @@ using System.Resources;
 namespace Dawn.Properties
 {
     /// <summary>
-    /// Strongly typed access to the images in Resources.resx (blank placeholder art).
+    /// Strongly typed access to the images in Resources.resx.
     /// </summary>
     internal class Resources
     {
