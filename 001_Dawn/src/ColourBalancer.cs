@@ -616,10 +616,9 @@ namespace Dawn
             this.balancedImage = new Altevan.ImageObjects.Image();
             this.balancedImage.Copy(image);
             // A slider maximum of 1000 caps stretch at 1.0, matching the spin maximum of 1.
-            int num = 0x3e8;
-            this.scaleSliderRed.Maximum = num;
-            this.scaleSliderGreen.Maximum = num;
-            this.scaleSliderBlue.Maximum = num;
+            this.scaleSliderRed.Maximum = 0x3e8;
+            this.scaleSliderGreen.Maximum = 0x3e8;
+            this.scaleSliderBlue.Maximum = 0x3e8;
             this.live = true;
         }
 
