@@ -173,9 +173,9 @@ namespace Dawn
             info.monoBalanceInfo[0].shift = Math.Round((double)(Convert.ToDouble(this.offsetSliderRed.Value) / 5.0)) * 5.0;
             info.monoBalanceInfo[1].shift = Math.Round((double)(Convert.ToDouble(this.offsetSliderGreen.Value) / 5.0)) * 5.0;
             info.monoBalanceInfo[2].shift = Math.Round((double)(Convert.ToDouble(this.offsetSliderBlue.Value) / 5.0)) * 5.0;
-            info.monoBalanceInfo[0].stretch = this.scaleSliderRed.Value / 1000.0;
-            info.monoBalanceInfo[1].stretch = this.scaleSliderGreen.Value / 1000.0;
-            info.monoBalanceInfo[2].stretch = this.scaleSliderBlue.Value / 1000.0;
+            info.monoBalanceInfo[0].stretch = this.scaleSliderRed.Value / scaleScale;
+            info.monoBalanceInfo[1].stretch = this.scaleSliderGreen.Value / scaleScale;
+            info.monoBalanceInfo[2].stretch = this.scaleSliderBlue.Value / scaleScale;
             // Reading the values also copies the checkbox into automatic, whose setter re-enables
             // or disables every control.
             this.automatic = this.automaticButton.Checked;
@@ -471,9 +471,9 @@ namespace Dawn
                 this.offsetSliderRed.Value = (int)spinValues.monoBalanceInfo[0].shift;
                 this.offsetSliderGreen.Value = (int)spinValues.monoBalanceInfo[1].shift;
                 this.offsetSliderBlue.Value = (int)spinValues.monoBalanceInfo[2].shift;
-                this.scaleSliderRed.Value = (int)(spinValues.monoBalanceInfo[0].stretch * 1000.0);
-                this.scaleSliderGreen.Value = (int)(spinValues.monoBalanceInfo[1].stretch * 1000.0);
-                this.scaleSliderBlue.Value = (int)(spinValues.monoBalanceInfo[2].stretch * 1000.0);
+                this.scaleSliderRed.Value = (int)(spinValues.monoBalanceInfo[0].stretch * scaleScale);
+                this.scaleSliderGreen.Value = (int)(spinValues.monoBalanceInfo[1].stretch * scaleScale);
+                this.scaleSliderBlue.Value = (int)(spinValues.monoBalanceInfo[2].stretch * scaleScale);
                 this.SetColourBalance(spinValues, false);
                 this.changeSuppressed = false;
             }
@@ -598,9 +598,9 @@ namespace Dawn
             this.offsetSliderRed.Value = (int)balanceInfo.monoBalanceInfo[0].shift;
             this.offsetSliderGreen.Value = (int)balanceInfo.monoBalanceInfo[1].shift;
             this.offsetSliderBlue.Value = (int)balanceInfo.monoBalanceInfo[2].shift;
-            this.scaleSliderRed.Value = (int)(balanceInfo.monoBalanceInfo[0].stretch * 1000.0);
-            this.scaleSliderGreen.Value = (int)(balanceInfo.monoBalanceInfo[1].stretch * 1000.0);
-            this.scaleSliderBlue.Value = (int)(balanceInfo.monoBalanceInfo[2].stretch * 1000.0);
+            this.scaleSliderRed.Value = (int)(balanceInfo.monoBalanceInfo[0].stretch * scaleScale);
+            this.scaleSliderGreen.Value = (int)(balanceInfo.monoBalanceInfo[1].stretch * scaleScale);
+            this.scaleSliderBlue.Value = (int)(balanceInfo.monoBalanceInfo[2].stretch * scaleScale);
             this.SetSpinValues(balanceInfo);
             this.changeSuppressed = changeSuppressed;
         }
