@@ -61,16 +61,16 @@ namespace Dawn
         public void AutoBalance()
         {
             PixelStats pixelStats = this.frame.pixelStats;
-            double[] numArray = new double[3];
+            double[] ranges = new double[3];
             for (int i = 0; i < 3; i++)
             {
-                numArray[i] = pixelStats.monoPixelStats[i].pixelMax - pixelStats.monoPixelStats[i].pixelMin;
+                ranges[i] = pixelStats.monoPixelStats[i].pixelMax - pixelStats.monoPixelStats[i].pixelMin;
             }
             BalanceInfo balanceInfo = new BalanceInfo();
             for (int j = 0; j < 3; j++)
             {
                 // A band of one value has nothing to stretch, so it keeps the default stretch of 1.
-                balanceInfo.monoBalanceInfo[j].stretch = numArray[j] > 0 ? (float)(65535.0 / numArray[j]) : 1.0;
+                balanceInfo.monoBalanceInfo[j].stretch = ranges[j] > 0 ? (float)(65535.0 / ranges[j]) : 1.0;
                 // Shift cancels the band minimum, rounded to a multiple of 5 like the offset
                 // sliders. A minimum of 1234 gives -1235.
                 balanceInfo.monoBalanceInfo[j].shift = Math.Round((double)(-pixelStats.monoPixelStats[j].pixelMin / 5.0)) * 5.0;
@@ -79,14 +79,14 @@ namespace Dawn
             // Divides every stretch by the largest one, so the widest-range band gets 1.0. Ranges
             // 20000, 40000 and 10000 give 6.5535, 3.27675 and 1.638375, which become 0.5, 0.25 and
             // 1.0.
-            double a = balanceInfo.monoBalanceInfo[0].stretch;
+            double largestStretch = balanceInfo.monoBalanceInfo[0].stretch;
             for (int l = 1; l < 3; l++)
             {
-                a = Math.Max(a, balanceInfo.monoBalanceInfo[l].stretch);
+                largestStretch = Math.Max(largestStretch, balanceInfo.monoBalanceInfo[l].stretch);
             }
             for (int k = 0; k < 3; k++)
             {
-                balanceInfo.monoBalanceInfo[k].stretch /= a;
+                balanceInfo.monoBalanceInfo[k].stretch /= largestStretch;
             }
             // SetColourBalance stores the new settings, so SetControlValues must come after it to
             // show them.
@@ -125,8 +125,8 @@ namespace Dawn
                 // A band counts as changed only against the stored settings. This is why
                 // SetColourBalance must call this before it replaces this.balanceInfo. Unchanged
                 // bands keep their earlier balanced pixels.
-                bool flag = (balanceInfo.monoBalanceInfo[i].shift != this.balanceInfo.monoBalanceInfo[i].shift) || (balanceInfo.monoBalanceInfo[i].stretch != this.balanceInfo.monoBalanceInfo[i].stretch);
-                if (balanceAllBands || flag)
+                bool bandChanged = (balanceInfo.monoBalanceInfo[i].shift != this.balanceInfo.monoBalanceInfo[i].shift) || (balanceInfo.monoBalanceInfo[i].stretch != this.balanceInfo.monoBalanceInfo[i].stretch);
+                if (balanceAllBands || bandChanged)
                 {
                     // The band index is the last coordinate of the point. A cuboid one deep in
                     // that dimension limits both images to band i, so the multiply and add touch
@@ -138,8 +138,8 @@ namespace Dawn
                     // Each output pixel is stretch*(v - min) + min + shift, so scaling pivots on
                     // the band minimum before shifting. With min 1000, stretch 0.5 and shift
                     // -1000, v = 1000 becomes 500 + (-1000) + 500 = 0.
-                    double num3 = balanceInfo.monoBalanceInfo[i].shift + (this.frame.pixelStats.monoPixelStats[i].pixelMin * (1.0 - balanceInfo.monoBalanceInfo[i].stretch));
-                    this.balancedImage.Add((float)num3, 0f, 65535f);
+                    double offset = balanceInfo.monoBalanceInfo[i].shift + (this.frame.pixelStats.monoPixelStats[i].pixelMin * (1.0 - balanceInfo.monoBalanceInfo[i].stretch));
+                    this.balancedImage.Add((float)offset, 0f, 65535f);
                 }
             }
             // Clears the band selection so later whole-image operations are not limited to the
@@ -531,10 +531,10 @@ namespace Dawn
         {
             this._automatic = Convert.ToBoolean(xmlReader.GetAttribute("automatic"));
             xmlReader.ReadStartElement("colourBalance");
-            string[] strArray = new string[] { "red", "green", "blue" };
+            string[] bandNames = new string[] { "red", "green", "blue" };
             for (int i = 0; i < 3; i++)
             {
-                xmlReader.ReadStartElement(strArray[i]);
+                xmlReader.ReadStartElement(bandNames[i]);
                 this.balanceInfo.monoBalanceInfo[i].shift = Convert.ToDouble(xmlReader.ReadElementString("shift"));
                 this.balanceInfo.monoBalanceInfo[i].stretch = Convert.ToDouble(xmlReader.ReadElementString("stretch"));
                 xmlReader.ReadEndElement();
@@ -558,8 +558,8 @@ namespace Dawn
                 Altevan.ImageObjects.Image image = new Altevan.ImageObjects.Image();
                 // The display gets a copy scaled by 0.25. balancedImage itself is left unscaled.
                 image.Multiply(this.balancedImage, 0.25f);
-                Altevan.ImageObjects.Image image2 = Dawn.ScaleControl.RemapNondisplayedImage(image, this.frame.scaleInfo);
-                this.frame.UpdateDisplayedImages(image, image2);
+                Altevan.ImageObjects.Image remappedImage = Dawn.ScaleControl.RemapNondisplayedImage(image, this.frame.scaleInfo);
+                this.frame.UpdateDisplayedImages(image, remappedImage);
             }
         }
 
@@ -650,10 +650,10 @@ namespace Dawn
         {
             xmlWriter.WriteStartElement("colourBalance");
             xmlWriter.WriteAttributeString("automatic", this.automatic.ToString());
-            string[] strArray = new string[] { "red", "green", "blue" };
+            string[] bandNames = new string[] { "red", "green", "blue" };
             for (int i = 0; i < 3; i++)
             {
-                xmlWriter.WriteStartElement(strArray[i]);
+                xmlWriter.WriteStartElement(bandNames[i]);
                 xmlWriter.WriteElementString("shift", this.balanceInfo.monoBalanceInfo[i].shift.ToString());
                 xmlWriter.WriteElementString("stretch", this.balanceInfo.monoBalanceInfo[i].stretch.ToString());
                 xmlWriter.WriteEndElement();
