@@ -73,7 +73,7 @@ namespace Dawn
                 balanceInfo.monoBalanceInfo[j].stretch = ranges[j] > 0 ? (float)(65535.0 / ranges[j]) : 1.0;
                 // Shift cancels the band minimum, rounded to a multiple of 5 like the offset
                 // sliders. A minimum of 1234 gives -1235.
-                balanceInfo.monoBalanceInfo[j].shift = Math.Round((double)(-pixelStats.monoPixelStats[j].pixelMin / 5.0)) * 5.0;
+                balanceInfo.monoBalanceInfo[j].shift = Math.Round(-pixelStats.monoPixelStats[j].pixelMin / 5.0) * 5.0;
             }
 
             // Divides every stretch by the largest one, so the widest-range band gets 1.0. Ranges
@@ -170,9 +170,9 @@ namespace Dawn
         private BalanceInfo GetSliderValues()
         {
             BalanceInfo info = new BalanceInfo();
-            info.monoBalanceInfo[0].shift = Math.Round((double)(Convert.ToDouble(this.offsetSliderRed.Value) / 5.0)) * 5.0;
-            info.monoBalanceInfo[1].shift = Math.Round((double)(Convert.ToDouble(this.offsetSliderGreen.Value) / 5.0)) * 5.0;
-            info.monoBalanceInfo[2].shift = Math.Round((double)(Convert.ToDouble(this.offsetSliderBlue.Value) / 5.0)) * 5.0;
+            info.monoBalanceInfo[0].shift = Math.Round(Convert.ToDouble(this.offsetSliderRed.Value) / 5.0) * 5.0;
+            info.monoBalanceInfo[1].shift = Math.Round(Convert.ToDouble(this.offsetSliderGreen.Value) / 5.0) * 5.0;
+            info.monoBalanceInfo[2].shift = Math.Round(Convert.ToDouble(this.offsetSliderBlue.Value) / 5.0) * 5.0;
             info.monoBalanceInfo[0].stretch = this.scaleSliderRed.Value / scaleScale;
             info.monoBalanceInfo[1].stretch = this.scaleSliderGreen.Value / scaleScale;
             info.monoBalanceInfo[2].stretch = this.scaleSliderBlue.Value / scaleScale;
