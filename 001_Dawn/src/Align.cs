@@ -89,61 +89,61 @@ namespace Dawn
 			{
 				cm.MenuItems.Add(new MenuItem("-"));
 
-				MenuItem item1 = new MenuItem(String.Format("Filter width ({0})...", filterWidth));
-				cm.MenuItems.Add(item1);
-				item1.Click += new EventHandler(OnChangeFilterWidth);
+				MenuItem filterWidthItem = new MenuItem(String.Format("Filter width ({0})...", filterWidth));
+				cm.MenuItems.Add(filterWidthItem);
+				filterWidthItem.Click += new EventHandler(OnChangeFilterWidth);
 
-				MenuItem item2 = new MenuItem(String.Format("Blob extraction threshold ({0})...", blobExtractionThreshold));
-				cm.MenuItems.Add(item2);
-				item2.Click += new EventHandler(OnChangeBlobExtractionThreshold);
+				MenuItem blobExtractionThresholdItem = new MenuItem(String.Format("Blob extraction threshold ({0})...", blobExtractionThreshold));
+				cm.MenuItems.Add(blobExtractionThresholdItem);
+				blobExtractionThresholdItem.Click += new EventHandler(OnChangeBlobExtractionThreshold);
 
-				MenuItem item3 = new MenuItem(String.Format("Blob area selection threshold ({0})...", blobAreaSelectionThreshold));
-				cm.MenuItems.Add(item3);
-				item3.Click += new EventHandler(OnChangeBlobAreaSelectionThreshold);
+				MenuItem blobAreaSelectionThresholdItem = new MenuItem(String.Format("Blob area selection threshold ({0})...", blobAreaSelectionThreshold));
+				cm.MenuItems.Add(blobAreaSelectionThresholdItem);
+				blobAreaSelectionThresholdItem.Click += new EventHandler(OnChangeBlobAreaSelectionThreshold);
 
-				MenuItem item4 = new MenuItem(String.Format("Maximum number of correlation match points ({0})...", maximumMatchPoints));
-				cm.MenuItems.Add(item4);
-				item4.Click += new EventHandler(OnChangeMaximumMatchPoints);
+				MenuItem maximumMatchPointsItem = new MenuItem(String.Format("Maximum number of correlation match points ({0})...", maximumMatchPoints));
+				cm.MenuItems.Add(maximumMatchPointsItem);
+				maximumMatchPointsItem.Click += new EventHandler(OnChangeMaximumMatchPoints);
 
-				MenuItem item5 = new MenuItem(String.Format("Correlation search radius ({0} image extents)...", searchRadiusInImageExtents));
-				cm.MenuItems.Add(item5);
-				item5.Click += new EventHandler(OnChangeSearchRadius);
+				MenuItem searchRadiusItem = new MenuItem(String.Format("Correlation search radius ({0} image extents)...", searchRadiusInImageExtents));
+				cm.MenuItems.Add(searchRadiusItem);
+				searchRadiusItem.Click += new EventHandler(OnChangeSearchRadius);
 
-				MenuItem item6 = new MenuItem(String.Format("Match tolerance ({0} blob radii)...", matchRadiusInBlobRadii));
-				cm.MenuItems.Add(item6);
-				item6.Click += new EventHandler(OnChangeMatchRadius);
+				MenuItem matchRadiusItem = new MenuItem(String.Format("Match tolerance ({0} blob radii)...", matchRadiusInBlobRadii));
+				cm.MenuItems.Add(matchRadiusItem);
+				matchRadiusItem.Click += new EventHandler(OnChangeMatchRadius);
 
-				MenuItem item8 = new MenuItem("Use quick background removal");
-				item8.Checked = useQuickBackgroundRemoval;
-				cm.MenuItems.Add(item8);
-				item8.Click += new EventHandler(OnToggleSelectQuickBackgroundRemoval);
+				MenuItem quickBackgroundRemovalItem = new MenuItem("Use quick background removal");
+				quickBackgroundRemovalItem.Checked = useQuickBackgroundRemoval;
+				cm.MenuItems.Add(quickBackgroundRemovalItem);
+				quickBackgroundRemovalItem.Click += new EventHandler(OnToggleSelectQuickBackgroundRemoval);
 
-				MenuItem item9 = new MenuItem("Show brief failure details");
-				cm.MenuItems.Add(item9);
-				item9.Checked = showBriefFailureDetails;
+				MenuItem briefFailureDetailsItem = new MenuItem("Show brief failure details");
+				cm.MenuItems.Add(briefFailureDetailsItem);
+				briefFailureDetailsItem.Checked = showBriefFailureDetails;
 				// Turning on a broader diagnostic forces the narrower ones on, so each narrower
 				// item is greyed out while a broader one is set.
-				item9.Enabled = !showBriefSuccessDetails;
-				item9.Click += new EventHandler(OnToggleShowBriefFailureDetails);
+				briefFailureDetailsItem.Enabled = !showBriefSuccessDetails;
+				briefFailureDetailsItem.Click += new EventHandler(OnToggleShowBriefFailureDetails);
 
-				MenuItem item10 = new MenuItem("Show brief success details");
-				cm.MenuItems.Add(item10);
-				item10.Checked = showBriefSuccessDetails;
-				item10.Enabled = !showVerboseDiagnostics;
-				item10.Click += new EventHandler(OnToggleShowBriefSuccessDetails);
+				MenuItem briefSuccessDetailsItem = new MenuItem("Show brief success details");
+				cm.MenuItems.Add(briefSuccessDetailsItem);
+				briefSuccessDetailsItem.Checked = showBriefSuccessDetails;
+				briefSuccessDetailsItem.Enabled = !showVerboseDiagnostics;
+				briefSuccessDetailsItem.Click += new EventHandler(OnToggleShowBriefSuccessDetails);
 
-				MenuItem item11 = new MenuItem("Show verbose diagnostics");
-				cm.MenuItems.Add(item11);
-				item11.Checked = showVerboseDiagnostics;
-				item11.Click += new EventHandler(OnToggleShowVerboseDiagnostics);
+				MenuItem verboseDiagnosticsItem = new MenuItem("Show verbose diagnostics");
+				cm.MenuItems.Add(verboseDiagnosticsItem);
+				verboseDiagnosticsItem.Checked = showVerboseDiagnostics;
+				verboseDiagnosticsItem.Click += new EventHandler(OnToggleShowVerboseDiagnostics);
 
-				MenuItem item12 = new MenuItem("Save blob list details to disk");
-				cm.MenuItems.Add(item12);
-				item12.Checked = saveBlobListDetailsToDisk;
-				item12.Click += new EventHandler(OnToggleSaveBlobListDetailsToDisk);
+				MenuItem saveBlobListDetailsItem = new MenuItem("Save blob list details to disk");
+				cm.MenuItems.Add(saveBlobListDetailsItem);
+				saveBlobListDetailsItem.Checked = saveBlobListDetailsToDisk;
+				saveBlobListDetailsItem.Click += new EventHandler(OnToggleSaveBlobListDetailsToDisk);
 
-				MenuItem item13 = new MenuItem("Run test cases");
-				cm.MenuItems.Add(item13);
+				MenuItem runTestCasesItem = new MenuItem("Run test cases");
+				cm.MenuItems.Add(runTestCasesItem);
 			}
 			return cm;
 		}
