@@ -162,12 +162,12 @@ namespace Dawn
             // each colour channel is placed into its own plane
             bSize = 3;
 
-            Align.Aligner Align = new Aligner();
+            Align.Aligner aligner = new Aligner();
             alignedFrames.Clear();
 
             // A failed alignment is reported but not fatal; channels left without a marker are
             // caught below.
-            if (!Align.DoAlign(referenceFrames, alignedFrames, false))
+            if (!aligner.DoAlign(referenceFrames, alignedFrames, false))
                 MessageBox.Show("RGB: cannot align all colour channels");
 
             #region Image_offsets
