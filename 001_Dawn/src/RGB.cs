@@ -180,8 +180,8 @@ namespace Dawn
             xSize = referenceFrame.xSize;
             ySize = referenceFrame.ySize;
 
-            float referenceX = ((referenceFrame.imageAnnotations.Count > 0) ? ((Coordinates)(referenceFrame.imageAnnotations[0] as ImageMarker).imageLocation).x : 0.0f);
-            float referenceY = ((referenceFrame.imageAnnotations.Count > 0) ? ((Coordinates)(referenceFrame.imageAnnotations[0] as ImageMarker).imageLocation).y : 0.0f);
+            float referenceX = ((referenceFrame.imageAnnotations.Count > 0) ? (referenceFrame.imageAnnotations[0] as ImageMarker).imageLocation.x : 0.0f);
+            float referenceY = ((referenceFrame.imageAnnotations.Count > 0) ? (referenceFrame.imageAnnotations[0] as ImageMarker).imageLocation.y : 0.0f);
 
             bool error = false;
 
@@ -200,8 +200,8 @@ namespace Dawn
                 // Offset is the reference marker position minus this channel's. Example: 100.0
                 // minus 97.4 gives 2.6, rounded to 3. Math.Round rounds halves to even, so 2.5
                 // gives 2 and 3.5 gives 4.
-                deltaX[i] = frame.imageAnnotations.Count > 0 ? referenceX - ((Coordinates)(frame.imageAnnotations[0] as ImageMarker).imageLocation).x : 0.0f;
-                deltaY[i] = frame.imageAnnotations.Count > 0 ? referenceY - ((Coordinates)(frame.imageAnnotations[0] as ImageMarker).imageLocation).y : 0.0f;
+                deltaX[i] = frame.imageAnnotations.Count > 0 ? referenceX - (frame.imageAnnotations[0] as ImageMarker).imageLocation.x : 0.0f;
+                deltaY[i] = frame.imageAnnotations.Count > 0 ? referenceY - (frame.imageAnnotations[0] as ImageMarker).imageLocation.y : 0.0f;
 
                 // offset should always be integer
                 if (!allowSubpixelRegistration)
