@@ -287,7 +287,6 @@ namespace Dawn
 
         private void OnColourBalance(object sender, EventArgs e)
         {
-            Node outNode = OutputNode;
             colourBalancer.Show();
         }
 
