@@ -727,20 +727,18 @@ namespace Dawn
             private static void CalculateStats(List<float> valueList, out float stdDev, out float mean)
             {
                 float total = 0;
-                foreach (var dvValue in valueList)
+                foreach (float value in valueList)
                 {
-                    float Value = (float)dvValue;
-                    total += Value;
+                    total += value;
                 }
-                mean = total / (float)valueList.Count;
+                mean = total / valueList.Count;
 
-                float totalStdDev = 0;
-                foreach (var dvValue in valueList)
+                float totalSquaredDeviation = 0;
+                foreach (float value in valueList)
                 {
-                    float Value = (float)dvValue;
-                    totalStdDev += (float)Math.Pow(Value - mean, 2);
+                    totalSquaredDeviation += (float)Math.Pow(value - mean, 2);
                 }
-                stdDev = (float)Math.Sqrt(totalStdDev / (float)valueList.Count);
+                stdDev = (float)Math.Sqrt(totalSquaredDeviation / valueList.Count);
             }
 
 			// Extract list of (x, y) match points from blob list
