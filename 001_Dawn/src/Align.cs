@@ -678,7 +678,7 @@ namespace Dawn
 						// estimate.
 						if (useQuickBackgroundRemoval)
 						{
-							backgroundRemoved.RecursiveSpatialFilter(inputImage, (float)filterWidth);
+							backgroundRemoved.RecursiveSpatialFilter(inputImage, filterWidth);
 						}
 						else
 						{
@@ -961,7 +961,7 @@ namespace Dawn
 						Point translatedPoint;
 						if (frame == outputFrames[0])
 						{
-							translatedPoint = new Point((float)minPointX, (float)minPointY);
+							translatedPoint = new Point(minPointX, minPointY);
 						}
 						else
 						{
@@ -977,7 +977,7 @@ namespace Dawn
 			private Frame CreateOutputFrame(FrameList frameList, Frame inputFrame, float markerX, float markerY)
 			{
 				Frame frame = CreateOutputFrame(frameList, inputFrame);
-				ImageMarker marker = new ImageMarker(new Point((float)markerX, (float)markerY));
+				ImageMarker marker = new ImageMarker(new Point(markerX, markerY));
 				frame.imageAnnotations.Add(marker);
 				return frame;
 			}
