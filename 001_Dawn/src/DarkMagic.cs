@@ -157,8 +157,8 @@ namespace Dawn
 			{
                 double min2, max2, av2, sd2;  
                 defectMask.PixelStatistics(out min2, out max2, out av2, out sd2);   
-                double badCount = 1.0 - av2;
-                info += string.Format("Defect mask: fraction of pixels excluded = {0}", badCount);
+                double excludedFraction = 1.0 - av2;
+                info += string.Format("Defect mask: fraction of pixels excluded = {0}", excludedFraction);
                 MessageBox.Show(info);
 			}
 
