@@ -911,13 +911,13 @@ namespace Dawn
 		{
 			int newValue;
 
-			Dialog pdlgThreshold = new Dialog("Combine", "Exclusion limit", manualExclusionLimit.ToString());
+			Dialog pdlgLimit = new Dialog("Combine", "Exclusion limit", manualExclusionLimit.ToString());
 
-			pdlgThreshold.ShowDialog();
+			pdlgLimit.ShowDialog();
             
 			try
 			{
-				newValue = Convert.ToInt32 (pdlgThreshold.Value);
+				newValue = Convert.ToInt32 (pdlgLimit.Value);
 				if (newValue<0)
 					throw new ArgumentOutOfRangeException ();
 			}
