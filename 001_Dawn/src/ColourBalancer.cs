@@ -61,32 +61,32 @@ namespace Dawn
         public void AutoBalance()
         {
             PixelStats pixelStats = this.frame.pixelStats;
-            double[] numArray = new double[3];
+            double[] ranges = new double[3];
             for (int i = 0; i < 3; i++)
             {
-                numArray[i] = pixelStats.monoPixelStats[i].pixelMax - pixelStats.monoPixelStats[i].pixelMin;
+                ranges[i] = pixelStats.monoPixelStats[i].pixelMax - pixelStats.monoPixelStats[i].pixelMin;
             }
             BalanceInfo balanceInfo = new BalanceInfo();
             for (int j = 0; j < 3; j++)
             {
                 // A band of one value has nothing to stretch, so it keeps the default stretch of 1.
-                balanceInfo.monoBalanceInfo[j].stretch = numArray[j] > 0 ? (float)(65535.0 / numArray[j]) : 1.0;
+                balanceInfo.monoBalanceInfo[j].stretch = ranges[j] > 0 ? (float)(65535.0 / ranges[j]) : 1.0;
                 // Shift cancels the band minimum, rounded to a multiple of 5 like the offset
                 // sliders. A minimum of 1234 gives -1235.
-                balanceInfo.monoBalanceInfo[j].shift = Math.Round((double)(-pixelStats.monoPixelStats[j].pixelMin / 5.0)) * 5.0;
+                balanceInfo.monoBalanceInfo[j].shift = Math.Round(-pixelStats.monoPixelStats[j].pixelMin / 5.0) * 5.0;
             }
 
             // Divides every stretch by the largest one, so the widest-range band gets 1.0. Ranges
             // 20000, 40000 and 10000 give 6.5535, 3.27675 and 1.638375, which become 0.5, 0.25 and
             // 1.0.
-            double a = balanceInfo.monoBalanceInfo[0].stretch;
+            double largestStretch = balanceInfo.monoBalanceInfo[0].stretch;
             for (int l = 1; l < 3; l++)
             {
-                a = Math.Max(a, balanceInfo.monoBalanceInfo[l].stretch);
+                largestStretch = Math.Max(largestStretch, balanceInfo.monoBalanceInfo[l].stretch);
             }
             for (int k = 0; k < 3; k++)
             {
-                balanceInfo.monoBalanceInfo[k].stretch /= a;
+                balanceInfo.monoBalanceInfo[k].stretch /= largestStretch;
             }
             // SetColourBalance stores the new settings, so SetControlValues must come after it to
             // show them.
@@ -125,8 +125,8 @@ namespace Dawn
                 // A band counts as changed only against the stored settings. This is why
                 // SetColourBalance must call this before it replaces this.balanceInfo. Unchanged
                 // bands keep their earlier balanced pixels.
-                bool flag = (balanceInfo.monoBalanceInfo[i].shift != this.balanceInfo.monoBalanceInfo[i].shift) || (balanceInfo.monoBalanceInfo[i].stretch != this.balanceInfo.monoBalanceInfo[i].stretch);
-                if (balanceAllBands || flag)
+                bool bandChanged = (balanceInfo.monoBalanceInfo[i].shift != this.balanceInfo.monoBalanceInfo[i].shift) || (balanceInfo.monoBalanceInfo[i].stretch != this.balanceInfo.monoBalanceInfo[i].stretch);
+                if (balanceAllBands || bandChanged)
                 {
                     // The band index is the last coordinate of the point. A cuboid one deep in
                     // that dimension limits both images to band i, so the multiply and add touch
@@ -138,8 +138,8 @@ namespace Dawn
                     // Each output pixel is stretch*(v - min) + min + shift, so scaling pivots on
                     // the band minimum before shifting. With min 1000, stretch 0.5 and shift
                     // -1000, v = 1000 becomes 500 + (-1000) + 500 = 0.
-                    double num3 = balanceInfo.monoBalanceInfo[i].shift + (this.frame.pixelStats.monoPixelStats[i].pixelMin * (1.0 - balanceInfo.monoBalanceInfo[i].stretch));
-                    this.balancedImage.Add((float)num3, 0f, 65535f);
+                    double offset = balanceInfo.monoBalanceInfo[i].shift + (this.frame.pixelStats.monoPixelStats[i].pixelMin * (1.0 - balanceInfo.monoBalanceInfo[i].stretch));
+                    this.balancedImage.Add((float)offset, 0f, 65535f);
                 }
             }
             // Clears the band selection so later whole-image operations are not limited to the
@@ -170,12 +170,12 @@ namespace Dawn
         private BalanceInfo GetSliderValues()
         {
             BalanceInfo info = new BalanceInfo();
-            info.monoBalanceInfo[0].shift = Math.Round((double)(Convert.ToDouble(this.offsetSliderRed.Value) / 5.0)) * 5.0;
-            info.monoBalanceInfo[1].shift = Math.Round((double)(Convert.ToDouble(this.offsetSliderGreen.Value) / 5.0)) * 5.0;
-            info.monoBalanceInfo[2].shift = Math.Round((double)(Convert.ToDouble(this.offsetSliderBlue.Value) / 5.0)) * 5.0;
-            info.monoBalanceInfo[0].stretch = this.scaleSliderRed.Value / 1000.0;
-            info.monoBalanceInfo[1].stretch = this.scaleSliderGreen.Value / 1000.0;
-            info.monoBalanceInfo[2].stretch = this.scaleSliderBlue.Value / 1000.0;
+            info.monoBalanceInfo[0].shift = Math.Round(Convert.ToDouble(this.offsetSliderRed.Value) / 5.0) * 5.0;
+            info.monoBalanceInfo[1].shift = Math.Round(Convert.ToDouble(this.offsetSliderGreen.Value) / 5.0) * 5.0;
+            info.monoBalanceInfo[2].shift = Math.Round(Convert.ToDouble(this.offsetSliderBlue.Value) / 5.0) * 5.0;
+            info.monoBalanceInfo[0].stretch = this.scaleSliderRed.Value / scaleScale;
+            info.monoBalanceInfo[1].stretch = this.scaleSliderGreen.Value / scaleScale;
+            info.monoBalanceInfo[2].stretch = this.scaleSliderBlue.Value / scaleScale;
             // Reading the values also copies the checkbox into automatic, whose setter re-enables
             // or disables every control.
             this.automatic = this.automaticButton.Checked;
@@ -261,15 +261,8 @@ namespace Dawn
             this.groupBox1.TabStop = false;
             this.groupBox1.Text = "Offset";
             this.offsetSpinBlue.Location = new Point(0xd0, 0x92);
-            NumericUpDown offsetSpinBlue = this.offsetSpinBlue;
-            int[] bits = new int[4];
-            bits[0] = 0xffff;
-            offsetSpinBlue.Maximum = new decimal(bits);
-            NumericUpDown num2 = this.offsetSpinBlue;
-            int[] numArray2 = new int[4];
-            numArray2[0] = 0xffff;
-            numArray2[3] = -2147483648;
-            num2.Minimum = new decimal(numArray2);
+            this.offsetSpinBlue.Maximum = new decimal(new int[] { 0xffff, 0, 0, 0 });
+            this.offsetSpinBlue.Minimum = new decimal(new int[] { 0xffff, 0, 0, -2147483648 });
             this.offsetSpinBlue.Name = "offsetSpinBlue";
             this.offsetSpinBlue.Size = new Size(0x3a, 20);
             this.offsetSpinBlue.TabIndex = 13;
@@ -277,15 +270,8 @@ namespace Dawn
             this.offsetSpinBlue.MouseDown += new MouseEventHandler(this.OnSpinMouseDown);
             this.offsetSpinBlue.MouseUp += new MouseEventHandler(this.OnSpinMouseUp);
             this.offsetSpinGreen.Location = new Point(0xd0, 0x5f);
-            NumericUpDown offsetSpinGreen = this.offsetSpinGreen;
-            int[] numArray3 = new int[4];
-            numArray3[0] = 0xffff;
-            offsetSpinGreen.Maximum = new decimal(numArray3);
-            NumericUpDown num4 = this.offsetSpinGreen;
-            int[] numArray4 = new int[4];
-            numArray4[0] = 0xffff;
-            numArray4[3] = -2147483648;
-            num4.Minimum = new decimal(numArray4);
+            this.offsetSpinGreen.Maximum = new decimal(new int[] { 0xffff, 0, 0, 0 });
+            this.offsetSpinGreen.Minimum = new decimal(new int[] { 0xffff, 0, 0, -2147483648 });
             this.offsetSpinGreen.Name = "offsetSpinGreen";
             this.offsetSpinGreen.Size = new Size(0x3a, 20);
             this.offsetSpinGreen.TabIndex = 12;
@@ -293,15 +279,8 @@ namespace Dawn
             this.offsetSpinGreen.MouseDown += new MouseEventHandler(this.OnSpinMouseDown);
             this.offsetSpinGreen.MouseUp += new MouseEventHandler(this.OnSpinMouseUp);
             this.offsetSpinRed.Location = new Point(0xd0, 0x2c);
-            NumericUpDown offsetSpinRed = this.offsetSpinRed;
-            int[] numArray5 = new int[4];
-            numArray5[0] = 0xffff;
-            offsetSpinRed.Maximum = new decimal(numArray5);
-            NumericUpDown num6 = this.offsetSpinRed;
-            int[] numArray6 = new int[4];
-            numArray6[0] = 0xffff;
-            numArray6[3] = -2147483648;
-            num6.Minimum = new decimal(numArray6);
+            this.offsetSpinRed.Maximum = new decimal(new int[] { 0xffff, 0, 0, 0 });
+            this.offsetSpinRed.Minimum = new decimal(new int[] { 0xffff, 0, 0, -2147483648 });
             this.offsetSpinRed.Name = "offsetSpinRed";
             this.offsetSpinRed.Size = new Size(0x3a, 20);
             this.offsetSpinRed.TabIndex = 11;
@@ -341,16 +320,9 @@ namespace Dawn
             this.groupBox2.TabStop = false;
             this.groupBox2.Text = "Scale";
             this.scaleSpinBlue.DecimalPlaces = 2;
-            NumericUpDown scaleSpinBlue = this.scaleSpinBlue;
-            int[] numArray8 = new int[4];
-            numArray8[0] = 1;
-            numArray8[3] = 0x20000;
-            scaleSpinBlue.Increment = new decimal(numArray8);
+            this.scaleSpinBlue.Increment = new decimal(new int[] { 1, 0, 0, 0x20000 });
             this.scaleSpinBlue.Location = new Point(0xd0, 0x90);
-            NumericUpDown num7 = this.scaleSpinBlue;
-            int[] numArray9 = new int[4];
-            numArray9[0] = 1;
-            num7.Maximum = new decimal(numArray9);
+            this.scaleSpinBlue.Maximum = new decimal(new int[] { 1, 0, 0, 0 });
             this.scaleSpinBlue.Name = "scaleSpinBlue";
             this.scaleSpinBlue.Size = new Size(0x3a, 20);
             this.scaleSpinBlue.TabIndex = 11;
@@ -358,16 +330,9 @@ namespace Dawn
             this.scaleSpinBlue.MouseDown += new MouseEventHandler(this.OnSpinMouseDown);
             this.scaleSpinBlue.MouseUp += new MouseEventHandler(this.OnSpinMouseUp);
             this.scaleSpinGreen.DecimalPlaces = 2;
-            NumericUpDown scaleSpinGreen = this.scaleSpinGreen;
-            int[] numArray10 = new int[4];
-            numArray10[0] = 1;
-            numArray10[3] = 0x20000;
-            scaleSpinGreen.Increment = new decimal(numArray10);
+            this.scaleSpinGreen.Increment = new decimal(new int[] { 1, 0, 0, 0x20000 });
             this.scaleSpinGreen.Location = new Point(0xd0, 0x5d);
-            NumericUpDown num8 = this.scaleSpinGreen;
-            int[] numArray11 = new int[4];
-            numArray11[0] = 1;
-            num8.Maximum = new decimal(numArray11);
+            this.scaleSpinGreen.Maximum = new decimal(new int[] { 1, 0, 0, 0 });
             this.scaleSpinGreen.Name = "scaleSpinGreen";
             this.scaleSpinGreen.Size = new Size(0x3a, 20);
             this.scaleSpinGreen.TabIndex = 10;
@@ -375,16 +340,9 @@ namespace Dawn
             this.scaleSpinGreen.MouseDown += new MouseEventHandler(this.OnSpinMouseDown);
             this.scaleSpinGreen.MouseUp += new MouseEventHandler(this.OnSpinMouseUp);
             this.scaleSpinRed.DecimalPlaces = 2;
-            NumericUpDown scaleSpinRed = this.scaleSpinRed;
-            int[] numArray12 = new int[4];
-            numArray12[0] = 1;
-            numArray12[3] = 0x20000;
-            scaleSpinRed.Increment = new decimal(numArray12);
+            this.scaleSpinRed.Increment = new decimal(new int[] { 1, 0, 0, 0x20000 });
             this.scaleSpinRed.Location = new Point(0xd0, 0x2c);
-            NumericUpDown num9 = this.scaleSpinRed;
-            int[] numArray13 = new int[4];
-            numArray13[0] = 1;
-            num9.Maximum = new decimal(numArray13);
+            this.scaleSpinRed.Maximum = new decimal(new int[] { 1, 0, 0, 0 });
             this.scaleSpinRed.Name = "scaleSpinRed";
             this.scaleSpinRed.Size = new Size(0x3a, 20);
             this.scaleSpinRed.TabIndex = 3;
@@ -513,9 +471,9 @@ namespace Dawn
                 this.offsetSliderRed.Value = (int)spinValues.monoBalanceInfo[0].shift;
                 this.offsetSliderGreen.Value = (int)spinValues.monoBalanceInfo[1].shift;
                 this.offsetSliderBlue.Value = (int)spinValues.monoBalanceInfo[2].shift;
-                this.scaleSliderRed.Value = (int)(spinValues.monoBalanceInfo[0].stretch * 1000.0);
-                this.scaleSliderGreen.Value = (int)(spinValues.monoBalanceInfo[1].stretch * 1000.0);
-                this.scaleSliderBlue.Value = (int)(spinValues.monoBalanceInfo[2].stretch * 1000.0);
+                this.scaleSliderRed.Value = (int)(spinValues.monoBalanceInfo[0].stretch * scaleScale);
+                this.scaleSliderGreen.Value = (int)(spinValues.monoBalanceInfo[1].stretch * scaleScale);
+                this.scaleSliderBlue.Value = (int)(spinValues.monoBalanceInfo[2].stretch * scaleScale);
                 this.SetColourBalance(spinValues, false);
                 this.changeSuppressed = false;
             }
@@ -573,10 +531,10 @@ namespace Dawn
         {
             this._automatic = Convert.ToBoolean(xmlReader.GetAttribute("automatic"));
             xmlReader.ReadStartElement("colourBalance");
-            string[] strArray = new string[] { "red", "green", "blue" };
+            string[] bandNames = new string[] { "red", "green", "blue" };
             for (int i = 0; i < 3; i++)
             {
-                xmlReader.ReadStartElement(strArray[i]);
+                xmlReader.ReadStartElement(bandNames[i]);
                 this.balanceInfo.monoBalanceInfo[i].shift = Convert.ToDouble(xmlReader.ReadElementString("shift"));
                 this.balanceInfo.monoBalanceInfo[i].stretch = Convert.ToDouble(xmlReader.ReadElementString("stretch"));
                 xmlReader.ReadEndElement();
@@ -600,8 +558,8 @@ namespace Dawn
                 Altevan.ImageObjects.Image image = new Altevan.ImageObjects.Image();
                 // The display gets a copy scaled by 0.25. balancedImage itself is left unscaled.
                 image.Multiply(this.balancedImage, 0.25f);
-                Altevan.ImageObjects.Image image2 = Dawn.ScaleControl.RemapNondisplayedImage(image, this.frame.scaleInfo);
-                this.frame.UpdateDisplayedImages(image, image2);
+                Altevan.ImageObjects.Image remappedImage = Dawn.ScaleControl.RemapNondisplayedImage(image, this.frame.scaleInfo);
+                this.frame.UpdateDisplayedImages(image, remappedImage);
             }
         }
 
@@ -640,9 +598,9 @@ namespace Dawn
             this.offsetSliderRed.Value = (int)balanceInfo.monoBalanceInfo[0].shift;
             this.offsetSliderGreen.Value = (int)balanceInfo.monoBalanceInfo[1].shift;
             this.offsetSliderBlue.Value = (int)balanceInfo.monoBalanceInfo[2].shift;
-            this.scaleSliderRed.Value = (int)(balanceInfo.monoBalanceInfo[0].stretch * 1000.0);
-            this.scaleSliderGreen.Value = (int)(balanceInfo.monoBalanceInfo[1].stretch * 1000.0);
-            this.scaleSliderBlue.Value = (int)(balanceInfo.monoBalanceInfo[2].stretch * 1000.0);
+            this.scaleSliderRed.Value = (int)(balanceInfo.monoBalanceInfo[0].stretch * scaleScale);
+            this.scaleSliderGreen.Value = (int)(balanceInfo.monoBalanceInfo[1].stretch * scaleScale);
+            this.scaleSliderBlue.Value = (int)(balanceInfo.monoBalanceInfo[2].stretch * scaleScale);
             this.SetSpinValues(balanceInfo);
             this.changeSuppressed = changeSuppressed;
         }
@@ -658,10 +616,9 @@ namespace Dawn
             this.balancedImage = new Altevan.ImageObjects.Image();
             this.balancedImage.Copy(image);
             // A slider maximum of 1000 caps stretch at 1.0, matching the spin maximum of 1.
-            int num = 0x3e8;
-            this.scaleSliderRed.Maximum = num;
-            this.scaleSliderGreen.Maximum = num;
-            this.scaleSliderBlue.Maximum = num;
+            this.scaleSliderRed.Maximum = 0x3e8;
+            this.scaleSliderGreen.Maximum = 0x3e8;
+            this.scaleSliderBlue.Maximum = 0x3e8;
             this.live = true;
         }
 
@@ -693,10 +650,10 @@ namespace Dawn
         {
             xmlWriter.WriteStartElement("colourBalance");
             xmlWriter.WriteAttributeString("automatic", this.automatic.ToString());
-            string[] strArray = new string[] { "red", "green", "blue" };
+            string[] bandNames = new string[] { "red", "green", "blue" };
             for (int i = 0; i < 3; i++)
             {
-                xmlWriter.WriteStartElement(strArray[i]);
+                xmlWriter.WriteStartElement(bandNames[i]);
                 xmlWriter.WriteElementString("shift", this.balanceInfo.monoBalanceInfo[i].shift.ToString());
                 xmlWriter.WriteElementString("stretch", this.balanceInfo.monoBalanceInfo[i].stretch.ToString());
                 xmlWriter.WriteEndElement();
