@@ -178,7 +178,7 @@ using System.Runtime.Serialization;
             }
 
             public event ImageChangeEventHandler OnImageChange;
-            protected void raise_OnImageChange(Image image, ImageChangeEvents e)
+            protected void RaiseOnImageChange(Image image, ImageChangeEvents e)
             {
                 if (OnImageChange != null)
                     OnImageChange(image, e);
