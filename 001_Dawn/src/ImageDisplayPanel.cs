@@ -358,30 +358,30 @@ namespace Dawn
 			return new Altevan.ImageObjects.Point(display.DisplayOrigin.x + 0.5F, display.DisplayOrigin.y + 0.5F);
 		}
 
-		private void display_MouseWheelImage(Display param0, MouseImageEventArgs param1)
+		private void display_MouseWheelImage(Display sender, MouseImageEventArgs e)
 		{
             // The display has already zoomed; this passes its new zoom and origin, less the pan offset, on to the tab.
             parentImageDisplayTab.SetZoomAndPan(display.Zoom, new Altevan.ImageObjects.Point(OriginAsSet().x - panOffset.x, OriginAsSet().y - panOffset.y));
 		}
 
-        private void OnDisplayMouseMoveImage(Altevan.ImageObjects.Display param0,
-															Altevan.ImageObjects.MouseImageEventArgs param1)
+        private void OnDisplayMouseMoveImage(Altevan.ImageObjects.Display sender,
+															Altevan.ImageObjects.MouseImageEventArgs e)
 		{
-			if (param1.InsideImage)
+			if (e.InsideImage)
 			{
 				if (draggingMarker != null)
 				{
                     // Adding 0.5 then truncating rounds to the nearest pixel, so 12.6 becomes 13.
                     // InsideImage keeps the coordinates non-negative, which truncation needs to
                     // act as rounding.
-                    draggingMarker.ImageLocation = new System.Drawing.Point((int)(param1.ImageX + 0.5), (int)(param1.ImageY + 0.5));
+                    draggingMarker.ImageLocation = new System.Drawing.Point((int)(e.ImageX + 0.5), (int)(e.ImageY + 0.5));
 					display.Refresh();
 				}
 
 				// The readout truncates instead, naming the pixel under the pointer: 12.6 reports
 				// pixel 12.
-				int xPos = (int)param1.ImageX;
-				int yPos = (int)param1.ImageY;
+				int xPos = (int)e.ImageX;
+				int yPos = (int)e.ImageY;
 
                 // Create the string to show the current position
                 string positionString;
