@@ -246,14 +246,13 @@ namespace Dawn
                         // so distances[i] follows red, green, blue.
                         for (int i = 0; i < 3; i++)
                         {
-                            Point origin = colourZone.Points[i];
-                            double vertexX = origin.X;
+                            double vertexX = colourZone.Points[i].X;
                             double vertexY = colourZone.Points[i].Y;
 
                             // Divides by 100, the triangle size in CreateShapes. On a vertex this
                             // gives 1.0, 50 pixels away gives 0.5, and beyond 100 pixels it goes
                             // negative. The zone points and e are both control coordinates.
-                            distances[i] = 1.0 - Math.Sqrt(Math.Pow(e.X - vertexX, 2.0) + Math.Pow(e.Y - vertexY, 2.0)) / (double)(100);
+                            distances[i] = 1.0 - Math.Sqrt(Math.Pow(e.X - vertexX, 2.0) + Math.Pow(e.Y - vertexY, 2.0)) / 100;
                         }
 
                         // Revert to base scaled image before applying colour transform
@@ -432,7 +431,7 @@ namespace Dawn
                     for (int i = 0; i < 3; i++)
                     {
                         // Set the ROI to the colour band in question
-                        Altevan.ImageObjects.Point roiOrigin = new Altevan.ImageObjects.Point(0.0F, 0.0F, 0.0F, 0.0F, (float)i);
+                        Altevan.ImageObjects.Point roiOrigin = new Altevan.ImageObjects.Point(0.0F, 0.0F, 0.0F, 0.0F, i);
                         rawImage.SetROICuboid(roiOrigin, 0, 0, 0, 0, 1);
 
                         // Collect pixel statistics of the selection
@@ -506,7 +505,7 @@ namespace Dawn
 			{
 				// Copies the whole-pixel marker position into the float imageLocation before
 				// committing the marker to the frame.
-				draggingMarker.imageLocation = new Altevan.ImageObjects.Point(draggingMarker.ImageLocation.X, (float)draggingMarker.ImageLocation.Y);
+				draggingMarker.imageLocation = new Altevan.ImageObjects.Point(draggingMarker.ImageLocation.X, draggingMarker.ImageLocation.Y);
 				frame.SetImageMarker(draggingMarker);
 			}
 
