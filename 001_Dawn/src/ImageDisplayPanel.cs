@@ -57,8 +57,8 @@ namespace Dawn
             ClientSize = new System.Drawing.Size(843, 675);
             Padding = new Padding(3);
             Dock = System.Windows.Forms.DockStyle.Fill;
-			Leave += new EventHandler(this.ImageDisplayTab_Leave);
-			Enter += new EventHandler(this.ImageDisplayTab_Enter);
+			Leave += new EventHandler(this.ImageDisplayPanel_Leave);
+			Enter += new EventHandler(this.ImageDisplayPanel_Enter);
 			display = new Altevan.ImageObjects.Display();
 			// The scaled images shown here use a fixed display range of 0 to 255.
 			display.RangeMinimum = 0.0;
@@ -176,11 +176,11 @@ namespace Dawn
             display.Annotations = this.frame.imageAnnotations;
         }
 
-        private void ImageDisplayTab_Enter(object sender, EventArgs e)
+        private void ImageDisplayPanel_Enter(object sender, EventArgs e)
         {
         }
 
-		private void ImageDisplayTab_Leave(object sender, EventArgs e)
+		private void ImageDisplayPanel_Leave(object sender, EventArgs e)
 		{
 		}
 
