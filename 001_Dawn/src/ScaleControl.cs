@@ -201,7 +201,7 @@ namespace Dawn
 
         }
 
-        private void Form1_Resize(object sender, System.EventArgs e)
+        private void ScaleControl_Resize(object sender, System.EventArgs e)
         {
             SetSize();
         }
