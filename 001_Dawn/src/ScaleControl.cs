@@ -349,24 +349,22 @@ namespace Dawn
 
             ushort[,] scaleImageArray = new ushort[ySize, xSize];
             rangedImage.GetPixels(0, 0, 0, 0, band, scaleImageArray);
-            double c, d;
-            parent.rawImage.PixelRange(out c, out d);
+            double bandMin, bandMax;
+            parent.rawImage.PixelRange(out bandMin, out bandMax);
             // Min and Max accumulate over the bands of one LoadRangedImage call, which seeds them
             // with 65536 and 0 first.
-            rawPixelMin = Math.Min(rawPixelMin, c);
-            rawPixelMax = Math.Max(rawPixelMax, d);
+            rawPixelMin = Math.Min(rawPixelMin, bandMin);
+            rawPixelMax = Math.Max(rawPixelMax, bandMax);
 
             // Number of raw counts covered by each histogram bin.
             binSize = 32;
             int[] binCounts = new int[binCount];
-            int pixelCount;
             // Fill in the bins.
             foreach (ushort pixel in scaleImageArray)
             {
-                pixelCount = pixel;
                 // 512 bins of 32 counts cover 0 to 16383, so a ranged pixel above 16383 would
                 // index past the last bin and throw.
-                binCounts[pixelCount / binSize]++;
+                binCounts[pixel / binSize]++;
             }
 
             // Put binned count for counts from 0 through 16383 into the list.
