@@ -64,7 +64,7 @@ namespace Dawn
         /// <summary>
         /// Measured in raw counts, not bins.
         /// </summary>
-        public double rangeMin = 0;   // minimum pixel and zero point on lookup table
+        public double rangeMin = defaultRangeMin;   // minimum pixel and zero point on lookup table
         private Image rangedImage;        // scaled image
         public Image lookupTableImage; // image containing lookup table
         private int[] colourOrder = { 0, 1, 2 };
@@ -1009,7 +1009,7 @@ namespace Dawn
             // Disabled when all three values already equal the defaults. The exact comparison
             // holds because RestoreDefaultMapping assigns the same constants.
             item.Enabled =
-                !(rangeMin == 0 && rangeMax == defaultRangeMax && logFactor == defaultLogFactor);
+                !(rangeMin == defaultRangeMin && rangeMax == defaultRangeMax && logFactor == defaultLogFactor);
             menuStrip.Items.Add(item);
         }
         private void OnHelp(object sender, EventArgs e)
@@ -1021,7 +1021,7 @@ namespace Dawn
 
         protected void RestoreDefaultMapping(object sender, System.EventArgs e)
         {
-            rangeMin = 0;
+            rangeMin = defaultRangeMin;
             rangeMax = defaultRangeMax;
             logFactor = defaultLogFactor;
 
