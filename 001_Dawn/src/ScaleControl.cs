@@ -309,10 +309,10 @@ namespace Dawn
                 parent.display.Update();
 
             // Also adjust the range of the display control, if any changes were made.
-            parent.display.RangeMinimum = 0;
+            parent.display.RangeMinimum = dMin;
             // The image is already mapped to 0..255 by the lookup table, so the display range
             // stays fixed.
-            parent.display.RangeMaximum = 255;
+            parent.display.RangeMaximum = dMax;
 
             // Remember the values. 
             parent.parentImageDisplayTab.rangeMin = rangeMin;
@@ -553,7 +553,7 @@ namespace Dawn
 
             graphPane.YAxis.IsVisible = false;
             graphPane.YAxis.Type = AxisType.Log;
-            graphPane.Y2Axis.Scale.Min = 0;
+            graphPane.Y2Axis.Scale.Min = dMin;
             graphPane.Y2Axis.Scale.Max = dMax; // Max value the display can handle.
         }
 
@@ -659,7 +659,7 @@ namespace Dawn
 
             pane.YAxis.IsVisible = false;
             pane.YAxis.Type = AxisType.Log;
-            pane.Y2Axis.Scale.Min = 0;
+            pane.Y2Axis.Scale.Min = dMin;
             pane.Y2Axis.Scale.Max = dMax;
         }
 
@@ -979,7 +979,7 @@ namespace Dawn
             lookupTableImage.SetPixels(
                 0, 0, 0, 0, 0, lookupTableArray);
 
-            for (int displayValue = 0; displayValue <= dMax; ++displayValue)
+            for (int displayValue = dMin; displayValue <= dMax; ++displayValue)
             {
                 minLine.AddPoint(new PointPair(rangeMin / binSize, displayValue));
                 maxLine.AddPoint(new PointPair(rangeMax / binSize, displayValue));
@@ -1053,8 +1053,8 @@ namespace Dawn
 
             RemapDisplayedImage();
 
-            parent.display.RangeMinimum = 0;
-            parent.display.RangeMaximum = 255;
+            parent.display.RangeMinimum = dMin;
+            parent.display.RangeMaximum = dMax;
 
             zedGraphControl.Invalidate();
             zedGraphControl.AxisChange();
