@@ -13,9 +13,9 @@ namespace Dawn
     /// </summary>
     public class ImageDisplayTab : TabbedDocument
     {
-        public double rangeMin = 0.0;
-        public double rangeMax = 16383.0;
-        public double logFactor = 0.27;
+        public double rangeMin = Dawn.ScaleControl.defaultRangeMin;
+        public double rangeMax = Dawn.ScaleControl.defaultRangeMax;
+        public double logFactor = Dawn.ScaleControl.defaultLogFactor;
         public ImageDisplay parentImageDisplay;
         public Frame frame;
         private ImageDisplayPanel imageDisplayPanel;
