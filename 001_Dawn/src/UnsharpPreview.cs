@@ -86,8 +86,8 @@ namespace Dawn
 
         void UpdateWholeImage() {
           // Always starts from the raw image, so repeated updates never sharpen twice.
-          Altevan.ImageObjects.Image unsharpRemappedImage = GetVisibleTab().GetRawImage();
-          Altevan.ImageObjects.Image unsharpImage = ApplyUnsharpMask(unsharpRemappedImage);
+          Altevan.ImageObjects.Image rawImage = GetVisibleTab().GetRawImage();
+          Altevan.ImageObjects.Image unsharpImage = ApplyUnsharpMask(rawImage);
           GetVisibleTab().SetImage(unsharpImage);
           unsharpImage.Dispose();
         }
