@@ -54,7 +54,7 @@ namespace Dawn
             sandDockManager.DockSystemContainer = this;
             sandDockManager.MaximumDockContainerSize = 50000;
             sandDockManager.OwnerForm = ownerForm;  //    NB. this is essential to stop dragged images jumping around when regions are changed
-            sandDockManager.Renderer = (RendererBase)new EverettRenderer();
+            sandDockManager.Renderer = new EverettRenderer();
 
             sandDockManager.AllowKeyboardNavigation = true;
 
