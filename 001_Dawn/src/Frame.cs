@@ -1196,7 +1196,7 @@ namespace Dawn
 
                 for (int i = 0; i < 3; i++)
                 {
-                    components[i] = (double)image.get_Pixel(pixelLocation.X, pixelLocation.Y, 0, 0, i);
+                    components[i] = image.get_Pixel(pixelLocation.X, pixelLocation.Y, 0, 0, i);
                     sum += components[i];
                 }
 
