@@ -78,20 +78,20 @@ namespace Dawn
         /// </summary>
         public Image GetVisibleSubImage()
         {
-            double x1 = Math.Round(OriginAsSet().x);
-            double y1 = Math.Round(OriginAsSet().y);
+            double originX = Math.Round(OriginAsSet().x);
+            double originY = Math.Round(OriginAsSet().y);
 
             // Find the number of pixels visible
             int width = (int)Math.Round(display.Width / display.Zoom);
             int height = (int)Math.Round(display.Height / display.Zoom);
 
             // Create a new image to hold the visible sub image
-            Image sourceImage = new Image(width, height, 1, 1, 1, PixelTypes.Pixel2Byte);
+            Image subImage = new Image(width, height, 1, 1, 1, PixelTypes.Pixel2Byte);
 
             // Extract a rectangle into the new image
-            sourceImage.ExtractRectangle(rawImage, ResamplingTypes.Bilinear, new Altevan.ImageObjects.Point((float)x1, (float)y1), width, height, 1.0F, false);
+            subImage.ExtractRectangle(rawImage, ResamplingTypes.Bilinear, new Altevan.ImageObjects.Point((float)originX, (float)originY), width, height, 1.0F, false);
 
-            return sourceImage;
+            return subImage;
         }
 
         public Image GetScaledImage()
