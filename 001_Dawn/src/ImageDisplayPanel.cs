@@ -57,8 +57,8 @@ namespace Dawn
             ClientSize = new System.Drawing.Size(843, 675);
             Padding = new Padding(3);
             Dock = System.Windows.Forms.DockStyle.Fill;
-			Leave += new EventHandler(this.ImageDisplayTab_Leave);
-			Enter += new EventHandler(this.ImageDisplayTab_Enter);
+			Leave += new EventHandler(this.ImageDisplayPanel_Leave);
+			Enter += new EventHandler(this.ImageDisplayPanel_Enter);
 			display = new Altevan.ImageObjects.Display();
 			// The scaled images shown here use a fixed display range of 0 to 255.
 			display.RangeMinimum = 0.0;
@@ -78,20 +78,20 @@ namespace Dawn
         /// </summary>
         public Image GetVisibleSubImage()
         {
-            double x1 = Math.Round(OriginAsSet().x);
-            double y1 = Math.Round(OriginAsSet().y);
+            double originX = Math.Round(OriginAsSet().x);
+            double originY = Math.Round(OriginAsSet().y);
 
             // Find the number of pixels visible
             int width = (int)Math.Round(display.Width / display.Zoom);
             int height = (int)Math.Round(display.Height / display.Zoom);
 
             // Create a new image to hold the visible sub image
-            Image sourceImage = new Image(width, height, 1, 1, 1, PixelTypes.Pixel2Byte);
+            Image subImage = new Image(width, height, 1, 1, 1, PixelTypes.Pixel2Byte);
 
             // Extract a rectangle into the new image
-            sourceImage.ExtractRectangle(rawImage, ResamplingTypes.Bilinear, new Altevan.ImageObjects.Point((float)x1, (float)y1), width, height, 1.0F, false);
+            subImage.ExtractRectangle(rawImage, ResamplingTypes.Bilinear, new Altevan.ImageObjects.Point((float)originX, (float)originY), width, height, 1.0F, false);
 
-            return sourceImage;
+            return subImage;
         }
 
         public Image GetScaledImage()
@@ -176,11 +176,11 @@ namespace Dawn
             display.Annotations = this.frame.imageAnnotations;
         }
 
-        private void ImageDisplayTab_Enter(object sender, EventArgs e)
+        private void ImageDisplayPanel_Enter(object sender, EventArgs e)
         {
         }
 
-		private void ImageDisplayTab_Leave(object sender, EventArgs e)
+		private void ImageDisplayPanel_Leave(object sender, EventArgs e)
 		{
 		}
 
@@ -246,14 +246,13 @@ namespace Dawn
                         // so distances[i] follows red, green, blue.
                         for (int i = 0; i < 3; i++)
                         {
-                            Point origin = colourZone.Points[i];
-                            double vertexX = origin.X;
+                            double vertexX = colourZone.Points[i].X;
                             double vertexY = colourZone.Points[i].Y;
 
                             // Divides by 100, the triangle size in CreateShapes. On a vertex this
                             // gives 1.0, 50 pixels away gives 0.5, and beyond 100 pixels it goes
                             // negative. The zone points and e are both control coordinates.
-                            distances[i] = 1.0 - Math.Sqrt(Math.Pow(e.X - vertexX, 2.0) + Math.Pow(e.Y - vertexY, 2.0)) / (double)(100);
+                            distances[i] = 1.0 - Math.Sqrt(Math.Pow(e.X - vertexX, 2.0) + Math.Pow(e.Y - vertexY, 2.0)) / 100;
                         }
 
                         // Revert to base scaled image before applying colour transform
@@ -358,30 +357,30 @@ namespace Dawn
 			return new Altevan.ImageObjects.Point(display.DisplayOrigin.x + 0.5F, display.DisplayOrigin.y + 0.5F);
 		}
 
-		private void display_MouseWheelImage(Display param0, MouseImageEventArgs param1)
+		private void display_MouseWheelImage(Display sender, MouseImageEventArgs e)
 		{
             // The display has already zoomed; this passes its new zoom and origin, less the pan offset, on to the tab.
             parentImageDisplayTab.SetZoomAndPan(display.Zoom, new Altevan.ImageObjects.Point(OriginAsSet().x - panOffset.x, OriginAsSet().y - panOffset.y));
 		}
 
-        private void OnDisplayMouseMoveImage(Altevan.ImageObjects.Display param0,
-															Altevan.ImageObjects.MouseImageEventArgs param1)
+        private void OnDisplayMouseMoveImage(Altevan.ImageObjects.Display sender,
+															Altevan.ImageObjects.MouseImageEventArgs e)
 		{
-			if (param1.InsideImage)
+			if (e.InsideImage)
 			{
 				if (draggingMarker != null)
 				{
                     // Adding 0.5 then truncating rounds to the nearest pixel, so 12.6 becomes 13.
                     // InsideImage keeps the coordinates non-negative, which truncation needs to
                     // act as rounding.
-                    draggingMarker.ImageLocation = new System.Drawing.Point((int)(param1.ImageX + 0.5), (int)(param1.ImageY + 0.5));
+                    draggingMarker.ImageLocation = new System.Drawing.Point((int)(e.ImageX + 0.5), (int)(e.ImageY + 0.5));
 					display.Refresh();
 				}
 
 				// The readout truncates instead, naming the pixel under the pointer: 12.6 reports
 				// pixel 12.
-				int xPos = (int)param1.ImageX;
-				int yPos = (int)param1.ImageY;
+				int xPos = (int)e.ImageX;
+				int yPos = (int)e.ImageY;
 
                 // Create the string to show the current position
                 string positionString;
@@ -432,7 +431,7 @@ namespace Dawn
                     for (int i = 0; i < 3; i++)
                     {
                         // Set the ROI to the colour band in question
-                        Altevan.ImageObjects.Point roiOrigin = new Altevan.ImageObjects.Point(0.0F, 0.0F, 0.0F, 0.0F, (float)i);
+                        Altevan.ImageObjects.Point roiOrigin = new Altevan.ImageObjects.Point(0.0F, 0.0F, 0.0F, 0.0F, i);
                         rawImage.SetROICuboid(roiOrigin, 0, 0, 0, 0, 1);
 
                         // Collect pixel statistics of the selection
@@ -506,7 +505,7 @@ namespace Dawn
 			{
 				// Copies the whole-pixel marker position into the float imageLocation before
 				// committing the marker to the frame.
-				draggingMarker.imageLocation = new Altevan.ImageObjects.Point(draggingMarker.ImageLocation.X, (float)draggingMarker.ImageLocation.Y);
+				draggingMarker.imageLocation = new Altevan.ImageObjects.Point(draggingMarker.ImageLocation.X, draggingMarker.ImageLocation.Y);
 				frame.SetImageMarker(draggingMarker);
 			}
 

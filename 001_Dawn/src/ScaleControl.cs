@@ -64,7 +64,7 @@ namespace Dawn
         /// <summary>
         /// Measured in raw counts, not bins.
         /// </summary>
-        public double rangeMin = 0;   // minimum pixel and zero point on lookup table
+        public double rangeMin = defaultRangeMin;   // minimum pixel and zero point on lookup table
         private Image rangedImage;        // scaled image
         public Image lookupTableImage; // image containing lookup table
         private int[] colourOrder = { 0, 1, 2 };
@@ -201,7 +201,7 @@ namespace Dawn
 
         }
 
-        private void Form1_Resize(object sender, System.EventArgs e)
+        private void ScaleControl_Resize(object sender, System.EventArgs e)
         {
             SetSize();
         }
@@ -309,10 +309,10 @@ namespace Dawn
                 parent.display.Update();
 
             // Also adjust the range of the display control, if any changes were made.
-            parent.display.RangeMinimum = 0;
+            parent.display.RangeMinimum = dMin;
             // The image is already mapped to 0..255 by the lookup table, so the display range
             // stays fixed.
-            parent.display.RangeMaximum = 255;
+            parent.display.RangeMaximum = dMax;
 
             // Remember the values. 
             parent.parentImageDisplayTab.rangeMin = rangeMin;
@@ -349,24 +349,22 @@ namespace Dawn
 
             ushort[,] scaleImageArray = new ushort[ySize, xSize];
             rangedImage.GetPixels(0, 0, 0, 0, band, scaleImageArray);
-            double c, d;
-            parent.rawImage.PixelRange(out c, out d);
+            double bandMin, bandMax;
+            parent.rawImage.PixelRange(out bandMin, out bandMax);
             // Min and Max accumulate over the bands of one LoadRangedImage call, which seeds them
             // with 65536 and 0 first.
-            rawPixelMin = Math.Min(rawPixelMin, c);
-            rawPixelMax = Math.Max(rawPixelMax, d);
+            rawPixelMin = Math.Min(rawPixelMin, bandMin);
+            rawPixelMax = Math.Max(rawPixelMax, bandMax);
 
             // Number of raw counts covered by each histogram bin.
             binSize = 32;
             int[] binCounts = new int[binCount];
-            int pixelCount;
             // Fill in the bins.
             foreach (ushort pixel in scaleImageArray)
             {
-                pixelCount = pixel;
                 // 512 bins of 32 counts cover 0 to 16383, so a ranged pixel above 16383 would
                 // index past the last bin and throw.
-                binCounts[pixelCount / binSize]++;
+                binCounts[pixel / binSize]++;
             }
 
             // Put binned count for counts from 0 through 16383 into the list.
@@ -555,7 +553,7 @@ namespace Dawn
 
             graphPane.YAxis.IsVisible = false;
             graphPane.YAxis.Type = AxisType.Log;
-            graphPane.Y2Axis.Scale.Min = 0;
+            graphPane.Y2Axis.Scale.Min = dMin;
             graphPane.Y2Axis.Scale.Max = dMax; // Max value the display can handle.
         }
 
@@ -661,7 +659,7 @@ namespace Dawn
 
             pane.YAxis.IsVisible = false;
             pane.YAxis.Type = AxisType.Log;
-            pane.Y2Axis.Scale.Min = 0;
+            pane.Y2Axis.Scale.Min = dMin;
             pane.Y2Axis.Scale.Max = dMax;
         }
 
@@ -981,7 +979,7 @@ namespace Dawn
             lookupTableImage.SetPixels(
                 0, 0, 0, 0, 0, lookupTableArray);
 
-            for (int displayValue = 0; displayValue <= dMax; ++displayValue)
+            for (int displayValue = dMin; displayValue <= dMax; ++displayValue)
             {
                 minLine.AddPoint(new PointPair(rangeMin / binSize, displayValue));
                 maxLine.AddPoint(new PointPair(rangeMax / binSize, displayValue));
@@ -1011,7 +1009,7 @@ namespace Dawn
             // Disabled when all three values already equal the defaults. The exact comparison
             // holds because RestoreDefaultMapping assigns the same constants.
             item.Enabled =
-                !(rangeMin == 0 && rangeMax == defaultRangeMax && logFactor == defaultLogFactor);
+                !(rangeMin == defaultRangeMin && rangeMax == defaultRangeMax && logFactor == defaultLogFactor);
             menuStrip.Items.Add(item);
         }
         private void OnHelp(object sender, EventArgs e)
@@ -1023,7 +1021,7 @@ namespace Dawn
 
         protected void RestoreDefaultMapping(object sender, System.EventArgs e)
         {
-            rangeMin = 0;
+            rangeMin = defaultRangeMin;
             rangeMax = defaultRangeMax;
             logFactor = defaultLogFactor;
 
@@ -1055,8 +1053,8 @@ namespace Dawn
 
             RemapDisplayedImage();
 
-            parent.display.RangeMinimum = 0;
-            parent.display.RangeMaximum = 255;
+            parent.display.RangeMinimum = dMin;
+            parent.display.RangeMaximum = dMax;
 
             zedGraphControl.Invalidate();
             zedGraphControl.AxisChange();
