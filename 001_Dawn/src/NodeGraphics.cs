@@ -209,9 +209,9 @@ namespace Dawn
 
     public class ScaleInfo
     {
-        public double rangeMin = 0;
-        public double rangeMax = 16383.0;
-        public double logFactor = 0.27;
+        public double rangeMin = ScaleControl.defaultRangeMin;
+        public double rangeMax = ScaleControl.defaultRangeMax;
+        public double logFactor = ScaleControl.defaultLogFactor;
         public ScaleInfo()
         {
         }
