@@ -28,9 +28,13 @@ namespace Dawn
             // Matches by process name only, so any process with the same executable name counts as
             // a running copy.
             Process[] previousInstances = Process.GetProcessesByName(currentProcess.ProcessName);
-            // Mono names every other copy after the runtime, so there a copy is known by its command line.
+            // Mono names every other copy after the runtime, so there a copy is known by its command line:
+            // it runs Dawn.exe in this process's runtime, and a launcher that only names Dawn.exe is none.
             if (Type.GetType("Mono.Runtime") != null)
-                previousInstances = Array.FindAll(Process.GetProcesses(), p => p.Id == currentProcess.Id || (File.Exists("/proc/" + p.Id + "/cmdline") && File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(currentProcess.ProcessName + ".exe")));
+            {
+                string runtime = File.ReadAllText("/proc/self/cmdline").Split('\0')[0];
+                previousInstances = Array.FindAll(Process.GetProcesses(), p => p.Id == currentProcess.Id || (File.Exists("/proc/" + p.Id + "/cmdline") && File.ReadAllText("/proc/" + p.Id + "/cmdline") is string cmdline && cmdline.Split('\0')[0] == runtime && cmdline.Contains(currentProcess.ProcessName + ".exe")));
+            }
 
             if (previousInstances.Length > 1)
             {
